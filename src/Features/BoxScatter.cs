@@ -64,13 +64,13 @@ namespace AllInOneHost.Features
             Hooks.On(_setupHost, "ValuableDirector.SetupHost", typeof(BoxScatter),
                 nameof(BeforeLevelLoot));
             Hooks.On(typeof(ValuableDirector), "CosmeticWorldObjectLevelLoopsGet",
-                typeof(BoxScatter), postfix: nameof(AfterLoops));
+                typeof(BoxScatter), after: nameof(AfterLoops));
             Hooks.On(typeof(ValuableDirector), nameof(ValuableDirector.CosmeticWorldObjectLevelLoopsClampedGet),
-                typeof(BoxScatter), postfix: nameof(AfterClampedLoops));
+                typeof(BoxScatter), after: nameof(AfterClampedLoops));
             Hooks.On(_spawnOne, "ValuableDirector.SpawnCosmeticWorldObject", typeof(BoxScatter),
                 nameof(BeforeBox), nameof(AfterBox));
             Hooks.On(typeof(CosmeticWorldObject), "ExtractRPC",
-                typeof(BoxScatter), nameof(BeforeExtract), finalizer: nameof(AfterExtract));
+                typeof(BoxScatter), nameof(BeforeExtract), cleanup: nameof(AfterExtract));
             Opt.Run.MapBoxes.SettingChanged += (sender, args) => ShareFlag();
         }
 

@@ -117,10 +117,10 @@ namespace AllInOneHost.Features
             var me = typeof(Calm);
 
             // The target searches: unseen players are taken out of the results.
-            Hooks.On(typeof(SemiFunc), "PlayerGetAllPlayerAvatarWithinRange", me, postfix: "Prune");
-            Hooks.On(typeof(SemiFunc), "PlayerGetAllPlayerAvatarWithinRangeAndVision", me, postfix: "Prune");
-            Hooks.On(typeof(SemiFunc), "PlayerGetNearestPlayerAvatarWithinRange", me, postfix: "NextClosest");
-            Hooks.On(typeof(EnemyOnScreen), "GetOnScreen", me, postfix: "OffScreen");
+            Hooks.On(typeof(SemiFunc), "PlayerGetAllPlayerAvatarWithinRange", me, after: "Prune");
+            Hooks.On(typeof(SemiFunc), "PlayerGetAllPlayerAvatarWithinRangeAndVision", me, after: "Prune");
+            Hooks.On(typeof(SemiFunc), "PlayerGetNearestPlayerAvatarWithinRange", me, after: "NextClosest");
+            Hooks.On(typeof(EnemyOnScreen), "GetOnScreen", me, after: "OffScreen");
 
             Hooks.On(typeof(EnemyThinMan), "SetTarget", me, "PassOver");
             Hooks.On(typeof(EnemyVision), "VisionTrigger", me, "Unsighted");
@@ -141,23 +141,23 @@ namespace AllInOneHost.Features
             int reactions = CoverReactions();
 
             // Somewhere to walk off to when nobody is seen.
-            Hooks.On(typeof(SemiFunc), "LevelPointGetFurthestFromPlayer", me, postfix: "FarSpot");
-            Hooks.On(typeof(SemiFunc), "LevelPointGetPlayerDistance", me, postfix: "FarSpot");
+            Hooks.On(typeof(SemiFunc), "LevelPointGetFurthestFromPlayer", me, after: "FarSpot");
+            Hooks.On(typeof(SemiFunc), "LevelPointGetPlayerDistance", me, after: "FarSpot");
 
             // Monsters that keep their target in their own way.
             Hooks.On(typeof(EnemyDuck), "OnHurt", me, "DuckKeepsCalm");
-            Hooks.On(typeof(EnemyElsa), "Update", me, postfix: "DogCheck");
-            Hooks.On(typeof(Enemy), "Update", me, postfix: "ChaseCheck");
-            Hooks.On(typeof(EnemyHealth), "Hurt", me, postfix: "StruckByUnseen");
-            Hooks.On(typeof(EnemyHunter), "InvestigateTransformGet", me, postfix: "HunterFeels");
+            Hooks.On(typeof(EnemyElsa), "Update", me, after: "DogCheck");
+            Hooks.On(typeof(Enemy), "Update", me, after: "ChaseCheck");
+            Hooks.On(typeof(EnemyHealth), "Hurt", me, after: "StruckByUnseen");
+            Hooks.On(typeof(EnemyHunter), "InvestigateTransformGet", me, after: "HunterFeels");
             Hooks.On(typeof(EnemyTriggerAttack), "OnTriggerStay", me, "ZoneEntered");
-            Hooks.On(typeof(EnemyTricycle), "IsPlayerBlockingNavmeshPath", me, postfix: "BellPath");
+            Hooks.On(typeof(EnemyTricycle), "IsPlayerBlockingNavmeshPath", me, after: "BellPath");
             Hooks.On(typeof(EnemySnatcher), "BackKickHitApply", me, "PassOver");
             Hooks.On(typeof(EnemySnatcher), "FrontPunchHitApply", me, "PassOver");
             Hooks.On(typeof(EnemySnatcher), "DeathZapPlayerApply", me, "PassOver");
             Hooks.On(typeof(EnemyHeartHugger), "PlayerInGas", me, "PassOver");
             Hooks.On(typeof(EnemyShadow), "GetAnnoyed", me, "PassOver");
-            Hooks.On(typeof(EnemyShadow), "Update", me, postfix: "ShadowCheck");
+            Hooks.On(typeof(EnemyShadow), "Update", me, after: "ShadowCheck");
             Hooks.On(typeof(EnemyBirthdayBoy), "CheckForPoppedBalloons", me, "BalloonCheck");
             Hooks.On(typeof(EnemyBombThrowerHead), "Update", me, "HeadForgets");
 

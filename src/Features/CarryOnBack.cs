@@ -5,7 +5,6 @@ using HarmonyLib;
 using Photon.Pun;
 using AllInOneHost.Game;
 using AllInOneHost.Net;
-using AllInOneHost.Options;
 using AllInOneHost.Ui;
 using UnityEngine;
 

@@ -404,6 +404,11 @@ namespace AllInOneHost.Features
             {
                 var go = chest.gameObject;
                 var at = cart.inCart != null ? cart.inCart.position : cart.transform.position;
+                // Within the payout range of the active extraction the chest is put there instead,
+                // so all of it comes out at the extraction.
+                var pad = AllInOneHost.Game.Places.Current;
+                if (pad != null && Vector3.Distance(pad.transform.position, cart.transform.position) <= Opt.Carts.PayoutRange.Value)
+                    at = pad.transform.position;
                 // Moved only when more than 0.01 units off, so a chest already in place is not
                 // rewritten every pass.
                 if ((go.transform.position - at).sqrMagnitude > 0.0001f)

@@ -25,11 +25,14 @@ namespace AllInOneHost.Features
         private static readonly Dictionary<string, PlayerHealth.EyeOverrideState[]> Cycles =
             new Dictionary<string, PlayerHealth.EyeOverrideState[]>
             {
-                { "Bells", new[] { PlayerHealth.EyeOverrideState.Heart,
-                                   PlayerHealth.EyeOverrideState.Bells } },
-                { "Star Rush", new[] { PlayerHealth.EyeOverrideState.StarRed,
-                                       PlayerHealth.EyeOverrideState.StarPurple,
-                                       PlayerHealth.EyeOverrideState.StarBlue } }
+                { "RedGreen", new[] { PlayerHealth.EyeOverrideState.Red,
+                                      PlayerHealth.EyeOverrideState.Green } },
+                { "LoveCeiling", new[] { PlayerHealth.EyeOverrideState.Love,
+                                         PlayerHealth.EyeOverrideState.CeilingEye } },
+                { "AllFour", new[] { PlayerHealth.EyeOverrideState.Red,
+                                     PlayerHealth.EyeOverrideState.Green,
+                                     PlayerHealth.EyeOverrideState.Love,
+                                     PlayerHealth.EyeOverrideState.CeilingEye } }
             };
         // What is owed next, oldest first. Refilled a phrase at a time.
         private static readonly Queue<Beat> Score = new Queue<Beat>();

@@ -14,7 +14,7 @@ namespace AllInOneHost.Features
         // Looks the method up by name on the game type and hooks it. A
         // method that cannot be found is counted and logged, not thrown.
         internal static bool On(Type game, string method, Type owner,
-                                string before, string after = null, string cleanup = null)
+                                string before = null, string after = null, string cleanup = null)
         {
             MethodBase target = null;
             // A lookup that throws, as with an ambiguous overload, is treated like a missing
@@ -23,7 +23,7 @@ namespace AllInOneHost.Features
             return On(target, game.Name + "." + method, owner, before, after, cleanup);
         }
         internal static bool On(MethodBase target, string label, Type owner,
-                                string before, string after = null, string cleanup = null)
+                                string before = null, string after = null, string cleanup = null)
         {
             Start();
             if (target == null) { Missed++; HostPlugin.Journal.LogWarning("Hook skipped, the game has no " + label); return false; }

@@ -1179,6 +1179,31 @@ namespace AllInOneHost.Features
             return true;
         }
 
+        /// <summary>
+        /// Tells the newcomer about every object of one kind, a step at a time. The objects are
+        /// listed on the first step; each call sends up to StepBudget messages, counting only
+        /// what was sent, and skips objects destroyed since. True once every object was seen.
+        /// </summary>
+        private static bool EachOf<T>(NewsPlan plan, System.Func<T, int> each) where T : Object
+        {
+            if (plan.Batch == null)
+                plan.Batch = new List<object>(Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None));
+            int spent = 0;
+            while (plan.Cursor < plan.Batch.Count && spent < StepBudget)
+            {
+                T thing = plan.Batch[plan.Cursor] as T;
+                plan.Cursor++;
+                if (thing == null) continue;
+                int told;
+                // One object that throws tells nothing; the rest still go.
+                try { told = each(thing); }
+                catch (System.Exception) { told = 0; }
+                plan.Told += told;
+                spent += told;
+            }
+            return plan.Cursor >= plan.Batch.Count;
+        }
+
         private static bool TellDoors(Player to, NewsPlan plan)
         {
             return EachOf<PhysGrabHinge>(plan, door =>

@@ -112,7 +112,7 @@ internal static class LevelRules
             // The rebuild picks up loot spawned since the last one. Entries destroyed in between
             // are skipped by the null check below.
             Guarded.Clear();
-            if (Opt.Loot.SafeValuables.Value) Guarded.AddRange(Game.Loot.Valuables());
+            if (Opt.Loot.SafeValuables.Value) Guarded.AddRange(Game.Loot.Valuables(0));
             if (Opt.Loot.SafeCosmetics.Value) Guarded.AddRange(Game.Loot.Crates());
             if (Opt.Loot.SafeCash.Value) Guarded.AddRange(Game.Loot.CashBags());
             if (Opt.Loot.OrbsUnbreakable.Value) Guarded.AddRange(Game.Loot.SoulOrbs());

@@ -463,7 +463,7 @@ namespace AllInOneHost.Features
             // GetOnScreen gets a finalizer here and a prefix in AttachBeasts. The prefix
             // introduces the player, and the finalizer still answers if the lookup throws.
             Hooks.For("Game fixes", null);
-            Hooks.On(typeof(EnemyOnScreen), "GetOnScreen", typeof(Mending), onException: "SightFailed");
+            Hooks.On(typeof(EnemyOnScreen), "GetOnScreen", typeof(Mending), cleanup: "SightFailed");
             Hooks.On(typeof(RoundDirector), "RequestExtractionPointActivationRPC", typeof(Mending), before: "BeforeExtractionStart");
             Hooks.On(typeof(StatsManager), "PlayerInventoryUpdate", typeof(Mending), after: "AfterSlotSaved");
             Hooks.On(typeof(StatsManager), "ResetAllStats", typeof(Mending), after: "AfterStatsReset");
@@ -629,7 +629,7 @@ namespace AllInOneHost.Features
                 Type type = game.GetType(spot.Substring(0, split));
                 // A type the game lacks skips only its own entry.
                 if (type == null) { HostPlugin.Journal.LogWarning($"[mend] the game has no {spot.Substring(0, split)} any more: that guard is skipped"); continue; }
-                Hooks.On(type, spot.Substring(split + 1), typeof(Mending), onException: "CatchRepeat");
+                Hooks.On(type, spot.Substring(split + 1), typeof(Mending), cleanup: "CatchRepeat");
             }
         }
 

@@ -615,5 +615,35 @@ namespace AllInOneHost.Features {
             GateSaidAt[key] = Time.unscaledTime;
             return true;
         }
+
+        /// <summary>
+        /// On the host, before the game's death, revive and heal calls: its own calls and the
+        /// master's pass, and so does a guest's word that they died themselves. A guest's revive
+        /// or heal passes only when the host allowed them to revive with their own mods, and
+        /// never for a player who is alive; a guest's call on anyone else's death never does.
+        /// What is stopped is told once per <see cref="GateWindow"/>.
+        /// </summary>
+        private static bool Gate(PlayerAvatar __instance, PhotonMessageInfo _info, System.Reflection.MethodBase __originalMethod) {
+            try {
+                Player sender = _info.Sender;
+                if (!World.Host || __instance == null || sender == null || sender.IsLocal || sender.IsMasterClient) return true;
+                string call = __originalMethod != null ? __originalMethod.Name : "call";
+                Player owner = World.NetOf(__instance);
+                bool self = owner != null && owner.ActorNumber == sender.ActorNumber;
+                bool death = call == "PlayerDeathRPC";
+                if (death && self) return true;
+                string name;
+                string id = World.Id(Watchman.AvatarOf(sender.ActorNumber, out name));
+                // A revive for a player who is alive is never let through.
+                bool living = call == "ReviveRPC" && !World.Dead(__instance) && Opt.Room.LivingReviveGuard.Value;
+                if (!death && !living && Net.Rights.TheirsMay(id, Net.Rights.TheirRevive)) return true;
+                if (MaySay(id ?? "#" + sender.ActorNumber, call)) {
+                    string what = call + " on " + (self ? "themselves" : World.Name(__instance));
+                    ActionLog.Add(name + " sent " + what + " with their own mod: blocked (not allowed)");
+                    Watchman.Report(id, name, "mod call blocked (" + what + ")");
+                }
+                return false;
+            } catch { return true; }
+        }
     }
 }

@@ -28,7 +28,7 @@ internal static class RunTools
 
         // After the game chose the next level in SetRunLevel, the picked map is
         // put in its place.
-        Hooks.On(typeof(RunManager), "SetRunLevel", typeof(RunTools), postfix: nameof(LevelChosen));
+        Hooks.On(typeof(RunManager), "SetRunLevel", typeof(RunTools), after: nameof(LevelChosen));
 
         Hub.Join("Run tools", Frame);
     }

@@ -10,9 +10,6 @@ using AllInOneHost.Game;
 using AllInOneHost.Guards;
 using AllInOneHost.Ui;
 using Object = UnityEngine.Object;
-using ItemUpgrade = global::ItemUpgrade;
-using SemiFunc = global::SemiFunc;
-using StatsManager = global::StatsManager;
 
 namespace AllInOneHost.Features
 {
@@ -158,7 +155,7 @@ namespace AllInOneHost.Features
                 : null;
             // The letter icon is not cached, so a later call retries once the game has the item.
             if (source == null) return Icons.For(Title(name));
-            Icon drawn = Shelf.ForItem(source, Wares.Drawing(source.name), Icons.For(Title(name)));
+            Shelf.Slot drawn = Shelf.ForItem(source, Wares.Drawing(source.name), Icons.For(Title(name)));
             var icon = Icons.Later(drawn, under);
             Pictures[name] = icon;
             return icon;

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using AllInOneHost.Game;
-using AllInOneHost.Hud;
 using AllInOneHost.Net;
 using Photon.Voice.Unity;
 using UnityEngine;

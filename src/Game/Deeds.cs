@@ -107,7 +107,7 @@ namespace AllInOneHost.Game
             if (seats.Count == 0) { Moves.Why = Places.Why; return false; }
             // Seat index 5 with 2 seats gives seat 1. A negative index counts like its positive.
             var seat = seats[Mathf.Abs(seatIndex) % seats.Count];
-            return Moves.Player(who, seat.At, seat.Facing, "to truck", respectCaps: true);
+            return Moves.Player(who, seat.At, seat.Facing, "to truck", exact: true);
         }
 
         // Carry to the extraction point: in front of it, or beside it if that fails.
@@ -118,7 +118,7 @@ namespace AllInOneHost.Game
             // Moves.Why.
             if (!Places.Front(ep, slot, who, out spot) && !Places.Beside(ep, slot, out spot))
             { Moves.Why = Places.Why; return false; }
-            return Moves.Player(who, spot.At, spot.Facing, "to extraction", respectCaps: true);
+            return Moves.Player(who, spot.At, spot.Facing, "to extraction", exact: true);
         }
 
         // The numbered extraction points, counted from 1 in the order the level lists them.
@@ -187,7 +187,8 @@ namespace AllInOneHost.Game
         private static bool _guestGodShown;   // The log line above, once per change.
 
         // The host's hand on the god list: every round, revive anyone listed who has died, and keep everyone
-        // listed at full health. Only players whose own client runs the mod.
+        // listed at full health. A player whose own client does not run the mod gets the revive only
+        // with God Mode Revive, and the full health only with God Mode Full Health.
         internal static void GodRound()
         {
             if (!World.Host || Godly.Count == 0) return;
@@ -197,13 +198,13 @@ namespace AllInOneHost.Game
                 {
                     // The host's own player is skipped here, because KeepGodFlag handles him.
                     if (World.Mine(p) || p.playerHealth == null || !In(Godly, p)) continue;
-                    if (!RunsMod(p)) continue;
+                    bool ours = RunsMod(p);
                     if (World.Dead(p))
                     {
                         // A player held in the death loop stays down.
-                        if (!In(Looping, p) && Revive(p)) Moves.Run(LiftOutOfPit(p, World.Id(p)));
+                        if ((ours || Opt.Team.GodRevive.Value) && !In(Looping, p) && Revive(p)) Moves.Run(LiftOutOfPit(p, World.Id(p)));
                     }
-                    else
+                    else if (ours || Opt.Team.GodTopUp.Value)
                     {
                         int gap = p.playerHealth.maxHealth - p.playerHealth.health;
                         // Heals only the missing gap. A player at full health is not touched.
@@ -231,7 +232,7 @@ namespace AllInOneHost.Game
             Vector3 safe;
             // Within 2 m of the safe floor he stays where he stood up.
             if (!quick && Features.Watchman.LastSafeFloor(id, out safe) && Vector3.Distance(safe, who.transform.position) > 2f)
-                moved = Moves.Player(who, safe, who.transform.rotation, "god mode: back to safe floor", respectCaps: true);
+                moved = Moves.Player(who, safe, who.transform.rotation, "god mode: back to safe floor", exact: true);
             // A quick revive goes to the truck. If that fails, he stays where he is.
             if (!moved && quick) moved = ToTruck(who);
             if (moved) HostPlugin.Journal.LogInfo("[god] " + World.Name(who) + " revived by god mode and moved "

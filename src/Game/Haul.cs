@@ -107,7 +107,7 @@ namespace AllInOneHost.Game
                         {
                             // With 3 seats, the fourth player shares the first seat.
                             var seat = seats[i % seats.Count];   // every player his own seat, on top of each other otherwise
-                            ok = Moves.Player(p, seat.At, seat.Facing, "to truck", respectCaps: true);
+                            ok = Moves.Player(p, seat.At, seat.Facing, "to truck", exact: true);
                         }
                         else if (where == Send.ToExtraction) ok = Deeds.ToExtraction(p, ep, i);
                         else
@@ -115,7 +115,7 @@ namespace AllInOneHost.Game
                             // The ring is spaced by queue size. For example, 4 players stand 90
                             // degrees apart, 1.5 m out.
                             Vector3 off = Quaternion.AngleAxis(360f / Mathf.Max(1, queue.Count) * i, Vector3.up) * new Vector3(0f, 0f, 1.5f);
-                            ok = Moves.Player(p, me.transform.position + off, me.transform.rotation, "bring", respectCaps: false);
+                            ok = Moves.Player(p, me.transform.position + off, me.transform.rotation, "bring", exact: false);
                         }
                         if (ok) Done++;
                     // Pauses after every PerStep players. With 3 per step, that is after the 3rd,

@@ -24,6 +24,7 @@ namespace AllInOneHost.Guards
 
         internal static void Attach()
         {
+            Features.Hooks.For("Grab beams");
             // The methods with an __exception argument sit in the third slot because Harmony runs
             // such methods as finalizers.
             Features.Hooks.On(typeof(PhysGrabBeam), "LateUpdate", typeof(Beams),

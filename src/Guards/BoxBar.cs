@@ -17,6 +17,7 @@ namespace AllInOneHost.Guards
 
         internal static void Attach()
         {
+            Features.Hooks.For("Box health bar");
             Features.Hooks.On(typeof(CosmeticWorldObject), "HealthUpdateRPC", typeof(BoxBar),
                 nameof(BeforeShare), null, null);
         }

@@ -29,6 +29,7 @@ namespace AllInOneHost.Guards
 
         internal static void Attach()
         {
+            Features.Hooks.For("Level end");
             Features.Hooks.On(typeof(RunManager), "RestartScene", typeof(LevelExit),
                 nameof(BeforeRestart), null, null);
             Features.Hooks.On(typeof(LevelGenerator), "PlayersReadyCheck", typeof(LevelExit),

@@ -30,6 +30,7 @@ namespace AllInOneHost.Guards
 
         internal static void Attach()
         {
+            Features.Hooks.For("Box cooldown");
             Features.Hooks.On(typeof(RunManager), "GameDirectorStart", typeof(Liftoff),
                 null, nameof(AfterLevelBegins), null);
             Features.Hub.Join("Box cooldown", GuestBeat, null, null);

@@ -49,6 +49,9 @@ namespace AllInOneHost.Guards
         private static long _frameTicks;
         private static long _oursTicks;
         private static int _frames;
+        // Types that only name the two systems put at either end of each stage.
+        private struct StageIn { }
+        private struct StageOut { }
 
         internal static void Attach()
         {

@@ -39,6 +39,7 @@ namespace AllInOneHost.Guards
 
         internal static void Attach()
         {
+            Features.Hooks.For("Slot keeper");
             // Harmony binds the hook methods' parameters by name, so AfterAsked and AfterAnswer
             // must keep the names the game's methods use, with __instance for the item.
             Features.Hooks.On(typeof(ItemEquippable), "RequestEquip", typeof(SlotKeeper), null, "AfterAsked");

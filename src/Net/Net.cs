@@ -232,9 +232,9 @@ namespace AllInOneHost.Net
                     case Deed.PilotCall: case Deed.PilotPad: case Deed.PilotTruck: case Deed.PilotEnter:
                         if (Rights.PilotOf(sayto))
                         {
-                            Errand what = deed == Deed.PilotTruck ? Errand.UpTheRamp
-                                : deed == Deed.PilotPad ? Errand.ToTheDoors
-                                : deed == Deed.PilotCall ? Errand.ToHim : Errand.InsideNow;
+                            Errand what = deed == Deed.PilotTruck ? Errand.Truck
+                                : deed == Deed.PilotPad ? Errand.Pad
+                                : deed == Deed.PilotCall ? Errand.Call : Errand.Enter;
                             did = "Ghost Pilot: " + Ghost.Press(what, sender);
                             done = true;
                         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AllInOneHost.Features;
 using AllInOneHost.Game;
-using AllInOneHost.Screens;
 using Photon.Pun;
 using Photon.Realtime;
 

@@ -1,7 +1,6 @@
 using AllInOneHost.Features;
 using AllInOneHost.Game;
 using AllInOneHost.Guards;
-using AllInOneHost.Input;
 using AllInOneHost.Ui;
 
 namespace AllInOneHost.Pages;
@@ -30,7 +29,7 @@ internal sealed class HomePage : Page
   {
     if (!Bits.Host)
     {
-      if (Kit.Card("home.guest", "Home", columns: 1))
+      if (Kit.Card("home.guest", "Home", span: 1))
       {
         Bits.HostOnly();
         Kit.End();
@@ -40,7 +39,7 @@ internal sealed class HomePage : Page
     Quick();
     WorldCard();
     Lobby();
-    if (Kit.Card("home.levels", "Level Select", columns: 1))
+    if (Kit.Card("home.levels", "Level Select", span: 1))
     {
       LevelPage.LevelButtons();
       Kit.End();
@@ -50,7 +49,7 @@ internal sealed class HomePage : Page
 
   private static void Quick()
   {
-    if (!Kit.Card("home.quick", "Quick Actions", columns: 2)) return;
+    if (!Kit.Card("home.quick", "Quick Actions", span: 2)) return;
     Kit.Even(3);
     LevelPage.PlayerButtons("home");
     if (Kit.Button("home.pull", "Teleport Enemies To Me"))

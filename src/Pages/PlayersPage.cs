@@ -266,7 +266,7 @@ namespace AllInOneHost.Pages
                 // between the players it draws.
                 for (int i = 1; i < RowNow.Count; i++)
                     Draw.Fill(new Rect(left + i * (col + gap) - gap * 0.5f, top + Kit.U(8f),
-                        Mathf.Max(1f, Kit.U(1f)), height), Kit.Mist(new Color(1f, 1f, 1f, 0.12f)));
+                        Mathf.Max(1f, Kit.U(1f)), height), Kit.Mist(new Color(1f, 1f, 1f, 0.12f)), 0f);
             }
             Kit.Rule();
             RowNow.Clear();
@@ -413,8 +413,8 @@ namespace AllInOneHost.Pages
             if (Kit.Option(at + ".blue." + key, "Wings Blue", null, mode == 1, Hues.WingBlue, "Blue") != (mode == 1))
                 TumbleWings.Toggle(p, false);
 
-            // God Mode needs the mod on the player's side.
-            if (!me && !Deeds.RunsMod(p) && Deeds.In(Deeds.Godly, p))
+            // God Mode needs the mod on the player's side, or God Mode Full Health.
+            if (!me && !Deeds.RunsMod(p) && Deeds.In(Deeds.Godly, p) && !Opt.Team.GodTopUp.Value)
                 Kit.Note("God Mode only works for players who run this mod.", Kit.Faint);
 
             float endHere = Kit.Y;

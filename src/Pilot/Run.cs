@@ -376,7 +376,7 @@ namespace AllInOneHost.Pilot
         private bool FindGoal(Errand errand, PlayerAvatar me, out string why)
         {
             why = string.Empty;
-            if (errand == Errand.Come)
+            if (errand == Errand.Call)
             {
                 if (me == null) { why = "can't locate you"; return false; }
                 followWho = me;
@@ -965,7 +965,8 @@ namespace AllInOneHost.Pilot
                 Log("route tags: " + doors + " point(s) at a door, " + throats + " narrow point(s); slower there");
         }
 
-        private static float TopSpeed { get { return Opt.Pilot.Speed.Value; } }
+        // With players inside, the passenger speed caps it.
+        private float TopSpeed { get { return riders > 0 ? Mathf.Min(Opt.Pilot.Speed.Value, Opt.Pilot.PassengerSpeed.Value) : Opt.Pilot.Speed.Value; } }
 
         // ------------------------------------------------------------------ driving
 
@@ -1398,9 +1399,9 @@ namespace AllInOneHost.Pilot
                 return;
             }
             float toTarget = FlatGap(follow != null ? follow.position : goal, Cart.transform.position);
-            // For Come, a player whose floor lies more than 0.35 m above or below the cart's
+            // For Call, a player whose floor lies more than 0.35 m above or below the cart's
             // bottom is on another level. The cart makes up to three new plans toward them.
-            if (Job == Errand.Come && follow != null && Mathf.Abs(PlayerLevelGap()) > 0.35f && climbTries < 3)
+            if (Job == Errand.Call && follow != null && Mathf.Abs(PlayerLevelGap()) > 0.35f && climbTries < 3)
             {
                 climbTries++;
                 Log("the player stands " + PlayerLevelGap().ToString("0.0") +

@@ -80,7 +80,7 @@ internal static class Ink
         return style;
     }
 
-    internal static void Put(Rect r, string text, float size, Color colour, bool bold, TextAnchor anchor, bool wrap = false)
+    internal static void Put(Rect r, string text, float size, Color colour, bool bold = false, TextAnchor anchor = TextAnchor.MiddleLeft, bool wrap = false)
     {
         if (!Draw.Painting || string.IsNullOrEmpty(text) || colour.a <= 0.003f) return;
         // Text well outside the visible area is skipped, the same cull the controls
@@ -155,7 +155,7 @@ internal static class Ink
     /// <summary>
     /// "Ag" reaches above and below the line, so the height covers a full line.
     /// </summary>
-    internal static float Line(float size, bool bold) => Measure("Ag", size, bold).y;
+    internal static float Line(float size, bool bold = false) => Measure("Ag", size, bold).y;
 
     // Styles for a field being typed into: unlike the ordinary styles above, text too wide for
     // the field is clipped at its edge rather than drawn over the controls that follow.

@@ -1695,11 +1695,11 @@ namespace AllInOneHost.Ui
             rowAbove = false;
         }
 
-        internal static void Raw(string text, Color colour, float size = 12.5f, bool bold = false)
+        internal static void Raw(string text, Color colour, float size = 12.5f, bool bold = false, bool wrap = true)
         {
             if (Indexing || string.IsNullOrEmpty(text)) return;
-            float tall = Ink.Tall(text, U(size), bold, W);
-            Ink.Put(new Rect(X, Y + U(2), W, tall), text, U(size), Dimmed(colour), bold, TextAnchor.UpperLeft, true);
+            float tall = wrap ? Ink.Tall(text, U(size), bold, W) : Ink.Line(U(size), bold);
+            Ink.Put(new Rect(X, Y + U(2), W, tall), text, U(size), Dimmed(colour), bold, TextAnchor.UpperLeft, wrap);
             Y += tall + U(5);
             rowAbove = false;
         }

@@ -795,8 +795,8 @@ internal static class Window
             var hue = slends[5 + i * 3];
             var press = Motion.Press(innerId, Kit.Held(shId), 0.88f);
             var shine = Motion.Ease(hue, hot ? 1f : 0f, 0.25f);
-            var ink = Color.Lerp(new Color(1f, 1f, 1f, 0.8f), Color.white, shine);
-            Kit.Label(Draw.Scale(select, press), Tr.T(subs[i]), Icons.For(subs[i]), ink, sfs * press, true, false);
+            var tint = Color.Lerp(new Color(1f, 1f, 1f, 0.8f), Color.white, shine);
+            Kit.Label(Draw.Scale(select, press), Tr.T(subs[i]), Icons.For(subs[i]), tint, sfs * press, true, false);
         }
         return SubCells[subs.Length - 1].yMax + spad;
     }

@@ -1,0 +1,209 @@
+// Stand-in for the game's executable with BepInEx inside: boots the engine, the game and the
+// plug-in, and turns device input (one command a line) into frames, keys and clicks.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Photon.Pun;
+using Photon.Realtime;
+using Photon.Voice.Unity;
+using UnityEngine;
+
+namespace Start
+{
+    public sealed class Host
+    {
+        public bool Quit;
+        int logSeen;
+        Vector2 mouse;
+
+        /// <summary>Makes the game folder, loads the plug-in the way BepInEx does, then starts the game.</summary>
+        public string Boot(string dir, string microphone = null)
+        {
+            dir = Path.GetFullPath(dir);
+            Directory.CreateDirectory(dir);
+            Application.persistentDataPath = Path.Combine(dir, "saves");
+            Directory.CreateDirectory(Application.persistentDataPath);
+            Recorder.MicrophoneFile = microphone;
+            // The plug-in's lines are shown by the `log` command and kept in BepInEx/LogOutput.log.
+            ManualLogSource.ToConsole = false;
+            Chainloader.Load(dir, Assembly.Load("AllInOneHost"));
+            GameBoot.Start();
+            Step(10);
+            return string.Join("\n", ManualLogSource.Lines) + "\n";
+        }
+
+        public void Close() => EngineLoop.Quit();
+
+        /// <summary>Runs one command and returns what a player would see of it.</summary>
+        public string Run(string line)
+        {
+            var words = Split(line);
+            if (words.Count == 0) return "";
+            string cmd = words[0].ToLowerInvariant();
+            try
+            {
+                switch (cmd)
+                {
+                    case "key": Key(Code(words[1]), true); Step(1); Key(Code(words[1]), false); Step(1); return "";
+                    case "down": Key(Code(words[1]), true); Step(1); return "";
+                    case "up": Key(Code(words[1]), false); Step(1); return "";
+                    case "type":
+                        foreach (char c in line.Substring(line.IndexOf(' ') + 1))
+                        {
+                            Input.HostText(c.ToString());
+                            GuiFrame.Queue(new Event { type = EventType.KeyDown, character = c, keyCode = KeyCode.None, mousePosition = mouse });
+                            Step(1);
+                        }
+                        return "";
+                    case "click":
+                        {
+                            Vector2 at = words.Count >= 3 && IsNumber(words[1]) ? new Vector2(Num(words[1]), Num(words[2])) : Find(words[1], words.Count > 2 ? (int)Num(words[2]) : 1);
+                            Click(at);
+                            return "";
+                        }
+                    case "drag": Drag(new Vector2(Num(words[1]), Num(words[2])), new Vector2(Num(words[3]), Num(words[4]))); return "";
+                    case "wheel":
+                        mouse = new Vector2(Num(words[1]), Num(words[2]));
+                        Input.HostMouse(new Vector2(mouse.x, Screen.height - mouse.y));
+                        Input.HostScroll(new Vector2(0, -Num(words[3])));
+                        GuiFrame.Queue(new Event { type = EventType.ScrollWheel, mousePosition = mouse, delta = new Vector2(0, Num(words[3])) });
+                        Step(1);
+                        return "";
+                    case "frames": Step(words.Count > 1 ? (int)Num(words[1]) : 1); return "";
+                    case "screen": Step(1); return Screen_();
+                    case "world": Step(1); return GameBoot.Describe();
+                    case "join":
+                        {
+                            string id = words.Count > 2 ? words[2] : "7656119" + (8000000000L + Math.Abs(words[1].GetHashCode()) % 1000000000L).ToString(CultureInfo.InvariantCulture);
+                            bool plugin = words.Skip(2).Any(w => w == "--plugin");
+                            LocalRoom.Join(words[1], id, plugin);
+                            Step(5);
+                            return "";
+                        }
+                    case "leave":
+                        {
+                            var p = PhotonNetwork.PlayerListOthers.FirstOrDefault(x => x.NickName == words[1]);
+                            if (p == null) return "no player named " + words[1] + "\n";
+                            LocalRoom.Leave(p);
+                            Step(5);
+                            return "";
+                        }
+                    case "log": return Log();
+                    case "quit": Quit = true; return "";
+                    default: return "unknown command: " + cmd + "\n";
+                }
+            }
+            catch (Exception e) when (e is ArgumentOutOfRangeException || e is FormatException || e is ArgumentException || e is InvalidOperationException)
+            {
+                return "bad command: " + line + " (" + e.Message + ")\n";
+            }
+        }
+
+        public void Step(int frames)
+        {
+            for (int i = 0; i < Math.Max(1, frames); i++) EngineLoop.Step();
+        }
+
+        public string Log()
+        {
+            var lines = ManualLogSource.Lines;
+            var sb = new StringBuilder();
+            for (; logSeen < lines.Count; logSeen++) sb.Append(lines[logSeen]).Append('\n');
+            return sb.ToString();
+        }
+
+        public IEnumerable<(string Text, Rect Rect)> Drawn => GuiFrame.Drawn;
+
+        string Screen_()
+        {
+            var sb = new StringBuilder();
+            foreach (var (text, r) in GuiFrame.Drawn)
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "({0:0},{1:0} {2:0}x{3:0}) {4}\n", r.x, r.y, r.width, r.height, text.Replace("\n", " / ")));
+            return sb.ToString();
+        }
+
+        Vector2 Find(string label, int nth)
+        {
+            var all = GuiFrame.Drawn.Where(d => d.Text.Trim() == label).ToList();
+            if (all.Count == 0) all = GuiFrame.Drawn.Where(d => string.Equals(d.Text.Trim(), label, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (all.Count < nth) throw new ArgumentException("no text \"" + label + "\" on the screen");
+            return all[nth - 1].Rect.center;
+        }
+
+        void Key(KeyCode key, bool down)
+        {
+            Input.HostKey(key, down);
+            if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6)
+            {
+                int button = key - KeyCode.Mouse0;
+                Input.HostButton(button, down);
+                GuiFrame.Queue(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, button = button, mousePosition = mouse });
+            }
+            else GuiFrame.Queue(new Event { type = down ? EventType.KeyDown : EventType.KeyUp, keyCode = key, mousePosition = mouse });
+        }
+
+        void Move(Vector2 at)
+        {
+            mouse = at;
+            Input.HostMouse(new Vector2(at.x, Screen.height - at.y));
+        }
+
+        void Click(Vector2 at)
+        {
+            Move(at);
+            Input.HostButton(0, true);
+            GuiFrame.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = at, clickCount = 1 });
+            Step(1);
+            Input.HostButton(0, false);
+            GuiFrame.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = at, clickCount = 1 });
+            Step(1);
+        }
+
+        void Drag(Vector2 from, Vector2 to)
+        {
+            Move(from);
+            Input.HostButton(0, true);
+            GuiFrame.Queue(new Event { type = EventType.MouseDown, button = 0, mousePosition = from, clickCount = 1 });
+            Step(1);
+            const int steps = 5;
+            Vector2 last = from;
+            for (int i = 1; i <= steps; i++)
+            {
+                Vector2 p = Vector2.Lerp(from, to, i / (float)steps);
+                Move(p);
+                GuiFrame.Queue(new Event { type = EventType.MouseDrag, button = 0, mousePosition = p, delta = p - last });
+                last = p;
+                Step(1);
+            }
+            Input.HostButton(0, false);
+            GuiFrame.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = to, clickCount = 1 });
+            Step(1);
+        }
+
+        static KeyCode Code(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+        static bool IsNumber(string s) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        static float Num(string s) => float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+
+        /// <summary>Splits a command line at spaces; a "quoted label" stays one word.</summary>
+        static List<string> Split(string line)
+        {
+            var words = new List<string>();
+            var sb = new StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in line.Trim())
+            {
+                if (c == '"') { quoted = !quoted; any = true; continue; }
+                if (c == ' ' && !quoted) { if (any) words.Add(sb.ToString()); sb.Clear(); any = false; continue; }
+                sb.Append(c); any = true;
+            }
+            if (any) words.Add(sb.ToString());
+            return words;
+        }
+    }
+}
