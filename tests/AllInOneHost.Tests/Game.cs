@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Start;
 using Xunit;
 
@@ -7,17 +8,18 @@ namespace AllInOneHost.Tests
 {
     /// <summary>
     /// The plug-in keeps static state and places its hooks once, so every test shares one game,
-    /// booted the way the start program boots it.
+    /// booted the way the start program boots it. Each test first puts the game into the state it
+    /// needs with the helpers below.
     /// </summary>
     public sealed class Game
     {
         public readonly Host Host = new Host();
         public readonly string BootLog;
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "aio-tests-" + Guid.NewGuid().ToString("N"));
 
         public Game()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "aio-tests-" + Guid.NewGuid().ToString("N"));
-            BootLog = Host.Boot(dir);
+            BootLog = Host.Boot(Dir);
         }
 
         public string Run(params string[] lines)
@@ -25,6 +27,57 @@ namespace AllInOneHost.Tests
             string output = "";
             foreach (var line in lines) output += Host.Run(line);
             return output;
+        }
+
+        public string Screen() => Host.Run("screen");
+        public string World() => Host.Run("world");
+        public string Log() => Host.Run("log");
+
+        /// <summary>Opens the window on the given tab (and sub-tab), from whatever was open.</summary>
+        public string Open(string tab, string sub = null)
+        {
+            if (!Screen().Contains(") Settings\n")) Run("key F5");
+            Run("click \"" + tab + "\"");
+            if (sub != null) Run("click \"" + sub + "\"");
+            return Screen();
+        }
+
+        /// <summary>Closes the window if it is open.</summary>
+        public void Close()
+        {
+            if (Screen().Contains(") Settings\n")) Run("key F5");
+        }
+
+        /// <summary>Makes sure these remote players are in the room.</summary>
+        public void Players(params string[] names)
+        {
+            foreach (var name in names)
+                if (!Photon.Pun.PhotonNetwork.PlayerListOthers.Any(p => p.NickName == name)) Run("join " + name);
+        }
+
+        /// <summary>A fresh normal level, built and running.</summary>
+        public void FreshLevel() => Change(RunManager.ChangeLevelType.RunLevel);
+
+        /// <summary>Back to the lobby (the truck).</summary>
+        public void Lobby() => Change(RunManager.ChangeLevelType.LobbyMenu, then: RunManager.ChangeLevelType.Normal);
+
+        void Change(RunManager.ChangeLevelType type, RunManager.ChangeLevelType? then = null)
+        {
+            RunManager.instance.ChangeLevel(false, false, type);
+            Settle();
+            if (then != null) { RunManager.instance.ChangeLevel(false, false, then.Value); Settle(); }
+        }
+
+        /// <summary>Runs frames until the level is built and the game runs.</summary>
+        public void Settle()
+        {
+            for (int i = 0; i < 1200; i++)
+            {
+                Host.Step(1);
+                if (!RunManager.instance.restarting && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated
+                    && GameDirector.instance != null && GameDirector.instance.currentState == GameDirector.gameState.Main) break;
+            }
+            Host.Step(30);
         }
     }
 

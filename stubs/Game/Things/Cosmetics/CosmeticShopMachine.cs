@@ -196,7 +196,9 @@ public class CosmeticShopMachine : MonoBehaviour
     {
         if (stateTimer > 0f) stateTimer -= Time.deltaTime;
         var me = SemiFunc.PlayerGetLocal();
-        if (infoTextTrigger != null) infoTextTrigger.active = me != null && (me.transform.position - transform.position).sqrMagnitude < 9f;
+        bool near = me != null && (me.transform.position - transform.position).sqrMagnitude < 9f;
+        if (infoTextTrigger != null) infoTextTrigger.active = near;
+        if (near && SemiFunc.InputDown(InputKey.Interact)) Interact();
         switch (stateCurrent)
         {
             case State.StateReady: StateReadyLogic(); break;

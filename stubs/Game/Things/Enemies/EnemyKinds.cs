@@ -68,8 +68,17 @@ public class EnemyThinMan : MonsterMind
     public State currentState;
     public PlayerAvatar playerTarget;
     public void UpdateState(State _state) { currentState = _state; Settled(_state.ToString()); }
+    public EnemyOnScreen onScreen;
     public void SetTarget(PlayerAvatar _player) { playerTarget = _player; }
-    void Update() { currentState = Mirror(currentState); var t = Target(); if (t != playerTarget) SetTarget(t); }
+    // It hurts the player who keeps looking at it.
+    void Update()
+    {
+        currentState = Mirror(currentState);
+        var t = Target();
+        if (t != playerTarget) SetTarget(t);
+        if (onScreen == null) onScreen = GetComponent<EnemyOnScreen>();
+        if (playerTarget != null && onScreen != null && Time.frameCount % 120 == 0 && onScreen.GetOnScreen(playerTarget)) Strike(playerTarget);
+    }
 }
 
 public class EnemyHeartHugger : MonsterMind
@@ -101,7 +110,11 @@ public class EnemySnatcher : MonsterMind
     {
         currentState = Mirror(currentState);
         playerTarget = Target();
-        if (currentState == State.Attack && Near(playerTarget, 1.5f) && Time.frameCount % 90 == 0) FrontPunchHitApply(playerTarget);
+        if (currentState != State.Attack || !Near(playerTarget, 1.5f) || Time.frameCount % 90 != 0) return;
+        bool behind = Vector3.Dot(transform.forward, playerTarget.transform.position - transform.position) < 0f;
+        if (playerTarget.playerHealth != null && playerTarget.playerHealth.health <= 10) DeathZapPlayerApply(playerTarget);
+        else if (behind) BackKickHitApply(playerTarget);
+        else FrontPunchHitApply(playerTarget);
     }
 }
 

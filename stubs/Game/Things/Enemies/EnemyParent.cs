@@ -13,6 +13,7 @@ public class EnemyParent : MonoBehaviour
     public float DespawnedTimer;
     // Put on its spot by the level itself: the first spawn keeps that spot.
     public bool placedByLevel;
+    public bool spawnedOnce;
     public float SpawnedTimer;
     public float SpawnedTimeMin = 60f, SpawnedTimeMax = 120f;
     public float DespawnedTimeMin = 20f, DespawnedTimeMax = 40f;
@@ -50,10 +51,11 @@ public class EnemyParent : MonoBehaviour
         {
             if (Enemy.Health != null) Enemy.Health.ResetHealth();
             Enemy.CurrentState = EnemyState.Spawn;
+            // Placed by the level: stays. Its first time: the game's own placement. Coming back: a point away from the players.
             if (placedByLevel) placedByLevel = false;
-            // The game's own placement first; a point away from the players when it placed nothing.
-            else if (!SemiFunc.EnemySpawn(Enemy)) Enemy.TeleportToPoint(15f, 60f);
+            else if (spawnedOnce || !SemiFunc.EnemySpawn(Enemy)) Enemy.TeleportToPoint(15f, 60f);
             firstSpawnPointUsed = true;
+            spawnedOnce = true;
         }
         if (photonView != null) photonView.RPC("SpawnRPC", RpcTarget.All);
         else SpawnRPC();

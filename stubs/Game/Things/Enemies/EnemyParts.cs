@@ -45,6 +45,12 @@ public class EnemyOnScreen : MonoBehaviour
         Vector3 to = transform.position - _playerAvatar.transform.position;
         return to.magnitude < 20f && Vector3.Dot(_playerAvatar.transform.forward, to.normalized) > 0.3f;
     }
+    void Update()
+    {
+        if (Time.frameCount % 10 != 0) return;
+        foreach (var p in SemiFunc.PlayerGetList())
+            if (p != null && p.photonView != null) OnScreenPlayer[p.photonView.ViewID] = GetOnScreen(p);
+    }
 }
 
 public class EnemyPlayerDistance : MonoBehaviour

@@ -137,6 +137,17 @@ public class ItemGun : MonoBehaviour
             else itemBattery.Drain(batteryDrain);
         }
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
+        // A tranquilizer shot that finds a player (not the one holding it) slows his voice.
+        var body = GetComponent<PhysGrabObject>();
+        var holder = body != null && body.playerGrabbing.Count > 0 && body.playerGrabbing[0] != null ? body.playerGrabbing[0].playerAvatar : null;
+        if (GetComponent<ItemGunTranq>() != null)
+            foreach (var p in SemiFunc.PlayerGetAllPlayerAvatarWithinRange(10f, transform.position))
+                if (p != holder && p.photonView != null)
+                {
+                    if (photonView != null && PhotonNetwork.InRoom) photonView.RPC("SlowDownVoiceRPC", RpcTarget.All, p.photonView.ViewID);
+                    else GetComponent<ItemGunTranq>().SlowDownVoiceRPC(p.photonView.ViewID);
+                    break;
+                }
         var target = ItemUse.NearestEnemy(transform.position, range);
         Vector3 end = target != null ? target.Enemy.transform.position : transform.position + transform.forward * range;
         if (photonView != null && PhotonNetwork.InRoom) photonView.RPC("ShootBulletRPC", RpcTarget.All, end, target != null);

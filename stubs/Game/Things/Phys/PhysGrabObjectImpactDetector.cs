@@ -21,6 +21,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public float fragility = 1f;
     public int breakCount;
     Vector3 lastVelocity;
+    int touchStep;
 
     void Awake()
     {
@@ -88,13 +89,36 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         if (collision != null) Impact(collision.relativeVelocity.magnitude, transform.position);
     }
 
-    public void OnCollisionStay(Collision collision) { }
+    // Touching another thing: a hard touch counts as a knock.
+    public void OnCollisionStay(Collision collision)
+    {
+        if (collision != null && collision.relativeVelocity.magnitude > 4.5f) Impact(collision.relativeVelocity.magnitude, transform.position);
+    }
+
+    // The engine sends no contact messages: things whose boxes touch this one are looked up here.
+    void Touches()
+    {
+        var mine = GetComponent<Collider>();
+        if (mine == null || !mine.enabled) return;
+        var box = mine.bounds;
+        box.Expand(0.05f);
+        Vector3 myVelocity = physGrabObject != null && physGrabObject.rb != null ? physGrabObject.rb.linearVelocity : Vector3.zero;
+        foreach (var other in Object.FindObjectsByType<PhysGrabObjectImpactDetector>(FindObjectsSortMode.None))
+        {
+            if (other == this || other == null || (other.transform.position - transform.position).sqrMagnitude > 9f) continue;
+            var theirs = other.GetComponent<Collider>();
+            if (theirs == null || !theirs.enabled || !box.Intersects(theirs.bounds)) continue;
+            var rb = theirs.attachedRigidbody;
+            OnCollisionStay(new Collision(theirs, myVelocity - (rb != null ? rb.linearVelocity : Vector3.zero)));
+        }
+    }
 
     void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
         if (indestructibleSpawnTimer > 0f) indestructibleSpawnTimer -= dt;
         if (impactDisabledTimer > 0f) impactDisabledTimer -= dt;
+        if (++touchStep % 10 == 0) Touches();
         // A sudden stop of a falling or thrown thing counts as a knock.
         var rb = physGrabObject != null ? physGrabObject.rb : null;
         if (rb == null) return;
