@@ -26,8 +26,11 @@ namespace AllInOneHost.Tests
             game.Log();
             foreach (var tab in new[] { "Me", "Home", "Players", "Spawn", "Level", "Valuables", "Carts", "Lobby", "Settings" })
                 Assert.Contains(") " + tab + "\n", game.Open(tab));
-            foreach (var sub in new[] { "Interface", "Mods", "All Settings" })
-                Assert.Contains(") " + sub + "\n", game.Open("Settings", sub));
+            var subs = new[] { ("Players", "Overview"), ("Players", "Sharing Upgrades"), ("Players", "Rules / Auto Revive"),
+                ("Players", "Carry Player On Back"), ("Players", "Mod List"), ("Level", "Run"), ("Level", "Extraction"),
+                ("Level", "Enemies"), ("Level", "Map"), ("Level", "Shop/Truck"), ("Settings", "Interface"), ("Settings", "Mods"), ("Settings", "All Settings") };
+            foreach (var (tab, sub) in subs)
+                Assert.Contains(") " + sub + "\n", game.Open(tab, sub));
             Assert.DoesNotContain("[Error", game.Log());
             game.Close();
         }
