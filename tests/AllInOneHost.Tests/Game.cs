@@ -52,11 +52,26 @@ namespace AllInOneHost.Tests
         public void Players(params string[] names)
         {
             foreach (var name in names)
-                if (!Photon.Pun.PhotonNetwork.PlayerListOthers.Any(p => p.NickName == name)) Run("join " + name);
+            {
+                if (In(name)) continue;
+                Run("join " + name);
+                // With Late Join off the room is shut but on the lobby menu, where players come in.
+                if (!In(name))
+                {
+                    LobbyMenu();
+                    for (int i = 0; i < 600 && !Photon.Pun.PhotonNetwork.CurrentRoom.IsOpen; i++) Host.Step(1);
+                    Run("join " + name);
+                }
+            }
         }
+
+        static bool In(string name) => Photon.Pun.PhotonNetwork.PlayerListOthers.Any(p => p.NickName == name);
 
         /// <summary>A fresh normal level, built and running.</summary>
         public void FreshLevel() => Change(RunManager.ChangeLevelType.RunLevel);
+
+        /// <summary>The lobby menu, before a run starts.</summary>
+        public void LobbyMenu() => Change(RunManager.ChangeLevelType.LobbyMenu);
 
         /// <summary>Back to the lobby (the truck).</summary>
         public void Lobby() => Change(RunManager.ChangeLevelType.LobbyMenu, then: RunManager.ChangeLevelType.Normal);
