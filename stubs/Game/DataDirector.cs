@@ -41,8 +41,8 @@ public class MetaManager : MonoBehaviour
 {
     public static MetaManager instance;
     public List<CosmeticAsset> cosmeticAssets = new List<CosmeticAsset>();
-    // Tokens held per rarity (index = rarity).
-    public List<int> cosmeticTokens = new List<int> { 0, 0, 0, 0 };
+    // The tokens held, one rarity value each; the machine spends the last one.
+    public List<int> cosmeticTokens = new List<int>();
     // Indexes into cosmeticAssets of what is unlocked.
     public List<int> cosmeticUnlocks = new List<int>();
     public int saves;
@@ -51,9 +51,7 @@ public class MetaManager : MonoBehaviour
 
     public void CosmeticTokenAdd(SemiFunc.Rarity _rarity)
     {
-        int i = (int)_rarity;
-        while (cosmeticTokens.Count <= i) cosmeticTokens.Add(0);
-        cosmeticTokens[i]++;
+        cosmeticTokens.Add((int)_rarity);
         Save();
     }
 
@@ -85,7 +83,7 @@ public class ModdedCheck : MonoBehaviour
         public string modGuid, modName, modVersion;
     }
 
-    static readonly string[] Known = { "Assembly-CSharp", "UnityEngine", "Photon", "Steamworks", "BepInEx", "0Harmony", "Start", "netstandard", "mscorlib" };
+    static readonly string[] Known = { "Assembly-CSharp", "UnityEngine", "Photon", "Steamworks", "BepInEx", "0Harmony", "HarmonySharedState", "Start", "netstandard", "mscorlib" };
 
     // The assemblies loaded besides the game's own and the system's: the mods.
     public static List<ModData> GetLoadedMods()

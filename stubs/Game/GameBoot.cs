@@ -149,7 +149,7 @@ public static class GameBoot
         if (body != null)
         {
             if (body.playerDeathHead != null) Object.Destroy(body.playerDeathHead.gameObject);
-            if (GameDirector.instance != null) GameDirector.instance.PlayerList.Remove(body);
+            // It leaves the player list as it is destroyed (OnDestroy), so what runs after the leave still finds it.
             Object.Destroy(body.gameObject);
         }
         if (RunManager.instance != null)
@@ -177,6 +177,7 @@ public static class GameBoot
     {
         bool local = p.IsLocal;
         var go = new GameObject("PlayerAvatar - " + p.NickName);
+        go.tag = "Player";
         go.SetActive(false);
         go.transform.position = at;
         go.AddComponent<PhotonView>().OwnerActorNr = p.ActorNumber;

@@ -404,7 +404,11 @@ public class ItemUpgradePlayerTumbleWingsLogic : MonoBehaviour
         var go = new GameObject(name);
         go.transform.SetParent(transformWings, false);
         go.transform.localPosition = new Vector3(x, 0f, 0f);
-        go.AddComponent<MeshRenderer>();
+        // Each wing wears the game's wing colours, its base and its rim.
+        var look = new Material((Shader)null) { name = "Wing" };
+        look.SetColor("_BaseColor", originalWingBaseColor);
+        look.SetColor("_FresnelColor", originalWingFresnelColor);
+        go.AddComponent<MeshRenderer>().sharedMaterial = look;
         return go.transform;
     }
 

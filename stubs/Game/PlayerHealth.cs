@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class PlayerHealth : MonoBehaviour
 {
-    public enum EyeOverrideState { None, Red, Green, Love, CeilingEye }
+    public enum EyeOverrideState { None, Red, Green, Love, CeilingEye, Inverted, Energy }
 
     public PlayerAvatar playerAvatar;
     public PhotonView photonView;

@@ -29,7 +29,12 @@ public class PlayerTumble : MonoBehaviour
     {
         float dt = Time.deltaTime;
         if (tumbleOverrideTimer > 0f) { tumbleOverrideTimer -= dt; if (tumbleOverrideTimer <= 0f) tumbleOverride = false; }
-        if (tumbleStunTimer > 0f) tumbleStunTimer -= dt;
+        if (tumbleStunTimer > 0f)
+        {
+            tumbleStunTimer -= dt;
+            // Knocked over by a blow (not by one's own key): up again once the stun wears off.
+            if (tumbleStunTimer <= 0f && isTumbling && !isPlayerInputTriggered && SemiFunc.IsMasterClientOrSingleplayer()) TumbleSet(false, false, false);
+        }
         if (hurtColliderPauseTimer > 0f) hurtColliderPauseTimer -= dt;
         if (overrideDisableLookAtCamera > 0f) overrideDisableLookAtCamera -= dt;
         if (tumbleHoldTimer > 0f) tumbleHoldTimer -= dt;
@@ -53,6 +58,8 @@ public class PlayerTumble : MonoBehaviour
     {
         var pc = playerAvatar != null ? playerAvatar.GetComponent<PlayerController>() : null;
         if (_isTumbling && pc != null && pc.DebugNoTumble) return;
+        // A held tumble: the player cannot get up by themselves until the hold runs out.
+        if (!_isTumbling && tumbleHoldTimer > 0f) return;
         if (SemiFunc.IsMasterClientOrSingleplayer()) TumbleSet(_isTumbling, _playerInput, false);
         else photonView.RPC("TumbleRequestRPC", RpcTarget.MasterClient, _isTumbling, _playerInput);
     }
@@ -66,7 +73,6 @@ public class PlayerTumble : MonoBehaviour
     public void TumbleSet(bool _isTumbling, bool _playerInput, bool _fromHurt)
     {
         if (isTumbling == _isTumbling && !_fromHurt) return;
-        if (!_isTumbling && tumbleHoldTimer > 0f) return;
         if (SemiFunc.IsMultiplayer() && photonView != null) photonView.RPC("TumbleSetRPC", RpcTarget.All, _isTumbling, _playerInput);
         else TumbleSetRPC(_isTumbling, _playerInput);
     }
@@ -82,6 +88,12 @@ public class PlayerTumble : MonoBehaviour
         {
             var at = transform.position;
             at.y = Mathf.Max(0f, at.y);
+            // A remote body drops onto what is under it, as its own game lets it fall.
+            float floor = float.NegativeInfinity;
+            if (!playerAvatar.isLocal)
+                foreach (var hit in Physics.RaycastAll(at + Vector3.up * 0.1f, Vector3.down, 50f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                    if (hit.collider.GetComponentInParent<PlayerAvatar>() == null && hit.point.y > floor) floor = hit.point.y;
+            if (floor > float.NegativeInfinity) at.y = floor;
             playerAvatar.transform.position = at;
             transform.localPosition = Vector3.zero;
         }

@@ -515,7 +515,8 @@ namespace Photon.Pun
             }
         }
 
-        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr == 0 ? PhotonNetwork.CurrentRoom.MasterClientId : OwnerActorNr);
+        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr == 0 ? PhotonNetwork.CurrentRoom.MasterClientId : OwnerActorNr)
+            ?? (LocalRoom.Leaving != null && LocalRoom.Leaving.ActorNumber == OwnerActorNr ? LocalRoom.Leaving : null);
         public Player Controller => Owner ?? PhotonNetwork.MasterClient;
         public bool IsRoomView => CreatorActorNr == 0;
         public bool IsMine => !PhotonNetwork.InRoom || (OwnerActorNr == 0 ? PhotonNetwork.IsMasterClient : OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber);
@@ -643,6 +644,8 @@ namespace Photon.Pun
         public static event Action<Player> Joined;
         public static event Action<Player> Left;
         public static Room Last { get; internal set; }
+        // The player whose leave is being told (their views still name them as owner until cleaned up).
+        public static Player Leaving { get; private set; }
         // Why the last Join was refused, or null.
         public static string LastRefusal { get; private set; }
 
@@ -683,8 +686,10 @@ namespace Photon.Pun
                 Player now = room.GetPlayer(room.MasterClientId);
                 PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnMasterClientSwitched(now));
             }
+            Leaving = p;
             PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnPlayerLeftRoom(p));
             Left?.Invoke(p);
+            Leaving = null;
             if (room.AutoCleanUp)
             {
                 PhotonNetwork.DestroyPlayerObjects(p, true);

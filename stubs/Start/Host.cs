@@ -63,7 +63,7 @@ namespace Start
                         return "";
                     case "click":
                         {
-                            Vector2 at = words.Count >= 3 && IsNumber(words[1]) ? new Vector2(Num(words[1]), Num(words[2])) : Find(words[1], words.Count > 2 ? (int)Num(words[2]) : 1);
+                            Vector2 at = words.Count >= 3 && IsNumber(words[1]) && !line.Contains('"') ? new Vector2(Num(words[1]), Num(words[2])) : Find(words[1], words.Count > 2 ? (int)Num(words[2]) : 1);
                             Click(at);
                             return "";
                         }
@@ -80,9 +80,17 @@ namespace Start
                     case "world": Step(1); return GameBoot.Describe();
                     case "join":
                         {
-                            string id = words.Count > 2 ? words[2] : "7656119" + (8000000000L + Math.Abs(words[1].GetHashCode()) % 1000000000L).ToString(CultureInfo.InvariantCulture);
+                            string id = words.Count > 2 && words[2] != "--plugin" ? words[2] : SteamIdOf(words[1]);
                             bool plugin = words.Skip(2).Any(w => w == "--plugin");
-                            LocalRoom.Join(words[1], id, plugin);
+                            Player joined = LocalRoom.Join(words[1], id, plugin);
+                            if (joined == null) return "refused: " + LocalRoom.LastRefusal + "\n";
+                            // A guest whose game runs the plug-in too: their copy puts its version stamp on them.
+                            if (plugin) joined.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["aio:ver"] = Chainloader.PluginInfos.Values.First().Metadata.Version.ToString() });
+                            // It hands the host its mod list (event 151: version, name\x1Fversion records split by \x1E): itself and the mods named after --plugin ("A,B").
+                            int named = words.IndexOf("--plugin") + 1;
+                            var mods = new[] { Chainloader.PluginInfos.Values.First().Metadata }.Select(m => m.Name + "\u001F" + m.Version)
+                                .Concat(named > 0 && named < words.Count ? words[named].Split(',').Select(m => m.Trim() + "\u001F") : Enumerable.Empty<string>());
+                            if (plugin) LocalRoom.Deliver(joined, 151, new object[] { Chainloader.PluginInfos.Values.First().Metadata.Version.ToString(), string.Join("\u001E", mods) });
                             Step(5);
                             return "";
                         }
@@ -145,8 +153,14 @@ namespace Start
                 Input.HostButton(button, down);
                 GuiFrame.Queue(new Event { type = down ? EventType.MouseDown : EventType.MouseUp, button = button, mousePosition = mouse });
             }
-            else GuiFrame.Queue(new Event { type = down ? EventType.KeyDown : EventType.KeyUp, keyCode = key, mousePosition = mouse });
+            else GuiFrame.Queue(new Event { type = down ? EventType.KeyDown : EventType.KeyUp, keyCode = key, mousePosition = mouse, modifiers = Mods() });
         }
+
+        // The modifier keys held down, as the keyboard reports them with a key.
+        static EventModifiers Mods() =>
+            (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
+            | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
+            | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
 
         void Move(Vector2 at)
         {
@@ -184,6 +198,14 @@ namespace Start
             Input.HostButton(0, false);
             GuiFrame.Queue(new Event { type = EventType.MouseUp, button = 0, mousePosition = to, clickCount = 1 });
             Step(1);
+        }
+
+        /// <summary>The same made-up Steam id for the same name in every run.</summary>
+        static string SteamIdOf(string name)
+        {
+            long h = 0;
+            foreach (char c in name) h = (h * 31 + c) % 1000000000L;
+            return "7656119" + (8000000000L + h).ToString(CultureInfo.InvariantCulture);
         }
 
         static KeyCode Code(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);

@@ -378,6 +378,8 @@ public static class LevelStock
         col.size = new Vector3(0.8f, 1.6f, 0.8f);
         col.center = new Vector3(0f, 0.8f, 0f);
         col.isTrigger = true;
+        rbGo.AddComponent<PhotonView>();
+        rbGo.AddComponent<PhysGrabObject>();   // players grab monsters too
         rbGo.AddComponent<EnemyRigidbody>();
         rbGo.AddComponent<EnemyTriggerAttack>();
         var hand = Child(body, "Hurt Collider", Vector3.up).AddComponent<HurtCollider>();

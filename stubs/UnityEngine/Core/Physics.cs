@@ -208,7 +208,7 @@ namespace UnityEngine
             else _still = 0;
         }
 
-        // Lowest point of the body's own colliders (or its position), and a point there to probe from.
+        // Lowest point of the body's own colliders, and a point there to probe from; NaN when no solid collider is on (nothing to rest on anything).
         float Bottom(out Vector3 probe)
         {
             bool any = false;
@@ -219,7 +219,7 @@ namespace UnityEngine
                 if (!any) { b = c.bounds; any = true; } else b.Encapsulate(c.bounds);
             }
             Vector3 p = transform.position;
-            if (!any) { probe = p; return p.y; }
+            if (!any) { probe = p; return float.NaN; }
             probe = new Vector3(b.center.x, b.min.y + 0.001f, b.center.z);
             return b.min.y;
         }

@@ -245,9 +245,29 @@ public class EnemyBang : MonsterMind
     public State currentState;
     public PlayerAvatar playerTarget;
     public int directorIndex = -1;
+    public float fuseTimer;
     public void UpdateState(State _state) { currentState = _state; Settled(_state.ToString()); }
     void Start() { if (EnemyBangDirector.instance != null) EnemyBangDirector.instance.SetupSingle(this); }
-    void Update() { currentState = Mirror(currentState); playerTarget = Target(); }
+    // Beside its target it lights its fuse, and two seconds later it goes off.
+    void Update()
+    {
+        playerTarget = Target();
+        if (fuseTimer > 0f)
+        {
+            currentState = State.Fuse;
+            fuseTimer -= Time.deltaTime;
+            if (fuseTimer > 0f || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+            currentState = State.Explode;
+            var blast = new GameObject("Explosion");
+            blast.transform.position = transform.position;
+            blast.AddComponent<ParticlePrefabExplosion>();
+            if (enemy != null && enemy.Health != null) enemy.Health.Hurt(enemy.Health.healthCurrent, Vector3.up);
+            return;
+        }
+        currentState = Mirror(currentState);
+        if (currentState == State.Attack && Near(playerTarget, 2f)) fuseTimer = 2f;
+    }
+    void OnDisable() { fuseTimer = 0f; }
 }
 
 public class EnemyBangDirector : MonoBehaviour

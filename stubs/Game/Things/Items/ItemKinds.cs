@@ -73,7 +73,11 @@ public class ItemEquippable : MonoBehaviour
         if (rb != null) rb.isKinematic = isEquipped;
         if (!isEquipped) return;
         var owner = GetOwnerPlayerAvatar();
-        if (owner != null) transform.position = owner.transform.position + Vector3.up * 0.5f;
+        var room = PhotonNetwork.CurrentRoom;
+        if (owner != null && (room == null || owner.photonView == null || room.GetPlayer(owner.photonView.OwnerActorNr) != null))
+            transform.position = owner.transform.position + Vector3.up * 0.5f;
+        // Its owner gone (they left the game), it is in nobody's slot any more.
+        else { isEquipped = false; currentState = ItemState.Idle; inventorySpotIndex = -1; ownerPlayerId = -1; }
     }
 }
 

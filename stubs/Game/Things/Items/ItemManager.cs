@@ -18,7 +18,8 @@ public class ItemManager : MonoBehaviour
         if (stats == null || !SemiFunc.IsMasterClientOrSingleplayer()) return;
         foreach (var pair in stats.itemDictionary)
         {
-            int n = SemiFunc.StatGetItemsPurchased(pair.Key);
+            // The bank itself, not the shop's count (SemiFunc.StatGetItemsPurchased).
+            stats.itemsPurchased.TryGetValue(pair.Key, out int n);
             for (int i = 0; i < n; i++) purchasedItems.Add(pair.Value);
         }
         // Each owned copy keeps its instance name (and so its battery) from level to level.

@@ -35,7 +35,6 @@ public class ExtractionPoint : MonoBehaviour
     public Sound soundActivate2 = new Sound();
     public string cachedLocalizedExtractionActive = "ACTIVE";
     public string cachedLocalizedExtractionReady = "READY";
-    float haulCheckTimer;
 
     void Awake()
     {
@@ -47,7 +46,7 @@ public class ExtractionPoint : MonoBehaviour
         {
             tubeStartPosition = extractionTube.localPosition;
             var hurt = extractionTube.Find("Hurt Colliders");
-            if (hurt != null) { hurtColliders = hurt.gameObject; hurtColliderMain = hurt.gameObject; }
+            if (hurt != null) hurtColliders = hurt.gameObject;
             tubeScreenText = extractionTube.GetComponentInChildren<TextMeshPro>(true);
             tubeScreenLight = extractionTube.GetComponentInChildren<Light>(true);
         }
@@ -244,13 +243,13 @@ public class ExtractionPoint : MonoBehaviour
         return any;
     }
 
-    // The haul goes: the money is added, the valuables and boxes in the area are destroyed.
+    // The haul goes: the money (valuables and what was put in) is added, the valuables and boxes in the area are destroyed.
     void Extract()
     {
         var round = RoundDirector.instance;
         HaulChecker();
-        int valuables = round != null ? round.currentHaul : haulCurrent;
-        extractedValue = valuables;
+        int paid = haulCurrent;
+        extractedValue = paid;
         if (round != null)
         {
             foreach (var go in new List<GameObject>(round.dollarHaulList))
@@ -260,12 +259,12 @@ public class ExtractionPoint : MonoBehaviour
                 if (body != null) body.DestroyPhysGrabObject(); else Destroy(go);
             }
             round.dollarHaulList.Clear();
-            round.totalHaul += valuables;
+            round.totalHaul += paid;
             round.currentHaul = 0;
-            round.extractionPointSurplus = Mathf.Max(0, haulCurrent - haulGoal);
+            round.extractionPointSurplus = 0;
         }
         ExtractCosmeticWorldObject(true);
-        int thousands = Mathf.RoundToInt(valuables / 1000f);
+        int thousands = Mathf.RoundToInt(paid / 1000f);
         SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + thousands);
         if (StatsManager.instance != null) StatsManager.instance.runStats["totalHaul"] = StatsManager.instance.RunStat("totalHaul") + thousands;
         if (CurrencyUI.instance != null) CurrencyUI.instance.FetchCurrency();
@@ -284,11 +283,8 @@ public class ExtractionPoint : MonoBehaviour
         bool first = stateImpulse;
         stateImpulse = false;
         bool master = SemiFunc.IsMasterClientOrSingleplayer();
-        if (currentState is not (State.Extracting or State.Complete))
-        {
-            haulCheckTimer -= dt;
-            if (haulCheckTimer <= 0f) { haulCheckTimer = 0.5f; HaulChecker(); }
-        }
+        // The haul is looked at every frame until the point extracts.
+        if (currentState is not (State.Extracting or State.Complete)) HaulChecker();
         if (!master) return;
         switch (currentState)
         {
@@ -319,6 +315,7 @@ public class ExtractionPoint : MonoBehaviour
                 if (first && RoundDirector.instance != null) RoundDirector.instance.ExtractionCompleted(this);
                 break;
             case State.Cancel:
+            case State.Fail:
                 if (stateTimer > 1f) StateSet(State.Active);
                 break;
         }
