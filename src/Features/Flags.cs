@@ -85,6 +85,7 @@ namespace AllInOneHost.Features
             {
                 Newest = name + ": " + what;
                 NewestAt = Time.unscaledTime;
+                Ui.Kit.SayRaw(Newest);
             }
         }
 

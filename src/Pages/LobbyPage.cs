@@ -76,7 +76,7 @@ namespace AllInOneHost.Pages {
             if (p != at) Opt.Room.SpawnPoint.Value = Opt.Room.SpawnPoints[p];
             Kit.Flow();
             if (Kit.Button("lob.syncmap", "Sync Map", Tone.Plain))
-                Bits.Tell("Map shared with", Tr.F("{0} player(s)", Latecomer.ShareMap()));
+                Bits.Tell("Map shared:", Tr.F("{0} explored room(s)", Latecomer.ShareMap()));
             Kit.EndFlow();
             Kit.End();
         }

@@ -149,8 +149,9 @@ public static class GameBoot
         if (body != null)
         {
             if (body.playerDeathHead != null) Object.Destroy(body.playerDeathHead.gameObject);
-            // It leaves the player list as it is destroyed (OnDestroy), so what runs after the leave still finds it.
-            Object.Destroy(body.gameObject);
+            // It leaves the player list as it is destroyed (OnDestroy), so what runs after the leave still finds it;
+            // its views go with their player at once, as network objects of a leaver do.
+            PhotonNetwork.RemoveInstantiatedGO(body.gameObject, true);
         }
         if (RunManager.instance != null)
             foreach (var v in RunManager.instance.voiceChats.ToArray())

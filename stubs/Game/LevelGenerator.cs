@@ -172,7 +172,12 @@ public class LevelGenerator : MonoBehaviour
         return true;
     }
 
-    public void NavMeshSetupRPC(PhotonMessageInfo _info = default) { navMeshReady = true; }
+    // The level's walkable map is baked from the rooms just built.
+    public void NavMeshSetupRPC(PhotonMessageInfo _info = default)
+    {
+        if (NavMeshSurface != null) NavMeshSurface.BuildNavMesh();
+        navMeshReady = true;
+    }
 
     // Each player stands at a seat of the truck.
     void PlayerSpawn()

@@ -38,8 +38,6 @@ public class HurtCollider : MonoBehaviour
         var health = _player.playerHealth;
         int damage = playerKill || deathPit ? Mathf.Max(health.health, 1) : playerDamage;
         health.Hurt(damage, false, index);
-        // A monster's blow knocks a living player over for a moment.
-        if (enemyHost != null && _player.tumble != null && !_player.deadSet) { _player.tumble.tumbleStunTimer = 1f; _player.tumble.TumbleSet(true, false, true); }
     }
 
     public void EnemyHurt(Enemy _enemy)

@@ -457,6 +457,7 @@ public static class LevelStock
 
         // A door at the near side of each room.
         foreach (var r in rooms) DoorAt(r.transform.position + new Vector3(0f, 0f, -r.size.z / 2f + 0.2f), "Door " + (r.Module != null ? r.Module.name : r.name));
+        PitAt(new Vector3(-30f, 0f, 40f));
 
         // Valuable spots at the path points outside the truck, sizes in turn.
         int n = 0;
@@ -506,6 +507,21 @@ public static class LevelStock
     {
         foreach (var r in generator.RoomVolumes) if (r != null && r.Truck == truck) return r.transform.position;
         return Vector3.zero;
+    }
+
+    // A death pit in a far corner of the floor: whoever stands in it dies.
+    static void PitAt(Vector3 at)
+    {
+        var go = new GameObject("Death Pit");
+        go.SetActive(false);
+        go.transform.position = at;
+        var box = go.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.size = new Vector3(4f, 3f, 4f);
+        box.center = new Vector3(0f, 0.5f, 0f);
+        var pit = go.AddComponent<HurtCollider>();
+        pit.deathPit = pit.checkTouches = true;
+        go.SetActive(true);
     }
 
     static void ChargingStationAt(Vector3 at)

@@ -92,7 +92,11 @@ public class ParticlePrefabExplosion : MonoBehaviour
         done = true;
         if (EnemyDirector.instance != null) EnemyDirector.instance.SetInvestigate(transform.position, 15f);
         foreach (var p in SemiFunc.PlayerGetAllPlayerAvatarWithinRange(radius, transform.position))
+        {
             if (p.playerHealth != null) p.playerHealth.Hurt(damage, false, -1);
+            // The blast knocks a living player over for a moment.
+            if (p.tumble != null && !p.deadSet && SemiFunc.IsMasterClientOrSingleplayer()) { p.tumble.tumbleStunTimer = 1f; p.tumble.TumbleSet(true, false, true); }
+        }
         if (EnemyDirector.instance != null)
             foreach (var ep in EnemyDirector.instance.enemiesSpawned)
                 if (ep != null && ep.Spawned && ep.Enemy != null && ep.Enemy.Health != null && Vector3.Distance(ep.Enemy.transform.position, transform.position) < radius)

@@ -1,0 +1,641 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace AllInOneHost.Tests
+{
+    // The Me page: your own powers, moves, upgrades, looks, slots, camera, microphone, tokens and overlay.
+    [Collection("game")]
+    public sealed class MeTests
+    {
+        readonly Game game;
+        public MeTests(Game game) => this.game = game;
+
+        // Scrolls the page from the top until the Nth text reading label (below the text reading after,
+        // when given) is fully shown and clear of the FPS overlay box, and gives its place.
+        Rect Find(string label, int nth = 1, string after = null) => Find(t => t == label, label, nth, after);
+
+        Rect Find(Func<string, bool> reads, string label, int nth = 1, string after = null)
+        {
+            game.Run("wheel 400 450 -300", "frames 40");
+            for (int i = 0; i < 60; i++)
+            {
+                var shown = game.Host.Drawn.Where(d => d.Rect.y > 225f && d.Rect.yMax < 652f && d.Rect.height >= 12f).ToList();
+                float below = 0f;
+                if (after != null)
+                {
+                    var anchor = shown.FirstOrDefault(d => d.Text.Trim() == after);
+                    below = anchor.Text != null ? anchor.Rect.y : float.MaxValue;
+                }
+                var hits = shown.Where(d => reads(d.Text.Trim()) && d.Rect.y > below).ToList();
+                if (hits.Count >= nth && !Meets(Overlay(), hits[nth - 1].Rect)) return hits[nth - 1].Rect;
+                game.Run("wheel 400 450 3", "frames 30");
+            }
+            throw new Xunit.Sdk.XunitException("\"" + label + "\" not found on the page:\n" + game.Screen());
+        }
+
+        // Clicks the Nth text reading label: at its middle, or at x for a whole-row switch.
+        void Press(string label, int nth = 1, float? x = null, string after = null)
+        {
+            var r = Find(label, nth, after);
+            game.Run("click " + (x ?? r.center.x) + " " + r.center.y, "frames 3");
+        }
+
+        // Clicks the button (text what) on the row whose label reads label.
+        void PressBeside(string label, string what, int times = 1)
+        {
+            var row = Find(label);
+            var button = game.Host.Drawn.First(d => d.Text.Trim() == what && Mathf.Abs(d.Rect.center.y - row.center.y) < 8f).Rect;
+            for (int t = 0; t < times; t++) game.Run("click " + button.center.x + " " + button.center.y, "frames 3");
+        }
+
+        // The FPS overlay box, which sits over the page and takes the clicks there.
+        Rect Overlay()
+        {
+            var parts = game.Host.Drawn.Where(d => Regex.IsMatch(d.Text, @"^\d+ FPS|^Ping |^All In One Host \d")).Select(d => d.Rect).ToList();
+            if (parts.Count == 0) return new Rect(0f, 0f, 0f, 0f);
+            float x0 = parts.Min(r => r.xMin) - 12f, y0 = parts.Min(r => r.yMin) - 12f, x1 = parts.Max(r => r.xMax) + 12f, y1 = parts.Max(r => r.yMax) + 12f;
+            return new Rect(x0, y0, x1 - x0, y1 - y0);
+        }
+
+        static bool Meets(Rect a, Rect b) => a.xMin < b.xMax && b.xMin < a.xMax && a.yMin < b.yMax && b.yMin < a.yMax;
+
+        void InLevel()
+        {
+            game.Players("Bob", "Ann");
+            game.FreshLevel();
+            game.Open("Me");
+            // Start alive and whole, whatever the test before left.
+            if (Host.deadSet) Press("Revive");
+            if (Host.playerHealth.health < Host.playerHealth.maxHealth) Press("Heal");
+            game.Log();
+        }
+
+        // The host's own lines in the world text: name, health, place, state; upgrades; inventory.
+        string Me()
+        {
+            var lines = game.World().Split('\n');
+            int at = Array.FindIndex(lines, l => l.Contains("Host (you)"));
+            return string.Join("\n", lines.Skip(at).Take(3));
+        }
+
+        static PlayerAvatar Host => PlayerAvatar.instance;
+
+        // Pulls the monsters to the host again and again until the host is dead.
+        void UntilDead()
+        {
+            for (int i = 0; i < 200 && !Host.deadSet; i++)
+            {
+                if (i % 20 == 0) { game.Open("Home"); game.Run("click \"Teleport Enemies To Me\"", "frames 3"); }
+                game.Run("frames 10");
+            }
+            Assert.True(Host.deadSet, "the host did not die:\n" + Me());
+            game.Run("frames 150");   // the death settles (what is dropped falls then)
+        }
+
+        // Monsters beside the host, away from the truck where Bob and Ann stand.
+        void EnemiesToMeAtTheExtraction()
+        {
+            game.Open("Me");
+            Press("Teleport To Extraction");
+            game.Open("Home");
+            game.Run("click \"Teleport Enemies To Me\"", "frames 3");
+        }
+
+        // ---- powers ----------------------------------------------------------------------------
+
+        [Fact]
+        public void GodMode_MonstersBesideYouTakeNoHealth()
+        {
+            InLevel();
+            Press("God Mode", x: 700f);
+            game.Open("Home");
+            game.Run("click \"Teleport Enemies To Me\"", "frames 300");
+            Assert.Contains("alive, health 100/100", Me());
+            Assert.Contains("god mode", Me());
+            game.Open("Me");
+            Press("God Mode", x: 700f);
+            Assert.DoesNotContain("god mode", Me());
+            game.Close();
+        }
+
+        [Fact]
+        public void InfiniteEnergy_SprintingKeepsTheBarFull()
+        {
+            InLevel();
+            Press("Infinite Energy", x: 700f);
+            game.Close();
+            game.Run("down LeftShift", "down W", "frames 200", "up W", "up LeftShift");
+            Assert.Contains("energy 40/40", Me());
+            Assert.True(Host.transform.position.z > -4f, "did not sprint: " + Host.transform.position);
+            game.Open("Me");
+            Press("Infinite Energy", x: 700f);
+            game.Close();
+            game.Run("down LeftShift", "down W", "frames 200", "up W", "up LeftShift");
+            Assert.True(PlayerController.instance.EnergyCurrent < 40f);
+        }
+
+        [Fact]
+        public void NoAggroEnemies_MonstersPassYouOver()
+        {
+            InLevel();
+            Press("No Aggro Enemies", x: 700f);
+            Assert.Contains("No Aggro Enemies on for the host", game.Log());
+            game.Open("Home");
+            game.Run("click \"Teleport Enemies To Me\"", "frames 300");
+            Assert.Contains("alive, health 100/100", Me());
+            Assert.DoesNotContain("chasing Host", game.World());
+            game.Open("Me");
+            Press("No Aggro Enemies", x: 700f);
+            Assert.Contains("No Aggro Enemies off for the host", game.Log());
+            game.Close();
+        }
+
+        [Fact]
+        public void NoOvercharge_AHeldMonsterStaysInTheBeamUntilItIsOff()
+        {
+            InLevel();
+            Press("God Mode", x: 700f);
+            Press("No Overcharge", x: 700f);
+            EnemiesToMeAtTheExtraction();
+            game.Close();
+            game.Run("key G", "frames 400");
+            Assert.Contains("holding Rigidbody", Me());
+            Assert.Contains("No Overcharge kept your grab beam calm", game.Log());
+            game.Open("Me");
+            Press("No Overcharge", x: 700f);
+            game.Close();
+            game.Run("frames 400");
+            Assert.DoesNotContain("holding", Me());
+            game.Open("Me");
+            Press("God Mode", x: 700f);
+            game.Close();
+        }
+
+        // Takes the grenade from beside the truck and sets it off in the hands: its blast throws
+        // everyone near it to the ground for a moment.
+        void GrenadeInHand()
+        {
+            Press("Teleport To Truck");
+            game.Close();
+            game.Run("down S", "frames 50", "up S", "down D", "frames 24", "up D", "key G", "frames 3");
+            Assert.Contains("holding Item Grenade", Me());
+            game.Run("key E", "frames 182");
+        }
+
+        [Fact]
+        public void NoKnockdown_ABlastLeavesYouStanding()
+        {
+            InLevel();
+            Press("God Mode", x: 700f);
+            Press("No Knockdown", x: 700f);
+            GrenadeInHand();
+            for (int i = 0; i < 10; i++) { game.Run("frames 3"); Assert.False(Host.isTumbling); }
+            Assert.Contains("No Knockdown kept them standing", game.Log());
+            game.FreshLevel();
+            game.Open("Me");
+            Press("No Knockdown", x: 700f);
+            GrenadeInHand();
+            bool fell = false;
+            for (int i = 0; i < 10 && !fell; i++) { game.Run("frames 3"); fell = Host.isTumbling; }
+            Assert.True(fell, "without No Knockdown the blast did not knock the host over");
+            game.Open("Me");
+            Press("God Mode", x: 700f);
+            game.Close();
+        }
+
+        [Fact]
+        public void OneShotEnemies_OneShotKillsAMonster()
+        {
+            InLevel();
+            Press("One-Shot Enemies", x: 700f);
+            Press("God Mode", x: 700f);
+            Press("Teleport To Truck");
+            game.Close();
+            game.Run("down S", "frames 50", "up S", "key G", "frames 3");
+            Assert.Contains("holding Item Gun", Me());
+            game.Open("Home");
+            game.Run("click \"Teleport Enemies To Me\"", "frames 3");   // a monster in range
+            game.Close();
+            var gun = Host.physGrabber.grabbedPhysGrabObject;
+            var target = ItemUse.NearestEnemy(gun.transform.position, 25f);
+            Assert.NotNull(target);
+            target.Enemy.Health.health = target.Enemy.Health.healthCurrent = 500;   // far more than one bullet takes
+            game.Run("key E", "frames 10");
+            Assert.True(target.Enemy.Health.dead);
+            game.Run("key G", "frames 3");
+            game.Open("Me");
+            Press("One-Shot Enemies", x: 700f);
+            Press("God Mode", x: 700f);
+            game.Close();
+        }
+
+        [Fact]
+        public void FlyAtItsSpeed_AndNoclipGoesThroughTheFloor()
+        {
+            InLevel();
+            Press("Fly");
+            PressBeside("Fly", "+", 2);    // 10.0 -> 11.0
+            game.Close();
+            game.Run("down Space", "frames 60", "up Space");
+            Assert.InRange(Host.transform.position.y, 9.5f, 12.5f);
+            game.Run("down LeftControl", "frames 200", "up LeftControl");
+            Assert.InRange(Host.transform.position.y, -0.05f, 0.05f);
+            game.Open("Me");
+            Press("Noclip", x: 700f);
+            game.Close();
+            game.Run("down LeftControl", "frames 30", "up LeftControl");
+            Assert.True(Host.transform.position.y < -2f, "noclip stopped at " + Host.transform.position);
+            game.Open("Me");
+            Press("Noclip", x: 700f);
+            PressBeside("Fly", "−", 2);
+            Press("Fly");
+            game.Close();
+        }
+
+        // ---- your own body --------------------------------------------------------------------
+
+        [Fact]
+        public void HealAndRevive_Yourself_ReviveWhileAliveIsRefused()
+        {
+            InLevel();
+            Press("Revive");
+            Assert.Contains("Failed: not possible right now", game.Screen());
+            EnemiesToMeAtTheExtraction();
+            for (int i = 0; i < 60 && Host.playerHealth.health >= 100; i++) game.Run("frames 5");
+            game.Open("Me");
+            Press("Teleport To Truck");   // away from the monsters
+            Assert.True(Host.playerHealth.health < 100);
+            Press("Heal");
+            Assert.Contains("health 100/100", Me());
+            EnemiesToMeAtTheExtraction();
+            UntilDead();
+            game.Open("Me");
+            Press("Revive");
+            Assert.Contains("Host (you): alive", Me());
+            Assert.Contains("revived themselves", game.Log());
+            game.Close();
+        }
+
+        [Fact]
+        public void TeleportToExtractionAndToTruck()
+        {
+            InLevel();
+            Press("Teleport To Extraction");
+            var pads = RoundDirector.instance.extractionPointList.Select(p => p.transform.position).ToList();
+            Assert.Contains(pads, p => Vector3.Distance(p, Host.transform.position) < 6f);
+            Press("Teleport To Truck");
+            Assert.True(Vector3.Distance(TruckSafetySpawnPoint.instance.transform.position, Host.transform.position) < 3f);
+            Assert.Contains("Teleported to the truck", game.Log());
+            game.Close();
+        }
+
+        [Fact]
+        public void GiveYourselfUpgrades_ButtonsTypedNumberAndReset_TextThatIsNoNumberIsNotTaken()
+        {
+            InLevel();
+            Press("All Upgrades +5");
+            Assert.Contains("Health 5,", Me());
+            Press("5", x: null, after: "All Upgrades +20");   // the number box
+            game.Run("key Backspace", "type 3", "frames 3");
+            Press("Add");
+            Assert.Contains("Health 8,", Me());
+            Press("3", after: "All Upgrades +20");
+            game.Run("key Backspace", "type x", "frames 3");
+            Press("Add");
+            Assert.Contains("Health 11,", Me());
+            Press("Reset");
+            Assert.Contains("upgrades: none", Me());
+            game.Close();
+        }
+
+        [Fact]
+        public void PersonalCap_SettingsAreSavedAndThePerUpgradeRowsShow()
+        {
+            InLevel();
+            Press("Disabled", x: 700f, after: "Personal Upgrades Cap");
+            PressBeside("Max Level", "+", 3);
+            Find("Per upgrade");
+            string cfg = Config();
+            Assert.Contains("Personal Cap = true", cfg);
+            Assert.Contains("Personal Cap Max Level = 3", cfg);
+            PressBeside("Max Level", "−", 3);
+            Press("Enabled", x: 700f, after: "Personal Upgrades Cap");
+            Assert.True(Config().Contains("Personal Cap = false"), game.Screen());
+            game.Close();
+        }
+
+        // The settings file, written half a second after a change.
+        string Config()
+        {
+            game.Run("frames 45");
+            var file = Directory.GetFiles(Path.Combine(game.Dir, "BepInEx", "config"), "*.cfg").First(f => File.ReadAllText(f).Contains("Personal Cap"));
+            return File.ReadAllText(file);
+        }
+
+        [Fact]
+        public void ExtraSlots_TheCountTakesEffectOnTheNextLevel()
+        {
+            InLevel();
+            PressBeside("Extra Slots", "+");
+            game.FreshLevel();
+            Assert.Contains("2 extra slot(s) added", game.Log());
+            Assert.Equal(5, Inventory.instance.inventorySpots.Count(s => s != null));
+            game.Open("Me");
+            PressBeside("Extra Slots", "−");
+            game.FreshLevel();
+            Assert.Equal(4, Inventory.instance.inventorySpots.Count(s => s != null));
+        }
+
+        // Puts the drone battery (next to the host at the start of a level) in slot 1.
+        void BatteryInSlot()
+        {
+            game.Close();
+            game.Run("key G", "frames 3", "key Alpha1", "frames 5");
+            Assert.Contains("inventory: 1: Item Drone Battery", Me());
+        }
+
+        [Fact]
+        public void KeepInventory_TheSlotsSurviveDeathAndRevive_OffTheyAreDropped()
+        {
+            InLevel();
+            BatteryInSlot();
+            EnemiesToMeAtTheExtraction();
+            UntilDead();
+            Assert.Contains("inventory: 1: Item Drone Battery", Me());
+            game.Open("Me");
+            Press("Revive");
+            Assert.Contains("inventory: 1: Item Drone Battery", Me());
+
+            game.FreshLevel();
+            game.Open("Me");
+            Press("Keep Inventory", x: 700f);
+            Assert.Contains("Keep Inventory = false", Config());
+            BatteryInSlot();
+            EnemiesToMeAtTheExtraction();
+            UntilDead();
+            Assert.True(Me().Contains("inventory: empty"), game.Log());
+            game.Open("Me");
+            Press("Keep Inventory", x: 700f);
+            game.Close();
+        }
+
+        [Fact]
+        public void SlotViewer_OpenShowsEveryPlayersSlots_CloseHidesThem()
+        {
+            InLevel();
+            Press("Slot Viewer", x: 700f);
+            if (game.Screen().Contains("Slot Viewer  (")) Press("Close Slot Viewer");   // its key may have opened it before
+            Press("Open Slot Viewer");
+            string screen = game.Screen();
+            Assert.Contains("Slot Viewer  (", screen);
+            Assert.Contains(") Bob\n", screen);
+            Assert.Contains("[4] empty", screen);
+            Press("Close Slot Viewer");
+            Assert.DoesNotContain("Slot Viewer  (", game.Screen());
+            Press("Slot Viewer", x: 700f);
+            game.Close();
+        }
+
+        // ---- looks ----------------------------------------------------------------------------
+
+        [Fact]
+        public void EyeColourAndEyeCycle()
+        {
+            InLevel();
+            Press("Red");
+            game.Run("frames 20");
+            Assert.True(Me().Contains("eyes Red"), Me() + "\n" + game.Screen() + game.Log());
+            Press("Red/Green");
+            var seen = new HashSet<string>();
+            for (int i = 0; i < 20; i++) { game.Run("frames 20"); seen.Add(Host.playerHealth.eyeOverride.ToString()); }
+            Assert.Contains("Green", seen);
+            Press("Red/Green");
+            Press("None");
+            game.Run("frames 30");
+            Assert.DoesNotContain("eyes", Me());
+            game.Close();
+        }
+
+        [Fact]
+        public void OwnWings_PinkThenBlueThenOff()
+        {
+            InLevel();
+            Press("No Aggro Enemies", x: 700f);   // no blows that knock the host over meanwhile
+            Press("Wings Pink", x: 700f);
+            game.Run("frames 120");
+            Assert.Contains("wings out (pink)", Me());
+            Press("Wings Blue", x: 700f);
+            game.Run("frames 120");
+            Assert.Contains("wings out,", Me());
+            Press("Wings Blue", x: 700f);
+            game.Run("frames 300");
+            Assert.DoesNotContain("wings out", Me());
+            Press("No Aggro Enemies", x: 700f);
+            game.Close();
+        }
+
+        // ---- camera -----------------------------------------------------------------------------
+
+        [Fact]
+        public void ThirdPerson_TheCameraSitsBehindYouAtTheSetDistance()
+        {
+            InLevel();
+            Press("No Aggro Enemies", x: 700f);   // no monster fells the host meanwhile (a dead host has no camera of his own)
+            Press("Disabled", x: 700f, after: "Third Person");
+            game.Close();
+            game.Run("frames 10");
+            var cam = Camera.main.transform.position;
+            var eyes = Host.transform.position + Vector3.up * 1.5f;
+            Assert.True(Vector3.Distance(cam, eyes) > 2f, "camera at " + cam + ", eyes at " + eyes);
+            Assert.True(Vector3.Dot(cam - eyes, Host.transform.forward) < -2f, "camera not behind: " + cam);
+            game.Open("Me");
+            PressBeside("Distance", "+", 5);    // 3.2 -> 3.7
+            game.Close();
+            game.Run("frames 10");
+            var eyesNow = Host.transform.position + Vector3.up * 1.5f;
+            Assert.True(Vector3.Distance(Camera.main.transform.position, eyesNow) > Vector3.Distance(cam, eyes) + 0.3f,
+                "distance " + Vector3.Distance(Camera.main.transform.position, eyesNow) + " after " + Vector3.Distance(cam, eyes) + "; " + Me());
+            game.Open("Me");
+            PressBeside("Distance", "−", 5);
+            Press("NONE", after: "Offset");          // its key: the picker waits for one
+            game.Run("key F7", "frames 3");
+            game.Close();
+            game.Run("key F7", "frames 10");
+            Assert.True(Vector3.Distance(Camera.main.transform.position, Host.transform.position + Vector3.up * 1.5f) < 0.5f, "still behind: " + Camera.main.transform.position);
+            game.Run("key F7", "frames 10");
+            Assert.True(Vector3.Distance(Camera.main.transform.position, Host.transform.position + Vector3.up * 1.5f) > 2f);
+            game.Open("Me");
+            Press("F7", after: "Offset");
+            game.Run("key Escape", "frames 3");
+            Press("Enabled", x: 700f, after: "Third Person");
+            Press("No Aggro Enemies", x: 700f);
+            game.Close();
+            game.Run("frames 10");
+            Assert.True(Vector3.Distance(Camera.main.transform.position, Host.transform.position + Vector3.up * 1.5f) < 0.5f);
+        }
+
+        // ---- microphone -------------------------------------------------------------------------
+
+        // A 4 s microphone file: steady hiss, and a tone (the voice) in every other half second.
+        static string MicFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "aio-me-mic.wav");
+            const int rate = 48000, n = rate * 4;
+            var rnd = new System.Random(1);
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 2); w.Write("WAVEfmt "u8.ToArray());
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8.ToArray()); w.Write(n * 2);
+            for (int i = 0; i < n; i++)
+            {
+                double t = (double)i / rate, hiss = (rnd.NextDouble() * 2 - 1) * 0.08;
+                double voice = (int)(t * 2) % 2 == 0 ? 0.3 * Math.Sin(2 * Math.PI * 220 * t) : 0;
+                w.Write((short)(Math.Clamp(hiss + voice, -1, 1) * 32767));
+            }
+            return path;
+        }
+
+        // The microphone's summed level before and after the voice's processors over about 2 s.
+        (float In, float Out) Levels(Photon.Voice.Unity.Recorder mic)
+        {
+            float a = 0f, b = 0f;
+            for (int i = 0; i < 120; i++) { game.Run("frames 1"); a += mic.LevelIn; b += mic.LevelOut; }
+            return (a, b);
+        }
+
+        [Fact]
+        public void NoiseFilter_OnTheMicrophoneFile_MetersStrengthAndMicTest()
+        {
+            InLevel();
+            var mic = UnityEngine.Object.FindObjectsByType<Photon.Voice.Unity.Recorder>(FindObjectsSortMode.None).First(r => r.IsRecording);
+            Photon.Voice.Unity.Recorder.MicrophoneFile = MicFile();   // as the start program is given one
+            try
+            {
+                mic.RestartRecording();
+                var on = Levels(mic);
+                Assert.True(on.Out < on.In * 0.9f, "filter on: in " + on.In + ", out " + on.Out);
+                Find(t => Regex.IsMatch(t, @"^Noise taken out: [1-9]\d* dB"), "Noise taken out: N dB");
+
+                PressBeside("Strength", "−", 85);    // 85 -> 0: nothing taken out
+                var none = Levels(mic);
+                Assert.True(Mathf.Abs(none.Out - none.In) < none.In * 0.02f, "strength 0: in " + none.In + ", out " + none.Out);
+                PressBeside("Strength", "+", 85);
+
+                Press("Mic Test", x: 700f);
+                game.Run("frames 30");
+                var echo = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).FirstOrDefault(a => a.clip != null && a.clip.name == "All In One Host mic test");
+                Assert.True(echo != null && echo.isPlaying, "the filtered microphone does not play back");
+                Press("Mic Test", x: 700f);
+                game.Run("frames 10");
+                Assert.False(echo.isPlaying);
+
+                Press("Enabled", x: 700f, after: "Noise Suppression");
+                var off = Levels(mic);
+                Assert.True(Mathf.Abs(off.Out - off.In) < off.In * 0.02f, "filter off: in " + off.In + ", out " + off.Out);
+                Press("Disabled", x: 700f, after: "Noise Suppression");
+            }
+            finally
+            {
+                Photon.Voice.Unity.Recorder.MicrophoneFile = null;
+                mic.RestartRecording();
+            }
+            game.Close();
+        }
+
+        // ---- cosmetic tokens --------------------------------------------------------------------
+
+        static List<int> Tokens => MetaManager.instance.cosmeticTokens;
+
+        [Fact]
+        public void OwnTokens_AddAndRemoveByRarityAndAmount_RemovingAColourYouLackIsRefused()
+        {
+            InLevel();
+            int common = Tokens.Count(t => t == 0), uncommon = Tokens.Count(t => t == 1);
+            Press("Uncommon");
+            Press("1", after: "Add / Remove");       // the amount box
+            game.Run("key Backspace", "type 2", "frames 3");
+            Press("Add", after: "Add / Remove");
+            Assert.True(uncommon + 2 == Tokens.Count(t => t == 1), game.Screen() + game.Log());
+            Assert.Equal(common, Tokens.Count(t => t == 0));
+            Press("Remove", after: "Add / Remove");
+            Assert.Equal(uncommon, Tokens.Count(t => t == 1));
+            Assert.Contains("Took 2 cosmetic token(s) away", game.Screen());
+            Press("Rare");
+            Press("Remove", after: "Add / Remove");
+            Assert.Contains("You have none of that colour.", game.Screen());
+            Press("2", after: "Add / Remove");
+            game.Run("key Backspace", "type 1", "frames 3");
+            Press("Common");
+            game.Close();
+        }
+
+        [Fact]
+        public void ClaimAll_OnePressAtTheMachineSpendsTheWholeStack()
+        {
+            game.Players("Bob", "Ann");
+            game.Lobby();
+            game.Open("Me");
+            if (Host.deadSet) Press("Revive");
+            Press("Add", after: "Add / Remove");
+            Press("Add", after: "Add / Remove");                             // two Common tokens
+            Assert.True(Tokens.Count >= 2, game.Screen() + game.Log());
+            int unlocked = MetaManager.instance.cosmeticUnlocks.Count;
+            Press("Claim All", x: 700f);
+            Press("Whole Stack");
+            game.Close();
+            var machine = CosmeticShopMachine.instance.transform.position;
+            game.Run("down W", "frames 70", "up W");   // up to the machine, in front of the truck
+            Assert.True(Vector3.Distance(Host.transform.position, machine) < 3f, "not at the machine: " + Host.transform.position + " / " + machine);
+            game.Run("key E", "frames 120");
+            Assert.Empty(Tokens);
+            Assert.True(MetaManager.instance.cosmeticUnlocks.Count > unlocked);
+            Assert.Contains("[tokens] claim all", game.Log());
+            game.Open("Me");
+            Press("Whole Stack");
+            Press("Claim All", x: 700f);
+            game.Close();
+        }
+
+        // ---- FPS overlay ------------------------------------------------------------------------
+
+        Rect FpsBox() => game.Host.Drawn.First(d => Regex.IsMatch(d.Text, @"^\d+ FPS")).Rect;
+
+        [Fact]
+        public void FpsOverlay_OnOffSizeKeyAndResetPosition()
+        {
+            InLevel();
+            Rect home = FpsBox();
+            Press("Performance Overlay", x: 700f);
+            Assert.DoesNotMatch(@"\d+ FPS", game.Screen());
+            Press("Performance Overlay", x: 700f);
+            Assert.Matches(@"\d+ FPS", game.Screen());
+
+            PressBeside("Size", "+", 3);
+            Assert.True(FpsBox().height > home.height + 3f, "size: " + FpsBox() + " from " + home);
+            PressBeside("Size", "−", 3);
+
+            game.Run("drag " + home.center.x + " " + home.center.y + " 700 800", "frames 5");
+            Assert.True(FpsBox().y > home.y + 200f, "not dragged: " + FpsBox());
+            Press("Reset Position");
+            Assert.True(Mathf.Abs(FpsBox().y - home.y) < 2f, "not back: " + FpsBox());
+
+            Press("NONE", after: "Size");           // the key picker waits for a key
+            game.Run("key F8", "frames 3");
+            game.Close();
+            game.Run("key F8", "frames 3");
+            Assert.DoesNotMatch(@"\d+ FPS", game.Screen());
+            game.Run("key F8", "frames 3");
+            Assert.Matches(@"\d+ FPS", game.Screen());
+            game.Open("Me");
+            Press("F8", after: "Size");
+            game.Run("key Escape", "frames 3");      // Escape clears the key
+            Find("NONE", after: "Size");
+            game.Close();
+        }
+    }
+}
