@@ -88,8 +88,8 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
         if (pupilSizeTimer > 0f) { pupilSizeTimer -= Time.deltaTime; if (pupilSizeTimer <= 0f) pupilSizeMultiplier = 1f; }
         if (upgradeTumbleWingsVisualsTimer > 0f) { upgradeTumbleWingsVisualsTimer -= Time.deltaTime; if (upgradeTumbleWingsVisualsTimer <= 0f) upgradeTumbleWingsVisualsActive = false; }
         if (upgradeTumbleWingsPinkTimer > 0f) upgradeTumbleWingsPinkTimer -= Time.deltaTime;
-        // While the run changes level every body plays a short outro.
-        if (RunManager.instance != null && RunManager.instance.restarting && !outroDone)
+        // While the run changes level every body plays a short outro (one still loading the level plays none).
+        if (RunManager.instance != null && RunManager.instance.restarting && !outroDone && levelAnimationCompleted)
         {
             outroTimer += Time.deltaTime;
             if (outroTimer > 0.3f) { outroDone = true; outroTimer = 0f; }
