@@ -139,8 +139,6 @@ public static class GameBoot
             var spot = gen.SpawnPoints.Count > 0 ? gen.SpawnPoints[seat % gen.SpawnPoints.Count].transform.position : gen.Truck.position;
             var body = SpawnAvatar(p, spot);
             body.Spawn(spot, Quaternion.identity, false);
-            // Their game shows the level once it is built and reports that (simulated here).
-            body.LoadingLevelAnimationCompletedRPC(new PhotonMessageInfo(p, PhotonNetwork.ServerTimestamp, body.photonView));
         }
     }
 

@@ -1,0 +1,614 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace AllInOneHost.Tests
+{
+    /// <summary>The jobs of the Valuables and Carts pages, with the cart pilot.</summary>
+    [Collection("game")]
+    public sealed class CartsTests
+    {
+        readonly Game game;
+        public CartsTests(Game game) => this.game = game;
+
+        // ─── helpers ───────────────────────────────────────────────────
+
+        // The overlays in front of the window: the FPS box and the crush list.
+        static bool Covered(Vector2 c) => (c.x < 240f && c.y > 335f && c.y < 435f) || (c.x < 160f && c.y < 258f);
+
+        static List<Rect> Drawn(string label) =>
+            GuiFrame.Drawn.Where(d => d.Text.Trim() == label).Select(d => d.Rect).Where(r => r.x >= 60f && r.y >= 195f).ToList();
+
+        /// <summary>Scrolls the page down from its top until the control with this label (the
+        /// first one at or below the text <paramref name="under"/>, when given) is in view, then
+        /// clicks it.</summary>
+        void Press(string label, string under = null)
+        {
+            game.Run("wheel 600 400 -400", "frames 30");
+            string trace = "";
+            float lastCovered = -1f;
+            for (int i = 0; i < 30; i++)
+            {
+                trace += string.Join(",", Drawn(label).Select(r => r.center.y.ToString("0"))) + "; ";
+                Rect head = new Rect(0f, 150f, 0f, 0f);
+                if (under != null)
+                {
+                    var heads = Drawn(under).Where(r => r.y >= 150f && r.y <= 620f).ToList();
+                    if (heads.Count == 0) { game.Run("wheel 600 400 15", "frames 30"); continue; }
+                    head = heads[0];
+                }
+                var all = Drawn(label).Where(r => r != head && r.center.y >= head.y - 4f).ToList();
+                if (all.Count > 0)
+                {
+                    var r = all[0];
+                    var c = r.center;
+                    if (Covered(c))
+                    {
+                        // Up below the FPS box, or down above it when the page is at its top.
+                        int by = c.y == lastCovered ? Math.Max(1, (int)((c.y - 260f) / 18f)) : (int)Math.Floor((c.y - 460f) / 18f);
+                        lastCovered = c.y;
+                        game.Run("wheel 600 400 " + by, "frames 30");
+                        continue;
+                    }
+                    if (c.y >= 200f && c.y <= 620f && r.height >= 12f)
+                    {
+                        game.Run(string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", c.x, c.y), "frames 2");
+                        return;
+                    }
+                    if (c.y > 620f)
+                    {
+                        float by = under != null ? head.y - 260f : c.y - 400f;
+                        game.Run("wheel 600 400 " + Math.Max(1, (int)(by / 18f)), "frames 30");
+                        continue;
+                    }
+                }
+                game.Run("wheel 600 400 15", "frames 30");
+            }
+            throw new Xunit.Sdk.XunitException("no \"" + label + "\" to click: " + trace + "\n" + game.Screen());
+        }
+
+        bool Shows(string text) => GuiFrame.Drawn.Any(d => d.Text.Contains(text));
+
+        static List<ValuableObject> Loot() =>
+            UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None)
+                .Where(v => v != null && v.GetComponent<EnemyValuable>() == null).ToList();
+
+        static PlayerAvatar Me => AllInOneHost.Game.World.Me;
+
+        /// <summary>A fresh level with two guests and the window open on a page.</summary>
+        void Level(string tab)
+        {
+            game.Players("Bob", "Ann");
+            game.FreshLevel();
+            game.Open(tab);
+        }
+
+        /// <summary>Puts settings back to their defaults.</summary>
+        static void Reset(params ConfigEntryBase[] entries)
+        {
+            foreach (var e in entries) e.BoxedValue = e.DefaultValue;
+        }
+
+        // ─── Valuables ─────────────────────────────────────────────────
+
+        [Fact]
+        public void OrbRulesLiftTheCeilingTakeTheBlastAndKeepOrbsWhole()
+        {
+            Level("Valuables");
+            try
+            {
+                // Merging (on by default) lifts the ceiling too, so both start off here.
+                Opt.Loot.OrbsMerge.Value = false;
+                Opt.Loot.OrbsUnlimited.Value = false;
+                game.Run("frames 2");
+                Assert.All(UnityEngine.Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None), e => Assert.Equal(3, e.spawnValuableMax));
+                Press("Unlimited");
+                Press("No Explosion");
+                Press("Unbreakable");
+                game.Run("frames 5");
+                var enemies = UnityEngine.Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None);
+                Assert.NotEmpty(enemies);
+                Assert.All(enemies, e => Assert.Equal(int.MaxValue, e.spawnValuableMax));
+                // An enemy that dies now drops an orb that never explodes and does not break.
+                var dying = enemies.First(e => !e.dead);
+                dying.Hurt(99999, Vector3.zero);
+                game.Run("frames 120");
+                var orb = UnityEngine.Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None).FirstOrDefault();
+                Assert.NotNull(orb);
+                Assert.False(orb.hasExplosion);
+                Assert.True(orb.GetComponent<PhysGrabObject>().overrideIndestructibleTimer > 0f);
+                Assert.Contains("[orbs] no orb ceiling on", game.Log());
+            }
+            finally { Reset(Opt.Loot.OrbsUnlimited, Opt.Loot.OrbsMerge, Opt.Loot.OrbsNoExplosion, Opt.Loot.OrbsUnbreakable); }
+        }
+
+        static EnemyValuable DropOrb(EnemyHealth enemy)
+        {
+            var before = UnityEngine.Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None).ToList();
+            enemy.Hurt(99999, Vector3.zero);
+            return UnityEngine.Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None).First(o => !before.Contains(o));
+        }
+
+        [Fact]
+        public void TouchingOrbsMergeIntoOneWorthBothWithinTheTwoLimits()
+        {
+            Level("Valuables");
+            try
+            {
+                Opt.Loot.OrbsMerge.Value = false;
+                Opt.Loot.OrbsUnlimited.Value = false;
+                Press("Merge");
+                Assert.True(Opt.Loot.OrbsMerge.Value);
+                Assert.True(Opt.Loot.OrbsUnlimited.Value);   // merging lifts the ceiling too
+                var enemies = UnityEngine.Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None).Where(e => !e.dead).ToList();
+                var one = DropOrb(enemies[0]);
+                var two = DropOrb(enemies[1]);
+                var three = DropOrb(enemies[2]);
+                game.Run("frames 60");
+                float a = one.GetComponent<ValuableObject>().dollarValueCurrent, b = two.GetComponent<ValuableObject>().dollarValueCurrent;
+                // Two orbs laid side by side on the truck's floor.
+                Vector3 spot = Me.transform.position + new Vector3(4f, 0f, 0f);
+                one.transform.position = spot;
+                two.transform.position = spot + new Vector3(0.2f, 0f, 0f);
+                game.Run("frames 90");
+                Assert.True(one == null ^ two == null, game.Log());
+                var kept = (one != null ? one : two).GetComponent<ValuableObject>();
+                Assert.Equal(Mathf.Floor(a) + Mathf.Floor(b), kept.dollarValueCurrent);
+                // A value limit below what they would make: the third orb stays apart.
+                Opt.Loot.OrbsMergeValue.Value = (int)kept.dollarValueCurrent;
+                three.transform.position = kept.transform.position + new Vector3(-0.2f, 0f, 0f);
+                game.Run("frames 90");
+                Assert.NotNull(three);
+                Assert.NotNull(kept);
+                Assert.Equal(Mathf.Floor(a) + Mathf.Floor(b), kept.dollarValueCurrent);
+                // No value limit but one merge at most: the orb that merged once merges no more.
+                Opt.Loot.OrbsMergeValue.Value = 0;
+                Opt.Loot.OrbsMergeLimit.Value = 1;
+                float c = three.GetComponent<ValuableObject>().dollarValueCurrent;
+                game.Run("frames 60");
+                Assert.NotNull(three);
+                Assert.Equal(Mathf.Floor(a) + Mathf.Floor(b), kept.dollarValueCurrent);
+                // Without limits the third one joins too.
+                Opt.Loot.OrbsMergeLimit.Value = 0;
+                game.Run("frames 60");
+                Assert.True(three == null ^ kept == null);
+                Assert.Equal(Mathf.Floor(a) + Mathf.Floor(b) + Mathf.Floor(c), (kept != null ? kept : three.GetComponent<ValuableObject>()).dollarValueCurrent);
+            }
+            finally { Reset(Opt.Loot.OrbsMerge, Opt.Loot.OrbsUnlimited, Opt.Loot.OrbsMergeValue, Opt.Loot.OrbsMergeLimit); }
+        }
+
+        [Fact]
+        public void TeleportToMeBringsTheSmallValuablesNearestFirstUpToTheAmount()
+        {
+            Level("Valuables");
+            try
+            {
+                Press("Small");
+                Press("+", "Amount");   // Amount 10 -> 11
+                Assert.Equal(11, Opt.Loot.PullAmount.Value);
+                Press("Teleport To Me", "Teleport To Me");
+                game.Run("frames 90");
+                Vector3 me = Me.transform.position;
+                var near = Loot().Where(v => Vector3.Distance(v.transform.position, me) < 6f).ToList();
+                Assert.NotEmpty(near);
+                Assert.All(near, v => Assert.True((int)v.volumeType <= 2, v.name));
+                Assert.Contains(Loot(), v => (int)v.volumeType > 2 && Vector3.Distance(v.transform.position, me) > 6f);
+                Assert.True(Shows("Teleported " + near.Count + "/" + near.Count + " valuable(s) to you."), game.Screen());
+            }
+            finally { Reset(Opt.Loot.PullSize, Opt.Loot.PullAmount); }
+        }
+
+        [Fact]
+        public void TeleportToMeWhereThereIsNoLootSaysSo()
+        {
+            game.Lobby();   // the truck between levels holds no loot
+            game.Open("Valuables");
+            Press("Teleport To Me", "Teleport To Me");
+            game.Run("frames 10");
+            Assert.True(Shows("No valuables of that size were found."), game.Screen());
+        }
+
+        [Fact]
+        public void TeleportByTypeSendsTheTickedTypesToTheCartAndCancelStopsABatch()
+        {
+            Level("Valuables");
+            try
+            {
+                Press("Cart", "Destination");
+                Press("Teleport To Destination");
+                game.Run("frames 120");
+                Assert.All(Loot(), v => Assert.True(InAnyCart(v), v.name + " is not in a cart\n" + game.World()));
+                // One at a time, a second apart: Cancel stops it after the first batch.
+                Opt.Loot.BatchSize.Value = 1;
+                Opt.Loot.StepPause.Value = 1f;
+                Press("Extraction", "Destination");
+                Press("Teleport To Destination");
+                game.Run("frames 30");
+                Press("Cancel");
+                game.Run("frames 90");
+                Assert.False(AllInOneHost.Game.Haul.Busy);
+                Assert.StartsWith("Cancelled - Teleported ", AllInOneHost.Game.Haul.Status);
+                Assert.True(AllInOneHost.Game.Haul.Done < AllInOneHost.Game.Haul.Total);
+                // With no type ticked nothing moves.
+                Press("Valuables", "Types");
+                Press("Teleport To Destination");
+                Assert.True(Shows("Tick at least one type first."), game.Screen());
+            }
+            finally
+            {
+                Reset(Opt.Loot.BatchSize, Opt.Loot.StepPause);
+                if (!Shows("Teleport By Type")) game.Open("Valuables");
+                var tick = typeof(AllInOneHost.Pages.ValuablesPage).GetField("Kinds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                var kinds = (HashSet<string>)tick.GetValue(null);
+                kinds.Clear();
+                kinds.Add("Valuables");
+                typeof(AllInOneHost.Pages.ValuablesPage).GetField("_dest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0);
+            }
+        }
+
+        static bool InAnyCart(ValuableObject v) =>
+            UnityEngine.Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None).Any(c => c.itemsInCart.Contains(v.GetComponent<PhysGrabObject>()));
+
+        [Fact]
+        public void TheTeleportShieldKeepsWhatWasMovedWholeForItsDuration()
+        {
+            Level("Valuables");
+            try
+            {
+                Reset(Opt.Loot.Shield, Opt.Loot.ShieldSeconds);
+                // On by default: switched off, what is moved is left as it is.
+                Press("Enabled", "Teleport Shield");
+                Assert.False(Opt.Loot.Shield.Value);
+                Press("Teleport To Me", "Teleport To Me");
+                game.Run("frames 60");
+                var moved = Loot().Where(v => Vector3.Distance(v.transform.position, Me.transform.position) < 6f).ToList();
+                Assert.NotEmpty(moved);
+                Assert.All(moved, v => Assert.True(v.GetComponent<PhysGrabObject>().overrideIndestructibleTimer <= 0f));
+                // On again with a longer duration: each moved thing is unbreakable for that long.
+                Press("Disabled", "Teleport Shield");
+                Press("+", "Duration");
+                Assert.Equal(7f, Opt.Loot.ShieldSeconds.Value);
+                Press("Teleport To Me", "Teleport To Me");
+                game.Run("frames 60");
+                Assert.All(moved, v => Assert.InRange(v.GetComponent<PhysGrabObject>().overrideIndestructibleTimer, 5f, 7f));
+                game.Run("frames 400");
+                Assert.All(moved, v => Assert.True(v.GetComponent<PhysGrabObject>().overrideIndestructibleTimer <= 0f));
+            }
+            finally { Reset(Opt.Loot.Shield, Opt.Loot.ShieldSeconds); }
+        }
+
+        [Fact]
+        public void IndestructibleKindsAllNoneAndInvert()
+        {
+            Level("Valuables");
+            var six = new[] { Opt.Loot.SafeValuables, Opt.Loot.SafeWeapons, Opt.Loot.SafeItems, Opt.Loot.SafeCash, Opt.Loot.SafeCosmetics, Opt.Loot.SafeCarts };
+            try
+            {
+                Reset(six);
+                Press("All", "Indestructible");
+                Assert.All(six, e => Assert.True(e.Value));
+                game.Run("frames 100");   // the guarded list is made again every 1.5 s
+                Assert.All(Loot(), v => Assert.True(v.GetComponent<PhysGrabObject>().overrideIndestructibleTimer > 0f, v.name));
+                Press("None");
+                Assert.All(six, e => Assert.False(e.Value));
+                Press("Carts", "Indestructible");   // one tick, then Invert turns the other five on
+                Press("Invert");
+                Assert.Equal(new[] { true, true, true, true, true, false }, six.Select(e => e.Value).ToArray());
+            }
+            finally { Reset(six); }
+        }
+            // ─── Carts ─────────────────────────────────────────────────────
+
+        static List<PhysGrabCart> Carts() =>
+            UnityEngine.Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None).Where(c => c != null).OrderBy(c => c.transform.position.x).ToList();
+
+        static void Lay(Component thing, PhysGrabCart cart, float side)
+        {
+            thing.transform.position = cart.inCart.position + cart.transform.right * side + Vector3.up * 0.2f;
+            var rb = thing.GetComponent<Rigidbody>();
+            if (rb != null) rb.linearVelocity = Vector3.zero;
+        }
+
+        [Fact]
+        public void InfiniteStorageSwallowsWhatIsLaidInACartAndShowsItsValue()
+        {
+            Level("Carts");
+            try
+            {
+                Reset(Opt.Carts.Storage, Opt.Carts.StoreCosmetics, Opt.Carts.StoreDelay);
+                Press("Disabled", "Infinite Cart Storage");
+                Assert.True(Opt.Carts.Storage.Value);
+                var cart = Carts()[0];
+                var three = Loot().Take(3).ToList();
+                float sum = three.Sum(v => v.dollarValueCurrent);
+                for (int i = 0; i < 3; i++) Lay(three[i], cart, -0.3f + 0.3f * i);
+                game.Run("frames 60");
+                // One of them is the cart's chest, worth all three; the other two are gone.
+                var left = three.Where(v => v != null).ToList();
+                Assert.Single(left);
+                Assert.Equal(sum, left[0].dollarValueCurrent);
+                Assert.Equal(Mathf.RoundToInt(sum), AllInOneHost.Features.CartBank.Banked);
+                Assert.Contains("$" + sum.ToString("N0"), game.World());
+                game.Open("Carts");
+                Press("Stored Value");
+                Assert.True(Shows("$" + Mathf.RoundToInt(sum).ToString("N0")), game.Screen());
+            }
+            finally { Reset(Opt.Carts.Storage); }
+        }
+
+        [Fact]
+        public void StorageWaitsTheDelayAndParksCosmeticBoxesOnlyWhenAsked()
+        {
+            Level("Carts");
+            try
+            {
+                Opt.Carts.Storage.Value = true;
+                Opt.Carts.StoreDelay.Value = 1f;
+                var cart = Carts()[1];
+                var box = UnityEngine.Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None).First().GetComponentInParent<PhysGrabObject>();
+                var loot = Loot().First();
+                Lay(loot, cart, -0.3f);
+                Lay(box, cart, 0.3f);
+                game.Run("frames 30");
+                Assert.Equal(0, AllInOneHost.Features.CartBank.Banked);   // not a second in the cart yet
+                game.Run("frames 60");
+                Assert.Equal(Mathf.RoundToInt(loot.dollarValueCurrent), AllInOneHost.Features.CartBank.Banked);
+                Assert.False(AllInOneHost.Features.CartBank.AnyParked);
+                Assert.Contains("boxes are not stored", game.Log());
+                Press("Store Cosmetics");
+                game.Run("frames 90");
+                Assert.True(AllInOneHost.Features.CartBank.AnyParked, game.Log());
+                Assert.NotNull(box);   // hidden, never destroyed
+            }
+            finally { Reset(Opt.Carts.Storage, Opt.Carts.StoreCosmetics, Opt.Carts.StoreDelay); }
+        }
+
+        [Fact]
+        public void CrushInsideKillsAnEnemyInTheCartOnlyWhenOn()
+        {
+            Level("Carts");
+            try
+            {
+                Reset(Opt.Carts.CrushInside, Opt.Carts.CrushOnImpact);
+                var cart = Carts()[0];
+                var enemy = EnemyDirector.instance.enemiesSpawned.Select(p => p.GetComponentInChildren<Enemy>(true)).First(e => e != null && !e.Health.dead);
+                Lay(enemy, cart, 0f);
+                game.Run("frames 30");
+                Assert.False(enemy.Health.dead);
+                Press("Crush Inside");
+                Lay(enemy, cart, 0f);
+                game.Run("frames 30");
+                string log = game.Log();
+                Assert.True(enemy.Health.dead, log);
+                Assert.Contains("[cart crush] an enemy was crushed (in the bin)", log);
+            }
+            finally { Reset(Opt.Carts.CrushInside); }
+        }
+
+        [Fact]
+        public void CrushOnImpactKillsAnEnemyAHeldCartIsPushedInto()
+        {
+            Level("Carts");
+            try
+            {
+                Reset(Opt.Carts.CrushInside, Opt.Carts.CrushOnImpact);
+                Press("Crush On Impact");
+                Assert.True(Opt.Carts.CrushOnImpact.Value);
+                game.Close();
+                var cart = Carts()[0];
+                // Up to the cart, take hold of it, and push it on into a monster standing ahead.
+                game.Run("down W", "frames 95", "up W", "frames 5", "key G", "frames 5");
+                Assert.True(cart.physGrabObject.playerGrabbing.Count > 0, Me.transform.position + " " + Me.transform.forward + " " + PhysGrabber.instance.grabbed + " " + (PhysGrabber.instance.grabbedPhysGrabObject != null ? PhysGrabber.instance.grabbedPhysGrabObject.name : "-") + " " + cart.transform.position);
+                var enemy = EnemyDirector.instance.enemiesSpawned.Select(p => p.GetComponentInChildren<Enemy>(true)).First(e => e != null && !e.Health.dead);
+                enemy.transform.position = cart.transform.position + Me.transform.forward * 1.6f;
+                game.Run("down W", "frames 30", "up W", "frames 5");
+                string log = game.Log();
+                Assert.True(enemy.Health.dead, enemy.name + " at " + enemy.transform.position + ", cart at " + cart.transform.position + ", held by " + cart.physGrabObject.playerGrabbing.Count + "\n" + game.World());
+                Assert.Contains("[cart crush] rammed by a held cart", log);
+                Assert.Contains("[cart crush] an enemy was crushed (run over)", log);
+            }
+            finally { game.Run("key G", "frames 2"); Reset(Opt.Carts.CrushOnImpact); }
+        }
+
+        [Fact]
+        public void CartRecoveryBringsACartThatFellOutOfTheWorldBackToTheTruck()
+        {
+            Level("Carts");
+            try
+            {
+                Reset(Opt.Carts.CartRecovery, Opt.Carts.PitRescue);
+                if (Opt.Carts.CartRecovery.Value) Press("Cart Recovery");
+                Assert.False(Opt.Carts.CartRecovery.Value);
+                var cart = Carts()[0];
+                Vector3 home = cart.transform.position;
+                cart.transform.position = new Vector3(30f, -60f, 30f);
+                game.Run("frames 150");
+                Assert.True(cart.transform.position.y < -40f);   // off: it stays lost
+                Press("Cart Recovery");
+                game.Run("frames 150");
+                Assert.True(Vector3.Distance(cart.transform.position, home) < 6f, cart.transform.position.ToString());
+                Assert.Contains("[cart recovery] 'Item Cart Medium(Clone)' is back at the truck", game.Log());
+            }
+            finally { Reset(Opt.Carts.CartRecovery); }
+        }
+
+        [Fact]
+        public void PitRescueBringsACartInADeathPitBackToTheTruck()
+        {
+            Level("Carts");
+            try
+            {
+                Reset(Opt.Carts.CartRecovery, Opt.Carts.PitRescue);
+                if (Opt.Carts.PitRescue.Value) Press("Pit Rescue");
+                Assert.False(Opt.Carts.PitRescue.Value);
+                var pit = UnityEngine.Object.FindObjectsByType<HurtCollider>(FindObjectsSortMode.None).First(h => h.deathPit);
+                var cart = Carts()[1];
+                Vector3 home = cart.transform.position;
+                cart.transform.position = pit.transform.position;
+                game.Run("frames 60");
+                Assert.True(Vector3.Distance(cart.transform.position, pit.transform.position) < 1f);   // off: it stays
+                Press("Pit Rescue");
+                game.Run("frames 60");
+                Assert.True(Vector3.Distance(cart.transform.position, home) < 6f, cart.transform.position.ToString());
+                Assert.Contains("[pit rescue] 'Item Cart Medium(Clone)' was in a death pit and is back at the truck", game.Log());
+            }
+            finally { Reset(Opt.Carts.PitRescue); }
+        }
+
+        [Fact]
+        public void HaulerLimitsLiftTheBoxLimitsAndGiveThemBack()
+        {
+            Level("Carts");
+            try
+            {
+                Reset(Opt.Carts.HaulerNoLimit, Opt.Carts.HaulerSizes, Opt.Carts.HaulerCapThousands);
+                var hauler = LevelStock.Spawn("Items/Item Valuable Box", Me.transform.position + new Vector3(3f, 0.3f, 3f), Quaternion.identity).GetComponent<ItemValuableBox>();
+                float value = hauler.valueLimit;
+                var size = hauler.typeLimit;
+                Press("No Limit");
+                game.Run("frames 70");
+                Assert.True(hauler.valueLimit >= 1e9f);
+                Assert.Equal(ValuableVolume.Type.VeryTall, hauler.typeLimit);
+                Press("Small Only");
+                Press("+", "Max Value");
+                Assert.Equal("SmallOnly", Opt.Carts.HaulerSizes.Value);
+                Assert.Equal(1, Opt.Carts.HaulerCapThousands.Value);
+                game.Run("frames 70");
+                Assert.Equal(1000f, hauler.valueLimit);
+                Assert.Equal(ValuableVolume.Type.Small, hauler.typeLimit);
+                Press("No Limit");
+                game.Run("frames 70");
+                Assert.Equal(value, hauler.valueLimit);
+                Assert.Equal(size, hauler.typeLimit);
+            }
+            finally { Reset(Opt.Carts.HaulerNoLimit, Opt.Carts.HaulerSizes, Opt.Carts.HaulerCapThousands); }
+        }
+            // ─── the pilot ─────────────────────────────────────────────────
+
+        static readonly ConfigEntryBase[] PilotSetup = { Opt.Pilot.Enabled, Opt.Pilot.Speed, Opt.Pilot.Farthest, Opt.Pilot.PocketCarts };
+
+        void Pilot()
+        {
+            Level("Carts");
+            AllInOneHost.Pilot.Ghost.Halt("test");
+            AllInOneHost.Pilot.Ghost.HaltOthers("test");
+            Reset(PilotSetup);
+            Press("Disabled", "Ghost Pilot");
+            Assert.True(Opt.Pilot.Enabled.Value);
+        }
+
+        [Fact]
+        public void OpenAndEnterDrivesThePickedCartIntoTheExtractionAndOpensIt()
+        {
+            Pilot();
+            try
+            {
+                Press("+", "Speed");
+                Assert.Equal(2.8f, Opt.Pilot.Speed.Value, 3);
+                Opt.Pilot.Speed.Value = 8f;   // a quick drive
+                Press("Cart 2");
+                Assert.StartsWith("idle (cart 2", AllInOneHost.Pilot.Ghost.Status);
+                var cart = Carts()[1];
+                Press("Open & Enter");
+                Assert.StartsWith("opening the extraction and driving in (cart 2", AllInOneHost.Pilot.Ghost.Status);
+                game.Run("frames 360");
+                var pad = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)
+                    .OrderBy(p => Vector3.Distance(p.transform.position, cart.transform.position)).First();
+                string world = game.World();
+                Assert.True(Vector3.Distance(pad.transform.position, cart.transform.position) < 3f, world);
+                Assert.Contains(pad.name + ": Active", world);
+                Assert.Contains("Item Cart Medium, in extraction point " + pad.name, world);
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); }
+        }
+
+        [Fact]
+        public void FarthestAndPocketCartsChangeWhereTheCartGoesAndWhichCartsArePicked()
+        {
+            Pilot();
+            try
+            {
+                LevelStock.Spawn("Items/Item Cart Small", Me.transform.position + new Vector3(3f, 0.3f, 0f), Quaternion.identity);
+                game.Run("frames 40");
+                Assert.Equal(3, AllInOneHost.Pilot.Ghost.CartList().Count);   // on by default: the pocket cart too
+                Press("Pocket Carts Too");
+                game.Run("frames 40");
+                Assert.Equal(2, AllInOneHost.Pilot.Ghost.CartList().Count);
+                Assert.DoesNotContain(AllInOneHost.Pilot.Ghost.CartList(), c => c.isSmallCart);
+                // Off, the nearest unfinished extraction; on, the one farthest from the truck.
+                var pads = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)
+                    .OrderBy(p => Vector3.Distance(p.transform.position, Me.transform.position)).ToList();
+                Press("Cart 1");
+                game.Log();
+                Press("To Extraction");
+                Press("Stop");
+                Assert.Contains(Front(pads[0]), game.Log());
+                Press("Farthest Extraction");
+                Press("To Extraction");
+                Press("Stop");
+                Assert.Contains(Front(pads[pads.Count - 1]), game.Log());
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); }
+        }
+
+        // The spot 4 m in front of an extraction, as the pilot writes it.
+        static string Front(ExtractionPoint pad) =>
+            "in front of the extraction at (" + pad.transform.position.x.ToString("0.0", CultureInfo.InvariantCulture) + ", ";
+
+        [Fact]
+        public void NextCartPicksInTurnAndStopLeavesTheOtherDrivingUntilStopAll()
+        {
+            Pilot();
+            try
+            {
+                Press("Next Cart");
+                Assert.Equal(1, AllInOneHost.Pilot.Ghost.PickedPlace());
+                Press("To Extraction");
+                Press("Next Cart");
+                Assert.Equal(2, AllInOneHost.Pilot.Ghost.PickedPlace());
+                Press("To Extraction");
+                game.Run("frames 30");
+                Assert.True(Shows("Also driving: cart 1"), game.Screen());
+                Press("Stop");
+                Assert.StartsWith("idle (cart 2", AllInOneHost.Pilot.Ghost.Status);
+                Assert.Equal("cart 1", AllInOneHost.Pilot.Ghost.OthersDriving());
+                var carts = Carts();
+                Vector3 first = carts[0].transform.position, second = carts[1].transform.position;
+                game.Run("frames 30");
+                Assert.True(Vector3.Distance(carts[0].transform.position, first) > 0.5f);    // cart 1 drives on
+                Assert.True(Vector3.Distance(carts[1].transform.position, second) < 0.2f);  // cart 2 stands
+                Press("Stop All");
+                Assert.Equal("", AllInOneHost.Pilot.Ghost.OthersDriving());
+                first = carts[0].transform.position;
+                game.Run("frames 30");
+                Assert.True(Vector3.Distance(carts[0].transform.position, first) < 0.2f);
+                Assert.Contains("stopped from the window", game.Log());
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); AllInOneHost.Pilot.Ghost.HaltOthers("test"); Reset(PilotSetup); }
+        }
+
+        [Fact]
+        public void ThePilotRefusesWhileOffAndItsExtractionKeyStartsAndStops()
+        {
+            Level("Carts");
+            Reset(PilotSetup);
+            try
+            {
+                Press("To Extraction");
+                Assert.True(Shows("Turn Ghost Pilot on first."), game.Screen());
+                Assert.False(AllInOneHost.Pilot.Ghost.Active(AllInOneHost.Pilot.Errand.Pad));
+                Press("Disabled", "Ghost Pilot");
+                game.Close();
+                game.Run("key K", "frames 10");
+                Assert.StartsWith("heading for the extraction", AllInOneHost.Pilot.Ghost.Status);
+                game.Run("key K", "frames 10");
+                Assert.StartsWith("idle", AllInOneHost.Pilot.Ghost.Status);
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); }
+        }
+    }
+}
