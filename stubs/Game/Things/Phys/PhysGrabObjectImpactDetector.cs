@@ -34,6 +34,12 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
 
     public void ImpactDisable(float time) => impactDisabledTimer = Mathf.Max(impactDisabledTimer, time);
 
+    // The knock's effect, shown on every machine.
+    public void ImpactEffectRPC(Vector3 _position, PhotonMessageInfo _info = default)
+    {
+        if (AssetManager.instance != null) AssetManager.instance.PhysImpactEffect(_position);
+    }
+
     bool Shielded => isIndestructible || indestructibleSpawnTimer > 0f || impactDisabledTimer > 0f || inCart
         || (physGrabObject != null && physGrabObject.overrideIndestructibleTimer > 0f);
 
