@@ -699,6 +699,9 @@ namespace Photon.Pun
             p.RoomReference = null;
         }
 
+        // A player who was already in the room a guest joins (RoomServer.cs) is told to the game like one coming in.
+        internal static void Told(Player p) => Joined?.Invoke(p);
+
         public static Player Find(string nick) => PhotonNetwork.PlayerList.FirstOrDefault(p => string.Equals(p.NickName, nick, StringComparison.OrdinalIgnoreCase));
 
         // An event that a remote player raised arrives here.

@@ -76,6 +76,8 @@ namespace Photon.Realtime
         // Stand-in only: whether this remote player runs the plug-in too.
         public bool HasPlugin;
         internal Room RoomReference;
+        // Set only when a room server links start programs (RoomServer.cs): a change to pass on.
+        internal static Action<Player, Hashtable> Sent;
         private string _nickName = "";
 
         public Player(string nickName, int actorNumber, bool isLocal, string userId = null)
@@ -115,6 +117,7 @@ namespace Photon.Realtime
             if (!Room.Expected(CustomProperties, expectedValues)) return false;
             var changed = Room.Merge(CustomProperties, propertiesToSet);
             if (RoomReference != null) PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnPlayerPropertiesUpdate(this, changed));
+            Sent?.Invoke(this, changed);
             return true;
         }
 
@@ -133,6 +136,8 @@ namespace Photon.Realtime
     {
         // The most players the server lets a room take; 0 = no limit (the start program may set it).
         public static int ServerMaxPlayers;
+        // Set only when a room server links start programs (RoomServer.cs): a change to pass on.
+        internal static Action<Hashtable> Sent;
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int MasterClientId { get; internal set; }
         public string[] ExpectedUsers { get; set; }
@@ -193,6 +198,7 @@ namespace Photon.Realtime
             if (!Expected(CustomProperties, expectedProperties)) return false;
             var changed = Merge(CustomProperties, propertiesToSet);
             PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnRoomPropertiesUpdate(changed));
+            Sent?.Invoke(changed);
             return true;
         }
 

@@ -102,6 +102,24 @@ namespace Start
                             Step(5);
                             return "";
                         }
+                    case "serve":
+                        {
+                            // serve [ADDRESS:]PORT — this game's room is served to guest start programs.
+                            int colon = words[1].LastIndexOf(':');
+                            try { RoomLink.Serve(colon > 0 ? words[1].Substring(0, colon) : "127.0.0.1", int.Parse(words[1].Substring(colon + 1), CultureInfo.InvariantCulture)); }
+                            catch (System.Net.Sockets.SocketException e) { return "refused: " + e.Message + "\n"; }
+                            return "serving the room on " + words[1] + "\n";
+                        }
+                    case "connect":
+                        {
+                            // connect ADDRESS:PORT [NICK] — this game joins the room served there, as a guest with the plug-in.
+                            int colon = words[1].LastIndexOf(':');
+                            string nick = words.Count > 2 ? words[2] : "Guest";
+                            bool ok = RoomLink.Join(words[1].Substring(0, colon), int.Parse(words[1].Substring(colon + 1), CultureInfo.InvariantCulture), nick, SteamIdOf(nick), true);
+                            if (!ok) return "refused: no answer from " + words[1] + "\n";
+                            Step(5);
+                            return "joined the room on " + words[1] + " as " + PhotonNetwork.LocalPlayer + "\n";
+                        }
                     case "log": return Log();
                     case "quit": Quit = true; return "";
                     default: return "unknown command: " + cmd + "\n";
@@ -115,7 +133,7 @@ namespace Start
 
         public void Step(int frames)
         {
-            for (int i = 0; i < Math.Max(1, frames); i++) EngineLoop.Step();
+            for (int i = 0; i < Math.Max(1, frames); i++) { if (RoomLink.Active) RoomLink.Pump(); EngineLoop.Step(); }
         }
 
         public string Log()

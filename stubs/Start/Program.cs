@@ -8,16 +8,22 @@ namespace Start
     {
         public static int Main(string[] args)
         {
-            string dir = "game", script = null, mic = null;
+            string dir = "game", script = null, mic = null, hostRoom = null, joinRoom = null, name = "Guest";
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--dir" && i + 1 < args.Length) dir = args[++i];
                 else if (args[i] == "--script" && i + 1 < args.Length) script = args[++i];
+                else if (args[i] == "--host-room" && i + 1 < args.Length) hostRoom = args[++i];
+                else if (args[i] == "--join-room" && i + 1 < args.Length) joinRoom = args[++i];
+                else if (args[i] == "--name" && i + 1 < args.Length) name = args[++i];
                 else if (args[i].EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) mic = args[i];
-                else { Console.Error.WriteLine("usage: Start [--dir GAMEFOLDER] [--script FILE] [MICROPHONE.wav]"); return 2; }
+                else { Console.Error.WriteLine("usage: Start [--dir GAMEFOLDER] [--script FILE] [--host-room [ADDRESS:]PORT | --join-room ADDRESS:PORT [--name NICK]] [MICROPHONE.wav]"); return 2; }
             }
             var host = new Host();
             host.Boot(dir, mic);
+            // Two start programs in one room: this one serves it, or joins the one served there.
+            if (hostRoom != null) Console.Write(host.Run("serve " + hostRoom));
+            if (joinRoom != null) { string said = host.Run("connect " + joinRoom + " " + name); Console.Write(said); if (said.StartsWith("refused")) return 1; }
             TextReader input = script != null ? new StringReader(File.ReadAllText(script)) : Console.In;
             string line;
             while ((line = input.ReadLine()) != null)

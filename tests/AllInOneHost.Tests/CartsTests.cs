@@ -285,13 +285,15 @@ namespace AllInOneHost.Tests
         public void IndestructibleKindsAllNoneAndInvert()
         {
             Level("Valuables");
+            game.Calm();   // no monster near the loot while it is guarded
             var six = new[] { Opt.Loot.SafeValuables, Opt.Loot.SafeWeapons, Opt.Loot.SafeItems, Opt.Loot.SafeCash, Opt.Loot.SafeCosmetics, Opt.Loot.SafeCarts };
             try
             {
                 Reset(six);
                 Press("All", "Indestructible");
                 Assert.All(six, e => Assert.True(e.Value));
-                game.Run("frames 100");   // the guarded list is made again every 1.5 s
+                // The guarded list is made again every 1.5 s: wait for the next one (up to 5 s).
+                for (int i = 0; i < 30 && !Loot().All(v => v.GetComponent<PhysGrabObject>().overrideIndestructibleTimer > 0f); i++) game.Run("frames 10");
                 Assert.All(Loot(), v => Assert.True(v.GetComponent<PhysGrabObject>().overrideIndestructibleTimer > 0f, v.name));
                 Press("None");
                 Assert.All(six, e => Assert.False(e.Value));

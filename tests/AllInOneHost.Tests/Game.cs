@@ -83,6 +83,30 @@ namespace AllInOneHost.Tests
             if (then != null) { RunManager.instance.ChangeLevel(false, false, then.Value); Settle(); }
         }
 
+        /// <summary>
+        /// The host alive and at full health, whatever the tests before left: the monsters roam and
+        /// hurt or kill him. Revived by the truck, so with his full health.
+        /// </summary>
+        public void Whole()
+        {
+            var me = PlayerAvatar.instance;
+            if (me == null) return;
+            for (int i = 0; i < 60 && me.deadSet; i++) { me.Revive(true); Host.Step(2); }
+            if (me.playerHealth.health < me.playerHealth.maxHealth) me.playerHealth.Heal(me.playerHealth.maxHealth);
+            Host.Step(2);
+        }
+
+        /// <summary>
+        /// Sends the level's monsters away (despawned: they come back only after their timer, 20 s
+        /// or more), so none wanders near the host while a test that is not about them runs.
+        /// </summary>
+        public void Calm()
+        {
+            if (EnemyDirector.instance == null) return;
+            foreach (var enemy in EnemyDirector.instance.enemiesSpawned.ToList()) if (enemy != null && enemy.Spawned) enemy.Despawn();
+            Host.Step(10);
+        }
+
         /// <summary>Runs frames until the level is built and the game runs.</summary>
         public void Settle()
         {

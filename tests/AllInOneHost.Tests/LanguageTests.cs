@@ -47,6 +47,7 @@ namespace AllInOneHost.Tests
                 Assert.Contains(") Spieler\n", screen);
                 Assert.DoesNotContain(") Settings\n", screen);
                 Click("Me", "Ich");
+                game.Run("wheel 500 400 -300", "frames 30");   // the page from its top, where other tests left it
                 Assert.Contains(") Kräfte\n", game.Screen());
                 Assert.DoesNotContain("does not line up", game.Log());
 
@@ -58,6 +59,7 @@ namespace AllInOneHost.Tests
                 Assert.Contains(") Players\n", screen);
                 Assert.DoesNotContain(") Einstellungen\n", screen);
                 Click("Me");
+                game.Run("wheel 500 400 -300", "frames 30");
                 Assert.Contains(") Powers\n", game.Screen());
             }
             finally

@@ -82,17 +82,14 @@ namespace AllInOneHost.Tests
 
         static ExtractionPoint Point(int n) => RoundDirector.instance.extractionPointList[n - 1].GetComponent<ExtractionPoint>();
 
-        // A fresh level with two guests, the page open on the sub-tab. With calm, its enemies are
-        // sent away first, so none gets in the way of what the test does.
+        // A fresh level with two guests and the host alive and whole, the page open on the sub-tab.
+        // With calm, its enemies are sent away first, so none gets in the way of what the test does.
         void InLevel(string sub, bool calm = false)
         {
             game.Players("Bob", "Ann");
             game.FreshLevel();
-            if (calm)
-            {
-                foreach (var enemy in EnemyDirector.instance.enemiesSpawned.ToList()) if (enemy != null && enemy.Spawned) enemy.Despawn();
-                game.Run("frames 10");
-            }
+            if (calm) game.Calm();
+            game.Whole();
             game.Open("Level", sub);
             game.Log();
         }
@@ -168,7 +165,7 @@ namespace AllInOneHost.Tests
         [Fact]
         public void HaulTopUp_FillPutsCashAndBoxesInAndClearTakesTheCashOut()
         {
-            InLevel("Extraction");
+            InLevel("Extraction", calm: true);
             Press("Open Next Extraction");
             Press("Common", after: "Haul Top-Up");
             Assert.Equal("Uncommon,Rare,UltraRare", (string)Setting("FillRarities"));
@@ -291,7 +288,7 @@ namespace AllInOneHost.Tests
         [Fact]
         public void ExtractionControl_AutoExtractSendsAHaulAtItsGoalAfterTheSetTime()
         {
-            InLevel("Extraction");
+            InLevel("Extraction", calm: true);
             Press("+", 1, after: "Extraction Control");
             Assert.Contains(") 1 s\n", game.Screen());
             Press("Open Next Extraction");
@@ -385,16 +382,29 @@ namespace AllInOneHost.Tests
         [Fact]
         public void UpgradesOnMap_WhenOnEachNewLevelGetsItsPerLevelPickups()
         {
-            InLevel("Map");
+            InLevel("Map", calm: true);
             Press("Disabled", after: "Upgrades On Map");
             Press("−", 1, times: 4, after: "Upgrades On Map");
             Assert.True((bool)Setting("MapUpgrades"));
             Assert.Equal(2, (int)Setting("MapUpgradesCount"));
             game.Close();
-            game.FreshLevel();
             game.Log();
-            game.Run("frames 420");
-            Assert.Contains("[upgrades on map] 2 placed", game.Log());
+            // The plug-in looks for a newly built level once a second. The game takes seconds to build
+            // one; here it is built within a few frames, which that look may miss: one long frame
+            // while the level is built stands for the game's load.
+            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+            for (int i = 0; i < 120 && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated; i++) game.Host.Step(1);
+            float frame = EngineLoop.FrameSeconds;
+            EngineLoop.FrameSeconds = 1.1f;
+            try { game.Host.Step(1); }
+            finally { EngineLoop.FrameSeconds = frame; }
+            game.Settle();
+            game.Calm();
+            game.Whole();
+            // The pickups are placed a while after the level starts: what is logged from the change on.
+            string said = game.Log();
+            for (int i = 0; i < 60 && !said.Contains("[upgrades on map] 2 placed"); i++) { game.Run("frames 10"); said += game.Log(); }
+            Assert.Contains("[upgrades on map] 2 placed", said);
             game.Open("Level", "Map");
             Press("+", 1, times: 4, after: "Upgrades On Map");
             Press("Enabled", after: "Upgrades On Map");

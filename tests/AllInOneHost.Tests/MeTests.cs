@@ -68,6 +68,7 @@ namespace AllInOneHost.Tests
         {
             game.Players("Bob", "Ann");
             game.FreshLevel();
+            game.Whole();
             game.Open("Me");
             // Start alive and whole, whatever the test before left.
             if (Host.deadSet) Press("Revive");
@@ -372,6 +373,7 @@ namespace AllInOneHost.Tests
             Assert.Contains("inventory: 1: Item Drone Battery", Me());
 
             game.FreshLevel();
+            game.Whole();
             game.Open("Me");
             Press("Keep Inventory", x: 700f);
             Assert.Contains("Keep Inventory = false", Config());

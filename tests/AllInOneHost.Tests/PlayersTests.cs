@@ -25,6 +25,7 @@ namespace AllInOneHost.Tests
             game.Close();
             game.Players("Bob", "Ann");
             game.FreshLevel();
+            game.Whole();
             // The level's monsters would hunt the players while a test runs.
             game.Open("Home");
             Press("Kill All Enemies", fromTop: true);

@@ -257,6 +257,7 @@ namespace AllInOneHost.Tests
         public void TheDeleteTargetKeyRemovesWhatTheHostLooksAtAndCtrlZBringsItBack()
         {
             Ready();
+            game.Calm();   // no monster wanders in front of the host
             Click("NONE");
             game.Run("key Delete");
             try
@@ -268,6 +269,7 @@ namespace AllInOneHost.Tests
                 game.Run("key Delete", "frames 2");
                 string log = game.Log();
                 Assert.True(log.Contains("[spawn] Removed " + target), target + "\n" + log);
+                Assert.True(Lines(world, target) > 0, target + "\n" + world);
                 Assert.Equal(Lines(world, target) - 1, Lines(game.World(), target));
                 game.Run("down LeftControl", "key Z", "up LeftControl", "frames 2");
                 Assert.Contains("[spawn] Brought back " + target, game.Log());
@@ -298,7 +300,7 @@ namespace AllInOneHost.Tests
             game.Players("Bob", "Ann");
             Assert.Equal(2, Photon.Pun.PhotonNetwork.PlayerListOthers.Count(p => p.NickName == "Bob" || p.NickName == "Ann"));
             // Monsters wear the host down from test to test.
-            PlayerAvatar.instance.playerHealth.Heal(1000);
+            game.Whole();
             game.Open("Spawn");
             Wheel(-300);
             if (Opt.Make.Amount.Value != 1) Click("1");

@@ -1,0 +1,297 @@
+// Stand-in for the game server's room across processes: a plain TCP room server on this machine.
+// The hosting start program serves its room; a guest start program joins it. One line a message:
+// guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE
+// server->guest: room NAME | you ACTOR | add ACTOR NICK UID | master ACTOR | pp .. | rp .. | del ACTOR | ready
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Photon.Realtime;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
+
+namespace Photon.Pun
+{
+    public static class RoomLink
+    {
+        sealed class Link
+        {
+            public TcpClient Tcp;
+            public StreamWriter Out;
+            public int Actor;
+            public void Send(string line) { try { lock (this) { Out.Write(line + "\n"); Out.Flush(); } } catch (Exception) { } }
+        }
+
+        static TcpListener _listener;
+        static readonly List<Link> Links = new List<Link>();
+        static readonly ConcurrentQueue<(Link, string)> Inbox = new ConcurrentQueue<(Link, string)>();
+        static Link _server;
+
+        public static bool Active => _listener != null || _server != null || !Inbox.IsEmpty;
+        public static bool IsGuest => _server != null;
+
+        // This start program serves its room on the given address and port.
+        public static void Serve(string address, int port)
+        {
+            _listener = new TcpListener(IPAddress.Parse(address), port);
+            _listener.Start();
+            Hook();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var link = new Link { Tcp = _listener.AcceptTcpClient() };
+                        link.Out = new StreamWriter(link.Tcp.GetStream(), new UTF8Encoding(false));
+                        Read(link);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        // Stops serving: the listener and every guest's line are closed (their players leave as the lines end).
+        public static void Stop()
+        {
+            _listener?.Stop();
+            _listener = null;
+            Player.Sent = null;
+            Room.Sent = null;
+            lock (Links) foreach (Link l in Links) l.Tcp.Close();
+        }
+
+        // This start program leaves its own room and joins the served one; false when no answer came.
+        public static bool Join(string address, int port, string nick, string userId, bool hasPlugin, int waitMs = 10000)
+        {
+            var tcp = new TcpClient();
+            try { tcp.Connect(address, port); } catch (SocketException) { return false; }
+            _server = new Link { Tcp = tcp, Out = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false)) };
+            var reader = new StreamReader(tcp.GetStream(), Encoding.UTF8);
+            _server.Send("hello " + Enc(nick) + " " + Enc(userId) + " " + (hasPlugin ? "1" : "0"));
+            string name = "Room";
+            int me = 0, master = 0;
+            var others = new List<Player>();
+            var props = new List<string>();
+            var task = reader.ReadLineAsync();
+            string line;
+            while (task.Wait(waitMs) && (line = task.Result) != null)
+            {
+                var w = line.Split(' ');
+                if (w[0] == "ready") break;
+                if (w[0] == "room") name = (string)Dec(w[1]);
+                else if (w[0] == "you") me = Int(w[1]);
+                else if (w[0] == "master") master = Int(w[1]);
+                else if (w[0] == "add") others.Add(new Player((string)Dec(w[2]), Int(w[1]), false, (string)Dec(w[3])));
+                else props.Add(line);
+                task = reader.ReadLineAsync();
+            }
+            if (me == 0) { tcp.Close(); _server = null; return false; }
+            if (PhotonNetwork.InRoom)
+            {
+                foreach (Player p in PhotonNetwork.PlayerListOthers) LocalRoom.Leave(p);
+                PhotonNetwork.LeaveRoom(false);
+            }
+            PhotonNetwork.LocalPlayer.NickName = nick;
+            PhotonNetwork.LocalPlayer.UserId = userId;
+            var room = new Room(name, new RoomOptions { MaxPlayers = 6 });
+            foreach (Player p in others) { if (p.ActorNumber == me) continue; p.RoomReference = room; room.Players[p.ActorNumber] = p; }
+            room.MasterClientId = master;
+            room.NextActorNumber = me;
+            PhotonNetwork.Enter(room, false);
+            foreach (string l in props) Apply(_server, l);
+            foreach (Player p in PhotonNetwork.PlayerListOthers) LocalRoom.Told(p);
+            // What this player carried from before is told to the room.
+            var mine = new Hashtable();
+            foreach (var kv in PhotonNetwork.LocalPlayer.CustomProperties) mine[kv.Key] = kv.Value;
+            if (mine.Count > 0) Sent(PhotonNetwork.LocalPlayer, mine);
+            Hook();
+            _server.Tcp = tcp;
+            new Thread(() => Loop(_server, reader)) { IsBackground = true }.Start();
+            return true;
+        }
+
+        static void Hook()
+        {
+            Player.Sent = Sent;
+            Room.Sent = changes => { Broadcast("rp " + Table(changes), null); };
+        }
+
+        static void Sent(Player p, Hashtable changes)
+        {
+            if (p.RoomReference == null) return;
+            Broadcast("pp " + p.ActorNumber + " " + Table(changes), null);
+        }
+
+        static void Broadcast(string line, Link except)
+        {
+            if (_server != null) { _server.Send(line); return; }
+            lock (Links) foreach (Link l in Links) if (l != except && l.Actor != 0) l.Send(line);
+        }
+
+        static void Read(Link link)
+        {
+            var reader = new StreamReader(link.Tcp.GetStream(), Encoding.UTF8);
+            new Thread(() => Loop(link, reader)) { IsBackground = true }.Start();
+        }
+
+        static void Loop(Link link, StreamReader reader)
+        {
+            try { string line; while ((line = reader.ReadLine()) != null) Inbox.Enqueue((link, line)); }
+            catch (Exception) { }
+            Inbox.Enqueue((link, "bye"));
+        }
+
+        // The start program calls this each frame: what came in is done here, on the game's thread.
+        public static void Pump()
+        {
+            while (Inbox.TryDequeue(out var item))
+            {
+                try { Apply(item.Item1, item.Item2); }
+                catch (Exception e) { UnityEngine.Debug.LogWarning("[room server] " + item.Item2 + ": " + e.Message); }
+            }
+        }
+
+        static void Apply(Link from, string line)
+        {
+            var w = line.Split(' ');
+            Room room = PhotonNetwork.CurrentRoom;
+            switch (w[0])
+            {
+                case "hello":
+                    {
+                        Player p = LocalRoom.Join((string)Dec(w[1]), (string)Dec(w[2]), w[3] == "1");
+                        if (p == null) { from.Tcp.Close(); return; }
+                        from.Send("room " + Enc(room.Name));
+                        from.Send("you " + p.ActorNumber);
+                        foreach (Player o in PhotonNetwork.PlayerList)
+                        {
+                            from.Send("add " + o.ActorNumber + " " + Enc(o.NickName) + " " + Enc(o.UserId ?? ""));
+                            if (o.CustomProperties.Count > 0) from.Send("pp " + o.ActorNumber + " " + Table(o.CustomProperties));
+                        }
+                        if (room.CustomProperties.Count > 0) from.Send("rp " + Table(room.CustomProperties));
+                        from.Send("master " + room.MasterClientId);
+                        from.Send("ready");
+                        Broadcast("add " + p.ActorNumber + " " + Enc(p.NickName) + " " + Enc(p.UserId ?? ""), null);
+                        from.Actor = p.ActorNumber;
+                        lock (Links) Links.Add(from);
+                        return;
+                    }
+                case "add":
+                    {
+                        int a = Int(w[1]);
+                        if (room == null || room.Players.ContainsKey(a)) return;
+                        var p = new Player((string)Dec(w[2]), a, false, (string)Dec(w[3])) { RoomReference = room };
+                        room.Players[a] = p;
+                        PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnPlayerEnteredRoom(p));
+                        LocalRoom.Told(p);
+                        return;
+                    }
+                case "del":
+                    {
+                        Player p = room?.GetPlayer(Int(w[1]));
+                        if (p != null) LocalRoom.Leave(p);
+                        return;
+                    }
+                case "bye":
+                    {
+                        if (from == _server) { _server = null; return; }
+                        lock (Links) Links.Remove(from);
+                        Player p = room?.GetPlayer(from.Actor);
+                        if (p != null) { LocalRoom.Leave(p); Broadcast("del " + from.Actor, null); }
+                        return;
+                    }
+                case "pp":
+                case "rp":
+                    {
+                        if (room == null) return;
+                        bool player = w[0] == "pp";
+                        Player p = player ? room.GetPlayer(Int(w[1])) : null;
+                        if (player && p == null) return;
+                        var changes = Untable(w.Skip(player ? 2 : 1).ToArray());
+                        // Taken in as the server's word: merged and told here, not sent back.
+                        var changed = Room.Merge(player ? p.CustomProperties : room.CustomProperties, changes);
+                        if (player) PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnPlayerPropertiesUpdate(p, changed));
+                        else PhotonNetwork.Callbacks<IInRoomCallbacks>(c => c.OnRoomPropertiesUpdate(changed));
+                        // The server passes the change on to the other guests.
+                        if (_server == null) Broadcast(line, from);
+                        return;
+                    }
+                case "master":
+                    if (room != null) room.MasterClientId = Int(w[1]);
+                    return;
+            }
+        }
+
+        static int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+
+        static string Table(Hashtable t) => string.Join(" ", t.Select(kv => Enc(kv.Key) + " " + Enc(kv.Value)));
+
+        static Hashtable Untable(string[] words)
+        {
+            var t = new Hashtable();
+            for (int i = 0; i + 1 < words.Length; i += 2) t[Dec(words[i])] = Dec(words[i + 1]);
+            return t;
+        }
+
+        // A value as one word: a type letter, then the value; a list is a(...) of such words split by commas.
+        static string Enc(object v)
+        {
+            var c = CultureInfo.InvariantCulture;
+            switch (v)
+            {
+                case null: return "n";
+                case string s: return "s" + Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+                case bool b: return b ? "b1" : "b0";
+                case byte y: return "y" + y.ToString(c);
+                case short h: return "h" + h.ToString(c);
+                case int i: return "i" + i.ToString(c);
+                case long l: return "l" + l.ToString(c);
+                case float f: return "f" + f.ToString("R", c);
+                case double d: return "d" + d.ToString("R", c);
+                case string[] ss: return "S(" + string.Join(",", ss.Select(Enc)) + ")";
+                case int[] ii: return "I(" + string.Join(",", ii.Select(x => Enc(x))) + ")";
+                case object[] oo: return "a(" + string.Join(",", oo.Select(Enc)) + ")";
+                default: return "s" + Convert.ToBase64String(Encoding.UTF8.GetBytes(v.ToString()));
+            }
+        }
+
+        static object Dec(string s) { int at = 0; return Dec(s, ref at); }
+
+        static object Dec(string s, ref int at)
+        {
+            char t = s[at++];
+            if (t == 'a' || t == 'S' || t == 'I')
+            {
+                at++; // '('
+                var items = new List<object>();
+                while (s[at] != ')') { items.Add(Dec(s, ref at)); if (s[at] == ',') at++; }
+                at++;
+                if (t == 'S') return items.Cast<string>().ToArray();
+                if (t == 'I') return items.Cast<int>().ToArray();
+                return items.ToArray();
+            }
+            int start = at;
+            while (at < s.Length && s[at] != ',' && s[at] != ')') at++;
+            string body = s.Substring(start, at - start);
+            var c = CultureInfo.InvariantCulture;
+            switch (t)
+            {
+                case 'n': return null;
+                case 's': return Encoding.UTF8.GetString(Convert.FromBase64String(body));
+                case 'b': return body == "1";
+                case 'y': return byte.Parse(body, c);
+                case 'h': return short.Parse(body, c);
+                case 'i': return int.Parse(body, c);
+                case 'l': return long.Parse(body, c);
+                case 'f': return float.Parse(body, c);
+                default: return double.Parse(body, c);
+            }
+        }
+    }
+}
