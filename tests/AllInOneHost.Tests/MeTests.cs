@@ -267,7 +267,7 @@ namespace AllInOneHost.Tests
             Press("Revive");
             Assert.Contains("Failed: not possible right now", game.Screen());
             EnemiesToMeAtTheExtraction();
-            for (int i = 0; i < 60 && Host.playerHealth.health >= 100; i++) game.Run("frames 5");
+            for (int i = 0; i < 300 && Host.playerHealth.health >= 100; i++) game.Run("frames 1");   // stop at the first hit, before a second one kills
             game.Open("Me");
             Press("Teleport To Truck");   // away from the monsters
             Assert.True(Host.playerHealth.health < 100);
