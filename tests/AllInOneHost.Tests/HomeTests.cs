@@ -487,6 +487,9 @@ namespace AllInOneHost.Tests
             Flag("Shotgun No Battery", Opt.Run.ShotgunNoBattery, true);
             // A shotgun lies next to a monster and goes off.
             var enemy = EnemyDirector.instance.enemiesSpawned.First(e => e.Spawned).Enemy;
+            // The shot goes to the nearest monster: the others are sent far off.
+            foreach (var other in EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned && e.Enemy != enemy))
+                other.Enemy.transform.position += new Vector3(200f, 0f, 0f);
             var shotgun = Photon.Pun.PhotonNetwork.InstantiateRoomObject("Items/Item Gun Shotgun", enemy.transform.position + new Vector3(1f, 0.5f, 0f), Quaternion.identity).GetComponent<ItemGun>();
             game.Run("frames 1");
             float battery = shotgun.itemBattery.batteryLife;
