@@ -213,8 +213,6 @@ namespace BepInEx.Configuration
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-        public event EventHandler SettingSaved;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -227,24 +225,13 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count { get { lock (_lock) return _entries.Count; } }
         public ICollection<ConfigDefinition> Keys { get { lock (_lock) return _entries.Keys.ToList(); } }
-        public ICollection<ConfigEntryBase> Values { get { lock (_lock) return _entries.Values.ToList(); } }
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_lock) return _entries[key]; } }
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public bool ContainsKey(ConfigDefinition key) { lock (_lock) return _entries.ContainsKey(key); }
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            lock (_lock)
-            {
-                entry = _entries.TryGetValue(key, out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-                return entry != null;
-            }
-        }
 
         // Takes the entry out; it is not written again.
         public bool Remove(ConfigDefinition key) { lock (_lock) return _entries.Remove(key); }
-        public void Clear() { lock (_lock) _entries.Clear(); }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()
         {
@@ -300,7 +287,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { SaveOnConfigSet = saving; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         private static Dictionary<ConfigDefinition, string> Parse(string path)
@@ -352,7 +338,6 @@ namespace BepInEx.Configuration
                 File.WriteAllText(tmp, text.ToString(), new UTF8Encoding(false));
                 File.Move(tmp, ConfigFilePath, true);
             }
-            SettingSaved?.Invoke(this, EventArgs.Empty);
         }
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)

@@ -11,7 +11,6 @@ namespace Steamworks
         public ulong Value;
         public SteamId(ulong value) { Value = value; }
         public bool IsValid => Value != 0;
-        public uint AccountId => (uint)(Value & 0xFFFFFFFF);
         public static implicit operator SteamId(ulong value) => new SteamId(value);
         public static implicit operator ulong(SteamId id) => id.Value;
         public bool Equals(SteamId other) => Value == other.Value;
@@ -41,14 +40,10 @@ namespace Steamworks
 
     public static class SteamFriends
     {
-        // The last lobby an invite overlay was opened for, and how many times it was opened.
-        public static SteamId LastInviteOverlay;
+        // How many times the invite overlay was opened.
         public static int InviteOverlays;
-        public static string LastOverlay;
 
-        public static void OpenGameInviteOverlay(SteamId lobbyId) { LastInviteOverlay = lobbyId; InviteOverlays++; LastOverlay = "invite " + lobbyId; }
-        public static void OpenOverlay(string type) => LastOverlay = type;
-        public static void OpenUserOverlay(SteamId id, string type) => LastOverlay = type + " " + id;
+        public static void OpenGameInviteOverlay(SteamId lobbyId) { InviteOverlays++; }
     }
 
     public static class SteamMatchmaking
@@ -79,7 +74,6 @@ namespace Steamworks.Data
             public bool Public = true;
             public SteamId Owner;
             public readonly List<Friend> Members = new List<Friend>();
-            public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
         }
 
         private static readonly Dictionary<ulong, State> All = new Dictionary<ulong, State>();
@@ -101,15 +95,10 @@ namespace Steamworks.Data
         public int MemberCount => Data.Members.Count;
         public IEnumerable<Friend> Members => Data.Members.ToList();
         public Friend Owner { get => new Friend(Data.Owner); set => Data.Owner = value.Id; }
-        public bool IsJoinable => Data.Joinable;
-        public bool IsPublic => Data.Public;
 
         public bool SetJoinable(bool b) { Data.Joinable = b; return true; }
         public bool SetPublic() { Data.Public = true; return true; }
         public bool SetPrivate() { Data.Public = false; return true; }
-        public bool SetFriendsOnly() { Data.Public = false; return true; }
-        public bool SetData(string key, string value) { Data.Values[key] = value; return true; }
-        public string GetData(string key) => Data.Values.TryGetValue(key, out string v) ? v : "";
 
         // Stand-in only: a Steam user enters or leaves the lobby.
         public bool AddMember(Friend friend)

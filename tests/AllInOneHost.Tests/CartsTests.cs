@@ -407,6 +407,7 @@ namespace AllInOneHost.Tests
                 Assert.True(cart.physGrabObject.playerGrabbing.Count > 0, Me.transform.position + " " + Me.transform.forward + " " + PhysGrabber.instance.grabbed + " " + (PhysGrabber.instance.grabbedPhysGrabObject != null ? PhysGrabber.instance.grabbedPhysGrabObject.name : "-") + " " + cart.transform.position);
                 var enemy = EnemyDirector.instance.enemiesSpawned.Select(p => p.GetComponentInChildren<Enemy>(true)).First(e => e != null && !e.Health.dead);
                 enemy.transform.position = cart.transform.position + Me.transform.forward * 1.6f;
+                enemy.SetState(EnemyState.Stunned, 5f);   // standing still: a chase would carry it past the cart
                 game.Run("down W", "frames 30", "up W", "frames 5");
                 string log = game.Log();
                 Assert.True(enemy.Health.dead, enemy.name + " at " + enemy.transform.position + ", cart at " + cart.transform.position + ", held by " + cart.physGrabObject.playerGrabbing.Count + "\n" + game.World());

@@ -13,50 +13,10 @@ namespace AllInOneHost.Tests
         readonly Game game;
         public HomeTests(Game game) => this.game = game;
 
-        // Scrolls the page from the top until the Nth text reading label (below the text reading
-        // after, when given) is fully shown inside the page and clear of the performance meter,
-        // then clicks it.
-        Rect Press(string label, int nth = 1, string after = null, bool click = true)
-        {
-            game.Run("wheel 400 450 -200", "frames 30");
-            Rect last = default;
-            for (int i = 0; i < 80; i++)
-            {
-                var shown = game.Host.Drawn.Where(d => d.Rect.y > 150f && d.Rect.yMax < 652f && d.Rect.height >= 12f).ToList();
-                float below = 0f;
-                if (after != null)
-                {
-                    var anchor = shown.FirstOrDefault(d => d.Text.Trim() == after);
-                    below = anchor.Text != null ? anchor.Rect.y : float.MaxValue;
-                }
-                // A control on the anchor's own row counts as below it.
-                var hits = shown.Where(d => d.Text.Trim() == label && d.Rect.y > below - 6f).ToList();
-                // Clicked only once the page stands still: a scroll still gliding would carry
-                // the click onto another control.
-                if (hits.Count >= nth && !UnderMeter(hits[nth - 1].Rect.center) && hits[nth - 1].Rect == last)
-                {
-                    var r = hits[nth - 1].Rect;
-                    if (click) game.Run("click " + r.center.x + " " + r.center.y, "frames 3");
-                    return r;
-                }
-                if (hits.Count >= nth && !UnderMeter(hits[nth - 1].Rect.center)) { last = hits[nth - 1].Rect; game.Run("frames 5"); continue; }
-                last = default;
-                game.Run("wheel 400 450 2", "frames 30");
-            }
-            throw new Xunit.Sdk.XunitException("\"" + label + "\" not found on the page:\n" + game.Screen());
-        }
-
-        // The performance meter is a window of its own in front of the page and takes the clicks.
-        bool UnderMeter(Vector2 at)
-        {
-            var meter = game.Host.Drawn.Where(d => d.Text.Contains(" FPS ") || d.Text.StartsWith("Ping ") || d.Text.StartsWith("All In One Host ")).ToList();
-            return meter.Count > 0 && at.x < meter.Max(d => d.Rect.xMax) + 10f && at.y > meter.Min(d => d.Rect.y) - 10f && at.y < meter.Max(d => d.Rect.yMax) + 10f;
-        }
-
         // Clicks the flag's label only when the setting is not already as wanted.
         void Flag(string label, ConfigEntry<bool> entry, bool on)
         {
-            if (entry.Value != on) Press(label);
+            if (entry.Value != on) game.Press(label);
             Assert.Equal(on, entry.Value);
         }
 
@@ -64,7 +24,7 @@ namespace AllInOneHost.Tests
         // when asked.
         void TypeNumber(string heading, string text, bool clear = true)
         {
-            var set = Press("Set", after: heading, click: false);
+            var set = game.Find("Set", after: heading, row: 6f);
             game.Run("click 90 " + set.center.y, "frames 2");
             for (int i = 0; clear && i < 9; i++) game.Run("key Backspace", "key Delete");
             game.Run("type " + text, "frames 2");
@@ -110,11 +70,11 @@ namespace AllInOneHost.Tests
             ann.playerHealth.Hurt(60, false);
             game.Run("frames 5");
             Assert.True(bob.deadSet);
-            Press("Revive All");
+            game.Press("Revive All");
             game.Run("frames 200");
             Assert.False(bob.deadSet);
             Assert.Matches(@"\[menu\] Revived [1-9] player\(s\)", game.Log());
-            Press("Heal All");
+            game.Press("Heal All");
             game.Run("frames 5");
             Assert.Equal(ann.playerHealth.maxHealth, ann.playerHealth.health);
             Assert.Contains("[menu] Healed 3 player(s)", game.Log());
@@ -126,12 +86,12 @@ namespace AllInOneHost.Tests
         {
             InLevel("Home", calm: true);
             var truck = GameDirector.instance.PlayerList.Select(p => p.transform.position).ToList();
-            Press("Teleport All To Extraction");
+            game.Press("Teleport All To Extraction");
             game.Run("frames 60");
             foreach (var p in GameDirector.instance.PlayerList)
                 Assert.True(Enumerable.Range(1, RoundDirector.instance.extractionPointList.Count).Any(n => Vector3.Distance(p.transform.position, Point(n).transform.position) < 6f), p.playerName + " at " + p.transform.position);
             Assert.Contains("[haul] players 3/3", game.Log());
-            Press("Teleport All To Truck");
+            game.Press("Teleport All To Truck");
             game.Run("frames 60");
             foreach (var p in GameDirector.instance.PlayerList)
                 Assert.True(truck.Min(t => Vector3.Distance(t, p.transform.position)) < 3f, p.playerName + " at " + p.transform.position);
@@ -139,7 +99,7 @@ namespace AllInOneHost.Tests
             // The host walks off; All To Me brings the others to him.
             var me = new Vector3(10f, 0f, 5f);
             PlayerAvatar.instance.transform.position = me;
-            Press("Teleport All To Me");
+            game.Press("Teleport All To Me");
             game.Run("frames 60");
             Assert.True(Vector3.Distance(Avatar("Bob").transform.position, me) < 4f, "Bob at " + Avatar("Bob").transform.position);
             Assert.True(Vector3.Distance(Avatar("Ann").transform.position, me) < 4f, "Ann at " + Avatar("Ann").transform.position);
@@ -151,15 +111,15 @@ namespace AllInOneHost.Tests
         public void TeleportEnemiesToMeAndKillAll_ASecondKillFindsNone()
         {
             InLevel("Home");
-            Press("Teleport Enemies To Me");
+            game.Press("Teleport Enemies To Me");
             Assert.Matches(@"\[menu\] Teleported [1-9]\d* enemy\(ies\)", game.Log());
             var me = PlayerAvatar.instance.transform.position;
             Assert.All(EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned), e => Assert.True(Vector3.Distance(e.Enemy.transform.position, me) < 6f));
-            Press("Kill All Enemies");
+            game.Press("Kill All Enemies");
             Assert.Matches(@"\[menu\] Killed [1-9]\d* enemy\(ies\)", game.Log());
             game.Run("frames 60");
             Assert.DoesNotContain(EnemyDirector.instance.enemiesSpawned, e => e.Spawned);
-            Press("Kill All Enemies");
+            game.Press("Kill All Enemies");
             Assert.Contains("[menu] Killed 0 enemy(ies)", game.Log());
             Done();
         }
@@ -170,11 +130,11 @@ namespace AllInOneHost.Tests
             InLevel("Home", calm: true);
             int doors = UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).Length;
             Assert.True(doors > 1);
-            Press("Break All Doors");
+            game.Press("Break All Doors");
             game.Run("frames 30");
             Assert.Contains("[menu] " + doors + " door(s) broken.", game.Log());
             Assert.Empty(UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None));
-            Press("Break All Doors");
+            game.Press("Break All Doors");
             game.Run("frames 5");
             Assert.Contains("[menu] There are no doors here.", game.Log());
             Done();
@@ -185,17 +145,17 @@ namespace AllInOneHost.Tests
         {
             InLevel("Home", calm: true);
             PadDefaults();
-            Press("Open Next Extraction");
+            game.Press("Open Next Extraction");
             Assert.Equal(ExtractionPoint.State.Active, Point(1).currentState);
-            Press("Open Next Extraction");
+            game.Press("Open Next Extraction");
             Assert.Contains("[menu] Failed: no extraction point is free", game.Log());
-            Press("Complete Extraction");
+            game.Press("Complete Extraction");
             game.Run("frames 120");
             Assert.Contains("[menu] Extraction finished", game.Log());
             Assert.True(Point(1).currentState is ExtractionPoint.State.Success or ExtractionPoint.State.Warning or ExtractionPoint.State.Surplus, Point(1).currentState.ToString());
             // While the haul waits to leave, the same button reads the haul and cancels it.
             string haul = "$" + Point(1).haulCurrent.ToString("N0", System.Globalization.CultureInfo.InvariantCulture) + " / $" + Point(1).haulGoal.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
-            Press(haul);
+            game.Press(haul);
             Assert.Contains("[menu] Stopped: nothing leaves the extraction.", game.Log());
             Assert.Equal(ExtractionPoint.State.Fail, Point(1).currentState);
             Assert.Equal(0, RoundDirector.instance.totalHaul);
@@ -208,7 +168,7 @@ namespace AllInOneHost.Tests
             InLevel("Home", calm: true);
             PadDefaults();
             int cash = SemiFunc.StatGetRunCurrency();
-            Press("Complete Extraction");
+            game.Press("Complete Extraction");
             game.Run("frames 600");
             Assert.Equal(ExtractionPoint.State.Complete, Point(1).currentState);
             Assert.True(SemiFunc.StatGetRunCurrency() > cash);
@@ -221,15 +181,15 @@ namespace AllInOneHost.Tests
         {
             InLevel("Home", calm: true);
             var before = RunManager.instance.levelCurrent;
-            Press("Launch Next Level");
+            game.Press("Launch Next Level");
             Assert.Contains("[menu] Going to the next level...", game.Log());
             game.Settle();
             Assert.NotSame(before, RunManager.instance.levelCurrent);
-            Press("Archive", after: "Level Select");
+            game.Press("Archive", after: "Level Select", row: 6f);
             game.Settle();
             Assert.Equal("Level - Archive", RunManager.instance.levelCurrent.name);
             Assert.Contains("[menu] Loading Archive", game.Log());
-            Press("Random Shop");
+            game.Press("Random Shop");
             game.Settle();
             Assert.Contains(RunManager.instance.levelCurrent, RunManager.instance.levelShop);
             Done();
@@ -244,13 +204,13 @@ namespace AllInOneHost.Tests
             var box = RoundDirector.instance.cosmeticWorldObjects.First();
             box.GetComponent<PhysGrabObject>().Teleport(Point(1).transform.position + Vector3.up * 0.3f, Quaternion.identity);
             game.Run("click \"Home\"", "frames 3");
-            Press("Complete Extraction");
+            game.Press("Complete Extraction");
             game.Run("frames 600");
             Assert.NotEmpty(RoundDirector.instance.cosmeticWorldObjectsExtracted);
             game.Run("click \"Level\"", "frames 3", "click \"Run\"", "frames 3");
             Assert.Matches(@"Next Level waits \d+ s", game.Screen());
             var level = RunManager.instance.levelCurrent;
-            Press("Launch Next Level");
+            game.Press("Launch Next Level");
             Assert.Contains("[menu] Cosmetic boxes were claimed in this level", game.Log());
             game.Run("frames 60");
             Assert.Same(level, RunManager.instance.levelCurrent);
@@ -269,18 +229,18 @@ namespace AllInOneHost.Tests
         {
             InLevel("Level", "Run", calm: true);
             var level = RunManager.instance.levelCurrent;
-            Press("Reload Level");
+            game.Press("Reload Level");
             Assert.Contains("[menu] Loading the level again.", game.Log());
             game.Settle();
             Assert.Same(level, RunManager.instance.levelCurrent);
-            Press("Truck Lobby");
+            game.Press("Truck Lobby");
             game.Settle();
             Assert.Same(RunManager.instance.levelLobby, RunManager.instance.levelCurrent);
-            Press("Return To Lobby");
+            game.Press("Return To Lobby");
             game.Settle();
             Assert.Same(RunManager.instance.levelLobbyMenu, RunManager.instance.levelCurrent);
             Assert.Contains("[menu] Back to the lobby.", game.Log());
-            Press("Return To Lobby");
+            game.Press("Return To Lobby");
             Assert.Contains("[menu] Already in the lobby.", game.Log());
             Done();
             game.Lobby();
@@ -291,7 +251,7 @@ namespace AllInOneHost.Tests
         {
             InLevel("Level", "Run", calm: true);
             Assert.True(Opt.Run.LoadingLobby.Value);
-            Press("Launch Next Level");
+            game.Press("Launch Next Level");
             game.Run("click \"LOBBY\"", "click \"LOBBY?\"");
             game.Settle();
             Assert.Same(RunManager.instance.levelLobbyMenu, RunManager.instance.levelCurrent);
@@ -305,29 +265,29 @@ namespace AllInOneHost.Tests
         {
             InLevel("Level", "Run", calm: true);
             int cashWas = SemiFunc.StatGetRunCurrency(), levelWas = RunManager.instance.levelsCompleted;
-            Press("Save Run");
+            game.Press("Save Run");
             Assert.Contains("[menu] The run is saved.", game.Log());
             Assert.Contains(System.IO.Directory.GetFiles(Application.persistentDataPath, "*.txt", System.IO.SearchOption.AllDirectories), f => f.Contains("SAVE"));
             TypeNumber("Cash", "250");
-            Press("Set", after: "Cash");
+            game.Press("Set", after: "Cash", row: 6f);
             Assert.Equal(250, SemiFunc.StatGetRunCurrency());
-            Press("+100K");
-            Press("+10K");
-            Press("−10K");
+            game.Press("+100K");
+            game.Press("+10K");
+            game.Press("−10K");
             Assert.Equal(350, SemiFunc.StatGetRunCurrency());
             // Text that is no number leaves the last number in place.
             TypeNumber("Cash", "k", clear: false);
-            Press("Set", after: "Cash");
+            game.Press("Set", after: "Cash", row: 6f);
             Assert.Equal(250, SemiFunc.StatGetRunCurrency());
             Assert.Equal(250, Opt.Run.CashK.Value);
             TypeNumber("Level Number", "5");
-            Press("Set", after: "Level Number");
+            game.Press("Set", after: "Level Number", row: 6f);
             Assert.Contains("[menu] Level 5 is next. The shop is loading.", game.Log());
             game.Settle();
             Assert.Equal(4, RunManager.instance.levelsCompleted);
             Assert.Contains(RunManager.instance.levelCurrent, RunManager.instance.levelShop);
             TypeNumber("Level Number", "x", clear: false);
-            Press("Set", after: "Level Number");
+            game.Press("Set", after: "Level Number", row: 6f);
             Assert.Equal(5, Opt.Run.LevelTarget.Value);
             Assert.Contains("[menu] Level 5 is next.", game.Log());
             game.Settle();
@@ -370,12 +330,12 @@ namespace AllInOneHost.Tests
             Assert.Equal("", game.Run("join Cid"));
             game.Run("leave Cid");
             int size = Photon.Pun.PhotonNetwork.CurrentRoom.MaxPlayers;
-            for (int i = size; i > 3; i--) Press("−", after: "Max Players");
+            for (int i = size; i > 3; i--) game.Press("−", after: "Max Players", row: 6f);
             game.Run("frames 90");
             Assert.Equal(3, Photon.Pun.PhotonNetwork.CurrentRoom.MaxPlayers);
             // A full room is also shut by the plug-in, so either refusal may come first.
             Assert.Matches("refused: the room is (full|closed)", game.Run("join Cid"));
-            for (int i = 3; i < size; i++) Press("+", after: "Max Players");
+            for (int i = 3; i < size; i++) game.Press("+", after: "Max Players", row: 6f);
             game.Run("frames 90");
             Assert.Equal(size, Photon.Pun.PhotonNetwork.CurrentRoom.MaxPlayers);
             Done();
@@ -385,7 +345,7 @@ namespace AllInOneHost.Tests
         public void IndestructibleValuablesAndOrbsUnbreakable_KeepLootWholeOnAHardKnock()
         {
             InLevel("Home", calm: true);
-            Press("Kill All Enemies");
+            game.Press("Kill All Enemies");
             game.Run("frames 200");
             var orb = UnityEngine.Object.FindObjectsByType<EnemyValuable>(FindObjectsSortMode.None).First().GetComponent<ValuableObject>();
             var loot = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).First(v => v.GetComponent<EnemyValuable>() == null);

@@ -13,36 +13,6 @@ namespace AllInOneHost.Tests
         readonly Game game;
         public LevelTests(Game game) => this.game = game;
 
-        // Scrolls the page down from the top until the Nth text reading label (counted below the
-        // text reading after, when given) is fully shown inside the page, then clicks it.
-        void Press(string label, int nth = 1, int times = 1, string after = null) => Press(t => t == label, label, nth, times, after);
-
-        void Press(Func<string, bool> reads, string label, int nth = 1, int times = 1, string after = null)
-        {
-            game.Run("wheel 400 450 -200");
-            Still();
-            for (int i = 0; i < 40; i++)
-            {
-                var shown = game.Host.Drawn.Where(d => d.Rect.y > 225f && d.Rect.yMax < 652f && d.Rect.height >= 12f).ToList();
-                float below = 0f;
-                if (after != null)
-                {
-                    var anchor = shown.FirstOrDefault(d => d.Text.Trim() == after);
-                    below = anchor.Text != null ? anchor.Rect.y : float.MaxValue;
-                }
-                var hits = shown.Where(d => reads(d.Text.Trim()) && d.Rect.y > below).ToList();
-                if (hits.Count >= nth)
-                {
-                    var at = hits[nth - 1].Rect.center;
-                    for (int t = 0; t < times; t++) game.Run("click " + at.x + " " + at.y, "frames 3");
-                    return;
-                }
-                game.Run("wheel 400 450 3");
-                Still();
-            }
-            throw new Xunit.Sdk.XunitException("\"" + label + "\" not found on the page:\n" + game.Screen());
-        }
-
         // Runs frames until the page has stopped scrolling.
         void Still()
         {
@@ -67,7 +37,7 @@ namespace AllInOneHost.Tests
         // Clicks the flag's label only when the setting is not already as wanted.
         void Flag(string label, string field, bool on)
         {
-            if ((bool)Setting(field) != on) Press(label);
+            if ((bool)Setting(field) != on) game.Press(label);
             Assert.Equal(on, (bool)Setting(field));
         }
 
@@ -100,8 +70,8 @@ namespace AllInOneHost.Tests
             InLevel("Extraction", calm: true);
             Flag("Early Send", "PadEarly", true);
             Flag("Press To Cancel", "PadPressCancel", true);
-            Press("Open Next Extraction");
-            Press("Teleport Me There");
+            game.Press("Open Next Extraction");
+            game.Press("Teleport Me There");
             game.Close();
             PressCube();
             var said = game.Log();
@@ -121,8 +91,8 @@ namespace AllInOneHost.Tests
         public void ExtractionControl_APressBelowTheGoalWithoutEarlySendIsRefused()
         {
             InLevel("Extraction", calm: true);
-            Press("Open Next Extraction");
-            Press("Teleport Me There");
+            game.Press("Open Next Extraction");
+            game.Press("Teleport Me There");
             game.Close();
             PressCube();
             Assert.Contains("press while Active: Refuse", game.Log());
@@ -134,13 +104,13 @@ namespace AllInOneHost.Tests
         public void Points_OpenNextTeleportThereAndCompleteIt_ALockedPointIsRefused()
         {
             InLevel("Extraction");
-            Press("Open Next Extraction");
+            game.Press("Open Next Extraction");
             Assert.Equal(ExtractionPoint.State.Active, Point(1).currentState);
-            Press("Open", 2);
+            game.Press("Open", 2);
             Assert.Contains("Failed: it stays locked while another point is open", game.Screen());
-            Press("Teleport Me There", 1);
+            game.Press("Teleport Me There", 1);
             Assert.True(Vector3.Distance(PlayerAvatar.instance.transform.position, Point(1).transform.position) < 6f);
-            Press("Complete Extraction", 1);
+            game.Press("Complete Extraction", 1);
             game.Run("frames 400");
             Assert.Equal(ExtractionPoint.State.Complete, Point(1).currentState);
             Assert.Contains("completed 1", game.World());
@@ -151,14 +121,14 @@ namespace AllInOneHost.Tests
         public void Points_ThePickedPointIsWhereToExtractionSendsPlayers()
         {
             InLevel("Extraction");
-            Press("Point 2");
+            game.Press("Point 2");
             game.Run("click \"Run\"", "frames 3");
-            Press("Teleport All To Extraction");
+            game.Press("Teleport All To Extraction");
             game.Run("frames 120");
             foreach (var p in GameDirector.instance.PlayerList)
                 Assert.True(Vector3.Distance(p.transform.position, Point(2).transform.position) < 6f, p.playerName + " at " + p.transform.position);
             game.Run("click \"Extraction\"", "frames 3");
-            Press("Active");
+            game.Press("Active");
             game.Close();
         }
 
@@ -166,24 +136,24 @@ namespace AllInOneHost.Tests
         public void HaulTopUp_FillPutsCashAndBoxesInAndClearTakesTheCashOut()
         {
             InLevel("Extraction", calm: true);
-            Press("Open Next Extraction");
-            Press("Common", after: "Haul Top-Up");
+            game.Press("Open Next Extraction");
+            game.Press("Common", after: "Haul Top-Up");
             Assert.Equal("Uncommon,Rare,UltraRare", (string)Setting("FillRarities"));
-            Press("Fill");
+            game.Press("Fill");
             game.Run("frames 30");
             Assert.Equal(150000, RoundDirector.instance.extractionPointSurplus);
             Assert.Matches(@"Added \$150,000 and 3 cosmetic box", game.Log());
             var world = game.World();
             Assert.Contains("Uncommon box, in extraction point Extraction Point 1", world);
             Assert.DoesNotContain("Common box, in extraction point", world);
-            Press("Common", after: "Haul Top-Up");
+            game.Press("Common", after: "Haul Top-Up");
             Assert.Equal("Common,Uncommon,Rare,UltraRare", (string)Setting("FillRarities"));
-            Press("Clear");
+            game.Press("Clear");
             game.Run("frames 10");
             Assert.Equal(0, RoundDirector.instance.extractionPointSurplus);
             Assert.Equal(ExtractionPoint.State.Active, Point(1).currentState);
             // Clear also empties the cash field: the default is typed back in.
-            Press("0", after: "Cash");
+            game.Press("0", after: "Cash");
             game.Run("type 150000", "key Return", "frames 40");
             Assert.Equal(150000, (int)Setting("FillCash"));
             game.Close();
@@ -193,7 +163,7 @@ namespace AllInOneHost.Tests
         public void CrushList_NamesThePlayerUnderTheTubeOnlyWhilePlayersAreTicked()
         {
             InLevel("Extraction", calm: true);
-            Press("Open Next Extraction");
+            game.Press("Open Next Extraction");
             game.Close();
             PlayerAvatar.instance.transform.position = Point(1).transform.position;
             game.Run("frames 60");
@@ -201,12 +171,12 @@ namespace AllInOneHost.Tests
             Assert.Contains(") PLAYER: \n", screen);
             Assert.Contains(") Host\n", screen);
             game.Open("Level", "Extraction");
-            Press("Players", after: "Crush List");
+            game.Press("Players", after: "Crush List");
             game.Close();
             game.Run("frames 60");
             Assert.DoesNotContain(") PLAYER: \n", game.Screen());
             game.Open("Level", "Extraction");
-            Press("Players", after: "Crush List");
+            game.Press("Players", after: "Crush List");
             game.Close();
         }
 
@@ -215,13 +185,13 @@ namespace AllInOneHost.Tests
         {
             InLevel("Enemies");
             for (int i = 0; i < 20 && game.Screen().Contains("Active Enemies (0)"); i++) game.Run("frames 30");
-            Press("Teleport To Me", 1);
+            game.Press("Teleport To Me", 1);
             Assert.Contains("[menu] Teleported ", game.Log());
-            Press("Kill", 1);
+            game.Press("Kill", 1);
             Assert.Contains("[menu] Killed ", game.Log());
-            Press("Despawn", 1);
+            game.Press("Despawn", 1);
             Assert.Contains("[menu] Despawned ", game.Log());
-            Press("Delete", 1, times: 2);
+            game.Press("Delete", 1, times: 2);
             Assert.Contains("[menu] Removed ", game.Log());
             game.Close();
         }
@@ -230,15 +200,15 @@ namespace AllInOneHost.Tests
         public void Enemies_PullAllAndKillAll_KillAllWithNoneLeftKillsNothing()
         {
             InLevel("Enemies");
-            Press("Teleport Enemies To Me");
+            game.Press("Teleport Enemies To Me");
             Assert.Matches(@"\[enemy\] pulled [1-9]\d* to the host", game.Log());
             var me = PlayerAvatar.instance.transform.position;
             Assert.All(EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned), e => Assert.True(Vector3.Distance(e.Enemy.transform.position, me) < 6f));
-            Press("Kill All Enemies", times: 2);
+            game.Press("Kill All Enemies", times: 2);
             Assert.Matches(@"Killed [1-9]\d* enemy", game.Log());
             game.Run("frames 60");
             Assert.Contains("Active Enemies (0)", game.Screen());
-            Press("Kill All Enemies", times: 2);
+            game.Press("Kill All Enemies", times: 2);
             Assert.Contains("Killed 0 enemy(ies)", game.Log());
             game.Close();
         }
@@ -247,13 +217,13 @@ namespace AllInOneHost.Tests
         public void Enemies_RespawnSpeedRetimesTheWaitingAndResetPutsItBack()
         {
             InLevel("Enemies");
-            Press("Kill", 1);
+            game.Press("Kill", 1);
             game.Run("frames 60");
-            Press("+", 1, times: 2);
+            game.Press("+", 1, times: 2);
             game.Run("frames 30");
             Assert.Contains("respawn speed 2.0x", game.Log());
             Assert.True(EnemyDirector.instance.despawnedDecreaseMultiplier < 0.99f);
-            Press("Reset");
+            game.Press("Reset");
             Assert.Contains("Enemy director timers are reset.", game.Log());
             Assert.Equal(1f, EnemyDirector.instance.despawnedDecreaseMultiplier);
             Assert.Contains(") 1.0\n", game.Screen());
@@ -265,8 +235,8 @@ namespace AllInOneHost.Tests
         {
             InLevel("Extraction", calm: true);
             Flag("Early Send", "PadEarly", true);
-            Press("Open Next Extraction");
-            Press("Teleport Me There");
+            game.Press("Open Next Extraction");
+            game.Press("Teleport Me There");
             game.Close();
             PressCube();
             Assert.Equal(ExtractionPoint.State.Success, Point(1).currentState);
@@ -289,15 +259,15 @@ namespace AllInOneHost.Tests
         public void ExtractionControl_AutoExtractSendsAHaulAtItsGoalAfterTheSetTime()
         {
             InLevel("Extraction", calm: true);
-            Press("+", 1, after: "Extraction Control");
+            game.Press("+", 1, after: "Extraction Control");
             Assert.Contains(") 1 s\n", game.Screen());
-            Press("Open Next Extraction");
-            Press("Fill");
+            game.Press("Open Next Extraction");
+            game.Press("Fill");
             game.Run("frames 20");
             Assert.Equal(ExtractionPoint.State.Active, Point(1).currentState);
             game.Run("frames 60");
             Assert.True(Point(1).currentState != ExtractionPoint.State.Active, game.World() + game.Log() + game.Screen());
-            Press("−", 1, after: "Extraction Control");
+            game.Press("−", 1, after: "Extraction Control");
             game.Close();
         }
 
@@ -305,16 +275,16 @@ namespace AllInOneHost.Tests
         public void NextMap_AKeptChoiceIsUsedForEveryNextLevel()
         {
             InLevel("Map");
-            Press("Archive", 1);
-            Press("Keep Choice");
+            game.Press("Archive", 1);
+            game.Press("Keep Choice");
             game.Close();
             game.FreshLevel();
             Assert.Equal("Level - Archive", RunManager.instance.levelCurrent.name);
             game.FreshLevel();
             Assert.Equal("Level - Archive", RunManager.instance.levelCurrent.name);
             game.Open("Level", "Map");
-            Press("Next Level Only");
-            Press("Random");
+            game.Press("Next Level Only");
+            game.Press("Random");
             game.Close();
         }
 
@@ -325,10 +295,10 @@ namespace AllInOneHost.Tests
             var loot = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
             Assert.NotEmpty(loot);
             Assert.All(loot, v => Assert.True(v.discovered));
-            Press("Enabled");
+            game.Press("Enabled");
             Assert.All(loot, v => Assert.False(v.discovered));
             Assert.Contains("[reveal] off", game.Log());
-            Press("Disabled", 1);
+            game.Press("Disabled", 1);
             Assert.All(loot, v => Assert.True(v.discovered));
             var marked = Resources.FindObjectsOfTypeAll<MapValuable>().Select(m => m.target).ToList();
             Assert.All(loot, v => Assert.Contains(v, marked));
@@ -339,12 +309,12 @@ namespace AllInOneHost.Tests
         public void NextMap_ChangeNowGoesToThePickedMap_ANextOnlyPickIsUsedOnce()
         {
             InLevel("Map");
-            Press("Archive", 1);
-            Press("Change Now", times: 2);
+            game.Press("Archive", 1);
+            game.Press("Change Now", times: 2);
             game.Settle();
             Assert.Equal("Level - Archive", RunManager.instance.levelCurrent.name);
             game.Open("Level", "Map");
-            Press("Foundry", 1);
+            game.Press("Foundry", 1);
             game.Close();
             game.FreshLevel();
             Assert.Equal("Level - Foundry", RunManager.instance.levelCurrent.name);
@@ -357,11 +327,11 @@ namespace AllInOneHost.Tests
         public void LevelSelect_LaunchesARandomShopAndTheArena()
         {
             InLevel("Map");
-            Press("Random Shop");
+            game.Press("Random Shop");
             game.Settle();
             Assert.Contains("shop, state Main", game.World());
             game.Open("Level", "Map");
-            Press("Arena", 2);
+            game.Press("Arena", 2);
             game.Settle();
             Assert.Contains(RunManager.instance.levelCurrent, RunManager.instance.levelArena);
             game.Close();
@@ -372,7 +342,7 @@ namespace AllInOneHost.Tests
         {
             InLevel("Map");
             int before = UnityEngine.Object.FindObjectsByType<ItemUpgrade>(FindObjectsSortMode.None).Length;
-            Press("Scatter Now");
+            game.Press("Scatter Now");
             var placed = Regex.Match(game.Log(), @"Placed (\d+) upgrade");
             Assert.True(placed.Success);
             Assert.Equal(before + int.Parse(placed.Groups[1].Value), UnityEngine.Object.FindObjectsByType<ItemUpgrade>(FindObjectsSortMode.None).Length);
@@ -383,8 +353,8 @@ namespace AllInOneHost.Tests
         public void UpgradesOnMap_WhenOnEachNewLevelGetsItsPerLevelPickups()
         {
             InLevel("Map", calm: true);
-            Press("Disabled", after: "Upgrades On Map");
-            Press("−", 1, times: 4, after: "Upgrades On Map");
+            game.Press("Disabled", after: "Upgrades On Map");
+            game.Press("−", 1, times: 4, after: "Upgrades On Map");
             Assert.True((bool)Setting("MapUpgrades"));
             Assert.Equal(2, (int)Setting("MapUpgradesCount"));
             game.Close();
@@ -406,8 +376,8 @@ namespace AllInOneHost.Tests
             for (int i = 0; i < 60 && !said.Contains("[upgrades on map] 2 placed"); i++) { game.Run("frames 10"); said += game.Log(); }
             Assert.Contains("[upgrades on map] 2 placed", said);
             game.Open("Level", "Map");
-            Press("+", 1, times: 4, after: "Upgrades On Map");
-            Press("Enabled", after: "Upgrades On Map");
+            game.Press("+", 1, times: 4, after: "Upgrades On Map");
+            game.Press("Enabled", after: "Upgrades On Map");
             Assert.False((bool)Setting("MapUpgrades"));
             game.Close();
         }
@@ -416,15 +386,15 @@ namespace AllInOneHost.Tests
         public void BoxesOnMap_ApplyNowPlacesNewBoxesAndIsRefusedWhileOff()
         {
             InLevel("Map");
-            Press("+", 1, times: 2, after: "Cosmetics On Map");
-            Press("Apply Now");
+            game.Press("+", 1, times: 2, after: "Cosmetics On Map");
+            game.Press("Apply Now");
             Assert.Matches(@"put [1-9] new on the map \(goal 3\)", game.Log());
-            Press("−", 1, times: 2, after: "Cosmetics On Map");
-            Press("−", 2, times: 2, after: "Cosmetics On Map");
-            Press("Enabled", after: "Cosmetics On Map");
-            Press("Apply Now");
+            game.Press("−", 1, times: 2, after: "Cosmetics On Map");
+            game.Press("−", 2, times: 2, after: "Cosmetics On Map");
+            game.Press("Enabled", after: "Cosmetics On Map");
+            game.Press("Apply Now");
             Assert.Contains("Switch on Cosmetics On Map first.", game.Log());
-            Press("Disabled", after: "Cosmetics On Map");
+            game.Press("Disabled", after: "Cosmetics On Map");
             game.Close();
         }
 
@@ -439,11 +409,11 @@ namespace AllInOneHost.Tests
             game.Run("frames 300");
             Assert.Equal(100f, battery.batteryLife);
             game.Open("Level", "Shop/Truck");
-            Press("Drone Battery");
+            game.Press("Drone Battery");
             battery.batteryLife = 20f;
             game.Run("frames 300");
             Assert.Equal(20f, battery.batteryLife);
-            Press("Drone Battery");
+            game.Press("Drone Battery");
             game.Close();
         }
 
@@ -453,19 +423,19 @@ namespace AllInOneHost.Tests
             game.Players("Bob");
             game.FreshLevel();
             game.Open("Level", "Map");
-            Press("Random Shop");
+            game.Press("Random Shop");
             game.Settle();
             var machine = CosmeticShopMachine.instance;
             machine.stateTimer = 10f;
             game.Run("frames 60");
             Assert.InRange(machine.stateTimer, 8.9f, 9.1f);
             game.Open("Level", "Shop/Truck");
-            Press("+", 1, times: 4, after: "Cosmetic Shop Machine");
+            game.Press("+", 1, times: 4, after: "Cosmetic Shop Machine");
             Assert.Contains(") 3.0\n", game.Screen());
             machine.stateTimer = 10f;
             game.Run("frames 60");
             Assert.InRange(machine.stateTimer, 6.8f, 7.2f);
-            Press("Reset", after: "Cosmetic Shop Machine");
+            game.Press("Reset", after: "Cosmetic Shop Machine");
             Assert.Contains(") 1.0\n", game.Screen());
             game.Close();
         }
@@ -476,7 +446,7 @@ namespace AllInOneHost.Tests
             game.Players("Bob", "Ann");
             game.FreshLevel();
             game.Open("Level", "Map");
-            Press("Random Shop");
+            game.Press("Random Shop");
             game.Settle();
             game.Close();
             var bob = GameDirector.instance.PlayerList.First(p => p.playerName == "Bob");

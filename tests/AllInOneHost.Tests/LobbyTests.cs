@@ -42,7 +42,7 @@ namespace AllInOneHost.Tests
 
                 // Off: the room shuts during the level and the next one is turned away.
                 Page();
-                Tap("Late Join");
+                game.Tap("Late Join");
                 Assert.False(Opt.Room.LateJoin.Value);
                 game.Run("frames 90");
                 Assert.False(PhotonNetwork.CurrentRoom.IsOpen);
@@ -64,19 +64,19 @@ namespace AllInOneHost.Tests
             Page();
             try
             {
-                Tap("Lock Lobby");
+                game.Tap("Lock Lobby");
                 Assert.True(Opt.Room.Locked.Value);
                 game.Run("frames 90");
                 Assert.False(PhotonNetwork.CurrentRoom.IsOpen);
                 Assert.Contains("Steam locked", game.Log());
                 Assert.StartsWith("refused:", game.Run("join Cat"));
-                Tap("Lock Lobby");
+                game.Tap("Lock Lobby");
                 game.Run("frames 90");
                 Assert.True(PhotonNetwork.CurrentRoom.IsOpen);
 
                 // Max Players down to the two already in: full, so shut.
                 int others = PhotonNetwork.PlayerListOthers.Length;
-                for (int i = 0; i < 10 && PhotonNetwork.CurrentRoom.MaxPlayers > others + 1; i++) TapRow("Max Players", "−");
+                for (int i = 0; i < 10 && PhotonNetwork.CurrentRoom.MaxPlayers > others + 1; i++) game.TapRow("Max Players", "−");
                 game.Run("frames 90");
                 Assert.Equal(others + 1, PhotonNetwork.CurrentRoom.MaxPlayers);
                 Assert.Equal(others + 1, Opt.Room.MaxPlayers.Value);
@@ -101,7 +101,7 @@ namespace AllInOneHost.Tests
             Page();
             try
             {
-                Tap("Host");
+                game.Tap("Host");
                 Assert.Equal("Host", Opt.Room.SpawnPoint.Value);
                 var me = PlayerAvatar.instance.transform.position;
                 game.Log();
@@ -110,7 +110,7 @@ namespace AllInOneHost.Tests
                 Assert.Contains("[late] Eve appears beside the host", game.Log());
                 var eve = GameDirector.instance.PlayerList.First(p => p.playerName == "Eve");
                 Assert.True(Vector3.Distance(eve.transform.position, me) < 4f, eve.transform.position + " vs " + me);
-                Tap("Truck");
+                game.Tap("Truck");
                 Assert.Equal("Truck", Opt.Room.SpawnPoint.Value);
             }
             finally { Opt.Room.SpawnPoint.Value = "Truck"; game.Run("leave Eve", "frames 30"); }
@@ -124,13 +124,13 @@ namespace AllInOneHost.Tests
             game.Lobby();
             Page();
             int before = Steamworks.SteamFriends.InviteOverlays;
-            Tap("Invite");
+            game.Tap("Invite");
             Assert.Equal(before + 1, Steamworks.SteamFriends.InviteOverlays);
             Assert.Contains("[room] invite: Steam friends window opened.", game.Log());
 
             try
             {
-                Tap("Invite Button");
+                game.Tap("Invite Button");
                 Assert.True(Opt.Room.InviteButton.Value);
                 game.Close();
                 game.Run("key Escape", "frames 10");
@@ -163,7 +163,7 @@ namespace AllInOneHost.Tests
                 Assert.True(board.Contains(") OPEN\n"), board);
 
                 Page();
-                TapRow("Lobby Status Size", "+");
+                game.TapRow("Lobby Status Size", "+");
                 Assert.Equal(1.3f, Opt.Room.StatusSize.Value, 2);
                 game.Run("frames 60");
                 Assert.True(Row() > row, "the board's rows did not grow");
@@ -172,11 +172,11 @@ namespace AllInOneHost.Tests
                 room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["server_name"] = "Friday" });
                 game.Run("frames 240");
                 Assert.Equal("[ALL IN ONE HOST] Friday", room.CustomProperties["server_name"]);
-                Tap("Server Tag");
+                game.Tap("Server Tag");
                 game.Run("frames 240");
                 Assert.Equal("Friday", room.CustomProperties["server_name"]);
 
-                Tap("Lobby Status");
+                game.Tap("Lobby Status");
                 Assert.False(Opt.Room.Status.Value);
                 Assert.DoesNotContain(") Status: \n", game.Screen());
             }
@@ -190,7 +190,7 @@ namespace AllInOneHost.Tests
         // The board's row pitch: from its "Lobby: " line to its "Status: " line.
         float Row()
         {
-            var d = Drawn();
+            var d = game.Drawn();
             var lobby = d.Last(x => x.Text == "Lobby: ").Rect.y;
             var status = d.Last(x => x.Text == "Status: ").Rect.y;
             return status - lobby;
@@ -206,9 +206,9 @@ namespace AllInOneHost.Tests
             Page();
             try
             {
-                TapRow("Volume", "−");
+                game.TapRow("Volume", "−");
                 game.Log();
-                Tap("Test");
+                game.Tap("Test");
                 Assert.Equal(0.75f, Opt.Room.JoinVolume.Value, 2);
                 string rang = game.Log();
                 Assert.True(rang.Contains("[bell] rang at volume 0.75"), rang);
@@ -217,13 +217,13 @@ namespace AllInOneHost.Tests
                 Assert.Contains("[bell] rang", game.Log());
                 game.Run("leave Fay", "frames 30");
 
-                Tap("Join Sound");
+                game.Tap("Join Sound");
                 Assert.False(Opt.Room.JoinSound.Value);
                 game.Log();
                 Assert.Equal("", game.Run("join Fay", "frames 90"));
                 Assert.DoesNotContain("[bell] rang", game.Log());
                 // The test button rings even so.
-                Tap("Test");
+                game.Tap("Test");
                 Assert.Contains("[bell] rang", game.Log());
             }
             finally { Opt.Room.JoinSound.Value = true; Opt.Room.JoinVolume.Value = 0.8f; game.Run("leave Fay", "frames 30"); }
@@ -240,7 +240,7 @@ namespace AllInOneHost.Tests
             Assert.True(explored > 0);
             Page();
             game.Log();
-            Tap("Sync Map");
+            game.Tap("Sync Map");
             Assert.Contains("[late] map shared: " + explored + " explored room(s)", game.Log());
             Assert.Contains("Map shared: " + explored + " explored room(s)", game.Screen());
             // The host's own properties carry it to everyone.
@@ -262,18 +262,18 @@ namespace AllInOneHost.Tests
             try
             {
                 Assert.DoesNotContain(GameManager.LobbyTypes.Matchmaking, stats.savedLobbyTypes);
-                Tap("Matchmaking Lobbies");
+                game.Tap("Matchmaking Lobbies");
                 game.Run("frames 70");
                 Assert.Contains(GameManager.LobbyTypes.Matchmaking, stats.savedLobbyTypes);
-                Tap("Matchmaking Lobbies");
+                game.Tap("Matchmaking Lobbies");
                 game.Run("frames 70");
                 Assert.DoesNotContain(GameManager.LobbyTypes.Matchmaking, stats.savedLobbyTypes);
                 // Public lobbies are saved while Public Lobbies is on.
                 Assert.Contains(GameManager.LobbyTypes.Public, stats.savedLobbyTypes);
-                Tap("Public Lobbies");
+                game.Tap("Public Lobbies");
                 game.Run("frames 70");
                 Assert.DoesNotContain(GameManager.LobbyTypes.Public, stats.savedLobbyTypes);
-                Tap("Public Lobbies");
+                game.Tap("Public Lobbies");
                 game.Run("frames 70");
                 Assert.Contains(GameManager.LobbyTypes.Public, stats.savedLobbyTypes);
 
@@ -282,17 +282,17 @@ namespace AllInOneHost.Tests
                 RunManager.instance.gameOver = true;
                 stats.saveFileCurrent = "SAVE - lobby wipe";
                 stats.SaveFileSave();
-                Tap("Keep Save On Wipe");
+                game.Tap("Keep Save On Wipe");
                 DataDirector.instance.SaveDeleteCheck();
                 Assert.Equal("SAVE - lobby wipe", stats.saveFileCurrent);
                 Assert.Contains("[save] the save stays", game.Log());
-                Tap("Keep Save On Wipe");
+                game.Tap("Keep Save On Wipe");
                 DataDirector.instance.SaveDeleteCheck();
                 Assert.Equal("", stats.saveFileCurrent);
                 Assert.DoesNotContain(stats.SaveFileGetAll(), f => f.name == "SAVE - lobby wipe");
 
                 Opt.Room.PreviousServerName.Value = "Friday";
-                Tap("Forget Name");
+                game.Tap("Forget Name");
                 Assert.Equal("", Opt.Room.PreviousServerName.Value);
                 Assert.Contains("The server name is forgotten.", game.Screen());
             }
@@ -375,21 +375,21 @@ namespace AllInOneHost.Tests
                 Directory.CreateDirectory(dir);
                 File.WriteAllText(Path.Combine(dir, "SAVE - lobby broken.txt"), "dict.runStats.level=x\n");
                 Page();
-                Tap("Refresh");
+                game.Tap("Refresh");
                 game.Run("frames 60");
                 Assert.Contains(SavedGames.Found, e => e.Team == "Team one" && !e.Damaged);
                 Assert.Contains(SavedGames.Found, e => e.Team == "Team two" && e.Players.Contains("Host"));
                 Assert.Contains(SavedGames.Found, e => e.Team == "SAVE - lobby broken" && e.Damaged);
                 // The damaged one says so and offers no Load Save.
-                var broken = Show("SAVE - lobby broken");
-                var below = Drawn().Where(d => d.Rect.y > broken.y && d.Rect.y < broken.y + 60f).ToList();
+                var broken = game.Show("SAVE - lobby broken");
+                var below = game.Drawn().Where(d => d.Rect.y > broken.y && d.Rect.y < broken.y + 60f).ToList();
                 Assert.Contains(below, d => d.Text.StartsWith("This save is damaged."));
                 Assert.DoesNotContain(below, d => d.Text.Trim() == "Load Save");
 
-                var pick = Show("Team two");
-                var load = Drawn().Where(d => d.Text.Trim() == "Load Save" && d.Rect.y > pick.y).OrderBy(d => d.Rect.y).First().Rect;
-                if (!Clear(load.center)) { game.Run("wheel 500 400 2", "frames 30"); load = Drawn().Where(d => d.Text.Trim() == "Load Save" && d.Rect.y > Show("Team two").y).OrderBy(d => d.Rect.y).First().Rect; }
-                Click(load.center.x, load.center.y);
+                var pick = game.Show("Team two");
+                var load = game.Drawn().Where(d => d.Text.Trim() == "Load Save" && d.Rect.y > pick.y).OrderBy(d => d.Rect.y).First().Rect;
+                if (!Game.Clear(load.center)) { game.Run("wheel 500 400 2", "frames 30"); load = game.Drawn().Where(d => d.Text.Trim() == "Load Save" && d.Rect.y > game.Show("Team two").y).OrderBy(d => d.Rect.y).First().Rect; }
+                game.Click(load.center.x, load.center.y);
                 game.Settle();
                 Assert.Contains("[load] loaded save 'SAVE - lobby two'", game.Log());
                 Assert.Contains("save: SAVE - lobby two", game.World());
@@ -412,12 +412,12 @@ namespace AllInOneHost.Tests
             Page();
             try
             {
-                Tap("Run In Background");
+                game.Tap("Run In Background");
                 Assert.False(Opt.Room.Background.Value);
                 Application.runInBackground = false;
                 game.Run("frames 90");
                 Assert.False(Application.runInBackground);
-                Tap("Run In Background");
+                game.Tap("Run In Background");
                 game.Run("frames 90");
                 Assert.True(Application.runInBackground);
             }
@@ -438,10 +438,10 @@ namespace AllInOneHost.Tests
             // The host's own kick is no offence.
             LocalRoom.Deliver(PhotonNetwork.MasterClient, 199, null);
             Page();
-            Show("Clear Offences");
+            game.Show("Clear Offences");
             Assert.Contains(") Bob: sent a kick (only the host may)  ×2\n", game.Screen());
             Assert.Single(Watchman.Offences);
-            Tap("Clear Offences");
+            game.Tap("Clear Offences");
             Assert.Empty(Watchman.Offences);
             Assert.DoesNotContain("sent a kick", game.Screen());
         }
@@ -463,18 +463,18 @@ namespace AllInOneHost.Tests
                 game.Run("frames 10");
                 Page();
                 // A guest's page has no host controls at its top, and the Guest card.
-                Assert.Empty(Inside(Drawn(), "Late Join"));
-                Show("Self Teleport");
+                Assert.Empty(Game.Inside(game.Drawn(), "Late Join"));
+                game.Show("Self Teleport");
                 // Off: the Me page offers no teleport of our own.
                 game.Open("Me");
                 Assert.DoesNotContain(") Teleport To Truck\n", game.Screen());
                 Page();
-                Tap("Self Teleport");
+                game.Tap("Self Teleport");
                 Assert.True(Opt.Room.SelfTeleport.Value);
                 me.transform.position = new Vector3(10f, 0f, 20f);
                 PlayerController.instance.transform.position = me.transform.position;
                 game.Open("Me");
-                Tap("Teleport To Truck");
+                game.Tap("Teleport To Truck");
                 game.Run("frames 60");
                 Assert.True(Vector3.Distance(me.transform.position, new Vector3(10f, 0f, 20f)) > 5f, me.transform.position.ToString());
                 Assert.Contains("[move] self to the truck", game.Log());
@@ -502,73 +502,8 @@ namespace AllInOneHost.Tests
         void Page()
         {
             game.Open("Lobby");
-            Top();
+            game.Top();
         }
 
-        static string Shot(float v) => v.ToString("0.#", CultureInfo.InvariantCulture);
-        void Click(float x, float y) => game.Run("click " + Shot(x) + " " + Shot(y));
-
-        List<(string Text, Rect Rect)> Drawn()
-        {
-            game.Run("frames 1");
-            return game.Host.Drawn.ToList();
-        }
-
-        void Top() => game.Run("wheel 500 400 -200", "frames 40");
-
-        // A text is clickable in the header, or inside the page area and out from under the plug-in's
-        // FPS overlay (screen x 8-230, y 345-425).
-        static float PageTop => Window.Box.y + 219f * Kit.S / 1.04516f + 8f;
-        static float PageBottom => Window.Box.yMax - 25f * Kit.S / 1.04516f;
-        static bool Clear(Vector2 c) => c.y > PageTop && c.y < PageBottom && !(c.x < 240f && c.y > 335f && c.y < 435f);
-
-        // Scrolls the page until the nth text that reads label (inside the window) is in the clear; its place.
-        Rect Show(string label, int nth = 1)
-        {
-            bool fromTop = false;
-            for (int i = 0; i < 40; i++)
-            {
-                var all = Inside(Drawn(), label);
-                if (all.Count >= nth)
-                {
-                    var c = all[nth - 1].center;
-                    var again = Inside(Drawn(), label);
-                    if (again.Count < nth || (again[nth - 1].center - c).magnitude > 0.5f) { game.Run("frames 10"); continue; }
-                    if (Clear(c)) return all[nth - 1];
-                    float goal = PageTop + 50f;
-                    if (c.x < 240f && goal > 320f && goal < 450f) goal = 465f;
-                    int units = Mathf.RoundToInt((c.y - goal) / (18f * Kit.S));
-                    if (units == 0) units = c.y > goal ? 1 : -1;
-                    game.Run("wheel 500 400 " + units, "frames 30");
-                    continue;
-                }
-                if (!fromTop) { Top(); fromTop = true; continue; }
-                game.Run("wheel 500 400 8", "frames 30");
-            }
-            throw new InvalidOperationException("no \"" + label + "\" to show:\n" + game.Screen());
-        }
-
-        // The board and other overlays draw outside the window; only the window's own texts count.
-        static List<Rect> Inside(List<(string Text, Rect Rect)> d, string label)
-        {
-            var box = Window.Box;
-            return d.Where(x => x.Text.Trim() == label && box.Contains(x.Rect.center)).Select(x => x.Rect).ToList();
-        }
-
-        void Tap(string label, int nth = 1)
-        {
-            var c = Show(label, nth).center;
-            Click(c.x, c.y);
-            game.Run("frames 2");
-        }
-
-        // The control on the same row as a label (a slider's − or +).
-        void TapRow(string label, string control)
-        {
-            var row = Show(label);
-            var hit = Drawn().Where(d => d.Text.Trim() == control && Mathf.Abs(d.Rect.center.y - row.center.y) < 12f).Select(d => d.Rect).First();
-            Click(hit.center.x, hit.center.y);
-            game.Run("frames 2");
-        }
     }
 }

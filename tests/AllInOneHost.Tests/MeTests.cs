@@ -15,54 +15,13 @@ namespace AllInOneHost.Tests
         readonly Game game;
         public MeTests(Game game) => this.game = game;
 
-        // Scrolls the page from the top until the Nth text reading label (below the text reading after,
-        // when given) is fully shown and clear of the FPS overlay box, and gives its place.
-        Rect Find(string label, int nth = 1, string after = null) => Find(t => t == label, label, nth, after);
-
-        Rect Find(Func<string, bool> reads, string label, int nth = 1, string after = null)
-        {
-            game.Run("wheel 400 450 -300", "frames 40");
-            for (int i = 0; i < 60; i++)
-            {
-                var shown = game.Host.Drawn.Where(d => d.Rect.y > 225f && d.Rect.yMax < 652f && d.Rect.height >= 12f).ToList();
-                float below = 0f;
-                if (after != null)
-                {
-                    var anchor = shown.FirstOrDefault(d => d.Text.Trim() == after);
-                    below = anchor.Text != null ? anchor.Rect.y : float.MaxValue;
-                }
-                var hits = shown.Where(d => reads(d.Text.Trim()) && d.Rect.y > below).ToList();
-                if (hits.Count >= nth && !Meets(Overlay(), hits[nth - 1].Rect)) return hits[nth - 1].Rect;
-                game.Run("wheel 400 450 3", "frames 30");
-            }
-            throw new Xunit.Sdk.XunitException("\"" + label + "\" not found on the page:\n" + game.Screen());
-        }
-
-        // Clicks the Nth text reading label: at its middle, or at x for a whole-row switch.
-        void Press(string label, int nth = 1, float? x = null, string after = null)
-        {
-            var r = Find(label, nth, after);
-            game.Run("click " + (x ?? r.center.x) + " " + r.center.y, "frames 3");
-        }
-
         // Clicks the button (text what) on the row whose label reads label.
         void PressBeside(string label, string what, int times = 1)
         {
-            var row = Find(label);
+            var row = game.Find(label);
             var button = game.Host.Drawn.First(d => d.Text.Trim() == what && Mathf.Abs(d.Rect.center.y - row.center.y) < 8f).Rect;
             for (int t = 0; t < times; t++) game.Run("click " + button.center.x + " " + button.center.y, "frames 3");
         }
-
-        // The FPS overlay box, which sits over the page and takes the clicks there.
-        Rect Overlay()
-        {
-            var parts = game.Host.Drawn.Where(d => Regex.IsMatch(d.Text, @"^\d+ FPS|^Ping |^All In One Host \d")).Select(d => d.Rect).ToList();
-            if (parts.Count == 0) return new Rect(0f, 0f, 0f, 0f);
-            float x0 = parts.Min(r => r.xMin) - 12f, y0 = parts.Min(r => r.yMin) - 12f, x1 = parts.Max(r => r.xMax) + 12f, y1 = parts.Max(r => r.yMax) + 12f;
-            return new Rect(x0, y0, x1 - x0, y1 - y0);
-        }
-
-        static bool Meets(Rect a, Rect b) => a.xMin < b.xMax && b.xMin < a.xMax && a.yMin < b.yMax && b.yMin < a.yMax;
 
         void InLevel()
         {
@@ -71,8 +30,8 @@ namespace AllInOneHost.Tests
             game.Whole();
             game.Open("Me");
             // Start alive and whole, whatever the test before left.
-            if (Host.deadSet) Press("Revive");
-            if (Host.playerHealth.health < Host.playerHealth.maxHealth) Press("Heal");
+            if (Host.deadSet) game.Press("Revive");
+            if (Host.playerHealth.health < Host.playerHealth.maxHealth) game.Press("Heal");
             game.Log();
         }
 
@@ -87,13 +46,17 @@ namespace AllInOneHost.Tests
         static PlayerAvatar Host => PlayerAvatar.instance;
 
         // Pulls the monsters to the host again and again until the host is dead.
+        // A blow from nowhere (the game's own damage call), dealt again while a grace time after a revive stops it.
+        void Hit(int damage)
+        {
+            int before = Host.playerHealth.health;
+            for (int i = 0; i < 100 && Host.playerHealth.health == before && !Host.deadSet; i++) { Host.playerHealth.Hurt(damage, false); game.Run("frames 5"); }
+        }
+
         void UntilDead()
         {
-            for (int i = 0; i < 200 && !Host.deadSet; i++)
-            {
-                if (i % 20 == 0) { game.Open("Home"); game.Run("click \"Teleport Enemies To Me\"", "frames 3"); }
-                game.Run("frames 10");
-            }
+            game.Calm();
+            Hit(999);
             Assert.True(Host.deadSet, "the host did not die:\n" + Me());
             game.Run("frames 150");   // the death settles (what is dropped falls then)
         }
@@ -102,7 +65,7 @@ namespace AllInOneHost.Tests
         void EnemiesToMeAtTheExtraction()
         {
             game.Open("Me");
-            Press("Teleport To Extraction");
+            game.Press("Teleport To Extraction");
             game.Open("Home");
             game.Run("click \"Teleport Enemies To Me\"", "frames 3");
         }
@@ -113,13 +76,13 @@ namespace AllInOneHost.Tests
         public void GodMode_MonstersBesideYouTakeNoHealth()
         {
             InLevel();
-            Press("God Mode", x: 700f);
+            game.Press("God Mode", x: 700f);
             game.Open("Home");
             game.Run("click \"Teleport Enemies To Me\"", "frames 300");
             Assert.Contains("alive, health 100/100", Me());
             Assert.Contains("god mode", Me());
             game.Open("Me");
-            Press("God Mode", x: 700f);
+            game.Press("God Mode", x: 700f);
             Assert.DoesNotContain("god mode", Me());
             game.Close();
         }
@@ -128,13 +91,13 @@ namespace AllInOneHost.Tests
         public void InfiniteEnergy_SprintingKeepsTheBarFull()
         {
             InLevel();
-            Press("Infinite Energy", x: 700f);
+            game.Press("Infinite Energy", x: 700f);
             game.Close();
             game.Run("down LeftShift", "down W", "frames 200", "up W", "up LeftShift");
             Assert.Contains("energy 40/40", Me());
             Assert.True(Host.transform.position.z > -4f, "did not sprint: " + Host.transform.position);
             game.Open("Me");
-            Press("Infinite Energy", x: 700f);
+            game.Press("Infinite Energy", x: 700f);
             game.Close();
             game.Run("down LeftShift", "down W", "frames 200", "up W", "up LeftShift");
             Assert.True(PlayerController.instance.EnergyCurrent < 40f);
@@ -144,14 +107,14 @@ namespace AllInOneHost.Tests
         public void NoAggroEnemies_MonstersPassYouOver()
         {
             InLevel();
-            Press("No Aggro Enemies", x: 700f);
+            game.Press("No Aggro Enemies", x: 700f);
             Assert.Contains("No Aggro Enemies on for the host", game.Log());
             game.Open("Home");
             game.Run("click \"Teleport Enemies To Me\"", "frames 300");
             Assert.Contains("alive, health 100/100", Me());
             Assert.DoesNotContain("chasing Host", game.World());
             game.Open("Me");
-            Press("No Aggro Enemies", x: 700f);
+            game.Press("No Aggro Enemies", x: 700f);
             Assert.Contains("No Aggro Enemies off for the host", game.Log());
             game.Close();
         }
@@ -160,20 +123,20 @@ namespace AllInOneHost.Tests
         public void NoOvercharge_AHeldMonsterStaysInTheBeamUntilItIsOff()
         {
             InLevel();
-            Press("God Mode", x: 700f);
-            Press("No Overcharge", x: 700f);
+            game.Press("God Mode", x: 700f);
+            game.Press("No Overcharge", x: 700f);
             EnemiesToMeAtTheExtraction();
             game.Close();
             game.Run("key G", "frames 400");
             Assert.Contains("holding Rigidbody", Me());
             Assert.Contains("No Overcharge kept your grab beam calm", game.Log());
             game.Open("Me");
-            Press("No Overcharge", x: 700f);
+            game.Press("No Overcharge", x: 700f);
             game.Close();
             game.Run("frames 400");
             Assert.DoesNotContain("holding", Me());
             game.Open("Me");
-            Press("God Mode", x: 700f);
+            game.Press("God Mode", x: 700f);
             game.Close();
         }
 
@@ -181,7 +144,7 @@ namespace AllInOneHost.Tests
         // everyone near it to the ground for a moment.
         void GrenadeInHand()
         {
-            Press("Teleport To Truck");
+            game.Press("Teleport To Truck");
             game.Close();
             game.Run("down S", "frames 50", "up S", "down D", "frames 24", "up D", "key G", "frames 3");
             Assert.Contains("holding Item Grenade", Me());
@@ -192,20 +155,20 @@ namespace AllInOneHost.Tests
         public void NoKnockdown_ABlastLeavesYouStanding()
         {
             InLevel();
-            Press("God Mode", x: 700f);
-            Press("No Knockdown", x: 700f);
+            game.Press("God Mode", x: 700f);
+            game.Press("No Knockdown", x: 700f);
             GrenadeInHand();
             for (int i = 0; i < 10; i++) { game.Run("frames 3"); Assert.False(Host.isTumbling); }
             Assert.Contains("No Knockdown kept them standing", game.Log());
             game.FreshLevel();
             game.Open("Me");
-            Press("No Knockdown", x: 700f);
+            game.Press("No Knockdown", x: 700f);
             GrenadeInHand();
             bool fell = false;
             for (int i = 0; i < 10 && !fell; i++) { game.Run("frames 3"); fell = Host.isTumbling; }
             Assert.True(fell, "without No Knockdown the blast did not knock the host over");
             game.Open("Me");
-            Press("God Mode", x: 700f);
+            game.Press("God Mode", x: 700f);
             game.Close();
         }
 
@@ -213,9 +176,9 @@ namespace AllInOneHost.Tests
         public void OneShotEnemies_OneShotKillsAMonster()
         {
             InLevel();
-            Press("One-Shot Enemies", x: 700f);
-            Press("God Mode", x: 700f);
-            Press("Teleport To Truck");
+            game.Press("One-Shot Enemies", x: 700f);
+            game.Press("God Mode", x: 700f);
+            game.Press("Teleport To Truck");
             game.Close();
             game.Run("down S", "frames 50", "up S", "key G", "frames 3");
             Assert.Contains("holding Item Gun", Me());
@@ -230,8 +193,8 @@ namespace AllInOneHost.Tests
             Assert.True(target.Enemy.Health.dead);
             game.Run("key G", "frames 3");
             game.Open("Me");
-            Press("One-Shot Enemies", x: 700f);
-            Press("God Mode", x: 700f);
+            game.Press("One-Shot Enemies", x: 700f);
+            game.Press("God Mode", x: 700f);
             game.Close();
         }
 
@@ -239,7 +202,7 @@ namespace AllInOneHost.Tests
         public void FlyAtItsSpeed_AndNoclipGoesThroughTheFloor()
         {
             InLevel();
-            Press("Fly");
+            game.Press("Fly");
             PressBeside("Fly", "+", 2);    // 10.0 -> 11.0
             game.Close();
             game.Run("down Space", "frames 60", "up Space");
@@ -247,14 +210,14 @@ namespace AllInOneHost.Tests
             game.Run("down LeftControl", "frames 200", "up LeftControl");
             Assert.InRange(Host.transform.position.y, -0.05f, 0.05f);
             game.Open("Me");
-            Press("Noclip", x: 700f);
+            game.Press("Noclip", x: 700f);
             game.Close();
             game.Run("down LeftControl", "frames 30", "up LeftControl");
             Assert.True(Host.transform.position.y < -2f, "noclip stopped at " + Host.transform.position);
             game.Open("Me");
-            Press("Noclip", x: 700f);
+            game.Press("Noclip", x: 700f);
             PressBeside("Fly", "−", 2);
-            Press("Fly");
+            game.Press("Fly");
             game.Close();
         }
 
@@ -264,19 +227,15 @@ namespace AllInOneHost.Tests
         public void HealAndRevive_Yourself_ReviveWhileAliveIsRefused()
         {
             InLevel();
-            Press("Revive");
+            game.Press("Revive");
             Assert.Contains("Failed: not possible right now", game.Screen());
-            EnemiesToMeAtTheExtraction();
-            for (int i = 0; i < 300 && Host.playerHealth.health >= 100; i++) game.Run("frames 1");   // stop at the first hit, before a second one kills
-            game.Open("Me");
-            Press("Teleport To Truck");   // away from the monsters
-            Assert.True(Host.playerHealth.health < 100);
-            Press("Heal");
+            game.Calm();
+            Hit(40);
+            game.Press("Heal");
             Assert.Contains("health 100/100", Me());
-            EnemiesToMeAtTheExtraction();
             UntilDead();
             game.Open("Me");
-            Press("Revive");
+            game.Press("Revive");
             Assert.Contains("Host (you): alive", Me());
             Assert.Contains("revived themselves", game.Log());
             game.Close();
@@ -286,10 +245,10 @@ namespace AllInOneHost.Tests
         public void TeleportToExtractionAndToTruck()
         {
             InLevel();
-            Press("Teleport To Extraction");
+            game.Press("Teleport To Extraction");
             var pads = RoundDirector.instance.extractionPointList.Select(p => p.transform.position).ToList();
             Assert.Contains(pads, p => Vector3.Distance(p, Host.transform.position) < 6f);
-            Press("Teleport To Truck");
+            game.Press("Teleport To Truck");
             Assert.True(Vector3.Distance(TruckSafetySpawnPoint.instance.transform.position, Host.transform.position) < 3f);
             Assert.Contains("Teleported to the truck", game.Log());
             game.Close();
@@ -299,17 +258,17 @@ namespace AllInOneHost.Tests
         public void GiveYourselfUpgrades_ButtonsTypedNumberAndReset_TextThatIsNoNumberIsNotTaken()
         {
             InLevel();
-            Press("All Upgrades +5");
+            game.Press("All Upgrades +5");
             Assert.Contains("Health 5,", Me());
-            Press("5", x: null, after: "All Upgrades +20");   // the number box
+            game.Press("5", x: null, after: "All Upgrades +20");   // the number box
             game.Run("key Backspace", "type 3", "frames 3");
-            Press("Add");
+            game.Press("Add");
             Assert.Contains("Health 8,", Me());
-            Press("3", after: "All Upgrades +20");
+            game.Press("3", after: "All Upgrades +20");
             game.Run("key Backspace", "type x", "frames 3");
-            Press("Add");
+            game.Press("Add");
             Assert.Contains("Health 11,", Me());
-            Press("Reset");
+            game.Press("Reset");
             Assert.Contains("upgrades: none", Me());
             game.Close();
         }
@@ -318,14 +277,14 @@ namespace AllInOneHost.Tests
         public void PersonalCap_SettingsAreSavedAndThePerUpgradeRowsShow()
         {
             InLevel();
-            Press("Disabled", x: 700f, after: "Personal Upgrades Cap");
+            game.Press("Disabled", x: 700f, after: "Personal Upgrades Cap");
             PressBeside("Max Level", "+", 3);
-            Find("Per upgrade");
+            game.Find("Per upgrade");
             string cfg = Config();
             Assert.Contains("Personal Cap = true", cfg);
             Assert.Contains("Personal Cap Max Level = 3", cfg);
             PressBeside("Max Level", "−", 3);
-            Press("Enabled", x: 700f, after: "Personal Upgrades Cap");
+            game.Press("Enabled", x: 700f, after: "Personal Upgrades Cap");
             Assert.True(Config().Contains("Personal Cap = false"), game.Screen());
             game.Close();
         }
@@ -365,24 +324,23 @@ namespace AllInOneHost.Tests
         {
             InLevel();
             BatteryInSlot();
-            EnemiesToMeAtTheExtraction();
             UntilDead();
             Assert.Contains("inventory: 1: Item Drone Battery", Me());
             game.Open("Me");
-            Press("Revive");
+            game.Press("Revive");
             Assert.Contains("inventory: 1: Item Drone Battery", Me());
 
             game.FreshLevel();
             game.Whole();
+            game.Calm();   // Bob and Ann live: with everybody dead the level would end
             game.Open("Me");
-            Press("Keep Inventory", x: 700f);
+            game.Press("Keep Inventory", x: 700f);
             Assert.Contains("Keep Inventory = false", Config());
             BatteryInSlot();
-            EnemiesToMeAtTheExtraction();
             UntilDead();
             Assert.True(Me().Contains("inventory: empty"), game.Log());
             game.Open("Me");
-            Press("Keep Inventory", x: 700f);
+            game.Press("Keep Inventory", x: 700f);
             game.Close();
         }
 
@@ -390,16 +348,16 @@ namespace AllInOneHost.Tests
         public void SlotViewer_OpenShowsEveryPlayersSlots_CloseHidesThem()
         {
             InLevel();
-            Press("Slot Viewer", x: 700f);
-            if (game.Screen().Contains("Slot Viewer  (")) Press("Close Slot Viewer");   // its key may have opened it before
-            Press("Open Slot Viewer");
+            game.Press("Slot Viewer", x: 700f);
+            if (game.Screen().Contains("Slot Viewer  (")) game.Press("Close Slot Viewer");   // its key may have opened it before
+            game.Press("Open Slot Viewer");
             string screen = game.Screen();
             Assert.Contains("Slot Viewer  (", screen);
             Assert.Contains(") Bob\n", screen);
             Assert.Contains("[4] empty", screen);
-            Press("Close Slot Viewer");
+            game.Press("Close Slot Viewer");
             Assert.DoesNotContain("Slot Viewer  (", game.Screen());
-            Press("Slot Viewer", x: 700f);
+            game.Press("Slot Viewer", x: 700f);
             game.Close();
         }
 
@@ -409,15 +367,15 @@ namespace AllInOneHost.Tests
         public void EyeColourAndEyeCycle()
         {
             InLevel();
-            Press("Red");
+            game.Press("Red");
             game.Run("frames 20");
             Assert.True(Me().Contains("eyes Red"), Me() + "\n" + game.Screen() + game.Log());
-            Press("Red/Green");
+            game.Press("Red/Green");
             var seen = new HashSet<string>();
             for (int i = 0; i < 20; i++) { game.Run("frames 20"); seen.Add(Host.playerHealth.eyeOverride.ToString()); }
             Assert.Contains("Green", seen);
-            Press("Red/Green");
-            Press("None");
+            game.Press("Red/Green");
+            game.Press("None");
             game.Run("frames 30");
             Assert.DoesNotContain("eyes", Me());
             game.Close();
@@ -427,17 +385,17 @@ namespace AllInOneHost.Tests
         public void OwnWings_PinkThenBlueThenOff()
         {
             InLevel();
-            Press("No Aggro Enemies", x: 700f);   // no blows that knock the host over meanwhile
-            Press("Wings Pink", x: 700f);
+            game.Press("No Aggro Enemies", x: 700f);   // no blows that knock the host over meanwhile
+            game.Press("Wings Pink", x: 700f);
             game.Run("frames 120");
             Assert.Contains("wings out (pink)", Me());
-            Press("Wings Blue", x: 700f);
+            game.Press("Wings Blue", x: 700f);
             game.Run("frames 120");
             Assert.Contains("wings out,", Me());
-            Press("Wings Blue", x: 700f);
+            game.Press("Wings Blue", x: 700f);
             game.Run("frames 300");
             Assert.DoesNotContain("wings out", Me());
-            Press("No Aggro Enemies", x: 700f);
+            game.Press("No Aggro Enemies", x: 700f);
             game.Close();
         }
 
@@ -447,8 +405,8 @@ namespace AllInOneHost.Tests
         public void ThirdPerson_TheCameraSitsBehindYouAtTheSetDistance()
         {
             InLevel();
-            Press("No Aggro Enemies", x: 700f);   // no monster fells the host meanwhile (a dead host has no camera of his own)
-            Press("Disabled", x: 700f, after: "Third Person");
+            game.Press("No Aggro Enemies", x: 700f);   // no monster fells the host meanwhile (a dead host has no camera of his own)
+            game.Press("Disabled", x: 700f, after: "Third Person");
             game.Close();
             game.Run("frames 10");
             var cam = Camera.main.transform.position;
@@ -464,7 +422,7 @@ namespace AllInOneHost.Tests
                 "distance " + Vector3.Distance(Camera.main.transform.position, eyesNow) + " after " + Vector3.Distance(cam, eyes) + "; " + Me());
             game.Open("Me");
             PressBeside("Distance", "−", 5);
-            Press("NONE", after: "Offset");          // its key: the picker waits for one
+            game.Press("NONE", after: "Offset");          // its key: the picker waits for one
             game.Run("key F7", "frames 3");
             game.Close();
             game.Run("key F7", "frames 10");
@@ -472,10 +430,10 @@ namespace AllInOneHost.Tests
             game.Run("key F7", "frames 10");
             Assert.True(Vector3.Distance(Camera.main.transform.position, Host.transform.position + Vector3.up * 1.5f) > 2f);
             game.Open("Me");
-            Press("F7", after: "Offset");
+            game.Press("F7", after: "Offset");
             game.Run("key Escape", "frames 3");
-            Press("Enabled", x: 700f, after: "Third Person");
-            Press("No Aggro Enemies", x: 700f);
+            game.Press("Enabled", x: 700f, after: "Third Person");
+            game.Press("No Aggro Enemies", x: 700f);
             game.Close();
             game.Run("frames 10");
             Assert.True(Vector3.Distance(Camera.main.transform.position, Host.transform.position + Vector3.up * 1.5f) < 0.5f);
@@ -521,25 +479,25 @@ namespace AllInOneHost.Tests
                 mic.RestartRecording();
                 var on = Levels(mic);
                 Assert.True(on.Out < on.In * 0.9f, "filter on: in " + on.In + ", out " + on.Out);
-                Find(t => Regex.IsMatch(t, @"^Noise taken out: [1-9]\d* dB"), "Noise taken out: N dB");
+                game.Find(t => Regex.IsMatch(t, @"^Noise taken out: [1-9]\d* dB"), "Noise taken out: N dB");
 
                 PressBeside("Strength", "−", 85);    // 85 -> 0: nothing taken out
                 var none = Levels(mic);
                 Assert.True(Mathf.Abs(none.Out - none.In) < none.In * 0.02f, "strength 0: in " + none.In + ", out " + none.Out);
                 PressBeside("Strength", "+", 85);
 
-                Press("Mic Test", x: 700f);
+                game.Press("Mic Test", x: 700f);
                 game.Run("frames 30");
                 var echo = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).FirstOrDefault(a => a.clip != null && a.clip.name == "All In One Host mic test");
                 Assert.True(echo != null && echo.isPlaying, "the filtered microphone does not play back");
-                Press("Mic Test", x: 700f);
+                game.Press("Mic Test", x: 700f);
                 game.Run("frames 10");
                 Assert.False(echo.isPlaying);
 
-                Press("Enabled", x: 700f, after: "Noise Suppression");
+                game.Press("Enabled", x: 700f, after: "Noise Suppression");
                 var off = Levels(mic);
                 Assert.True(Mathf.Abs(off.Out - off.In) < off.In * 0.02f, "filter off: in " + off.In + ", out " + off.Out);
-                Press("Disabled", x: 700f, after: "Noise Suppression");
+                game.Press("Disabled", x: 700f, after: "Noise Suppression");
             }
             finally
             {
@@ -558,21 +516,21 @@ namespace AllInOneHost.Tests
         {
             InLevel();
             int common = Tokens.Count(t => t == 0), uncommon = Tokens.Count(t => t == 1);
-            Press("Uncommon");
-            Press("1", after: "Add / Remove");       // the amount box
+            game.Press("Uncommon");
+            game.Press("1", after: "Add / Remove");       // the amount box
             game.Run("key Backspace", "type 2", "frames 3");
-            Press("Add", after: "Add / Remove");
+            game.Press("Add", after: "Add / Remove");
             Assert.True(uncommon + 2 == Tokens.Count(t => t == 1), game.Screen() + game.Log());
             Assert.Equal(common, Tokens.Count(t => t == 0));
-            Press("Remove", after: "Add / Remove");
+            game.Press("Remove", after: "Add / Remove");
             Assert.Equal(uncommon, Tokens.Count(t => t == 1));
             Assert.Contains("Took 2 cosmetic token(s) away", game.Screen());
-            Press("Rare");
-            Press("Remove", after: "Add / Remove");
+            game.Press("Rare");
+            game.Press("Remove", after: "Add / Remove");
             Assert.Contains("You have none of that colour.", game.Screen());
-            Press("2", after: "Add / Remove");
+            game.Press("2", after: "Add / Remove");
             game.Run("key Backspace", "type 1", "frames 3");
-            Press("Common");
+            game.Press("Common");
             game.Close();
         }
 
@@ -582,13 +540,13 @@ namespace AllInOneHost.Tests
             game.Players("Bob", "Ann");
             game.Lobby();
             game.Open("Me");
-            if (Host.deadSet) Press("Revive");
-            Press("Add", after: "Add / Remove");
-            Press("Add", after: "Add / Remove");                             // two Common tokens
+            if (Host.deadSet) game.Press("Revive");
+            game.Press("Add", after: "Add / Remove");
+            game.Press("Add", after: "Add / Remove");                             // two Common tokens
             Assert.True(Tokens.Count >= 2, game.Screen() + game.Log());
             int unlocked = MetaManager.instance.cosmeticUnlocks.Count;
-            Press("Claim All", x: 700f);
-            Press("Whole Stack");
+            game.Press("Claim All", x: 700f);
+            game.Press("Whole Stack");
             game.Close();
             var machine = CosmeticShopMachine.instance.transform.position;
             game.Run("down W", "frames 70", "up W");   // up to the machine, in front of the truck
@@ -598,8 +556,8 @@ namespace AllInOneHost.Tests
             Assert.True(MetaManager.instance.cosmeticUnlocks.Count > unlocked);
             Assert.Contains("[tokens] claim all", game.Log());
             game.Open("Me");
-            Press("Whole Stack");
-            Press("Claim All", x: 700f);
+            game.Press("Whole Stack");
+            game.Press("Claim All", x: 700f);
             game.Close();
         }
 
@@ -612,9 +570,9 @@ namespace AllInOneHost.Tests
         {
             InLevel();
             Rect home = FpsBox();
-            Press("Performance Overlay", x: 700f);
+            game.Press("Performance Overlay", x: 700f);
             Assert.DoesNotMatch(@"\d+ FPS", game.Screen());
-            Press("Performance Overlay", x: 700f);
+            game.Press("Performance Overlay", x: 700f);
             Assert.Matches(@"\d+ FPS", game.Screen());
 
             PressBeside("Size", "+", 3);
@@ -623,10 +581,10 @@ namespace AllInOneHost.Tests
 
             game.Run("drag " + home.center.x + " " + home.center.y + " 700 800", "frames 5");
             Assert.True(FpsBox().y > home.y + 200f, "not dragged: " + FpsBox());
-            Press("Reset Position");
+            game.Press("Reset Position");
             Assert.True(Mathf.Abs(FpsBox().y - home.y) < 2f, "not back: " + FpsBox());
 
-            Press("NONE", after: "Size");           // the key picker waits for a key
+            game.Press("NONE", after: "Size");           // the key picker waits for a key
             game.Run("key F8", "frames 3");
             game.Close();
             game.Run("key F8", "frames 3");
@@ -634,9 +592,9 @@ namespace AllInOneHost.Tests
             game.Run("key F8", "frames 3");
             Assert.Matches(@"\d+ FPS", game.Screen());
             game.Open("Me");
-            Press("F8", after: "Size");
+            game.Press("F8", after: "Size");
             game.Run("key Escape", "frames 3");      // Escape clears the key
-            Find("NONE", after: "Size");
+            game.Find("NONE", after: "Size");
             game.Close();
         }
     }

@@ -54,21 +54,6 @@ namespace AllInOneHost.Tests
         static PlayerAvatar Avatar(string name) => Everyone().First(p => p.playerName == name);
         static int Level(string name, string upgrade) => StatsManager.instance.UpgradeLevel(upgrade, Avatar(name).steamID);
 
-        static readonly Regex Line = new Regex(@"^\((-?\d+),(-?\d+) (\d+)x(\d+)\) (.*)$");
-
-        List<(string Text, float X, float Y, float W, float H)> Drawn()
-        {
-            var all = new List<(string, float, float, float, float)>();
-            foreach (string l in game.Screen().Split('\n'))
-            {
-                var m = Line.Match(l);
-                if (m.Success) all.Add((m.Groups[5].Value.Trim(), F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value), F(m.Groups[4].Value)));
-            }
-            return all;
-        }
-
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-
         // Scrolls the page from the top until the first text reading label that comes after the
         // text reading after (a card's title) is clear to click: inside the window and not under
         // the performance overlay at the left edge. Then clicks its middle.
@@ -77,7 +62,7 @@ namespace AllInOneHost.Tests
             game.Run("wheel 500 500 -300", "frames 20");
             for (int tries = 0; tries < 40; tries++)
             {
-                var d = Drawn().Where(t => t.Y > 150 && t.Y < 900 && t.X > 40).ToList();
+                var d = game.Texts().Where(t => t.Y > 150 && t.Y < 900 && t.X > 40).ToList();
                 int from = after == null ? 0 : d.FindIndex(t => t.Text == after);
                 var hit = from < 0 ? default : d.Skip(after == null ? 0 : from + 1).FirstOrDefault(t => t.Text == label || (prefix && t.Text.StartsWith(label)));
                 if (hit.Text != null)

@@ -37,7 +37,7 @@ namespace AllInOneHost.Tests
         // The Players Panel's own texts: drawn from its title up to the window's title.
         List<(string Text, float X, float Y, float W, float H)> Panel()
         {
-            var all = Drawn();
+            var all = game.Texts();
             int from = all.FindIndex(d => d.Text == "Players Panel");
             if (from < 0) return new List<(string, float, float, float, float)>();
             int to = all.FindIndex(from, d => d.Text == "All In One Host" && d.Y < 70);
@@ -55,7 +55,7 @@ namespace AllInOneHost.Tests
         // of a 1080-high screen (1.045); the title is 18 units in.
         void ClosePanel()
         {
-            var title = Drawn().FirstOrDefault(d => d.Text == "Players Panel");
+            var title = game.Texts().FirstOrDefault(d => d.Text == "Players Panel");
             if (title.Text == null) return;
             float left = title.X - 18f * 1.045f, top = title.Y - 18f;
             game.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", left + 889f * 1.045f, top + 27f * 1.045f));
@@ -63,22 +63,6 @@ namespace AllInOneHost.Tests
         }
 
         void Top() => game.Run("wheel 500 500 -200", "frames 20");
-
-        static readonly Regex Line = new Regex(@"^\((-?\d+),(-?\d+) (\d+)x(\d+)\) (.*)$");
-
-        // Each drawn text with its screen rectangle.
-        List<(string Text, float X, float Y, float W, float H)> Drawn()
-        {
-            var all = new List<(string, float, float, float, float)>();
-            foreach (string l in game.Screen().Split('\n'))
-            {
-                var m = Line.Match(l);
-                if (m.Success) all.Add((m.Groups[5].Value.Trim(), F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value), F(m.Groups[4].Value)));
-            }
-            return all;
-        }
-
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         // The performance overlay sits at the left edge over the window and takes the clicks there.
         static bool UnderOverlay(float x, float y) => x < 240 && y > 335 && y < 435;
@@ -90,7 +74,7 @@ namespace AllInOneHost.Tests
             if (fromTop) Top();
             for (int tries = 0; tries < 30; tries++)
             {
-                var hits = Drawn().Where(d => d.Text == label && d.Y > 150 && d.Y < 900 && d.H >= 12).ToList();
+                var hits = game.Texts().Where(d => d.Text == label && d.Y > 150 && d.Y < 900 && d.H >= 12).ToList();
                 if (hits.Count >= nth)
                 {
                     var d = hits[nth - 1];
@@ -111,7 +95,7 @@ namespace AllInOneHost.Tests
         List<(string Text, float X, float Y, float W, float H)> Focus(string header, out (string Text, float X, float Y, float W, float H) h)
         {
             Top();
-            var d = Drawn();
+            var d = game.Texts();
             h = default;
             for (int i = 0, still = 0; i < 40; i++)
             {
@@ -175,7 +159,7 @@ namespace AllInOneHost.Tests
         {
             // A control under the pointer may take the wheel for itself: the pointer goes elsewhere then.
             game.Run(Wheels[wheelAt % Wheels.Length] + notches, "frames 12");
-            var after = Drawn();
+            var after = game.Texts();
             // Only texts drawn once in each list, with the same left edge, are compared, and only
             // below the tab rows, which stay where they are.
             var shifts = new List<float>();

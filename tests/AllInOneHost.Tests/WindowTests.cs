@@ -24,6 +24,8 @@ namespace AllInOneHost.Tests
         public void TheMenuKeyOpensAndTheCloseButtonShutsTheWindowWhileThePlayerIsHeldStill()
         {
             game.Close();
+            game.Whole();
+            game.Calm();
             // In play the game keeps the cursor locked and hidden.
             Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
             try
@@ -36,7 +38,7 @@ namespace AllInOneHost.Tests
                 Assert.True(Walk() < 0.05f, "the player walked while the window was open");
 
                 var box = Window.Box;
-                Click(box.x + box.width - 34f * Kit.S, box.y + 42.25f * Kit.S);
+                game.Click(box.x + box.width - 34f * Kit.S, box.y + 42.25f * Kit.S);
                 Assert.False(Deck.Shown);
                 Assert.DoesNotContain(") Settings\n", game.Screen());
                 Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
@@ -70,15 +72,15 @@ namespace AllInOneHost.Tests
             DragGrip(100, 50);
             Assert.Equal(Window.DesignWidth, P.Width.Value, 1);
 
-            Tap("Lock Size");
+            game.Tap("Lock Size");
             Assert.False(P.LockSize.Value);
             DragGrip(100, 50);
             Assert.Equal(Window.DesignWidth + 100f / Kit.S, P.Width.Value, 0);
             Assert.Equal(Window.DesignHeight + 50f / Kit.S, P.Height.Value, 0);
             Assert.Contains("Width = " + P.Width.Value.ToString(CultureInfo.InvariantCulture), Cfg());
 
-            Tap("Reset Window");
-            Tap("Lock Size");
+            game.Tap("Reset Window");
+            game.Tap("Lock Size");
             Assert.True(P.LockSize.Value);
             Assert.Equal(new Rect(24f, 24f, Window.DesignWidth, Window.DesignHeight), new Rect(P.Left.Value, P.Top.Value, P.Width.Value, P.Height.Value));
         }
@@ -93,17 +95,17 @@ namespace AllInOneHost.Tests
             Assert.Equal(0, Window.SubOf(Window.TabIndex));
             Settings();
             Assert.Equal("Settings", P.Tab.Value);
-            Top();
-            var top = Drawn();
+            game.Top();
+            var top = game.Drawn();
             game.Run("wheel 500 400 5", "frames 30");
-            Assert.True(Shift(top, Drawn()) > 60f, "the wheel did not scroll");
+            Assert.True(Shift(top, game.Drawn()) > 60f, "the wheel did not scroll");
 
-            Top();
+            game.Top();
             var box = Window.Box;
             float bar = box.x + box.width - 23f * Kit.S;
-            game.Run(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {0} {2}", bar, PageTop + 15f, PageTop + 40f), "frames 2");
-            Assert.True(Shift(top, Drawn()) > 60f, "the bar did not scroll");
-            Top();
+            game.Run(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {0} {2}", bar, Game.PageTop + 15f, Game.PageTop + 40f), "frames 2");
+            Assert.True(Shift(top, game.Drawn()) > 60f, "the bar did not scroll");
+            game.Top();
         }
 
         [Fact]
@@ -143,9 +145,9 @@ namespace AllInOneHost.Tests
         {
             Settings();
             Unfold();
-            Tap("Lock Layout");
+            game.Tap("Lock Layout");
             Assert.False(P.LockLayout.Value);
-            Top();
+            game.Top();
             Title("Language");
             Title("Interface", 2);
             Title("Hotkeys");
@@ -160,11 +162,11 @@ namespace AllInOneHost.Tests
             Assert.Contains("CardOrder = Settings.0=set.interface,set.language", Cfg());
 
             Title("Interface", 2);
-            Tap("Reset Layout");
+            game.Tap("Reset Layout");
             Assert.Equal("", P.CardOrder.Value);
-            Tap("Lock Layout");
+            game.Tap("Lock Layout");
             Assert.True(P.LockLayout.Value);
-            Top();
+            game.Top();
             lang = Find("Language").Value;
             Drag(500, lang.center.y, 500, lang.center.y + 82f);
             game.Run("frames 40");
@@ -178,7 +180,7 @@ namespace AllInOneHost.Tests
         public void AnActionShowsAToastThatGoesAndADangerousButtonShowsATip()
         {
             Settings();
-            Tap("Reset Layout");
+            game.Tap("Reset Layout");
             Assert.Contains(") Every card is back in its own place.\n", game.Screen());
             game.Run("frames 220");
             Assert.DoesNotContain("Every card is back", game.Screen());
@@ -198,12 +200,12 @@ namespace AllInOneHost.Tests
             Settings();
             try
             {
-                Tap("Deutsch");
+                game.Tap("Deutsch");
                 Assert.Equal("Deutsch", P.Language.Value);
                 Assert.Equal(Array.IndexOf(Tr.Languages, "Deutsch"), Tr.Language);
                 Assert.Contains("Language = Deutsch", Cfg());
             }
-            finally { Tap("English"); }
+            finally { game.Tap("English"); }
             Assert.Equal(0, Tr.Language);
         }
 
@@ -212,18 +214,18 @@ namespace AllInOneHost.Tests
         {
             Settings();
             var before = Palette.B;
-            Tap("Violet");
+            game.Tap("Violet");
             game.Run("frames 60");
             Assert.Equal("Violet", P.Theme.Value);
             Assert.Equal("Violet", Palette.Current);
             Assert.NotEqual(before, Palette.B);
-            TapRow("Background Brightness", "+");
+            game.TapRow("Background Brightness", "+");
             Assert.Equal(0.05f, P.Brightness.Value, 3);
-            TapRow("Opacity", "−");
+            game.TapRow("Opacity", "−");
             Assert.Equal(0.95f, P.Opacity.Value, 3);
             Assert.Contains("Opacity = 0.95", Cfg());
 
-            Tap("Reset Look");
+            game.Tap("Reset Look");
             Assert.Equal("Aurora", P.Theme.Value);
             Assert.Equal(0f, P.Brightness.Value);
             Assert.Equal(1f, P.Opacity.Value);
@@ -234,18 +236,18 @@ namespace AllInOneHost.Tests
         {
             Settings();
             float width = Window.Box.width;
-            Tap("1.5x");
+            game.Tap("1.5x");
             game.Run("frames 10");
             Assert.Equal(1.5f, P.Scale.Value);
             Assert.True(Window.Box.width > width * 1.3f);
-            Tap("1x");
+            game.Tap("1x");
             game.Run("frames 10");
             Assert.Equal(1f, P.Scale.Value);
             Assert.Equal(width, Window.Box.width, 0);
-            TapRow("UI Scale", "+");
+            game.TapRow("UI Scale", "+");
             Assert.Equal(1.05f, P.Scale.Value, 3);
-            TapRow("Opacity", "−");
-            Tap("Reset Sliders");
+            game.TapRow("Opacity", "−");
+            game.Tap("Reset Sliders");
             Assert.Equal(1f, P.Scale.Value);
             Assert.Equal(1f, P.Opacity.Value);
             game.Run("frames 10");
@@ -256,11 +258,11 @@ namespace AllInOneHost.Tests
         public void MaximizeFillsTheScreenMinimizeAndResetWindowBringItBack()
         {
             Settings();
-            Tap("Reset Window");
-            Tap("Maximize");
+            game.Tap("Reset Window");
+            game.Tap("Maximize");
             game.Run("frames 5");
             Assert.Equal(new Rect(10f, 10f, Screen.width - 20f, Screen.height - 20f).ToString(), Window.Box.ToString());
-            Tap("Minimize");
+            game.Tap("Minimize");
             game.Run("frames 5");
             Assert.Equal(24f, Window.Box.x);
             Assert.Equal(Window.DesignWidth * Kit.S, Window.Box.width, 0);
@@ -268,7 +270,7 @@ namespace AllInOneHost.Tests
 
             game.Run("drag 600 40 650 60");
             Assert.Equal(74f, Window.Box.x, 0);
-            Tap("Reset Window");
+            game.Tap("Reset Window");
             Assert.Equal(24f, Window.Box.x);
             Assert.Equal(24f, Window.Box.y);
         }
@@ -280,7 +282,7 @@ namespace AllInOneHost.Tests
             KeyCode god = Opt.Keys.God.Value;
             try
             {
-                Tap("F5");
+                game.Tap("F5");
                 Assert.NotNull(Find("press a key…"));
                 game.Run("key F6");
                 Assert.Equal(KeyCode.F6, P.MenuKey.Value);
@@ -289,7 +291,7 @@ namespace AllInOneHost.Tests
                 game.Run("key F6");
                 Assert.True(Deck.Shown);
 
-                Tap("F6");
+                game.Tap("F6");
                 game.Run("key Mouse3", "frames 2");
                 Assert.Equal(KeyCode.Mouse3, P.MenuKey.Value);
                 game.Run("key Mouse3");
@@ -297,12 +299,12 @@ namespace AllInOneHost.Tests
                 game.Run("key Mouse3");
                 Assert.True(Deck.Shown);
                 // A second press on the waiting picker cancels; the key stays.
-                Tap("Mouse3");
-                Tap("press a key…");
+                game.Tap("Mouse3");
+                game.Tap("press a key…");
                 Assert.Equal(KeyCode.Mouse3, P.MenuKey.Value);
                 Assert.Null(Find("press a key…"));
 
-                TapRow("God Mode", "NONE");
+                game.TapRow("God Mode", "NONE");
                 game.Run("key K");
                 Assert.Equal(KeyCode.K, Opt.Keys.God.Value);
                 game.Run("key Mouse3", "key K", "frames 3");
@@ -325,12 +327,12 @@ namespace AllInOneHost.Tests
             game.Log();
             Assert.True(Opt.Tune.Physics.Value);
             Assert.Equal(Opt.Tune.SleepThreshold.Value, Physics.sleepThreshold);
-            Tap("Physics Tuning");
+            game.Tap("Physics Tuning");
             game.Run("frames 70");
             Assert.False(Opt.Tune.Physics.Value);
             Assert.Equal(0.005f, Physics.sleepThreshold);
             Assert.Contains("[physics] tuning off", game.Log());
-            Tap("Physics Tuning");
+            game.Tap("Physics Tuning");
             game.Run("frames 70");
             Assert.Equal(Opt.Tune.SleepThreshold.Value, Physics.sleepThreshold);
 
@@ -343,13 +345,13 @@ namespace AllInOneHost.Tests
             TypeInRow("Spawn List Limit", limit.ToString(CultureInfo.InvariantCulture));
             Assert.Equal(limit, Opt.Make.ListLimit.Value);
 
-            Tap("Teleport Log");
+            game.Tap("Teleport Log");
             Assert.True(Opt.Tune.TeleportLog.Value);
             try
             {
                 game.Players("Bob");
                 game.Open("Level", "Run");
-                Tap("Teleport All To Me");
+                game.Tap("Teleport All To Me");
                 game.Run("frames 200");
                 Assert.Contains("[move] Bob arrived", game.Log());
             }
@@ -373,7 +375,7 @@ namespace AllInOneHost.Tests
                     .First(b => b != null && players.All(p => (p - b.transform.position).magnitude > 12f));
                 // The loot is kept hopping; the list of loot is walked once every 4 s.
                 Assert.True(Hops(far, 280), "far loot was never put to rest");
-                Tap("Sleep Distant Objects");
+                game.Tap("Sleep Distant Objects");
                 Assert.False(Opt.Tune.SleepFar.Value);
                 Assert.False(Hops(far, 280));
             }
@@ -396,7 +398,7 @@ namespace AllInOneHost.Tests
             {
                 game.Open("Valuables");
                 game.Log();
-                Tap("Teleport To Me", 2);
+                game.Tap("Teleport To Me", 2);
                 game.Run("frames 120");
                 Assert.Matches(@"\[haul\] valuables to \S+ ([3-9]|\d\d+)/\d+ in \d+ ms, slowest step \d+ ms, 2 per step", game.Log());
             }
@@ -408,22 +410,22 @@ namespace AllInOneHost.Tests
         {
             Settings();
             game.Log();
-            Tap("Save");
+            game.Tap("Save");
             Assert.Contains("Type a name first.", game.Screen());
             Assert.Null(Find("wt night"));
 
-            Tap("Profile name");
+            game.Tap("Profile name");
             game.Run("type wt night");
-            Tap("Save");
-            Tap("Profile name");
+            game.Tap("Save");
+            game.Tap("Profile name");
             game.Run("type wt day");
-            Tap("Save");
+            game.Tap("Save");
             string dir = Path.Combine(game.Dir, "BepInEx", "config", "AllInOneHost", "profiles");
             Assert.True(File.Exists(Path.Combine(dir, "wt night.profile")), string.Join(",", Directory.GetFiles(dir)));
             try
             {
                 // All Off switches the tuning off; loading the profile puts it back.
-                Tap("All Off");
+                game.Tap("All Off");
                 Assert.Contains("Switched off:", game.Screen());
                 Assert.False(Opt.Tune.Physics.Value);
                 TapUnder("Load", "wt night");
@@ -438,7 +440,7 @@ namespace AllInOneHost.Tests
                 Assert.Null(Find("wt day"));
 
                 Opt.Tune.TeleportLog.Value = true;
-                Tap("Defaults");
+                game.Tap("Defaults");
                 Assert.Contains("Back to default:", game.Screen());
                 Assert.False(Opt.Tune.TeleportLog.Value);
             }
@@ -457,7 +459,7 @@ namespace AllInOneHost.Tests
         public void TheModListShowsThePlugInAndRefreshes()
         {
             Assert.Contains(") Installed Mods\n", game.Open("Settings", "Mods"));
-            Tap("Refresh");
+            game.Tap("Refresh");
             string screen = game.Screen();
             Assert.Contains(") AllInOneHost\n", screen);
             Assert.DoesNotContain("No mods found.", screen);
@@ -469,8 +471,8 @@ namespace AllInOneHost.Tests
         public void AllSettingsListsEverySettingAndGoToJumpsToItsControl()
         {
             Assert.Contains(") All Settings\n", game.Open("Settings", "All Settings"));
-            Top();
-            Tap("Refresh");
+            game.Top();
+            game.Tap("Refresh");
             string list = game.Screen();
             Assert.Contains(") Cart Recovery\n", list);
             TapUnder("Go To", "Cart Recovery");
@@ -493,79 +495,28 @@ namespace AllInOneHost.Tests
             game.Run("frames 3");
         }
 
-        static string Shot(float v) => v.ToString("0.#", CultureInfo.InvariantCulture);
-        void Click(float x, float y) => game.Run("click " + Shot(x) + " " + Shot(y));
-        void Drag(float x1, float y1, float x2, float y2) => game.Run("drag " + Shot(x1) + " " + Shot(y1) + " " + Shot(x2) + " " + Shot(y2));
-
-        List<(string Text, Rect Rect)> Drawn()
-        {
-            game.Run("frames 1");
-            return game.Host.Drawn.ToList();
-        }
+        void Drag(float x1, float y1, float x2, float y2) => game.Run("drag " + Game.Shot(x1) + " " + Game.Shot(y1) + " " + Game.Shot(x2) + " " + Game.Shot(y2));
 
         Rect? Find(string label, int nth = 1)
         {
-            var all = Drawn().Where(d => d.Text.Trim() == label).ToList();
+            var all = game.Drawn().Where(d => d.Text.Trim() == label).ToList();
             return all.Count >= nth ? all[nth - 1].Rect : (Rect?)null;
         }
 
         // How far the page moved up between two frames, read from the texts both show once.
         static float Shift(List<(string Text, Rect Rect)> a, List<(string Text, Rect Rect)> b)
         {
-            var moved = a.Where(x => x.Rect.y > PageTop && a.Count(y => y.Text == x.Text) == 1 && b.Count(y => y.Text == x.Text) == 1)
+            var moved = a.Where(x => x.Rect.y > Game.PageTop && a.Count(y => y.Text == x.Text) == 1 && b.Count(y => y.Text == x.Text) == 1)
                 .Select(x => x.Rect.y - b.First(y => y.Text == x.Text).Rect.y).OrderBy(v => v).ToList();
             return moved.Count == 0 ? 0f : moved[moved.Count / 2];
-        }
-
-        // The page back at its top.
-        void Top() => game.Run("wheel 500 400 -200", "frames 40");
-
-        // A text is clickable in the header, or inside the page area and out from under the plug-in's
-        // FPS overlay (screen x 8-230, y 345-425). The page area is laid out in the window's units.
-        static float PageTop => Window.Box.y + 219f * Kit.S / 1.04516f + 8f;
-        static float PageBottom => Window.Box.yMax - 25f * Kit.S / 1.04516f;
-        static bool Clear(Vector2 c) => c.y < PageTop - 30f * Kit.S || (c.y > PageTop && c.y < PageBottom && !(c.x < 240f && c.y > 335f && c.y < 435f));
-
-        /// <summary>Scrolls the page until the nth text that reads label is in the clear; its place.</summary>
-        Rect Show(string label, int nth = 1)
-        {
-            bool fromTop = false;
-            for (int i = 0; i < 40; i++)
-            {
-                var all = Drawn().Where(d => d.Text.Trim() == label).Select(d => d.Rect).ToList();
-                if (all.Count >= nth)
-                {
-                    var c = all[nth - 1].center;
-                    // A text still gliding (a card settling, the page scrolling) is waited for.
-                    var again = Drawn().Where(d => d.Text.Trim() == label).Select(d => d.Rect).ToList();
-                    if (again.Count < nth || (again[nth - 1].center - c).magnitude > 0.5f) { game.Run("frames 10"); continue; }
-                    if (Clear(c)) return all[nth - 1];
-                    float goal = PageTop + 50f;
-                    if (c.x < 240f && goal > 320f && goal < 450f) goal = 465f;
-                    int units = Mathf.RoundToInt((c.y - goal) / (18f * Kit.S));
-                    if (units == 0) units = c.y > goal ? 1 : -1;
-                    game.Run("wheel 500 400 " + units, "frames 30");
-                    continue;
-                }
-                if (!fromTop) { Top(); fromTop = true; continue; }
-                game.Run("wheel 500 400 8", "frames 30");
-            }
-            throw new InvalidOperationException("no \"" + label + "\" to show:\n" + game.Screen());
-        }
-
-        void Tap(string label, int nth = 1)
-        {
-            var c = Show(label, nth).center;
-            Click(c.x, c.y);
-            game.Run("frames 2");
         }
 
         // The first control that reads label under the text name (a profile's Load, a setting's Go To).
         void TapUnder(string label, string name)
         {
-            var at = Show(name);
-            var hit = Drawn().Where(d => d.Text.Trim() == label && d.Rect.y > at.y).OrderBy(d => d.Rect.y).First().Rect;
-            Click(hit.center.x, hit.center.y);
+            var at = game.Show(name);
+            var hit = game.Drawn().Where(d => d.Text.Trim() == label && d.Rect.y > at.y).OrderBy(d => d.Rect.y).First().Rect;
+            game.Click(hit.center.x, hit.center.y);
             game.Run("frames 2");
         }
 
@@ -573,25 +524,16 @@ namespace AllInOneHost.Tests
         void Title(string label, int nth = 1)
         {
             var r = Find(label, nth).Value;
-            Click(500f, r.center.y);
+            game.Click(500f, r.center.y);
             game.Run("frames 60");
-        }
-
-        // The control on the same row as a label (a slider's − or +, a key picker).
-        void TapRow(string label, string control)
-        {
-            var row = Show(label);
-            var hit = Drawn().Where(d => d.Text.Trim() == control && Mathf.Abs(d.Rect.center.y - row.center.y) < 12f).Select(d => d.Rect).First();
-            Click(hit.center.x, hit.center.y);
-            game.Run("frames 2");
         }
 
         // Types a number into a slider's value box.
         void TypeInRow(string label, string number)
         {
-            var row = Show(label);
-            var box = Drawn().Where(d => d.Rect.x > 900f && Mathf.Abs(d.Rect.center.y - row.center.y) < 12f && d.Text != "−" && d.Text != "+").Select(d => d.Rect).First();
-            Click(box.center.x, box.center.y);
+            var row = game.Show(label);
+            var box = game.Drawn().Where(d => d.Rect.x > 900f && Mathf.Abs(d.Rect.center.y - row.center.y) < 12f && d.Text != "−" && d.Text != "+").Select(d => d.Rect).First();
+            game.Click(box.center.x, box.center.y);
             for (int i = 0; i < 6; i++) game.Run("key Backspace");
             game.Run("type " + number, "frames 2");
             game.Run("click \"Settings\" 2", "frames 2");
