@@ -52,6 +52,8 @@ public class PlayerAvatar : MonoBehaviour, IPunObservable
         upgradeTumbleWingsLogic = GetComponentInChildren<ItemUpgradePlayerTumbleWingsLogic>(true);
         isLocal = photonView == null || photonView.IsMine;
         if (isLocal) instance = this;
+        // A body joins the level's player list as it wakes.
+        if (GameDirector.instance != null && !GameDirector.instance.PlayerList.Contains(this)) GameDirector.instance.PlayerList.Add(this);
     }
 
     void Start()
