@@ -19,7 +19,7 @@ public class HealthUI : MonoBehaviour
         if (Text != null && me != null && me.playerHealth != null) Text.text = me.playerHealth.health + "/" + me.playerHealth.maxHealth;
     }
 
-    // The HUD line at the bottom left of the screen.
+    // The HUD line at the top left of the screen.
     void OnGUI()
     {
         var me = PlayerAvatar.instance;
@@ -29,7 +29,7 @@ public class HealthUI : MonoBehaviour
         var pc = PlayerController.instance;
         if (pc != null) line += "   Energy " + Mathf.RoundToInt(pc.EnergyCurrent) + "/" + Mathf.RoundToInt(pc.EnergyStart);
         if (CurrencyUI.instance != null) line += "   $" + SemiFunc.DollarGetString(CurrencyUI.instance.currency) + "K";
-        GameGui.Label(new Rect(20f, Screen.height - 34f, 600f, 24f), line);
+        GameGui.Label(new Rect(20f, 10f, 600f, 24f), line);
     }
 }
 
@@ -44,6 +44,8 @@ public class EnergyUI : MonoBehaviour
     {
         var pc = PlayerController.instance;
         if (Text != null && pc != null) Text.text = Mathf.RoundToInt(pc.EnergyCurrent) + "/" + Mathf.RoundToInt(pc.EnergyStart);
+        // Its rect lies where the HUD line shows the energy number (screen space, origin bottom left).
+        if (Text != null) { Text.fontSize = 16f; Text.rectTransform.sizeDelta = new Vector2(40f, 16f); Text.rectTransform.position = new Vector3(210f, Screen.height - 18f, 0f); }
     }
 }
 

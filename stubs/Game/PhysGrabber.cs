@@ -54,12 +54,24 @@ public class PhysGrabber : MonoBehaviour
         {
             if (grabbed) ReleaseObject(-1, 0.1f);
             else if (currentlyLookingAtPhysGrabObject != null && grabDisableTimer <= 0f) GrabStart(currentlyLookingAtPhysGrabObject);
+            else if (currentlyLookingAtPhysGrabObject == null && grabDisableTimer <= 0f) PressButton();
         }
         if (grabbed && (grabbedPhysGrabObject == null || playerAvatar.isDisabled)) ReleaseObject(-1, 0.1f);
         if (grabbed) ObjectTurning();
         // Holding a monster strains the beam until it gives way.
         if (grabbed && grabbedPhysGrabObject != null && grabbedPhysGrabObject.isEnemy && SemiFunc.IsMasterClientOrSingleplayer())
             SemiFunc.EnemyOvercharge(this, 0.2f * Time.deltaTime);
+    }
+
+    // With no physics object in reach, a button (a static grab object) in reach is pressed: its extraction point is clicked.
+    void PressButton()
+    {
+        Vector3 eye = playerAvatar.transform.position + Vector3.up * 1.2f;
+        foreach (var button in Object.FindObjectsByType<StaticGrabObject>(FindObjectsSortMode.None))
+        {
+            var point = button != null && Vector3.Distance(eye, button.transform.position) <= grabRange ? button.GetComponentInParent<ExtractionPoint>() : null;
+            if (point != null) { point.OnClick(); return; }
+        }
     }
 
     // The closest physics object in front of the player within reach.

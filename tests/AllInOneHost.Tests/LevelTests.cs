@@ -350,7 +350,7 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void UpgradesOnMap_WhenOnEachNewLevelGetsItsPerLevelPickups()
+        public void UpgradesOnMap_WhenOnEachNewLevelGetsItsPerLevelPickupsOrARandomNumberUpToThem()
         {
             InLevel("Map", calm: true);
             game.Press("Disabled", after: "Upgrades On Map");
@@ -358,6 +358,23 @@ namespace AllInOneHost.Tests
             Assert.True((bool)Setting("MapUpgrades"));
             Assert.Equal(2, (int)Setting("MapUpgradesCount"));
             game.Close();
+            Assert.Equal(2, Arrive());
+            game.Open("Level", "Map");
+            game.Press("Random Amount");
+            Retype("2", "Upgrades On Map", "40");
+            Assert.True((bool)Setting("MapUpgradesRandom"));
+            game.Close();
+            // The roll is made from the same seed each run, so it is the same number each time.
+            UnityEngine.Random.InitState(11);
+            Assert.InRange(Arrive(), 0, 39);
+            Put("MapUpgradesRandom", false);
+            Put("MapUpgradesCount", 6);
+            Put("MapUpgrades", false);
+        }
+
+        // A new level, then how many upgrade pickups the plug-in placed in it.
+        int Arrive()
+        {
             game.Log();
             // The plug-in looks for a newly built level once a second. The game takes seconds to build
             // one; here it is built within a few frames, which that look may miss: one long frame
@@ -373,13 +390,10 @@ namespace AllInOneHost.Tests
             game.Whole();
             // The pickups are placed a while after the level starts: what is logged from the change on.
             string said = game.Log();
-            for (int i = 0; i < 60 && !said.Contains("[upgrades on map] 2 placed"); i++) { game.Run("frames 10"); said += game.Log(); }
-            Assert.Contains("[upgrades on map] 2 placed", said);
-            game.Open("Level", "Map");
-            game.Press("+", 1, times: 4, after: "Upgrades On Map");
-            game.Press("Enabled", after: "Upgrades On Map");
-            Assert.False((bool)Setting("MapUpgrades"));
-            game.Close();
+            var placed = Regex.Match(said, @"\[upgrades on map\] (\d+) placed");
+            for (int i = 0; i < 60 && !placed.Success; i++) { game.Run("frames 10"); said += game.Log(); placed = Regex.Match(said, @"\[upgrades on map\] (\d+) placed"); }
+            Assert.True(placed.Success, said);
+            return int.Parse(placed.Groups[1].Value);
         }
 
         [Fact]
@@ -438,6 +452,250 @@ namespace AllInOneHost.Tests
             game.Press("Reset", after: "Cosmetic Shop Machine");
             Assert.Contains(") 1.0\n", game.Screen());
             game.Close();
+        }
+
+        // The cube the plug-in holds over a pad's button: its health is the progress bar.
+        static NotValuableObject PadCube() => UnityEngine.Object.FindObjectsByType<NotValuableObject>(FindObjectsSortMode.None)
+            .FirstOrDefault(n => n.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name == "PadPin"));
+
+        [Fact]
+        public void ExtractionControl_TheProgressBarFillsWithTheHaulAndReadsFullWhenOff()
+        {
+            InLevel("Extraction", calm: true);
+            game.Press("Open Next Extraction");
+            game.Run("frames 90");
+            var cube = PadCube();
+            Assert.NotNull(cube);
+            Assert.Equal(1, cube.healthCurrent);
+            var loot = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).OrderBy(v => v.dollarValueCurrent).First();
+            loot.transform.position = Point(1).transform.position + Vector3.up * 0.5f;
+            game.Run("frames 10");
+            int part = Mathf.Max(1, Mathf.RoundToInt(100f * Point(1).haulCurrent / Point(1).haulGoal));
+            Assert.True(part > 1 && part < 100, Point(1).haulCurrent + " of " + Point(1).haulGoal);
+            Assert.Equal(part, cube.healthCurrent);
+            Flag("Progress Bar", "PadBar", false);
+            game.Run("frames 10");
+            Assert.Equal(100, cube.healthCurrent);
+            Flag("Progress Bar", "PadBar", true);
+            game.Close();
+        }
+
+        [Fact]
+        public void LevelSelect_LaunchesTheChosenMapAndTheChosenShop()
+        {
+            InLevel("Map", calm: true);
+            game.Press("Foundry", after: "Level Select");
+            game.Settle();
+            Assert.Equal("Level - Foundry", RunManager.instance.levelCurrent.name);
+            Assert.Contains("[menu] Loading Foundry", game.Log());
+            game.Open("Level", "Map");
+            game.Press("Shop", after: "Shops");
+            game.Settle();
+            Assert.Contains(RunManager.instance.levelCurrent, RunManager.instance.levelShop);
+            Assert.Contains("shop, state Main", game.World());
+            game.Close();
+        }
+
+        [Fact]
+        public void AutoRecharge_OncePerVisitLeavesAFullBatteryUntilItHasLeftTheTruck()
+        {
+            game.Players("Bob", "Ann");
+            game.FreshLevel();
+            game.Calm();
+            game.Open("Level", "Shop/Truck");
+            Flag("Once Per Visit", "RechargeOnce", true);
+            game.Close();
+            var battery = UnityEngine.Object.FindObjectsByType<ItemBattery>(FindObjectsSortMode.None).First(b => b.name.StartsWith("Item Drone Battery"));
+            var inTruck = new Vector3(-3f, 0.5f, -15f);
+            battery.transform.position = inTruck;
+            battery.batteryLife = 20f;
+            game.Run("frames 300");
+            Assert.Equal(100f, battery.batteryLife);
+            battery.batteryLife = 20f;
+            game.Run("frames 300");
+            Assert.Equal(20f, battery.batteryLife);
+            battery.transform.position = Point(1).transform.position + Vector3.up;
+            game.Run("frames 120");
+            battery.transform.position = inTruck;
+            game.Run("frames 300");
+            Assert.Equal(100f, battery.batteryLife);
+            game.Open("Level", "Shop/Truck");
+            Flag("Once Per Visit", "RechargeOnce", false);
+            game.Close();
+        }
+
+        // Types into a slider's value box (shown reads its value, below the text after). The
+        // monsters are sent away again first: finding each box on a long page takes a while.
+        void Retype(string shown, string after, string text)
+        {
+            game.Calm();
+            game.Press(shown, after: after);
+            for (int i = 0; i < 6; i++) game.Run("key Backspace", "key Delete");
+            game.Run("type " + text, "key Return", "frames 5");
+        }
+
+        static void Put(string field, object value)
+        {
+            var entry = System.Reflection.Assembly.Load("AllInOneHost").GetType("AllInOneHost.Opt+Run")
+                .GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            entry.GetType().GetProperty("Value").SetValue(entry, value);
+        }
+
+        [Fact]
+        public void HaulTopUp_BoxesStackToTheHeightWithTheSpacingUpToMaxAndClearCosmeticsLeavesThemOut()
+        {
+            InLevel("Extraction", calm: true);
+            game.Press("Open Next Extraction");
+            game.Press("Clear");
+            game.Press("Rare", after: "Haul Top-Up");
+            game.Press("Ultra Rare", after: "Haul Top-Up");
+            Retype("1", "Cosmetics Per Rarity", "9");
+            Retype("2.5", "Height", "2");
+            Retype("0.05", "Spacing", "0.3");
+            Retype("200", "Max Objects", "17");
+            Assert.Equal((9, 2f, 0.3f, 17), ((int)Setting("FillPerRarity"), (float)Setting("FillHeight"), (float)Setting("FillSpacing"), (int)Setting("FillMost")));
+            game.Calm();
+            game.Whole();
+            game.Press("Fill");
+            Assert.Contains("Added $0 and 17 cosmetic box(es)", game.Log());
+            var at = Point(1).transform.position;
+            var boxes = RoundDirector.instance.cosmeticWorldObjects.Where(b => b != null && Vector3.Distance(b.transform.position, at) < 4f).Select(b => b.transform.position - at).ToList();
+            // A 4 x 4 layer 1.2 apart (0.9 + the spacing), the 17th on a second layer 0.8 higher.
+            Assert.Equal(17, boxes.Count);
+            Assert.Equal(3.6f, boxes.Max(b => b.x) - boxes.Min(b => b.x), 2);
+            Assert.Equal(16, boxes.Count(b => Mathf.Abs(b.y - boxes.Min(o => o.y)) < 0.05f));
+            Assert.Equal(0.8f, boxes.Max(b => b.y) - boxes.Min(b => b.y), 2);
+            game.Press("Clear Cosmetics");
+            Assert.Equal(0, (int)Setting("FillPerRarity"));
+            game.Press("Fill");
+            Assert.Contains("Added $0 (cash only)", game.Log());
+            game.Press("0", after: "Cash");
+            game.Run("type 150000", "key Return", "frames 10");
+            Put("FillRarities", "Common,Uncommon,Rare,UltraRare");
+            Put("FillPerRarity", 1);
+            Put("FillHeight", 2.5f);
+            Put("FillSpacing", 0.05f);
+            Put("FillMost", 200);
+            game.Close();
+        }
+
+        [Fact]
+        public void CrushList_NamesAMonsterUnderTheTubeOnlyWhileTheHostIsInRange()
+        {
+            InLevel("Extraction", calm: true);
+            game.Press("Open Next Extraction");
+            Retype("anywhere", "Range", "5");
+            Assert.Equal(5, (int)Setting("CrushRange"));
+            game.Close();
+            var monster = EnemyDirector.instance.enemiesSpawned.First(e => e != null);
+            monster.Spawn();
+            var at = Point(1).transform.position;
+            string Looked()
+            {
+                for (int i = 0; i < 4; i++) { monster.Enemy.EnemyTeleported(at); game.Host.Step(10); }
+                return game.Screen();
+            }
+            Assert.True(Vector3.Distance(PlayerAvatar.instance.transform.position, at) > 5f);
+            Assert.DoesNotContain(") MONSTER: \n", Looked());
+            PlayerAvatar.instance.transform.position = at + new Vector3(4f, 0f, 0f);
+            var screen = Looked();
+            Assert.Contains(") MONSTER: \n", screen);
+            Assert.DoesNotContain(") PLAYER: \n", screen);
+            monster.Despawn();
+            Put("CrushRange", 0);
+        }
+
+        static Rect Heading(Game game) => game.Drawn().Last(d => d.Text == "CRUSH LIST").Rect;
+
+        [Fact]
+        public void CrushList_TheCardFollowsSizePositionAndFontAndADraggedCardGoesBackOnReset()
+        {
+            InLevel("Extraction", calm: true);
+            var first = Heading(game);
+            // The text is 14 px times the size; the card goes 0.6 px lower a step of Position.
+            float size = (float)Setting("CrushText");
+            Retype(size.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), "Text Size", "2");
+            var sized = Heading(game);
+            Assert.Equal(28f / Mathf.RoundToInt(size * 14f), sized.height / first.height, 1);
+            Retype("75", "Position", "200");
+            var placed = Heading(game);
+            Assert.InRange(placed.y - sized.y, 74f, 77f);
+            game.Press("Verdana");
+            Assert.Equal("Verdana", (string)Setting("CrushFont"));
+            Assert.Equal(placed, Heading(game));
+            // The window is moved aside by its title bar, the card dragged, the window put back.
+            game.Run("drag 600 60 1400 60", "frames 3");
+            game.Run("drag " + Game.Shot(placed.center.x) + " " + Game.Shot(placed.center.y) + " 300 700", "frames 3");
+            var dragged = Heading(game);
+            Assert.True(dragged.y > 600f && (float)Setting("CrushY") > 500f, dragged + " " + game.Screen());
+            game.Run("drag 1400 60 600 60", "frames 3");
+            game.Press("Reset Position");
+            Assert.Equal(-1f, (float)Setting("CrushX"));
+            Assert.Equal(placed, Heading(game));
+            Put("CrushText", size);
+            Put("CrushPosition", 75);
+            Put("CrushFont", "Default");
+            game.Close();
+        }
+
+        [Fact]
+        public void BoxesOnMap_TheRarityWeightsDecideTheKindOfEachNewBox()
+        {
+            InLevel("Map", calm: true);
+            Flag("Rarity Weights", "MapBoxWeights", true);
+            Retype("60", "Rarity Weights", "0");
+            Retype("25", "Rarity Weights", "0");
+            Retype("12", "Rarity Weights", "0");
+            game.Press("+", 1, times: 2, after: "Cosmetics On Map");
+            game.Calm();
+            game.Whole();
+            game.Press("Apply Now");
+            Assert.Matches(@"put [1-9] new on the map \(goal 3\)", game.Log());
+            var boxes = RoundDirector.instance.cosmeticWorldObjects.Where(b => b != null).ToList();
+            Assert.NotEmpty(boxes);
+            Assert.All(boxes, b => Assert.Equal(SemiFunc.Rarity.UltraRare, b.rarity));
+            Put("WeightCommon", 60);
+            Put("WeightUncommon", 25);
+            Put("WeightRare", 12);
+            Put("MapBoxWeights", false);
+            Put("MapBoxMin", 1);
+            Put("MapBoxMax", 1);
+            game.Close();
+        }
+
+        [Fact]
+        public void ShopPad_APressBuysTheItemAndClaimsTheBoxOnIt_KeepPurchasesPutsALostBuyBack()
+        {
+            game.Players("Bob");
+            game.FreshLevel();
+            game.Open("Level", "Map");
+            game.Press("Random Shop");
+            game.Settle();
+            game.Open("Level", "Shop/Truck");
+            Flag("Claim Cosmetic Boxes In Shop", "ShopBoxes", true);
+            Flag("Keep One-Time-Use Purchases (Defib, Mines & Others)", "KeepPurchases", true);
+            game.Close();
+            game.Log();
+            // An item and a box carried onto the pad, the host next to its button with money to pay.
+            var pad = Point(1).transform.position;
+            var ware = UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).First(i => i.shopItem && i.name.Contains("Grenade"));
+            string name = ware.item.name;
+            ware.transform.position = pad + Vector3.up * 0.3f;
+            var setup = ValuableDirector.instance.cosmeticWorldObjectSetups.First(b => b.rarity == SemiFunc.Rarity.Rare);
+            Photon.Pun.PhotonNetwork.InstantiateRoomObject(setup.prefab.resourcePath, pad + new Vector3(-0.8f, 0.5f, 0f), Quaternion.identity);
+            SemiFunc.StatSetRunCurrency(500);
+            PlayerAvatar.instance.transform.position = pad + new Vector3(4.5f, 0f, 0f);
+            game.Run("frames 5", "key G", "frames 240");
+            var said = game.Log();
+            Assert.True(said.Contains("[shop boxes] a Rare box was claimed in the shop"), said + game.World());
+            Assert.True(StatsManager.instance.itemsPurchased.TryGetValue(name, out int bought) && bought == 1, said + game.World());
+            Assert.Equal(500 - ware.value, SemiFunc.StatGetRunCurrency());
+            // Something other than using it lowers the bought count (another mod, say).
+            StatsManager.instance.itemsPurchased[name] = 0;
+            game.FreshLevel();
+            Assert.Contains("[keep purchases] '" + name + "': the game had 0, bought and unused 1, put back", game.Log());
+            Put("ShopBoxes", false);
+            Put("KeepPurchases", false);
         }
 
         [Fact]

@@ -320,7 +320,7 @@ public static class LevelStock
         var health = go.AddComponent<NotValuableObject>();
         health.healthMax = 100f; health.healthCurrent = 100;
         if (item.hasBattery) { go.AddComponent<ItemBattery>(); Child(go, "Battery", Vector3.up * 0.3f).AddComponent<BatteryVisualLogic>(); }
-        if (item.itemType != SemiFunc.itemType.cart && item.itemType != SemiFunc.itemType.pocket_cart && item.itemType != SemiFunc.itemType.vehicle)
+        if (item.itemType != SemiFunc.itemType.cart && item.itemType != SemiFunc.itemType.vehicle)   // a pocket cart fits in a slot
             go.AddComponent<ItemEquippable>();
         if (cart)
         {
@@ -382,6 +382,7 @@ public static class LevelStock
         rbGo.AddComponent<PhysGrabObject>();   // players grab monsters too
         rbGo.AddComponent<EnemyRigidbody>();
         rbGo.AddComponent<EnemyTriggerAttack>();
+        rbGo.tag = "Phys Grab Object";
         var hand = Child(body, "Hurt Collider", Vector3.up).AddComponent<HurtCollider>();
         hand.playerDamage = 10;
     }
@@ -573,6 +574,7 @@ public static class LevelStock
         var h = hurt.AddComponent<HurtCollider>();
         h.playerDamage = 25;
         h.physLogic = false;
+        h.enemyLogic = true; h.enemyKill = true;   // the tube slams down on monsters too
         var station = Child(go, "Shop Station", new Vector3(1.8f, 0f, 0f));
         Child(station, "Button", Vector3.up).AddComponent<StaticGrabObject>();
         go.AddComponent<ExtractionPoint>();

@@ -234,7 +234,8 @@ public class ExtractionPoint : MonoBehaviour
         bool any = false;
         foreach (var box in new List<CosmeticWorldObject>(round.cosmeticWorldObjects))
         {
-            if (box == null || !InArea(box.transform.position)) continue;
+            // A box already on its way out (destroyed at the end of the frame) is not taken twice.
+            if (box == null || !InArea(box.transform.position) || (box.physGrabObject != null && box.physGrabObject.dead)) continue;
             if (box.photonView != null && PhotonNetwork.InRoom) box.photonView.RPC("ExtractRPC", RpcTarget.All);
             else box.ExtractRPC();
             any = true;
