@@ -613,5 +613,137 @@ namespace AllInOneHost.Tests
             }
             finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); }
         }
+
+        [Fact]
+        public void StuckTimeoutIsHowLongAWedgedCartTriesBeforeBackingOut()
+        {
+            Pilot();
+            try
+            {
+                Reset(Opt.Pilot.StuckTimeout);
+                for (int i = 0; i < 4; i++) Press("+", "Stuck Timeout");
+                Assert.Equal(5f, Opt.Pilot.StuckTimeout.Value, 3);
+                Press("Cart 1");
+                Press("To Extraction");
+                game.Log();
+                var cart = Carts()[0];
+                Vector3 spot = cart.transform.position;
+                // Wedged where it stands, though nothing fixed touches it: held in place each frame.
+                string log = "";
+                int frames = 0;
+                for (; frames < 420 && !log.Contains("stuck ("); frames++)
+                {
+                    cart.transform.position = spot;
+                    game.Host.Step(1);
+                    if (frames % 20 == 0) log += game.Log();
+                }
+                log += game.Log();
+                Assert.Contains("[pilot] cart 1: stuck (moved 0.", log);
+                Assert.Contains(" m in 5.0 s), backing out", log);
+                Assert.True(frames > 290, frames + " frames");
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.StuckTimeout); }
+        }
+
+        // Drags the slider on the row that reads label as far left as it goes.
+        void DragLeft(string label)
+        {
+            var row = game.Find(label);
+            var minus = GuiFrame.Drawn.First(d => d.Text.Trim() == "−" && Math.Abs(d.Rect.y - row.y) < 6f).Rect;
+            game.Run(string.Format(CultureInfo.InvariantCulture, "drag {0:0} {1:0} {2:0} {1:0}", minus.x - 80f, row.center.y, row.x + 100f), "frames 2");
+        }
+
+        [Fact]
+        public void AdvancedClearanceWidensTheRoomyMapAndPassengerSpeedSlowsACartWithAPlayerInIt()
+        {
+            var advanced = new ConfigEntryBase[] { Opt.Pilot.Clearance, Opt.Pilot.PassengerSpeed };
+            Pilot();
+            game.Calm();
+            try
+            {
+                Reset(advanced);
+                Press("+", "Clearance");
+                Press("+", "Clearance");
+                Assert.Equal(0.45f, Opt.Pilot.Clearance.Value, 3);
+                DragLeft("Passenger Speed");
+                Assert.Equal(0.5f, Opt.Pilot.PassengerSpeed.Value, 3);
+                Press("Cart 1");
+                game.Log();
+                Press("To Extraction");
+                game.Run("frames 60");
+                // The cart is 0.70 m to its side, plus 0.15 m: snug 0.85, roomy 0.85 plus the clearance.
+                Assert.Contains("[pilot] making the cart maps: snug 0.85 m from the middle, roomy 1.30 m", game.Log());
+                var cart = Carts()[0];
+                Assert.True(cart.actualVelocity.magnitude > 2f, cart.actualVelocity.ToString());   // Speed 2.7 on its own
+                // Bob climbs in: the cart slows to the passenger speed.
+                Lay(GameDirector.instance.PlayerList.First(p => p != null && p.playerName == "Bob"), cart, 0f);
+                game.Run("frames 90");
+                Assert.Contains("1 player(s) in the cart", game.Log());
+                Assert.InRange(cart.actualVelocity.magnitude, 0.3f, 0.7f);
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(advanced); }
+        }
+
+        [Fact]
+        public void APilotKeyReboundInTheWindowWorksAndTheOldOneNoLonger()
+        {
+            Pilot();
+            try
+            {
+                Reset(Opt.Pilot.ExtractionKey);
+                Press("K", "Keys");                 // the To Extraction key
+                Assert.True(Shows("press a key…"), game.Screen());
+                game.Run("key M", "frames 3");
+                Assert.Equal(KeyCode.M, Opt.Pilot.ExtractionKey.Value);
+                game.Close();
+                game.Run("key K", "frames 10");
+                Assert.False(AllInOneHost.Pilot.Ghost.Active(AllInOneHost.Pilot.Errand.Pad));
+                game.Run("key M", "frames 10");
+                Assert.StartsWith("heading for the extraction", AllInOneHost.Pilot.Ghost.Status);
+                game.Run("key M", "frames 10");
+                Assert.StartsWith("idle", AllInOneHost.Pilot.Ghost.Status);
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.ExtractionKey); }
+        }
+
+        [Fact]
+        public void APocketCartGoesIntoASlotAndComesBackOutWithTheLootStoredInIt()
+        {
+            Level("Carts");
+            game.Calm();
+            PhysGrabCart cart = null;
+            try
+            {
+                Reset(Opt.Carts.Storage, Opt.Carts.StoreDelay, Opt.Carts.PocketKeeps);
+                Opt.Carts.Storage.Value = true;
+                Press("Pocket Cart Keeps Loot");
+                Assert.True(Opt.Carts.PocketKeeps.Value);
+                game.Close();
+                cart = LevelStock.Spawn("Items/Item Cart Small", Me.transform.position + Me.transform.forward * 0.6f, Quaternion.identity).GetComponent<PhysGrabCart>();
+                game.Run("frames 5", "key G", "frames 5");
+                Assert.True(cart.physGrabObject.grabbed);
+                var loot = Loot().First();
+                int value = Mathf.RoundToInt(loot.dollarValueCurrent);
+                Lay(loot, cart, 0f);
+                game.Run("frames 60");
+                Assert.Equal(value, Mathf.RoundToInt(AllInOneHost.Features.CartBank.BankedFor(cart)));
+                game.Run("key Alpha1", "frames 10");
+                Assert.Contains("inventory: 1: Item Cart Small", game.World());
+                Assert.False(cart.gameObject.activeInHierarchy);
+                game.Run("frames 40");                      // the pilot's list is read again each half second
+                Assert.DoesNotContain(cart, AllInOneHost.Pilot.Ghost.CartList());
+                Assert.Equal(value, AllInOneHost.Features.CartBank.Banked);
+                game.Run("key Alpha1", "frames 30");
+                Assert.True(cart.gameObject.activeInHierarchy);
+                Assert.Equal(value, Mathf.RoundToInt(AllInOneHost.Features.CartBank.BankedFor(cart)));
+                Assert.True(Vector3.Distance(loot.transform.position, cart.inCart.position) < 0.3f, loot.transform.position + " vs " + cart.inCart.position);
+                Assert.True(cart.valueScreen.valueCurrent >= value, cart.valueScreen.text);
+            }
+            finally
+            {
+                if (cart != null && !cart.gameObject.activeSelf) cart.GetComponent<ItemEquippable>().RequestUnequip();
+                Reset(Opt.Carts.Storage, Opt.Carts.StoreDelay, Opt.Carts.PocketKeeps);
+            }
+        }
     }
 }

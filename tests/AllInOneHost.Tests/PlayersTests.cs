@@ -357,6 +357,44 @@ namespace AllInOneHost.Tests
             Assert.DoesNotContain("Health 1", game.World());
         }
 
+        // Types into the amount field at the end of the Amount row, after the five chips.
+        void TypeAmount(string text, bool erase = true)
+        {
+            Top();
+            var d = game.Texts();
+            var row = d.First(t => t.Text == "Amount" && t.Y > 150);
+            var field = d.Where(t => Math.Abs(t.Y - row.Y) < 6 && t.X > d.First(c => c.Text == "50" && Math.Abs(c.Y - row.Y) < 6).X + 20).First();
+            game.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", field.X + 4, field.Y + field.H / 2));
+            if (erase) game.Run("key Backspace", "key Backspace", "key Backspace");
+            game.Run("type " + text, "frames 2");
+        }
+
+        [Fact]
+        public void ATypedAmountIsGivenAndTextThatIsNoNumberKeepsIt()
+        {
+            Ready();
+            try
+            {
+                TypeAmount("12");
+                Press("Give", fromTop: true);
+                game.Run("frames 3");
+                string log = game.Log();
+                Assert.Contains("Bob Health +12", log);
+                Assert.Contains("Ann Health +12", log);
+                Assert.Contains("upgrades: Health 12", game.World());
+                TypeAmount("x", erase: false);                  // "12x" is no number: 12 stays
+                Press("Give", fromTop: true);
+                game.Run("frames 3");
+                Assert.Contains("Bob Health +12", game.Log());
+                Assert.Contains("upgrades: Health 24", game.World());
+            }
+            finally
+            {
+                Press("Reset Upgrades", fromTop: true);
+                Press("1", fromTop: true);                      // the chip: one again, shown in the field
+            }
+        }
+
         [Fact]
         public void CrownAPlayer()
         {
@@ -640,6 +678,51 @@ namespace AllInOneHost.Tests
             }
             finally
             {
+                PressIn("Voice Monitor", "Enabled");
+            }
+        }
+
+        // Drags the slider on the row that reads label, inside the block under header, from the
+        // left of its rail to near its right end; the value it shows then.
+        string DragSlider(string header, string label)
+        {
+            var d = Focus(header, out var h);
+            var row = d.First(t => t.Text == label && t.Y > h.Y && t.Y < 620);
+            var minus = d.First(t => t.Text == "−" && Math.Abs(t.Y - row.Y) < 6);
+            float y = row.Y + row.H / 2;
+            game.Run(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {1}", row.X + 240, y, minus.X - 60), "frames 5");
+            return game.Texts().First(t => Math.Abs(t.Y - row.Y) < 6 && t.X > minus.X && t.X < minus.X + 80).Text;
+        }
+
+        [Fact]
+        public void VoiceSlidersDraggedSetTheLoudThresholdAndAPlayersVolume()
+        {
+            Ready("Mod List");
+            PressIn("Voice Monitor", "Disabled");
+            try
+            {
+                Avatar("Bob").voiceChat.Speak(10f);             // talking at 0.2: over the 0.12 threshold
+                game.Run("frames 30");
+                Assert.Contains("loud for", game.Screen());
+                string threshold = DragSlider("Voice Monitor", "Loud Threshold");
+                Assert.Equal(threshold, Opt.Team.VoiceLoud.Value.ToString("0.00", CultureInfo.InvariantCulture));
+                Assert.True(Opt.Team.VoiceLoud.Value > 0.8f, threshold);
+                game.Run("frames 10");
+                Assert.DoesNotContain("loud for", game.Screen());  // Bob still talks, now under it
+                game.Log();
+                string volume = DragSlider("Player Volume", "Bob");
+                int percent = int.Parse(volume.Replace(" %", ""), CultureInfo.InvariantCulture);
+                Assert.True(percent > 170, volume);
+                game.Run("frames 5");
+                Assert.Equal(percent / 200f, Avatar("Bob").voiceChat.voiceGain, 2);
+                Assert.Contains("[voices] Bob: " + percent + " %", game.Log());
+                Assert.Equal(0.5f, Avatar("Ann").voiceChat.voiceGain);   // Ann's stays
+            }
+            finally
+            {
+                Avatar("Bob").voiceChat.Speak(0f);
+                Opt.Team.VoiceLoud.BoxedValue = Opt.Team.VoiceLoud.DefaultValue;
+                PressIn("Player Volume", "Reset", 1);
                 PressIn("Voice Monitor", "Enabled");
             }
         }

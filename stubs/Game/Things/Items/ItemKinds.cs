@@ -39,6 +39,8 @@ public class ItemEquippable : MonoBehaviour
     {
         var owner = ownerId >= 0 ? FindOwner(ownerId) : null;
         currentState = (ItemState)state;
+        // A pocket cart in a slot is folded away, out of the level, until it is taken out again.
+        if (GetComponent<PhysGrabCart>() != null) gameObject.SetActive(currentState != ItemState.Equipped);
         if (currentState == ItemState.Equipped)
         {
             isEquipped = true;

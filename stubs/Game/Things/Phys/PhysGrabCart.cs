@@ -72,6 +72,10 @@ public class PhysGrabCart : MonoBehaviour
         if (moved.sqrMagnitude > 0f)
             foreach (var o in itemsInCart)
                 if (o != null && !o.grabbed) { o.transform.position += moved; if (o.impactDetector != null) o.impactDetector.ImpactDisable(0.2f); }
+        // So do the players standing in it.
+        if (moved.sqrMagnitude > 0f)
+            foreach (var p in SemiFunc.PlayerGetList())
+                if (p != null && Holds(p.transform.position)) p.transform.position += moved;
         currentState = physGrabObject != null && physGrabObject.grabbed ? State.Dragged : State.Locked;
         checkTimer -= dt;
         if (checkTimer > 0f) return;
