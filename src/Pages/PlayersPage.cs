@@ -528,10 +528,10 @@ namespace AllInOneHost.Pages
                 else if (chosen >= 0) Rights.Set(p, TeleportScopes[chosen], !TeleportShown[chosen]);
                 Kit.Flow(false);
                 Bubble(at + ".spn." + key, "Spawn", p, Right.Spawn, full || (held & Right.Spawn) != 0, Kit.GlassBlue);
-                Bubble(at + ".rev." + key, "Revive", p, Right.Revive, full || (held & Right.Revive) != 0, Hues.Help);
+                Bubble(at + ".grev." + key, "Revive", p, Right.Revive, full || (held & Right.Revive) != 0, Hues.Help);
                 Bubble(at + ".win." + key, "Wings", p, Right.Wings, full || (held & Right.Wings) != 0, Hues.WingPink);
                 Bubble(at + ".kil." + key, "Kill", p, Right.Kill, full || (held & Right.Kill) != 0, Kit.GlassRed);
-                Bubble(at + ".ban." + key, "Ban (max 1 day)", p, Right.Ban, full || (held & Right.Ban) != 0, Kit.GlassOrange);
+                Bubble(at + ".gban." + key, "Ban (max 1 day)", p, Right.Ban, full || (held & Right.Ban) != 0, Kit.GlassOrange);
                 Kit.EndFlow();
             }
 

@@ -31,6 +31,7 @@ namespace Photon.Pun
         static readonly List<Link> Links = new List<Link>();
         static readonly ConcurrentQueue<(Link, string)> Inbox = new ConcurrentQueue<(Link, string)>();
         static Link _server;
+        static bool _telling;
 
         public static bool Active => _listener != null || _server != null || !Inbox.IsEmpty;
         public static bool IsGuest => _server != null;
@@ -41,6 +42,13 @@ namespace Photon.Pun
             _listener = new TcpListener(IPAddress.Parse(address), port);
             _listener.Start();
             Hook();
+            // Every player who comes or goes here, a guest's game or one the start program adds, is told to the guests.
+            if (!_telling)
+            {
+                _telling = true;
+                LocalRoom.Joined += p => { if (_listener != null) Broadcast("add " + p.ActorNumber + " " + Enc(p.NickName) + " " + Enc(p.UserId ?? ""), null); };
+                LocalRoom.Left += p => { if (_listener != null) Broadcast("del " + p.ActorNumber, null); };
+            }
             new Thread(() =>
             {
                 try
@@ -177,7 +185,6 @@ namespace Photon.Pun
                         if (room.CustomProperties.Count > 0) from.Send("rp " + Table(room.CustomProperties));
                         from.Send("master " + room.MasterClientId);
                         from.Send("ready");
-                        Broadcast("add " + p.ActorNumber + " " + Enc(p.NickName) + " " + Enc(p.UserId ?? ""), null);
                         from.Actor = p.ActorNumber;
                         lock (Links) Links.Add(from);
                         return;
@@ -203,7 +210,7 @@ namespace Photon.Pun
                         if (from == _server) { _server = null; return; }
                         lock (Links) Links.Remove(from);
                         Player p = room?.GetPlayer(from.Actor);
-                        if (p != null) { LocalRoom.Leave(p); Broadcast("del " + from.Actor, null); }
+                        if (p != null) LocalRoom.Leave(p);
                         return;
                     }
                 case "pp":

@@ -219,7 +219,7 @@ namespace Start
         }
 
         /// <summary>The same made-up Steam id for the same name in every run.</summary>
-        static string SteamIdOf(string name)
+        public static string SteamIdOf(string name)
         {
             long h = 0;
             foreach (char c in name) h = (h * 31 + c) % 1000000000L;

@@ -19,6 +19,9 @@ namespace Start
                 else if (args[i].EndsWith(".wav", StringComparison.OrdinalIgnoreCase)) mic = args[i];
                 else { Console.Error.WriteLine("usage: Start [--dir GAMEFOLDER] [--script FILE] [--host-room [ADDRESS:]PORT | --join-room ADDRESS:PORT [--name NICK]] [MICROPHONE.wav]"); return 2; }
             }
+            // A guest's game runs as its own Steam user, the one --name names: its body carries that name and id from the start.
+            // Its own room, before it joins the served one, is its own too (room names differ between rooms).
+            if (joinRoom != null) { Steamworks.SteamClient.Name = name; Steamworks.SteamClient.SteamId = ulong.Parse(Host.SteamIdOf(name)); GameBoot.RoomName = name + "'s room"; }
             var host = new Host();
             host.Boot(dir, mic);
             // Two start programs in one room: this one serves it, or joins the one served there.
