@@ -22,7 +22,6 @@ public class DataDirector : MonoBehaviour
     void Awake() { instance = this; }
 
     public int SettingValueFetch(Setting _setting) => settings.TryGetValue(_setting, out int v) ? v : 0;
-    public void SettingValueSet(Setting _setting, int _value) { settings[_setting] = _value; }
 
     // A lost run: the save goes unless the lobby kind is one the game keeps saves of.
     public void SaveDeleteCheck()

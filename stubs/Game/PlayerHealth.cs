@@ -119,5 +119,4 @@ public class PlayerHealth : MonoBehaviour
         eyeOverrideTimer = _time;
     }
 
-    public void InvincibleSet(float _time) { invincibleTimer = _time; }
 }

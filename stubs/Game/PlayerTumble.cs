@@ -103,5 +103,4 @@ public class PlayerTumble : MonoBehaviour
     public void OverrideEnemyHurt(float _time) { enemyHurtOverrideTimer = _time; }
     public void DisableCustomGravity(float _time) { customGravityDisableTimer = _time; }
     public void OverrideDisableTumbleMoveSound(float _time) { moveSoundDisableTimer = _time; }
-    public void TumbleOverrideTime(float _time) { tumbleOverride = true; tumbleOverrideTimer = _time; }
 }

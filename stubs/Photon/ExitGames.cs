@@ -34,9 +34,7 @@ namespace ExitGames.Client.Photon
     public struct SendOptions
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
         public DeliveryMode DeliveryMode;
-        public bool Encrypt;
         public byte Channel;
         public bool Reliability
         {
@@ -61,7 +59,6 @@ namespace ExitGames.Client.Photon
         public byte OperationCode;
         public short ReturnCode;
         public string DebugMessage;
-        public Dictionary<byte, object> Parameters = new Dictionary<byte, object>();
         public override string ToString() => "op " + OperationCode + " answered " + ReturnCode + (DebugMessage != null ? ": " + DebugMessage : "");
     }
 
@@ -71,11 +68,7 @@ namespace ExitGames.Client.Photon
         public int DisconnectTimeout { get; set; } = 10000;
         public int SentCountAllowance { get; set; } = 7;
         public int QueuedOutgoingCommands { get; set; }
-        public int QueuedIncomingCommands { get; set; }
         public int WarningSize { get; set; } = 100;
         public int RoundTripTime { get; set; }
-        public int RoundTripTimeVariance { get; set; }
-        public long BytesOut { get; set; }
-        public long BytesIn { get; set; }
     }
 }

@@ -49,7 +49,6 @@ namespace Photon.Pun
         public static bool AutomaticallySyncScene;
         public static bool IsMessageQueueRunning = true;
         public static bool OfflineMode;
-        public static int SendRate = 30;
         public static int SerializationRate = 10;
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private static readonly List<object> Targets = new List<object>();
@@ -59,7 +58,6 @@ namespace Photon.Pun
         public static bool InRoom => NetworkingClient.InRoom;
         public static bool IsConnected => OfflineMode || NetworkingClient.IsConnected;
         public static bool IsConnectedAndReady => OfflineMode || NetworkingClient.IsConnectedAndReady;
-        public static ClientState NetworkClientState => NetworkingClient.State;
         public static bool IsMasterClient => InRoom ? CurrentRoom.MasterClientId == LocalPlayer.ActorNumber : OfflineMode;
         public static Player MasterClient => CurrentRoom?.GetPlayer(CurrentRoom.MasterClientId);
         public static Player[] PlayerList => CurrentRoom == null ? new Player[0] : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
@@ -68,9 +66,6 @@ namespace Photon.Pun
         public static int ServerTimestamp => (int)Clock.ElapsedMilliseconds;
         public static double Time => Clock.Elapsed.TotalSeconds;
         public static int GetPing() => NetworkingClient.LoadBalancingPeer.RoundTripTime;
-
-        public static void AddCallbackTarget(object target) { if (target != null && !Targets.Contains(target)) Targets.Add(target); }
-        public static void RemoveCallbackTarget(object target) => Targets.Remove(target);
 
         // Calls every callback target of that kind: registered ones and enabled MonoBehaviourPunCallbacks.
         public static void Callbacks<T>(Action<T> call) where T : class
@@ -438,7 +433,6 @@ namespace Photon.Pun
         public readonly PhotonView photonView;
         private readonly int timeInt;
         public PhotonMessageInfo(Player player, int timestamp, PhotonView view) { Sender = player; timeInt = timestamp; photonView = view; }
-        public int SentServerTimestamp => timeInt;
         public double SentServerTime => (uint)timeInt / 1000.0;
         public override string ToString() => "[PhotonMessageInfo: Sender='" + Sender + "' Senttime=" + SentServerTime + "]";
     }
@@ -517,10 +511,7 @@ namespace Photon.Pun
 
         public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr == 0 ? PhotonNetwork.CurrentRoom.MasterClientId : OwnerActorNr)
             ?? (LocalRoom.Leaving != null && LocalRoom.Leaving.ActorNumber == OwnerActorNr ? LocalRoom.Leaving : null);
-        public Player Controller => Owner ?? PhotonNetwork.MasterClient;
-        public bool IsRoomView => CreatorActorNr == 0;
         public bool IsMine => !PhotonNetwork.InRoom || (OwnerActorNr == 0 ? PhotonNetwork.IsMasterClient : OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber);
-        public bool AmOwner => IsMine;
 
         protected internal void Awake()
         {
@@ -556,7 +547,6 @@ namespace Photon.Pun
 
         public void TransferOwnership(Player newOwner) => TransferOwnership(newOwner != null ? newOwner.ActorNumber : 0);
         public void TransferOwnership(int newOwnerId) { OwnerActorNr = newOwnerId; PhotonNetwork.Send(210, new[] { ViewID, newOwnerId }, null, ReceiverGroup.Others, EventCaching.DoNotCache); }
-        public void RequestOwnership() => TransferOwnership(PhotonNetwork.LocalPlayer);
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters) => PhotonNetwork.Rpc(this, methodName, target, null, parameters);
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) => PhotonNetwork.Rpc(this, methodName, RpcTarget.All, targetPlayer, parameters);

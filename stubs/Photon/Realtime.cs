@@ -46,10 +46,8 @@ namespace Photon.Realtime
     {
         public static readonly RaiseEventOptions Default = new RaiseEventOptions();
         public EventCaching CachingOption;
-        public byte InterestGroup;
         public int[] TargetActors;
         public ReceiverGroup Receivers;
-        public byte SequenceChannel;
         public WebFlags Flags;
     }
 
@@ -58,12 +56,9 @@ namespace Photon.Realtime
         public bool IsVisible = true;
         public bool IsOpen = true;
         public int MaxPlayers;
-        public int PlayerTtl;
-        public int EmptyRoomTtl;
         public bool CleanupCacheOnLeave = true;
         public Hashtable CustomRoomProperties;
         public string[] CustomRoomPropertiesForLobby = new string[0];
-        public bool PublishUserId;
     }
 
     public class Player
@@ -72,7 +67,6 @@ namespace Photon.Realtime
         public bool IsLocal { get; }
         public string UserId { get; internal set; }
         public Hashtable CustomProperties { get; private set; } = new Hashtable();
-        public object TagObject;
         // Stand-in only: whether this remote player runs the plug-in too.
         public bool HasPlugin;
         internal Room RoomReference;
@@ -97,10 +91,8 @@ namespace Photon.Realtime
         }
 
         public bool IsMasterClient => RoomReference != null ? RoomReference.MasterClientId == ActorNumber : IsLocal;
-        public bool IsInactive => false;
 
         public Player Get(int id) => RoomReference?.GetPlayer(id);
-        public Player GetNext() => GetNextFor(ActorNumber);
         public Player GetNextFor(int currentPlayerId)
         {
             if (RoomReference == null) return null;
@@ -129,7 +121,6 @@ namespace Photon.Realtime
         public Hashtable CustomProperties { get; protected set; } = new Hashtable();
         public string Name { get; protected set; }
         public virtual int PlayerCount { get; protected set; }
-        public bool RemovedFromList;
     }
 
     public class Room : RoomInfo
@@ -141,7 +132,6 @@ namespace Photon.Realtime
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int MasterClientId { get; internal set; }
         public string[] ExpectedUsers { get; set; }
-        public bool IsOffline { get; internal set; }
         public string[] PropertiesListedInLobby { get; set; } = new string[0];
         public bool AutoCleanUp { get; set; } = true;
         private bool _open = true, _visible = true;

@@ -34,7 +34,6 @@ namespace Photon.Pun
         static bool _telling;
 
         public static bool Active => _listener != null || _server != null || !Inbox.IsEmpty;
-        public static bool IsGuest => _server != null;
 
         // This start program serves its room on the given address and port.
         public static void Serve(string address, int port)

@@ -25,7 +25,6 @@ namespace Photon.Voice
         public int SamplingRate { get; set; } = 48000;
         public int Channels { get; set; } = 1;
         public int FrameDurationUs { get; set; } = 20000;
-        public int Bitrate { get; set; } = 30000;
         public object UserData { get; set; }
         // Samples per channel in one frame.
         public int FrameSize => SamplingRate * FrameDurationUs / 1000000;
@@ -69,20 +68,9 @@ namespace Photon.Voice
 
         public LocalVoiceFramed(VoiceInfo info) : base(info) { }
 
-        public void AddPreProcessor(params IProcessor<T>[] processors)
-        {
-            lock (disposeLock)
-                foreach (IProcessor<T> p in processors) this.processors.Insert(preProcessorsCnt++, p);
-        }
-
         public void AddPostProcessor(params IProcessor<T>[] processors)
         {
             lock (disposeLock) this.processors.AddRange(processors);
-        }
-
-        public void ClearProcessors()
-        {
-            lock (disposeLock) { processors.Clear(); preProcessorsCnt = 0; }
         }
 
         // One frame through the chain; a processor returning null drops it. Returns what went out.
@@ -338,7 +326,6 @@ namespace Photon.Voice.Unity
         public bool Bypass { get; set; }
         public bool HighPass { get; set; }
         public bool NoiseSuppression { get; set; } = true;
-        public bool VAD { get; set; }
         public bool IsSupported => true;
     }
 
@@ -542,8 +529,5 @@ namespace Photon.Voice.PUN
     {
         public Recorder RecorderInUse;
         public Speaker SpeakerInUse;
-        public bool UsePrimaryRecorder;
-        public bool IsRecorder => RecorderInUse != null;
-        public bool IsSpeaker => SpeakerInUse != null;
     }
 }

@@ -92,8 +92,6 @@ public static class LevelStock
         Refs[folder + spec.Name] = new PrefabRef(spec.Name, folder + spec.Name);
     }
 
-    public static PrefabRef RefOf(string resourcePath) { Catalogue(); return Refs.TryGetValue(resourcePath, out var r) ? r : null; }
-
     static void DefineItems()
     {
         void I(string name, SemiFunc.itemType type, int min, int max, System.Type script, bool battery, string about)

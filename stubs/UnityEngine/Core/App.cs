@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public class Debug
     {
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
@@ -36,20 +35,12 @@ namespace UnityEngine
         static readonly Dictionary<LogType, StackTraceLogType> _trace = new Dictionary<LogType, StackTraceLogType>();
 
         // Folders: the start program points these into its game folder.
-        public static string dataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "Game_Data");
         public static string persistentDataPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "PersistentData");
         public static string streamingAssetsPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "Game_Data", "StreamingAssets");
-        public static string temporaryCachePath { get; set; } = Path.Combine(Path.GetTempPath(), "GameCache");
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => false;
-        public static bool isFocused { get; set; } = true;
         public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Company";
-        public static string unityVersion => "6000.0.0f1";
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
         public static bool QuitRequested { get; private set; }
 
@@ -94,7 +85,6 @@ namespace UnityEngine
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
         public static float dpi { get; set; } = 96f;
-        public static bool fullScreen { get; set; } = true;
         public static Resolution currentResolution => new Resolution { width = width, height = height };
     }
 
@@ -123,7 +113,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         public static void SetFloat(string key, float value) => Values[key] = value;
         public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void Save() { SaveCount++; }
     }
 
@@ -167,7 +156,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => SceneManager.IndexOf(_handle);
         public bool isLoaded => SceneManager.IsLoaded(_handle);
         public bool IsValid() => _handle != 0;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             var l = new List<GameObject>();
@@ -190,7 +178,6 @@ namespace UnityEngine.SceneManagement
         internal static int ActiveHandle { get; private set; } = 1;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static int sceneCount => 1;
 
         internal static string NameOf(int h) => Names.TryGetValue(h, out string n) ? n : "";
         internal static int IndexOf(int h) => h == DontDestroyHandle ? -1 : BuildNames.IndexOf(NameOf(h));
@@ -231,7 +218,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => _calls.Add(call);
         public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
-        public int GetPersistentEventCount() => 0;
         public void Invoke() { foreach (UnityAction a in _calls.ToArray()) a(); }
     }
     public class UnityEvent<T0> : UnityEventBase

@@ -18,7 +18,6 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public bool stream { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
@@ -62,8 +61,6 @@ namespace UnityEngine
     public class AudioSettings
     {
         public static int outputSampleRate { get; set; } = 48000;
-        public static double dspTime => Time._unscaled;
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
     }
     public enum AudioSpeakerMode { Mono = 1, Stereo = 2 }
 
@@ -89,7 +86,6 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float spread { get; set; }
-        public float dopplerLevel { get; set; } = 1f;
         // What was asked to play: one-shots by clip, for whoever wants to check.
         public int OneShots { get; private set; }
         public AudioClip LastOneShot { get; private set; }
@@ -122,7 +118,6 @@ namespace UnityEngine
         }
         public void Stop() { _playing = false; _paused = false; _oneShotUntil = -1f; }
         public void Pause() { if (_playing && !_paused) { _paused = true; _pausedAt = Time._unscaled; } }
-        public void UnPause() { if (_paused) { _paused = false; _startedAt += Time._unscaled - _pausedAt; } }
 
         // Streamed clips are pulled at their rate while they play.
         internal static void StepAll(float dt)
@@ -149,7 +144,6 @@ namespace UnityEngine
         static int _signalRate = 48000, _signalAt;
 
         public static string[] devices => _devices.ToArray();
-        public static void HostDevices(params string[] names) { _devices.Clear(); _devices.AddRange(names); }
         public static void HostSignal(float[] mono, int frequency) { _signal = mono ?? new float[0]; _signalRate = Math.Max(1, frequency); _signalAt = 0; }
 
         static string Key(string d) => string.IsNullOrEmpty(d) ? (_devices.Count > 0 ? _devices[0] : "") : d;

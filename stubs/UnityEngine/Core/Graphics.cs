@@ -18,7 +18,6 @@ namespace UnityEngine
         public virtual int height { get => _h; set => _h = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -41,12 +40,10 @@ namespace UnityEngine
         public override int width { get => _w; set { } }
         public override int height { get => _h; set { } }
         static Texture2D _white, _black;
-        public static Texture2D whiteTexture => _white ??= Filled(Color.white);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4, TextureFormat.RGBA32, false); for (int i = 0; i < 16; i++) t._px[i] = c; return t; }
 
         void Readable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable."); }
         public void SetPixel(int x, int y, Color color) { Readable(); if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = color; }
-        public Color GetPixel(int x, int y) { Readable(); return _px[Mathf.Clamp(y, 0, _h - 1) * _w + Mathf.Clamp(x, 0, _w - 1)]; }
         public void SetPixels(Color[] colors) { Readable(); if (colors.Length < _px.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than array"); Array.Copy(colors, _px, _px.Length); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -54,8 +51,6 @@ namespace UnityEngine
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
         public void SetPixels32(Color32[] colors) { Readable(); if (colors.Length < _px.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than array"); for (int i = 0; i < _px.Length; i++) _px[i] = colors[i]; }
-        public Color[] GetPixels() { Readable(); return (Color[])_px.Clone(); }
-        public Color32[] GetPixels32() { Readable(); var a = new Color32[_px.Length]; for (int i = 0; i < a.Length; i++) a[i] = _px[i]; return a; }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { ApplyCount++; if (makeNoLongerReadable) isReadable = false; }
@@ -92,7 +87,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> _props = new Dictionary<string, object>();
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; _props["_Color"] = Color.white; _props["_MainTex"] = null; }
         public Material(Material source) { shader = source.shader; name = source.name; CopyPropertiesFromMaterial(source); }
         public void CopyPropertiesFromMaterial(Material m) { foreach (var kv in m._props) _props[kv.Key] = kv.Value; }
@@ -126,14 +120,6 @@ namespace UnityEngine
     {
         public Bounds bounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int vertexCount => vertices.Length;
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) return;
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
     }
 
     public class MeshFilter : Component
@@ -151,7 +137,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public int sortingOrder { get; set; }
         public bool isVisible => enabled && !forceRenderingOff && _go != null && _go.activeInHierarchy;
         public Bounds localBounds
         {
@@ -184,14 +169,7 @@ namespace UnityEngine
         Vector3[] _pts = new Vector3[0];
         public int positionCount { get => _pts.Length; set => Array.Resize(ref _pts, Math.Max(0, value)); }
         public Vector3 GetPosition(int index) => _pts[index];
-        public void SetPosition(int index, Vector3 position) => _pts[index] = position;
-        public void SetPositions(Vector3[] positions) { _pts = (Vector3[])positions.Clone(); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, _pts.Length); Array.Copy(_pts, positions, n); return n; }
         public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
     }
@@ -203,7 +181,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
     }
 
     public class Camera : Behaviour
@@ -212,13 +189,10 @@ namespace UnityEngine
         internal override void Attached() => All.Add(this);
         internal override void Detached() => All.Remove(this);
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = Color.black;
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -227,7 +201,6 @@ namespace UnityEngine
         public static Camera main { get { foreach (Camera c in All) if (!c._dead && c.isActiveAndEnabled && c.CompareTag("MainCamera")) return c; return null; } }
         public static Camera current => main;
         public static Camera[] allCameras => All.FindAll(c => !c._dead && c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         // Plain pinhole projection from the camera transform: x, y in pixels (origin bottom-left), z = depth.
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -238,18 +211,6 @@ namespace UnityEngine
             float f = half / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
             float z = Math.Abs(p.z) < 1e-6f ? 1e-6f : p.z;
             return new Vector3(pixelWidth * 0.5f + p.x / z * f, half + p.y / z * f, p.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            float half = pixelHeight * 0.5f, f = half / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            Vector3 local = new Vector3((position.x - pixelWidth * 0.5f) / f * position.z, (position.y - half) / f * position.z, position.z);
-            return transform.position + transform.rotation * local;
-        }
-        public Ray ScreenPointToRay(Vector3 position)
-        {
-            float half = pixelHeight * 0.5f, f = half / (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            Vector3 dir = new Vector3((position.x - pixelWidth * 0.5f) / f, (position.y - half) / f, 1f);
-            return new Ray(transform.position, transform.rotation * dir);
         }
     }
 
@@ -408,7 +369,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem s) { _s = s; }
             public bool enabled { get => _s._emission; set => _s._emission = value; }
             public MinMaxCurve rateOverTime { get => _s._rate; set => _s._rate = value.constant; }
-            public int burstCount => _s._bursts.Length;
             public void SetBursts(Burst[] bursts) { _s._bursts = (Burst[])bursts.Clone(); }
         }
         public struct ShapeModule

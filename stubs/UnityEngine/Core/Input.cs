@@ -49,16 +49,8 @@ namespace UnityEngine
         public static bool GetKey(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
         public static bool GetKeyDown(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
         public static bool GetKeyUp(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKeyUp(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => _mouse;
-        public static Vector2 mouseScrollDelta => _scroll;
-        public static bool mousePresent => true;
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Pressed.Count > 0;
         public static string inputString => _text;
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName) => axisName switch
         {
             "Mouse ScrollWheel" => _scroll.y * 0.1f,
@@ -79,7 +71,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => Input.GetKey(_key);
         public bool wasPressedThisFrame => Input.GetKeyDown(_key);
         public bool wasReleasedThisFrame => Input.GetKeyUp(_key);
-        public float ReadValue() => isPressed ? 1f : 0f;
     }
 }
 
@@ -90,8 +81,6 @@ namespace UnityEngine.InputSystem
     public class Mouse
     {
         public static Mouse current { get; } = new Mouse();
-        public ButtonControl leftButton { get; } = new ButtonControl(KeyCode.Mouse0);
-        public ButtonControl rightButton { get; } = new ButtonControl(KeyCode.Mouse1);
         public ButtonControl middleButton { get; } = new ButtonControl(KeyCode.Mouse2);
         public ButtonControl backButton { get; } = new ButtonControl(KeyCode.Mouse3);
         public ButtonControl forwardButton { get; } = new ButtonControl(KeyCode.Mouse4);

@@ -10,24 +10,15 @@ namespace UnityEngine
         internal static float _time, _unscaled, _delta, _unscaledDelta, _fixedTime, _fixedUnscaled, _levelLoad;
         internal static bool _inFixed;
         public static float time => _inFixed ? _fixedTime : _time;
-        public static double timeAsDouble => time;
         public static float unscaledTime => _inFixed ? _fixedUnscaled : _unscaled;
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float deltaTime => _inFixed ? fixedDeltaTime : _delta;
         public static float unscaledDeltaTime => _inFixed ? fixedDeltaTime : _unscaledDelta;
-        public static float smoothDeltaTime => _delta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => _fixedTime;
-        public static float fixedUnscaledTime => _fixedUnscaled;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => EngineLoop.Frame;
         // Simulated: advances with the frames the engine loop steps, like the rest of time here.
         public static float realtimeSinceStartup => _unscaled;
-        public static double realtimeSinceStartupAsDouble => _unscaled;
-        public static float timeSinceLevelLoad => _time - _levelLoad;
-        public static bool inFixedTimeStep => _inFixed;
-        public static int captureFramerate { get; set; }
     }
 
     // The frame stepper the start program drives.
@@ -140,7 +131,6 @@ namespace UnityEngine
         internal bool _done = true;
         public bool isDone => _done;
         public float progress => _done ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed { add { if (_done) value(this); else _completed += value; } remove { _completed -= value; } }
         Action<AsyncOperation> _completed;
@@ -155,7 +145,6 @@ namespace UnityEngine
     {
         internal Object _asset;
         public Object asset => _asset;
-        public Object[] allAssets => _asset == null ? new Object[0] : new[] { _asset };
     }
     public class AssetBundle : Object
     {
@@ -163,8 +152,6 @@ namespace UnityEngine
         public readonly Dictionary<string, Object> Contents = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         public T LoadAsset<T>(string name) where T : Object => Contents.TryGetValue(name, out Object o) ? o as T : null;
         public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { _asset = LoadAsset<T>(name) };
-        public string[] GetAllAssetNames() => new List<string>(Contents.Keys).ToArray();
-        public void Unload(bool unloadAllLoadedObjects) { _dead = true; }
     }
 
     public class Resources
@@ -176,23 +163,11 @@ namespace UnityEngine
         {
             return World.Find(type, true, true);
         }
-        // Host side: turns a root object and its children into a prefab asset in no scene (no messages, not
-        // found by FindObjectsByType, kept across scene loads); with a path, Load finds it there.
-        public static GameObject MakePrefab(GameObject root, string path = null)
-        {
-            if (root == null) return null;
-            root.transform.SetParent(null, false);
-            root._sceneHandle = 0;
-            Messages.RefreshTree(root.transform);
-            if (path != null) Stock[path] = root;
-            return root;
-        }
         public static T Load<T>(string path) where T : Object => Stock.TryGetValue(path, out Object o) ? o as T : null;
         public static Object Load(string path) => Stock.TryGetValue(path, out Object o) ? o : null;
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { _asset = Load<T>(path) };
         public static ResourceRequest LoadAsync(string path) => new ResourceRequest { _asset = Load(path) };
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }
 
@@ -204,8 +179,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
         public override string ToString() => type == null ? "null" : type.Name;
     }
 
@@ -237,7 +210,6 @@ namespace UnityEngine.LowLevel
             subSystemList = work == null ? new PlayerLoopSystem[0] : new[] { new PlayerLoopSystem { type = work, updateDelegate = f } },
         };
 
-        public static PlayerLoopSystem GetDefaultPlayerLoop() => Default();
         static PlayerLoopSystem Default() => new PlayerLoopSystem
         {
             subSystemList = new[]

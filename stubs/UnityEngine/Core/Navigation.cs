@@ -37,7 +37,6 @@ namespace UnityEngine.AI
         public Vector3 size { get; set; }
         public NavMeshBuildSourceShape shape { get; set; }
         public int area { get; set; }
-        public Object sourceObject { get; set; }
         public Component component { get; set; }
     }
 
@@ -100,7 +99,6 @@ namespace UnityEngine.AI
         public const int AllAreas = -1;
         internal static readonly List<NavMeshData> Loaded = new List<NavMeshData>();
         static int _nextAgent = 1;
-        public static float avoidancePredictionTime { get; set; } = 2f;
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
         {
@@ -109,7 +107,6 @@ namespace UnityEngine.AI
         }
         public static NavMeshBuildSettings CreateSettings() => new NavMeshBuildSettings { agentTypeID = _nextAgent++, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f };
         public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings { agentTypeID = agentTypeID, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f };
-        public static int GetSettingsCount() => _nextAgent;
 
         internal static bool Floor(Vector3 p, float maxDistance, out Vector3 onFloor)
         {
@@ -197,9 +194,7 @@ namespace UnityEngine.AI
         bool _hasPath;
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
-        public float acceleration { get; set; } = 8f;
         public float stoppingDistance { get; set; }
-        public bool autoBraking { get; set; } = true;
         public bool isStopped { get; set; }
         public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
@@ -207,16 +202,9 @@ namespace UnityEngine.AI
         public int areaMask { get; set; } = -1;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float baseOffset { get; set; }
         public Vector3 velocity { get; set; }
         public Vector3 nextPosition { get; set; }
-        public bool isOnNavMesh => isActiveAndEnabled;
-        public bool pathPending => false;
-        public bool hasPath => _hasPath;
-        public NavMeshPathStatus pathStatus => _hasPath ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
         public Vector3 destination { get => _dest; set => SetDestination(value); }
-        public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _dest) : 0f;
-        public Vector3 steeringTarget => _hasPath ? _dest : transform.position;
         public NavMeshPath path
         {
             get { var p = new NavMeshPath(); if (_hasPath) { p._corners = new[] { transform.position, _dest }; p.status = NavMeshPathStatus.PathComplete; } return p; }
@@ -224,8 +212,6 @@ namespace UnityEngine.AI
         }
         public bool SetDestination(Vector3 target) { _dest = target; _hasPath = true; return true; }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p) => NavMesh.CalculatePath(transform.position, targetPosition, areaMask, p);
-        public void ResetPath() { _hasPath = false; velocity = Vector3.zero; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; nextPosition = newPosition; _hasPath = false; return true; }
         public void Move(Vector3 offset) { if (updatePosition) transform.position += offset; }
 
         internal static void StepAll(float dt)
@@ -280,11 +266,6 @@ namespace Unity.AI.Navigation
             RemoveData();
             navMeshData = data;
             if (isActiveAndEnabled) AddData();
-        }
-        public AsyncOperation UpdateNavMesh(NavMeshData data)
-        {
-            var sources = CollectSources();
-            return NavMeshBuilder.UpdateNavMeshDataAsync(data, GetBuildSettings(), sources, Bounds(sources));
         }
         Bounds Bounds(List<NavMeshBuildSource> sources) => collectObjects == CollectObjects.Volume ? new Bounds(center, size) : CalculateWorldBounds(sources);
 
@@ -354,7 +335,6 @@ namespace Unity.Profiling
         public bool Valid => _valid;
         public long LastValue => 0;
         public long CurrentValue => 0;
-        public bool IsRunning => _valid;
         public void Start() { }
         public void Stop() { }
         public void Dispose() { _valid = false; }

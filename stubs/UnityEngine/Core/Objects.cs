@@ -143,7 +143,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool isStatic { get; set; }
         public Scene scene => new Scene(_tr != null ? _tr.root._go._sceneHandle : _sceneHandle);
         public void SetActive(bool value)
         {
@@ -232,17 +231,6 @@ namespace UnityEngine
             foreach (GameObject g in World.GameObjects.ToArray()) if (!g._dead && g.activeInHierarchy && g.name == name) return g;
             return null;
         }
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject g in World.GameObjects.ToArray()) if (!g._dead && g.activeInHierarchy && g._tag == tag) return g;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (GameObject g in World.GameObjects) if (!g._dead && g.activeInHierarchy && g._tag == tag) l.Add(g);
-            return l.ToArray();
-        }
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
@@ -307,7 +295,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool _awoken, _onEnabled, _started;
-        public bool useGUILayout { get; set; } = true;
         internal override void Attached() => World.Behaviours.Add(this);
         internal override void Detached() => World.Behaviours.Remove(this);
 
@@ -321,10 +308,8 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, c => c == routine);
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, c => c.Root == routine);
         public void StopCoroutine(string methodName) => Coroutines.Stop(this, c => c.Method == methodName);
-        public void StopAllCoroutines() => Coroutines.Stop(this, c => true);
 
         public void Invoke(string methodName, float time) => Invokes.Add(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Invokes.Add(this, methodName, time, repeatRate);
         public void CancelInvoke() => Invokes.Cancel(this, null);
         public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
         public bool IsInvoking() => Invokes.Has(this, null);

@@ -17,8 +17,6 @@ namespace UnityEngine
 
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
         public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
@@ -55,7 +53,6 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public PhysicsMaterial material { get; set; }
         public PhysicsMaterial sharedMaterial { get => material; set => material = value; }
-        public float contactOffset { get; set; } = 0.01f;
         public Rigidbody attachedRigidbody => _go == null ? null : _go.GetComponentInParent<Rigidbody>(true);
         public Bounds bounds => IsSphere(out Vector3 c, out float r) ? new Bounds(c, Vector3.one * (2f * r)) : Colliders.WorldBox(transform, LocalBox());
 
@@ -70,7 +67,6 @@ namespace UnityEngine
             Vector3 local = t.InverseTransformPoint(position);
             return t.TransformPoint(LocalBox().ClosestPoint(local));
         }
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -134,7 +130,6 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
@@ -142,7 +137,6 @@ namespace UnityEngine
         public float maxAngularVelocity { get; set; } = 7f;
         public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 linearVelocity { get => _sleeping ? Vector3.zero : _v; set { _v = value; if (value != Vector3.zero) WakeUp(); } }
@@ -339,7 +333,6 @@ namespace UnityEngine
         public static int defaultSolverVelocityIterations { get; set; } = 1;
         public static float sleepThreshold { get; set; } = 0.005f;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSimulation { get; set; } = true;
         static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
 
         public static void Simulate(float step) { foreach (Rigidbody b in Rigidbody.All.ToArray()) if (!b._dead) b.Step(step); }
@@ -410,8 +403,6 @@ namespace UnityEngine
             foreach (Collider c in Collider.All.ToArray()) if (Colliders.Usable(c, mask, q) && test(c)) l.Add(c);
             return l;
         }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(c => Colliders.OverlapsSphere(c, position, radius), layerMask, queryTriggerInteraction).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Overlap(c => Colliders.OverlapsSphere(c, position, radius), layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
@@ -465,26 +456,15 @@ namespace UnityEngine
     // Plain state: joints hold their settings; the hinge angle is read from the rotation about its axis.
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
         public Vector3 axis { get; set; } = Vector3.right;
-        public Vector3 connectedAnchor { get; set; }
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
     }
 
     public class HingeJoint : Joint
     {
         Quaternion? _rest;
         internal override void Attached() { _rest = transform != null ? transform.localRotation : Quaternion.identity; }
-        public bool useLimits { get; set; }
         public JointLimits limits { get; set; }
-        public bool useMotor { get; set; }
-        public JointMotor motor { get; set; }
-        public bool useSpring { get; set; }
         public JointSpring spring { get; set; }
         public float velocity { get { Rigidbody b = GetComponent<Rigidbody>(); return b == null ? 0f : Vector3.Dot(b.angularVelocity, transform.TransformDirection(axis).normalized) * Mathf.Rad2Deg; } }
         public float angle

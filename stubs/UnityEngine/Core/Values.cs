@@ -27,7 +27,6 @@ namespace UnityEngine
         public static float Log(float f) => (float)Math.Log(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -71,8 +70,6 @@ namespace UnityEngine
             get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() };
             set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } }
         }
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(r, Math.Max(g, b));
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
         public static void RGBToHSV(Color c, out float H, out float S, out float V)
@@ -185,7 +182,6 @@ namespace UnityEngine
         public float yMax { get => Math.Max(_y, _y + _h); set => _h = value - _y; }
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
         public bool Contains(Vector3 p) => Contains((Vector2)p);
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
         public bool Equals(Rect o) => _x == o._x && _y == o._y && _w == o._w && _h == o._h;
@@ -211,7 +207,6 @@ namespace UnityEngine
         public void Expand(Vector3 amount) { _e += amount * 0.5f; }
         public bool Intersects(Bounds b) { Vector3 a0 = min, a1 = max, b0 = b.min, b1 = b.max; return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z; }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
-        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
         public bool IntersectRay(Ray ray, out float distance)
         {
@@ -244,7 +239,6 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction) { _o = origin; _d = direction.normalized; }
         public Vector3 origin { get => _o; set => _o = value; }
         public Vector3 direction { get => _d; set => _d = value.normalized; }
-        public Vector3 GetPoint(float distance) => _o + _d * distance;
         public override string ToString() => "Origin: " + _o + ", Dir: " + _d;
     }
 
@@ -287,7 +281,6 @@ namespace UnityEngine
             }
             return new Hash128 { _a = a, _b = b };
         }
-        public bool isValid => _a != 0 || _b != 0;
         public static bool operator ==(Hash128 x, Hash128 y) => x.Equals(y);
         public static bool operator !=(Hash128 x, Hash128 y) => !x.Equals(y);
         public bool Equals(Hash128 o) => _a == o._a && _b == o._b;

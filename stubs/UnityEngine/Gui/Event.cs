@@ -41,7 +41,6 @@ namespace UnityEngine
         public bool alt { get => Has(EventModifiers.Alt); set => Set(EventModifiers.Alt, value); }
         public bool command { get => Has(EventModifiers.Command); set => Set(EventModifiers.Command, value); }
         public bool isMouse => _type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
-        public bool isKey => _type is EventType.KeyDown or EventType.KeyUp;
 
         bool Has(EventModifiers m) => (modifiers & m) != 0;
         void Set(EventModifiers m, bool on) => modifiers = on ? modifiers | m : modifiers & ~m;

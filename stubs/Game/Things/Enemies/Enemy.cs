@@ -19,7 +19,6 @@ public class Enemy : MonoBehaviour
     public float DisableChaseTimer;
     public float speed = 2.5f;
     public float sightRange = 12f;
-    public int touchDamage = 10;
     public Vector3 roamTarget;
     float stateTimer, touchCooldown;
 

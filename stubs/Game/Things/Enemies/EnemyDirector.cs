@@ -59,11 +59,4 @@ public class EnemyDirector : MonoBehaviour
         }
     }
 
-    public List<EnemySetup> AllSetups()
-    {
-        var all = new List<EnemySetup>(enemiesDifficulty1);
-        all.AddRange(enemiesDifficulty2);
-        all.AddRange(enemiesDifficulty3);
-        return all;
-    }
 }

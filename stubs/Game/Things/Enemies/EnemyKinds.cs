@@ -428,7 +428,6 @@ public class FloaterAttackLogic : MonoBehaviour
 
 public class EnemyFloaterHalloweenState : MonoBehaviour
 {
-    public bool halloween;
     // The extra data a floater prefab is spawned with: whether it wears its costume.
     public static object[] SpawnData(PrefabRef _prefab)
     {

@@ -28,8 +28,6 @@ public class ItemBattery : MonoBehaviour
             && stats.itemStatBattery.TryGetValue(itemAttributes.instanceName, out int saved)) batteryLife = saved;
     }
 
-    public bool HasCharge(float percent) => batteryLife >= percent;
-
     public void Drain(float percent)
     {
         batteryLife = Mathf.Clamp(batteryLife - percent, 0f, 100f);

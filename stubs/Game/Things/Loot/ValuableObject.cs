@@ -65,11 +65,6 @@ public class ValuableObject : MonoBehaviour
         if (RoundDirector.instance != null && !RoundDirector.instance.dollarHaulList.Contains(gameObject)) RoundDirector.instance.dollarHaulList.Add(gameObject);
     }
 
-    public void RemoveFromDollarHaulListRPC()
-    {
-        if (RoundDirector.instance != null) RoundDirector.instance.dollarHaulList.Remove(gameObject);
-    }
-
     void Update()
     {
         // A player who comes close finds it.

@@ -10,7 +10,6 @@ public class PhysGrabObjectGrabArea : MonoBehaviour
     {
         public Transform grabAreaTransform;
         public List<Collider> grabAreaColliders = new List<Collider>();
-        public List<PhysGrabber> listOfAllGrabbers = new List<PhysGrabber>();
     }
     public List<GrabArea> grabAreas = new List<GrabArea>();
 }

@@ -13,7 +13,6 @@ public class PhysGrabHinge : MonoBehaviour
     public bool closed = true;
     public float hingeAngle;
     public float swingSpeed;
-    public float hingeHealth = 100f;
     public Vector3 hingePoint;
     public Quaternion closedRotation;
 

@@ -90,11 +90,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
         else Destroy(gameObject);
     }
 
-    public void OnCollisionEnter(Collision collision)
-    {
-        if (collision != null) Impact(collision.relativeVelocity.magnitude, transform.position);
-    }
-
     // Touching another thing: a hard touch counts as a knock.
     public void OnCollisionStay(Collision collision)
     {
