@@ -674,7 +674,8 @@ namespace AllInOneHost.Tests
                 // The cart is 0.70 m to its side, plus 0.15 m: snug 0.85, roomy 0.85 plus the clearance.
                 Assert.Contains("[pilot] making the cart maps: snug 0.85 m from the middle, roomy 1.30 m", game.Log());
                 var cart = Carts()[0];
-                Assert.True(cart.actualVelocity.magnitude > 2f, cart.actualVelocity.ToString());   // Speed 2.7 on its own
+                for (int i = 0; i < 60 && cart.actualVelocity.magnitude <= 2f; i++) game.Run("frames 2");
+                Assert.True(cart.actualVelocity.magnitude > 2f, cart.actualVelocity + " at " + cart.transform.position + ": " + AllInOneHost.Pilot.Ghost.Status + "\n" + game.World());   // Speed 2.7 on its own
                 // Bob climbs in: the cart slows to the passenger speed.
                 Lay(GameDirector.instance.PlayerList.First(p => p != null && p.playerName == "Bob"), cart, 0f);
                 game.Run("frames 90");

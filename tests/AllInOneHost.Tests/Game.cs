@@ -84,6 +84,8 @@ namespace AllInOneHost.Tests
 
         void Change(RunManager.ChangeLevelType type, RunManager.ChangeLevelType? then = null)
         {
+            // A change already under way (everybody dead sends the run to the arena) is let finish first.
+            if (RunManager.instance.restarting) Settle();
             RunManager.instance.ChangeLevel(false, false, type);
             Settle();
             if (then != null) { RunManager.instance.ChangeLevel(false, false, then.Value); Settle(); }

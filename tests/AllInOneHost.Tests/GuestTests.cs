@@ -96,7 +96,7 @@ namespace AllInOneHost.Tests
                 Assert.Equal("", game.Run("join Bea"));
                 Assert.Contains("\n  Bea: alive", gil.WorldUntil(w => w.Contains("\n  Bea: alive")));
                 PressBelow("Player Volume", "Bea", "Mute");
-                Assert.Contains("[voices] Bea: muted", game.Log());
+                Assert.Contains("[voices] Bea: muted", HostLogUntil("[voices] Bea"));
                 Assert.Contains("[voices] here: Bea plays at muted", gil.LogUntil("here: Bea"));
                 PressBelow("Player Volume", "Bea", "Reset");
                 Assert.Contains("[voices] here: Bea is back at this PC's own volume", gil.LogUntil("here: Bea"));

@@ -639,6 +639,14 @@ namespace AllInOneHost.Tests
                 Assert.Contains("Bob was allowed to revive with their own mods", log);
                 Assert.Contains("with their own mod (allowed)", log);
                 PhotonNetwork.Destroy(made);
+                // Bob's mod sends him 60 m off: with Allow Teleport he stays where it put him.
+                PressIn("Bob", "Allow Teleport");
+                game.Run("frames 330");
+                var far = bob.transform.position + new UnityEngine.Vector3(0f, 0f, 60f);
+                bob.transform.position = far;
+                game.Run("frames 60");
+                Assert.True(UnityEngine.Vector3.Distance(bob.transform.position, far) < 5f, bob.transform.position.ToString());
+                Assert.Contains("Bob teleported themselves 60 m with their own mod (allowed)", game.Log());
             }
             finally
             {
