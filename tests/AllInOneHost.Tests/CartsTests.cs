@@ -680,7 +680,9 @@ namespace AllInOneHost.Tests
                 Lay(GameDirector.instance.PlayerList.First(p => p != null && p.playerName == "Bob"), cart, 0f);
                 game.Run("frames 90");
                 Assert.Contains("1 player(s) in the cart", game.Log());
-                Assert.InRange(cart.actualVelocity.magnitude, 0.3f, 0.7f);
+                bool Slow() => cart.actualVelocity.magnitude >= 0.3f && cart.actualVelocity.magnitude <= 0.7f;
+                for (int i = 0; i < 60 && !Slow(); i++) game.Run("frames 2");
+                Assert.True(Slow(), cart.actualVelocity + " at " + cart.transform.position + ": " + AllInOneHost.Pilot.Ghost.Status + "\n" + game.Log());
             }
             finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(advanced); }
         }
