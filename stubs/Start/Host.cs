@@ -22,8 +22,8 @@ namespace Start
         int logSeen;
         Vector2 mouse;
 
-        /// <summary>Makes the game folder, loads the plug-in the way BepInEx does, then starts the game.</summary>
-        public string Boot(string dir, string microphone = null)
+        /// <summary>Makes the game folder, loads the plug-in the way BepInEx does (unless told to leave it out), then starts the game.</summary>
+        public string Boot(string dir, string microphone = null, bool plugin = true)
         {
             dir = Path.GetFullPath(dir);
             Directory.CreateDirectory(dir);
@@ -32,7 +32,7 @@ namespace Start
             Recorder.MicrophoneFile = microphone;
             // The plug-in's lines are shown by the `log` command and kept in BepInEx/LogOutput.log.
             ManualLogSource.ToConsole = false;
-            Chainloader.Load(dir, Assembly.Load("AllInOneHost"));
+            if (plugin) Chainloader.Load(dir, Assembly.Load("AllInOneHost"));
             GameBoot.Start();
             Step(10);
             return string.Join("\n", ManualLogSource.Lines) + "\n";

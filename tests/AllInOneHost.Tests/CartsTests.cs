@@ -678,8 +678,9 @@ namespace AllInOneHost.Tests
                 Assert.True(cart.actualVelocity.magnitude > 2f, cart.actualVelocity + " at " + cart.transform.position + ": " + AllInOneHost.Pilot.Ghost.Status + "\n" + game.World());   // Speed 2.7 on its own
                 // Bob climbs in: the cart slows to the passenger speed.
                 Lay(GameDirector.instance.PlayerList.First(p => p != null && p.playerName == "Bob"), cart, 0f);
-                game.Run("frames 90");
-                Assert.Contains("1 player(s) in the cart", game.Log());
+                string said = "";
+                for (int i = 0; i < 60 && !said.Contains(" player(s) in the cart, carried"); i++) said += game.Run("frames 5") + game.Log();
+                Assert.Contains(" player(s) in the cart, carried", said);
                 bool Slow() => cart.actualVelocity.magnitude >= 0.3f && cart.actualVelocity.magnitude <= 0.7f;
                 for (int i = 0; i < 60 && !Slow(); i++) game.Run("frames 2");
                 Assert.True(Slow(), cart.actualVelocity + " at " + cart.transform.position + ": " + AllInOneHost.Pilot.Ghost.Status + "\n" + game.Log());

@@ -369,6 +369,74 @@ namespace AllInOneHost.Tests
             Assert.DoesNotContain(row, Table());
         }
 
+        // A guest's personal cap holds his own upgrades on his own machine (Me page): what he gave himself in his own
+        // room (All Upgrades +5) is held at Max Level 2 once he plays in the host's room.
+        [Fact]
+        public void AGuestsPersonalCapHoldsHisOwnUpgradesInTheHostsRoom()
+        {
+            using var pia = Guest.Alone(game, "Pia");
+            pia.Run("key F5", "click \"Me\"", "frames 30");
+            pia.Tap("All Upgrades +5");
+            pia.Tap("Personal Upgrades Cap", "Disabled");
+            pia.TapRow("Max Level", "+");
+            pia.TapRow("Max Level", "+");
+            Assert.Contains("upgrades: Health 5,", pia.Run("world"));     // in his own room he is the host: nothing is held
+            pia.Connect();
+            Assert.Contains("[personal cap] Upgrade Player Health: the lobby gave 5, held at 2 (only here)", pia.LogUntil("[personal cap] Upgrade Player Health"));
+            Assert.Contains("upgrades: Health 2,", pia.Run("world"));
+        }
+
+        // A guest's own battery items stay full under Infinite Battery (Mine) (Me page): the gun he picks up in the
+        // host's room is his; its shots drain it until the switch is on, then it is topped up on his machine.
+        [Fact]
+        public void AGuestsOwnGunStaysChargedUnderInfiniteBatteryMine()
+        {
+            using var pia = Guest.Alone(game, "Pia");
+            pia.Run("key F5", "click \"Home\"", "frames 5");
+            pia.Tap("Launch Next Level");
+            pia.WorldUntil(w => w.Contains("Item Gun Handgun"));
+            pia.Run("click \"Me\"", "frames 10");
+            pia.Tap("Teleport To Extraction");                           // away from the truck's other items
+            pia.Run("click \"Spawn\"", "frames 30", "click \"Guns\"", "frames 10");
+            pia.Tap("Gun Handgun");
+            pia.Run("key F5", "frames 30");
+            pia.Connect();
+            Assert.Contains("Item Gun Handgun, battery 80%, held", pia.Run("key G", "frames 5", "key E", "frames 5", "key E", "frames 20", "world"));
+            pia.Run("key F5", "click \"Me\"", "frames 10");
+            pia.Tap("Infinite Battery (Mine)");
+            Assert.Contains("Item Gun Handgun, battery 100%, held", pia.Run("key F5", "key E", "frames 20", "world"));
+        }
+
+        // In the lobby of a host without the plug-in, a guest moves himself once Self Teleport is on (Lobby page):
+        // beside another player (Players page) and to the truck (Me page); before that the control is not there.
+        [Fact]
+        public void AGuestOfAHostWithoutThePlugInTeleportsHimselfOnceSelfTeleportIsOn()
+        {
+            int port = Guest.FreePort();
+            using var hal = Guest.Alone(game, "Hal", "--no-plugin", "--host-room", "127.0.0.1:" + port);
+            Assert.Contains("serving", hal.Run("frames 1"));
+            hal.Pumped();
+            using var gwen = Guest.Alone(game, "Gwen");
+            Assert.StartsWith("joined", gwen.Run("connect 127.0.0.1:" + port + " Gwen"));
+            gwen.Run("key F5", "click \"Players\"", "frames 60");
+            Assert.Empty(gwen.Inside("Teleport To Player"));
+            gwen.Run("click \"Lobby\"", "frames 10");
+            gwen.Tap("Self Teleport");
+            gwen.Run("click \"Players\"", "frames 30");
+            gwen.Tap("Teleport To Player");
+            Assert.Contains("[menu] Teleported to Hal", gwen.LogUntil("[menu] Teleported"));
+            string world = gwen.Run("world");
+            Vector3 At(string who)
+            {
+                var m = Regex.Match(world, Regex.Escape(who) + @": [^\n]* at \((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+                return new Vector3(Guest.F(m.Groups[1].Value), Guest.F(m.Groups[2].Value), Guest.F(m.Groups[3].Value));
+            }
+            Assert.InRange(Vector3.Distance(At("Gwen (you)"), At("Hal")), 0.5f, 1.5f);
+            gwen.Run("click \"Me\"", "frames 10");
+            gwen.Tap("Teleport To Truck");
+            Assert.Contains("[move] self to the truck", gwen.LogUntil("[move] self to the truck"));
+        }
+
         // ---- helpers ----
 
         static PlayerAvatar Avatar(string name) => GameDirector.instance.PlayerList.First(p => p.playerName == name);
@@ -443,17 +511,13 @@ namespace AllInOneHost.Tests
             int marks;
             public Photon.Realtime.Player Net;
 
-            Guest(Game game, string nick)
+            // A start program that runs as the Steam user nick, with the start's other flags.
+            Guest(Game game, string nick, params string[] flags)
             {
                 this.game = game;
                 this.nick = nick;
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-                Assert.StartsWith("serving", game.Run("serve 127.0.0.1:" + port));
                 var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-                foreach (string a in new[] { StartDll(), "--dir", dir, "--join-room", "127.0.0.1:" + port, "--name", nick }) info.ArgumentList.Add(a);
+                foreach (string a in new[] { StartDll(), "--dir", dir, "--name", nick }.Concat(flags)) info.ArgumentList.Add(a);
                 proc = Process.Start(info);
                 proc.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
                 proc.ErrorDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
@@ -461,34 +525,78 @@ namespace AllInOneHost.Tests
                 proc.BeginErrorReadLine();
             }
 
+            public static int FreePort()
+            {
+                var free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                return port;
+            }
+
+            // A start program in a room of its own: a guest to be, or (with --no-plugin --host-room) a host without the plug-in.
+            public static Guest Alone(Game game, string nick, params string[] flags) => new Guest(game, nick, flags);
+
             // The host in its lobby (open to newcomers) while the guest boots, joins and stamps itself.
             public static Guest Join(Game game, string nick)
+            {
+                int port = Serve(game);
+                var g = new Guest(game, nick, "--join-room", "127.0.0.1:" + port);
+                try { return g.Stamped(); }
+                catch { g.Dispose(); throw; }
+            }
+
+            // This start program, having played in its own room, joins the host's as a guest.
+            public void Connect()
+            {
+                Assert.StartsWith("joined", Run("connect 127.0.0.1:" + Serve(game) + " " + nick));
+                Stamped();
+            }
+
+            static int Serve(Game game)
             {
                 game.Close();
                 game.Lobby();
                 for (int i = 0; i < 600 && !PhotonNetwork.CurrentRoom.IsOpen; i++) game.Host.Step(1);
-                var g = new Guest(game, nick);
-                try
+                int port = FreePort();
+                Assert.StartsWith("serving", game.Run("serve 127.0.0.1:" + port));
+                return port;
+            }
+
+            Guest Stamped()
+            {
+                for (int i = 0; i < 3000 && (Net == null || !Net.CustomProperties.ContainsKey("aio:ver")) && !proc.HasExited; i++)
                 {
-                    for (int i = 0; i < 3000 && (g.Net == null || !g.Net.CustomProperties.ContainsKey("aio:ver")) && !g.proc.HasExited; i++)
-                    {
-                        game.Host.Step(1);
-                        g.Net = PhotonNetwork.PlayerListOthers.FirstOrDefault(p => p.NickName == nick);
-                        Thread.Sleep(5);
-                    }
-                    Assert.True(g.Net != null && g.Net.CustomProperties.ContainsKey("aio:ver"), nick + " did not join:\n" + string.Join("\n", g.lines));
-                    game.Log();
-                    return g;
+                    game.Host.Step(1);
+                    Net = PhotonNetwork.PlayerListOthers.FirstOrDefault(p => p.NickName == nick);
+                    Thread.Sleep(5);
                 }
-                catch { g.Dispose(); throw; }
+                Assert.True(Net != null && Net.CustomProperties.ContainsKey("aio:ver"), nick + " did not join:\n" + string.Join("\n", lines));
+                game.Log();
+                return this;
+            }
+
+            // Keeps this program's frames going by themselves (a host that others join) until it is gone.
+            public Guest Pumped()
+            {
+                new Thread(() => { while (!proc.HasExited) { Say("frames 5"); Thread.Sleep(20); } }) { IsBackground = true }.Start();
+                return this;
+            }
+
+            void Say(string text)
+            {
+                lock (proc)
+                {
+                    try { proc.StandardInput.Write(text + "\n"); proc.StandardInput.Flush(); }
+                    catch (IOException) { }
+                }
             }
 
             // Runs the guest's commands and returns what it printed, the host stepping meanwhile.
             public string Run(params string[] commands)
             {
                 string mark = "mark" + (++marks);
-                proc.StandardInput.Write(string.Join("\n", commands) + "\n" + mark + "\n");
-                proc.StandardInput.Flush();
+                Say(string.Join("\n", commands) + "\n" + mark);
                 var said = new StringBuilder();
                 for (int i = 0; i < 20000 && !proc.HasExited; i++)
                 {
@@ -567,36 +675,48 @@ namespace AllInOneHost.Tests
 
             // Scrolls the guest's page from the top until the text that reads the last label (below the ones
             // before it, in the column of the first) shows standing still, then clicks it.
-            public void Tap(params string[] chain)
+            public void Tap(params string[] chain) => TapWhere(string.Join(" > ", chain), shown =>
+            {
+                var hits = new List<(string Text, Rect Rect, Vector2 At)>();
+                float below = 0f;
+                float? left = null;
+                foreach (string label in chain)
+                {
+                    hits = shown.Where(t => t.Text == label && t.Rect.y > below && (left == null || (t.Rect.x >= left - 40f && t.Rect.x < left + 480f))).OrderBy(t => t.Rect.y).ToList();
+                    if (hits.Count == 0) break;
+                    below = hits[0].Rect.y + 1f;
+                    left ??= hits[0].Rect.x;
+                }
+                return hits.FirstOrDefault();
+            });
+
+            // The same for the text that reads label on the row that the text reading row heads (a slider's + or -).
+            public void TapRow(string row, string label) => TapWhere(row + " > " + label, shown =>
+            {
+                var head = shown.FirstOrDefault(t => t.Text == row);
+                return head.Text == null ? default : shown.FirstOrDefault(t => t.Text == label && Mathf.Abs(t.Rect.center.y - head.Rect.center.y) < 6f);
+            });
+
+            void TapWhere(string what, Func<List<(string Text, Rect Rect, Vector2 At)>, (string Text, Rect Rect, Vector2 At)> find)
             {
                 Run("wheel 400 450 -300", "frames 30");
                 Rect last = default;
                 for (int i = 0; i < 40; i++)
                 {
-                    var shown = Shown();
-                    var hits = new List<(string Text, Rect Rect, Vector2 At)>();
-                    float below = 0f;
-                    float? left = null;
-                    foreach (string label in chain)
+                    var hit = find(Shown());
+                    if (hit.Text != null && !float.IsNaN(hit.At.x))
                     {
-                        hits = shown.Where(t => t.Text == label && t.Rect.y > below && (left == null || (t.Rect.x >= left - 40f && t.Rect.x < left + 480f))).OrderBy(t => t.Rect.y).ToList();
-                        if (hits.Count == 0) break;
-                        below = hits[0].Rect.y + 1f;
-                        left ??= hits[0].Rect.x;
-                    }
-                    if (hits.Count > 0 && !float.IsNaN(hits[0].At.x))
-                    {
-                        if (hits[0].Rect == last) { Run("click " + Game.Shot(hits[0].At.x) + " " + Game.Shot(hits[0].At.y), "frames 3"); return; }
-                        last = hits[0].Rect;
+                        if (hit.Rect == last) { Run("click " + Game.Shot(hit.At.x) + " " + Game.Shot(hit.At.y), "frames 3"); return; }
+                        last = hit.Rect;
                         Run("frames 5");
                         continue;
                     }
                     Run("wheel 400 450 2", "frames 30");
                 }
-                throw new Xunit.Sdk.XunitException("no \"" + string.Join(" > ", chain) + "\" on the guest's page:\n" + Run("screen"));
+                throw new Xunit.Sdk.XunitException("no \"" + what + "\" on the guest's page:\n" + Run("screen"));
             }
 
-            static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+            public static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
             public void Dispose()
             {

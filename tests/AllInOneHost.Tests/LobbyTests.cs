@@ -446,49 +446,6 @@ namespace AllInOneHost.Tests
             Assert.DoesNotContain("sent a kick", game.Screen());
         }
 
-        // ---- guest self-teleport ----
-
-        [Fact]
-        public void AGuestWithSelfTeleportOnMovesHimselfToTheTruck()
-        {
-            game.Players("Bob");
-            game.FreshLevel();
-            var room = PhotonNetwork.CurrentRoom;
-            var bob = PhotonNetwork.PlayerListOthers.First(p => p.NickName == "Bob");
-            var me = PlayerAvatar.instance;
-            try
-            {
-                // Bob, who does not run the mod, hosts now; we are his guest.
-                room.SetMasterClient(bob);
-                game.Run("frames 10");
-                Page();
-                // A guest's page has no host controls at its top, and the Guest card.
-                Assert.Empty(Game.Inside(game.Drawn(), "Late Join"));
-                game.Show("Self Teleport");
-                // Off: the Me page offers no teleport of our own.
-                game.Open("Me");
-                Assert.DoesNotContain(") Teleport To Truck\n", game.Screen());
-                Page();
-                game.Tap("Self Teleport");
-                Assert.True(Opt.Room.SelfTeleport.Value);
-                me.transform.position = new Vector3(10f, 0f, 20f);
-                PlayerController.instance.transform.position = me.transform.position;
-                game.Open("Me");
-                game.Tap("Teleport To Truck");
-                game.Run("frames 60");
-                Assert.True(Vector3.Distance(me.transform.position, new Vector3(10f, 0f, 20f)) > 5f, me.transform.position.ToString());
-                Assert.Contains("[move] self to the truck", game.Log());
-            }
-            finally
-            {
-                Opt.Room.SelfTeleport.Value = false;
-                room.SetMasterClient(PhotonNetwork.LocalPlayer);
-                game.Run("frames 30");
-                Watchman.Forgive();
-                game.Close();
-            }
-        }
-
         // ---- helpers ----
 
         // Waits until the room takes newcomers again (a new level holds it shut for a few seconds).
