@@ -142,8 +142,13 @@ namespace Photon.Pun
             NetworkingClient.LocalPlayer = me;
             NetworkingClient.CurrentRoom = room;
             LocalRoom.Last = room;
-            // Views this process owned keep their owner under the new actor number.
-            foreach (PhotonView v in PhotonView.All) if (v.OwnerActorNr == old.ActorNumber) v.OwnerActorNr = me.ActorNumber;
+            // Views this process owned keep their owner under the new actor number, in his block of ids.
+            foreach (PhotonView v in PhotonView.All)
+                if (v.OwnerActorNr == old.ActorNumber && old.ActorNumber != me.ActorNumber)
+                {
+                    v.OwnerActorNr = me.ActorNumber;
+                    if (v.ViewID / 1000 == old.ActorNumber) v.ViewID = me.ActorNumber * 1000 + v.ViewID % 1000;
+                }
             NetworkingClient.State = ClientState.Joined;
             PhotonHandler.Ensure();
             if (created) Callbacks<IMatchmakingCallbacks>(c => c.OnCreatedRoom());
@@ -191,9 +196,13 @@ namespace Photon.Pun
             return true;
         }
 
+        // Stand-in only: what goes to the other programs in the room (the room server's link), when there is one.
+        internal static Action<byte, object, int[], ReceiverGroup> Relay;
+
         internal static void Send(byte code, object content, int[] to, ReceiverGroup receivers, EventCaching caching)
         {
             Sent.Add(new Outgoing { Code = code, Content = content, TargetActors = to, Receivers = receivers, Caching = caching });
+            Relay?.Invoke(code, content, to, receivers);
             if (Sent.Count > 2000) Sent.RemoveRange(0, 1000);
         }
 
@@ -479,10 +488,11 @@ namespace Photon.Pun
         public static IEnumerable<PhotonView> All => Views.Values.Where(v => v != null).ToList();
         public static PhotonView Find(int viewID) => Views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
 
-        // Ids are actor * 1000 + n, room and scene views 1..999, as long as there is room.
+        // Ids are actor * 1000 + n, room and scene views 1..999, as long as there is room. A player's views take the
+        // lowest free n, so every program in the room numbers a player's objects alike.
         internal static int Allocate(int owner)
         {
-            int last = LastPerOwner.TryGetValue(owner, out int l) ? l : 0;
+            int last = owner > 0 ? 0 : LastPerOwner.TryGetValue(owner, out int l) ? l : 0;
             for (int step = 1; step < 1000; step++)
             {
                 int n = (last + step - 1) % 999 + 1;

@@ -1,7 +1,8 @@
 // Stand-in for the game server's room across processes: a plain TCP room server on this machine.
 // The hosting start program serves its room; a guest start program joins it. One line a message:
-// guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE
+// guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE | rpc ..
 // server->guest: room NAME | you ACTOR | add ACTOR NICK UID | master ACTOR | pp .. | rp .. | del ACTOR | ready
+// both ways: rpc SENDER TO GROUP VIEW OBJECT METHOD ARGS, an RPC on a view of a player's own (numbered alike everywhere)
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,6 +15,8 @@ using System.Text;
 using System.Threading;
 using Photon.Realtime;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
+using Quaternion = UnityEngine.Quaternion;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Photon.Pun
 {
@@ -70,6 +73,7 @@ namespace Photon.Pun
             _listener = null;
             Player.Sent = null;
             Room.Sent = null;
+            PhotonNetwork.Relay = null;
             lock (Links) foreach (Link l in Links) l.Tcp.Close();
         }
 
@@ -127,7 +131,22 @@ namespace Photon.Pun
         {
             Player.Sent = Sent;
             Room.Sent = changes => { Broadcast("rp " + Table(changes), null); };
+            PhotonNetwork.Relay = Relay;
         }
+
+        static bool _relaying;
+
+        // An RPC on a player's own view crosses to the other programs; one that came from there does not go back.
+        static void Relay(byte code, object content, int[] to, ReceiverGroup group)
+        {
+            if (_relaying || code != 200 || !(content is Hashtable h) || !(h[(byte)0] is int id) || !(h[(byte)4] is object[] args)) return;
+            PhotonView view = PhotonView.Find(id);
+            if (view == null || view.OwnerActorNr <= 0 || id / 1000 != view.OwnerActorNr || !args.All(Sendable)) return;
+            Broadcast("rpc " + PhotonNetwork.LocalPlayer.ActorNumber + " " + Enc(to) + " " + (int)group + " " + id + " " + Enc(view.name) + " " + Enc(h[(byte)3]) + " " + Enc(args), null);
+        }
+
+        static bool Sendable(object v) => v == null || v is string || v is bool || v is byte || v is short || v is int || v is long || v is float || v is double
+            || v is Vector3 || v is Quaternion || v is string[] || v is int[] || (v is object[] a && a.All(Sendable));
 
         static void Sent(Player p, Hashtable changes)
         {
@@ -231,6 +250,23 @@ namespace Photon.Pun
                 case "master":
                     if (room != null) room.MasterClientId = Int(w[1]);
                     return;
+                case "rpc":
+                    {
+                        Player sender = room?.GetPlayer(Int(w[1]));
+                        var to = (int[])Dec(w[2]);
+                        var group = (ReceiverGroup)Int(w[3]);
+                        if (sender == null) return;
+                        // The server passes it on to the other guests; each takes what is meant for it.
+                        if (_server == null) Broadcast(line, from);
+                        int me = PhotonNetwork.LocalPlayer.ActorNumber;
+                        if (to != null ? !to.Contains(me) : group == ReceiverGroup.MasterClient && !PhotonNetwork.IsMasterClient) return;
+                        PhotonView view = PhotonView.Find(Int(w[4]));
+                        if (view == null || view.name != (string)Dec(w[5])) return;
+                        _relaying = true;
+                        try { PhotonNetwork.RunRpc(view, (string)Dec(w[6]), sender, (object[])Dec(w[7])); }
+                        finally { _relaying = false; }
+                        return;
+                    }
             }
         }
 
@@ -262,6 +298,8 @@ namespace Photon.Pun
                 case double d: return "d" + d.ToString("R", c);
                 case string[] ss: return "S(" + string.Join(",", ss.Select(Enc)) + ")";
                 case int[] ii: return "I(" + string.Join(",", ii.Select(x => Enc(x))) + ")";
+                case Vector3 v3: return "V(" + Enc(v3.x) + "," + Enc(v3.y) + "," + Enc(v3.z) + ")";
+                case Quaternion q: return "Q(" + Enc(q.x) + "," + Enc(q.y) + "," + Enc(q.z) + "," + Enc(q.w) + ")";
                 case object[] oo: return "a(" + string.Join(",", oo.Select(Enc)) + ")";
                 default: return "s" + Convert.ToBase64String(Encoding.UTF8.GetBytes(v.ToString()));
             }
@@ -272,7 +310,7 @@ namespace Photon.Pun
         static object Dec(string s, ref int at)
         {
             char t = s[at++];
-            if (t == 'a' || t == 'S' || t == 'I')
+            if (t == 'a' || t == 'S' || t == 'I' || t == 'V' || t == 'Q')
             {
                 at++; // '('
                 var items = new List<object>();
@@ -280,6 +318,8 @@ namespace Photon.Pun
                 at++;
                 if (t == 'S') return items.Cast<string>().ToArray();
                 if (t == 'I') return items.Cast<int>().ToArray();
+                if (t == 'V') return new Vector3((float)items[0], (float)items[1], (float)items[2]);
+                if (t == 'Q') return new Quaternion((float)items[0], (float)items[1], (float)items[2], (float)items[3]);
                 return items.ToArray();
             }
             int start = at;

@@ -386,8 +386,8 @@ namespace AllInOneHost.Tests
             Assert.Contains("upgrades: Health 2,", pia.Run("world"));
         }
 
-        // A guest's own battery items stay full under Infinite Battery (Mine) (Me page): the gun he picks up in the
-        // host's room is his; its shots drain it until the switch is on, then it is topped up on his machine.
+        // A guest's own battery items stay full under Infinite Battery (Mine) (Me page): the gun he picked up is
+        // his, in the host's room too; its shots drain it until the switch is on, then it is topped up on his machine.
         [Fact]
         public void AGuestsOwnGunStaysChargedUnderInfiniteBatteryMine()
         {
@@ -395,13 +395,17 @@ namespace AllInOneHost.Tests
             pia.Run("key F5", "click \"Home\"", "frames 5");
             pia.Tap("Launch Next Level");
             pia.WorldUntil(w => w.Contains("Item Gun Handgun"));
-            pia.Run("click \"Me\"", "frames 10");
-            pia.Tap("Teleport To Extraction");                           // away from the truck's other items
             pia.Run("click \"Spawn\"", "frames 30", "click \"Guns\"", "frames 10");
+            pia.Tap("Despawn All Enemies");                               // nothing to hurt him or to get in reach
+            pia.Run("click \"Me\"", "frames 10");
+            pia.Tap("God Mode");
+            pia.Tap("Teleport To Extraction");                           // away from the truck's other items
+            pia.WorldUntil(w => Regex.IsMatch(w, @"Pia \(you\): [^\n]* at \(0\.0, -?0\.0, 3\d\.\d\)"));
+            pia.Run("click \"Spawn\"", "frames 30");
             pia.Tap("Gun Handgun");
-            pia.Run("key F5", "frames 30");
+            pia.Run("key F5", "frames 30", "key G", "frames 5");
             pia.Connect();
-            Assert.Contains("Item Gun Handgun, battery 80%, held", pia.Run("key G", "frames 5", "key E", "frames 5", "key E", "frames 20", "world"));
+            Assert.Contains("Item Gun Handgun, battery 80%, held", pia.Run("key E", "frames 5", "key E", "frames 20", "world"));
             pia.Run("key F5", "click \"Me\"", "frames 10");
             pia.Tap("Infinite Battery (Mine)");
             Assert.Contains("Item Gun Handgun, battery 100%, held", pia.Run("key F5", "key E", "frames 20", "world"));
@@ -435,6 +439,61 @@ namespace AllInOneHost.Tests
             gwen.Run("click \"Me\"", "frames 10");
             gwen.Tap("Teleport To Truck");
             Assert.Contains("[move] self to the truck", gwen.LogUntil("[move] self to the truck"));
+        }
+
+        // A player who dies in the host's game lies dead in the guest's too (the game's RPCs on a player's own
+        // objects cross the room server); granted Revive, the guest asks for him on his Players page and the host
+        // stands him up, on both machines.
+        [Fact]
+        public void AGuestGrantedReviveBringsAnotherPlayerBack()
+        {
+            using var rex = Guest.Join(game, "Rex");
+            game.Run("join Dot");
+            try
+            {
+                rex.WorldUntil(w => w.Contains("Dot: alive"));
+                Avatar("Dot").PlayerDeath(-1);
+                Assert.Contains("Dot: dead", rex.WorldUntil(w => w.Contains("Dot: dead")));
+                rex.Run("key F5", "click \"Players\"", "frames 60");
+                Assert.Empty(rex.Inside("Revive"));
+                game.Open("Players", "Overview");
+                PressFor("Rex", "Revive");
+                rex.Tap("Dot", "Revive");
+                Assert.Contains("[asks] Rex (allowed) revived Dot", HostLogUntil("[asks] Rex"));
+                Assert.Contains("Dot: alive", game.World());
+                Assert.Contains("Dot: alive", rex.WorldUntil(w => w.Contains("Dot: alive")));
+            }
+            finally { game.Run("leave Dot"); game.Close(); }
+        }
+
+        // The carry key works from a guest's machine: looking at a player in front of him, the guest holds it and
+        // the host, once it allows carrying and grants him Carry, lifts that player onto his back.
+        [Fact]
+        public void AGuestsCarryKeyLiftsThePlayerInFrontOfHimOntoHisBack()
+        {
+            using var cal = Guest.Join(game, "Cal");
+            game.Run("join Dot");
+            try
+            {
+                cal.WorldUntil(w => w.Contains("Dot: alive"));
+                // The host puts Dot in front of Cal, who stands at his first seat, facing ahead: on both machines.
+                Avatar("Dot").photonView.RPC("SpawnRPC", Photon.Pun.RpcTarget.All, new Vector3(-2.5f, 0f, -11.5f), Quaternion.identity, false);
+                Assert.Contains("Dot: alive, health 100/100, at (-2.5, 0.0, -11.5)", cal.WorldUntil(w => w.Contains("at (-2.5, 0.0, -11.5)")));
+                game.Open("Players", "Carry Player On Back");
+                game.Tap("Disabled");
+                game.Open("Players", "Overview");
+                PressFor("Cal", "Carry");
+                game.Close();
+                cal.Run("frames 90", "down X", "frames 45", "up X", "frames 30");
+                Assert.Contains("[asks] Cal (allowed) Carry Player On Back: Cal carries Dot", HostLogUntil("[asks] Cal"));
+                Assert.Matches(@"Dot: alive, .*, tumbling", game.World());
+            }
+            finally
+            {
+                AllInOneHost.Opt.Team.Carry.Value = false;
+                game.Run("leave Dot");
+                game.Close();
+            }
         }
 
         // ---- helpers ----

@@ -70,7 +70,7 @@ public class PhysGrabObject : MonoBehaviour
     {
         if (player == null) return;
         // The local player takes over what he picks up.
-        if (player.isLocal && photonView != null && PhotonNetwork.InRoom && !photonView.IsMine) photonView.TransferOwnership(PhotonNetwork.LocalPlayer);
+        if (player.isLocal && photonView != null && PhotonNetwork.InRoom && photonView.OwnerActorNr != PhotonNetwork.LocalPlayer.ActorNumber) photonView.TransferOwnership(PhotonNetwork.LocalPlayer);
         if (!SemiFunc.IsMultiplayer()) GrabPlayerAdd(player);
         else if (photonView != null && player.photonView != null) photonView.RPC("GrabStartedRPC", RpcTarget.MasterClient, player.photonView.ViewID);
     }
