@@ -138,9 +138,9 @@ public static class GameBoot
             int seat = SemiFunc.PlayerGetList().Count;
             var spot = gen.SpawnPoints.Count > 0 ? gen.SpawnPoints[seat % gen.SpawnPoints.Count].transform.position : gen.Truck.position;
             var body = SpawnAvatar(p, spot);
-            // The room's host places the newcomer for everyone; a guest's game only shows him there.
+            // The room's host places the newcomer for everyone; a guest's game only shows him there, loaded as he is.
             if (SemiFunc.IsMasterClientOrSingleplayer()) body.Spawn(spot, Quaternion.identity, false);
-            else body.SpawnRPC(spot, Quaternion.identity, false);
+            else { body.SpawnRPC(spot, Quaternion.identity, false); body.LoadingLevelAnimationCompletedRPC(); }
         }
     }
 

@@ -86,6 +86,8 @@ public class LevelGenerator : MonoBehaviour
         State = LevelState.Items;
         try { LevelStock.Fill(this); }
         catch (System.Exception e) { Debug.LogException(e); }
+        // A guest's rooms stand: the room's objects and calls that waited come in now.
+        PhotonNetwork.IsMessageQueueRunning = true;
         State = LevelState.PlayerSpawn;
         yield return null;
         PlayerSpawn();

@@ -46,7 +46,8 @@ public class RunManager : MonoBehaviour
     public ResourcePool multiplayerPool = new ResourcePool();
     public List<PlayerVoiceChat> voiceChats = new List<PlayerVoiceChat>();
 
-    float restartTimer, allDeadTimer;
+    internal float restartTimer;
+    float allDeadTimer;
 
     void Awake()
     {
@@ -213,6 +214,12 @@ public class RunManagerPUN : MonoBehaviour
         if (level != null) { run.levelPrevious = run.levelCurrent; run.levelCurrent = level; }
         run.levelsCompleted = _levelsCompleted;
         run.gameOver = _gameOver;
+        // A guest's game loads the same level; what the room sends meanwhile waits until its rooms stand.
+        if (level == null || !PhotonNetwork.InRoom) return;
+        PhotonNetwork.IsMessageQueueRunning = false;
+        run.restarting = true;
+        run.restartingDone = false;
+        run.restartTimer = 0.2f;
     }
 
     public void JoinSteamLobbyRPC(string _lobbyId)

@@ -473,7 +473,7 @@ namespace Photon.Pun
         private static readonly Dictionary<int, int> LastPerOwner = new Dictionary<int, int>();
         private static int _beyond = 1_000_000;
 
-        internal sealed class Making { public int Id, Creator, Owner; public object[] Data; public bool FirstTaken; }
+        internal sealed class Making { public int Id, Creator, Owner, Children; public object[] Data; public bool FirstTaken; }
         internal static Making Pending;
 
         public int InstantiationId;
@@ -540,7 +540,13 @@ namespace Photon.Pun
             OwnerActorNr = m.Owner; CreatorActorNr = m.Creator; InstantiationData = m.Data;
             isRuntimeInstantiated = true; InstantiationId = m.Id;
             if (!m.FirstTaken) { m.FirstTaken = true; ViewID = m.Id; }
-            else if (ViewID == 0 || ViewID == m.Id) ViewID = Allocate(m.Owner);
+            else if (ViewID == 0 || ViewID == m.Id)
+            {
+                // The object's other views take the numbers after its own, as far as they are free, so every program
+                // that makes it numbers them alike.
+                int next = m.Id + ++m.Children;
+                ViewID = next / 1000 == m.Id / 1000 && next % 1000 != 0 && !Views.ContainsKey(next) && !Reserved.Contains(next) ? next : Allocate(m.Owner);
+            }
         }
 
         internal void Unregister() { if (Views.TryGetValue(_viewId, out PhotonView v) && ReferenceEquals(v, this)) Views.Remove(_viewId); }

@@ -2,7 +2,9 @@
 // The hosting start program serves its room; a guest start program joins it. One line a message:
 // guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE | rpc ..
 // server->guest: room NAME | you ACTOR | add ACTOR NICK UID | master ACTOR | pp .. | rp .. | del ACTOR | ready
-// both ways: rpc SENDER TO GROUP VIEW OBJECT METHOD ARGS, an RPC on a view of a player's own (numbered alike everywhere)
+// both ways: rpc SENDER TO GROUP VIEW OBJECT METHOD ARGS, an RPC on a view numbered alike everywhere (a player's own,
+// or a room object's) | inst SENDER EVENT, an object made over the network | gone SENDER ID, one destroyed; while this
+// program's message queue is paused (a level loading) these wait
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -136,17 +138,23 @@ namespace Photon.Pun
 
         static bool _relaying;
 
-        // An RPC on a player's own view crosses to the other programs; one that came from there does not go back.
+        // An RPC on a view numbered alike everywhere, an object made over the network and its end cross to the other
+        // programs; what came from there does not go back.
         static void Relay(byte code, object content, int[] to, ReceiverGroup group)
         {
-            if (_relaying || code != 200 || !(content is Hashtable h) || !(h[(byte)0] is int id) || !(h[(byte)4] is object[] args)) return;
+            if (_relaying || !(content is Hashtable h)) return;
+            string me = PhotonNetwork.LocalPlayer.ActorNumber + " ";
+            if (code == 202 && Sendable(h[(byte)5])) Broadcast("inst " + me + Enc(h), null);
+            if (code == 204 && h[(byte)0] is int made) Broadcast("gone " + me + made, null);
+            if (code != 200 || !(h[(byte)0] is int id) || !(h[(byte)4] is object[] args)) return;
             PhotonView view = PhotonView.Find(id);
-            if (view == null || view.OwnerActorNr <= 0 || id / 1000 != view.OwnerActorNr || !args.All(Sendable)) return;
-            Broadcast("rpc " + PhotonNetwork.LocalPlayer.ActorNumber + " " + Enc(to) + " " + (int)group + " " + id + " " + Enc(view.name) + " " + Enc(h[(byte)3]) + " " + Enc(args), null);
+            if (view == null || (id >= 1000 && id / 1000 != view.OwnerActorNr) || !args.All(Sendable)) return;
+            Broadcast("rpc " + me + Enc(to) + " " + (int)group + " " + id + " " + Enc(view.name) + " " + Enc(h[(byte)3]) + " " + Enc(args), null);
         }
 
         static bool Sendable(object v) => v == null || v is string || v is bool || v is byte || v is short || v is int || v is long || v is float || v is double
-            || v is Vector3 || v is Quaternion || v is string[] || v is int[] || (v is object[] a && a.All(Sendable));
+            || v is Vector3 || v is Quaternion || v is string[] || v is int[] || (v is object[] a && a.All(Sendable))
+            || (v is Hashtable t && t.All(kv => Sendable(kv.Key) && Sendable(kv.Value)));
 
         static void Sent(Player p, Hashtable changes)
         {
@@ -176,11 +184,21 @@ namespace Photon.Pun
         // The start program calls this each frame: what came in is done here, on the game's thread.
         public static void Pump()
         {
+            while (PhotonNetwork.IsMessageQueueRunning && Held.Count > 0) Take(Held.Dequeue());
             while (Inbox.TryDequeue(out var item))
             {
-                try { Apply(item.Item1, item.Item2); }
-                catch (Exception e) { UnityEngine.Debug.LogWarning("[room server] " + item.Item2 + ": " + e.Message); }
+                if (Held.Count > 0 || (!PhotonNetwork.IsMessageQueueRunning && (item.Item2.StartsWith("rpc ") || item.Item2.StartsWith("inst ") || item.Item2.StartsWith("gone "))))
+                    Held.Enqueue(item);
+                else Take(item);
             }
+        }
+
+        static readonly Queue<(Link, string)> Held = new Queue<(Link, string)>();
+
+        static void Take((Link, string) item)
+        {
+            try { Apply(item.Item1, item.Item2); }
+            catch (Exception e) { UnityEngine.Debug.LogWarning("[room server] " + item.Item2 + ": " + e.Message); }
         }
 
         static void Apply(Link from, string line)
@@ -250,6 +268,23 @@ namespace Photon.Pun
                 case "master":
                     if (room != null) room.MasterClientId = Int(w[1]);
                     return;
+                case "inst":
+                case "gone":
+                    {
+                        Player sender = room?.GetPlayer(Int(w[1]));
+                        if (sender == null) return;
+                        if (_server == null) Broadcast(line, from);
+                        _relaying = true;
+                        try
+                        {
+                            if (w[0] == "inst" && Dec(w[2]) is Hashtable ev && ev[(byte)7] is int id && PhotonView.Find(id) == null) PhotonNetwork.NetworkInstantiate(ev, sender);
+                            if (w[0] == "gone")
+                                foreach (PhotonView v in PhotonView.All.Where(v => v.InstantiationId == Int(w[2])).ToList())
+                                    if (v != null) PhotonNetwork.RemoveInstantiatedGO(v.gameObject, true);
+                        }
+                        finally { _relaying = false; }
+                        return;
+                    }
                 case "rpc":
                     {
                         Player sender = room?.GetPlayer(Int(w[1]));
@@ -298,6 +333,7 @@ namespace Photon.Pun
                 case double d: return "d" + d.ToString("R", c);
                 case string[] ss: return "S(" + string.Join(",", ss.Select(Enc)) + ")";
                 case int[] ii: return "I(" + string.Join(",", ii.Select(x => Enc(x))) + ")";
+                case Hashtable t: return "H(" + string.Join(",", t.Select(kv => Enc(kv.Key) + "," + Enc(kv.Value))) + ")";
                 case Vector3 v3: return "V(" + Enc(v3.x) + "," + Enc(v3.y) + "," + Enc(v3.z) + ")";
                 case Quaternion q: return "Q(" + Enc(q.x) + "," + Enc(q.y) + "," + Enc(q.z) + "," + Enc(q.w) + ")";
                 case object[] oo: return "a(" + string.Join(",", oo.Select(Enc)) + ")";
@@ -310,7 +346,7 @@ namespace Photon.Pun
         static object Dec(string s, ref int at)
         {
             char t = s[at++];
-            if (t == 'a' || t == 'S' || t == 'I' || t == 'V' || t == 'Q')
+            if (t == 'a' || t == 'S' || t == 'I' || t == 'V' || t == 'Q' || t == 'H')
             {
                 at++; // '('
                 var items = new List<object>();
@@ -318,6 +354,7 @@ namespace Photon.Pun
                 at++;
                 if (t == 'S') return items.Cast<string>().ToArray();
                 if (t == 'I') return items.Cast<int>().ToArray();
+                if (t == 'H') { var h = new Hashtable(); for (int i = 0; i + 1 < items.Count; i += 2) h[items[i]] = items[i + 1]; return h; }
                 if (t == 'V') return new Vector3((float)items[0], (float)items[1], (float)items[2]);
                 if (t == 'Q') return new Quaternion((float)items[0], (float)items[1], (float)items[2], (float)items[3]);
                 return items.ToArray();

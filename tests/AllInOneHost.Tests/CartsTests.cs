@@ -676,8 +676,10 @@ namespace AllInOneHost.Tests
                 var cart = Carts()[0];
                 for (int i = 0; i < 60 && cart.actualVelocity.magnitude <= 2f; i++) game.Run("frames 2");
                 Assert.True(cart.actualVelocity.magnitude > 2f, cart.actualVelocity + " at " + cart.transform.position + ": " + AllInOneHost.Pilot.Ghost.Status + "\n" + game.World());   // Speed 2.7 on its own
-                // Bob climbs in: the cart slows to the passenger speed.
-                Lay(GameDirector.instance.PlayerList.First(p => p != null && p.playerName == "Bob"), cart, 0f);
+                // Bob (alive: the dead are no riders) climbs in: the cart slows to the passenger speed.
+                var bob = GameDirector.instance.PlayerList.First(p => p != null && p.playerName == "Bob");
+                for (int i = 0; i < 60 && bob.deadSet; i++) { bob.Revive(true); game.Run("frames 2"); }
+                Lay(bob, cart, 0f);
                 string said = "";
                 for (int i = 0; i < 60 && !said.Contains(" player(s) in the cart, carried"); i++) said += game.Run("frames 5") + game.Log();
                 Assert.Contains(" player(s) in the cart, carried", said);

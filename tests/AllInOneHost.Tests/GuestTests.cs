@@ -496,6 +496,59 @@ namespace AllInOneHost.Tests
             }
         }
 
+        // The guest's game follows the host's level (its rooms built alike, the room's objects made over the network);
+        // with Full Access his Level page acts on the host's: a point opened, himself sent to it, its completion begun.
+        [Fact]
+        public void AGuestWithFullAccessWorksTheHostsExtractionPointsFromHisLevelPage()
+        {
+            using var lex = Guest.Join(game, "Lex");
+            try
+            {
+                game.Open("Players", "Overview");
+                PressFor("Lex", "Full Access");
+                game.Close();
+                game.FreshLevel();
+                Assert.Contains("Extraction Point 1: Idle", lex.WorldUntil(w => w.Contains("Extraction Point 1: Idle") && w.Contains("Item Cart Medium")));
+                lex.Run("key F5", "click \"Level\"", "frames 10", "click \"Extraction\"", "frames 30");
+                lex.Tap("Point 1", "Open");
+                Assert.Contains("[asks] Lex (allowed) opened an extraction", HostLogUntil("[asks] Lex"));
+                Assert.Contains("Extraction Point 1: Active", game.World());
+                lex.TapRow("Open", "Teleport Me There");
+                Assert.Contains("[asks] Lex (allowed) teleported to an extraction", HostLogUntil("[asks] Lex"));
+                string there = lex.WorldUntil(w => Regex.IsMatch(w, @"Lex \(you\): [^\n]*, [23]\d\.\d\)"));
+                Assert.True(Regex.IsMatch(there, @"Lex \(you\): alive, [^\n]* at \(-?\d+\.\d, -?0\.\d, [23]\d\.\d\)"), there + game.World());
+                lex.Tap("Point 1", "Complete Extraction");
+                Assert.Contains("[asks] Lex (allowed) started finishing an extraction", HostLogUntil("[asks] Lex"));
+            }
+            finally { game.Open("Players", "Overview"); PressFor("Lex", "Full Access"); game.Close(); }
+        }
+
+        // A monster of the host's level is one on the guest's too, under the same number: with Full Access the
+        // guest's Level page kills it on the host, and it lies dead on both machines.
+        [Fact]
+        public void AGuestWithFullAccessKillsOneOfTheHostsMonstersFromHisLevelPage()
+        {
+            using var lex = Guest.Join(game, "Lex");
+            try
+            {
+                game.Open("Players", "Overview");
+                PressFor("Lex", "Full Access");
+                game.Close();
+                game.FreshLevel();
+                var beast = EnemyDirector.instance.enemiesSpawned.First(e => e.Spawned);
+                string name = AllInOneHost.Game.Beasts.Label(beast);
+                lex.WorldUntil(w => w.Contains("[" + beast.name + "]"));
+                lex.Run("key F5", "click \"Level\"", "frames 10", "click \"Enemies\"", "frames 30");
+                lex.Tap(name, "Kill");
+                string said = HostLogUntil("[asks] Lex");
+                Assert.True(said.Contains("[asks] Lex (allowed) killed " + name), said + lex.Run("log"));
+                Assert.False(beast.Spawned && beast.Enemy.Health.healthCurrent > 0);
+                string gone = lex.WorldUntil(w => Regex.IsMatch(w, Regex.Escape("[" + beast.name + "]") + " [^\n]*(dead|despawned)"));
+                Assert.True(Regex.IsMatch(gone, Regex.Escape("[" + beast.name + "]") + " [^\n]*(dead|despawned)"), gone);
+            }
+            finally { game.Open("Players", "Overview"); PressFor("Lex", "Full Access"); game.Close(); }
+        }
+
         // ---- helpers ----
 
         static PlayerAvatar Avatar(string name) => GameDirector.instance.PlayerList.First(p => p.playerName == name);
