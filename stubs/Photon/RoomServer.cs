@@ -1,6 +1,6 @@
 // Stand-in for the game server's room across processes: a plain TCP room server on this machine.
 // The hosting start program serves its room; a guest start program joins it. One line a message:
-// guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE | rpc ..
+// guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE
 // server->guest: room NAME | you ACTOR | add ACTOR NICK UID | master ACTOR | pp .. | rp .. | del ACTOR | ready
 // both ways: rpc SENDER TO GROUP VIEW OBJECT METHOD ARGS, an RPC on a view numbered alike everywhere (a player's own,
 // or a room object's) | inst SENDER EVENT, an object made over the network | gone SENDER ID, one destroyed; while this
