@@ -50,7 +50,6 @@ namespace AllInOneHost.Tests
             Assert.Contains("Guy: dead", game.World());
             guy.Run("key F5", "click \"Me\"", "frames 60");
             Assert.Empty(guy.Inside("Revive"));
-            game.Open("Players", "Overview");
             PressFor("Guy", "Revive");
             Assert.Contains("Rights: Guy gets Revive", game.Log());
             guy.Tap("Revive");
@@ -119,7 +118,6 @@ namespace AllInOneHost.Tests
             using var gwen = Guest.Join(game, "Gwen");
             gwen.Run("key F5", "click \"Players\"", "frames 60");
             Assert.Empty(gwen.Inside("Wings Pink"));
-            game.Open("Players", "Overview");
             PressFor("Gwen", "Wings");
             Assert.Contains("Rights: Gwen gets Wings", game.Log());
             try
@@ -152,7 +150,6 @@ namespace AllInOneHost.Tests
             game.Calm();
             gia.Run("key F5", "click \"Spawn\"", "frames 60");
             Assert.NotEmpty(gia.Inside("Only the host can change this."));
-            game.Open("Players", "Overview");
             PressFor("Gia", "Spawn");
             Assert.Contains("Rights: Gia gets Spawn", game.Log());
             try
@@ -167,7 +164,6 @@ namespace AllInOneHost.Tests
             }
             finally
             {
-                game.Open("Players", "Overview");
                 PressFor("Gia", "Spawn");
                 game.Close();
             }
@@ -184,7 +180,6 @@ namespace AllInOneHost.Tests
             gal.Run("key F5", "click \"Valuables\"", "frames 60");
             Assert.Empty(gal.Inside("Teleport To Me"));
             Assert.NotEmpty(gal.Inside("Only the host can change this."));
-            game.Open("Players", "Overview");
             PressFor("Gal", "Teleport");
             Assert.Contains("Rights: Gal gets Teleport", game.Log());
             try
@@ -198,7 +193,6 @@ namespace AllInOneHost.Tests
             }
             finally
             {
-                game.Open("Players", "Overview");
                 PressFor("Gal", "Teleport");
                 game.Close();
             }
@@ -215,7 +209,6 @@ namespace AllInOneHost.Tests
             AllInOneHost.Opt.Pilot.Enabled.Value = true;
             gus.Run("key F5", "click \"Carts\"", "frames 60");
             Assert.NotEmpty(gus.Inside("The host has not allowed you to use Ghost Pilot."));
-            game.Open("Players", "Overview");
             PressFor("Gus", "Ghost Pilot");
             Assert.Contains("Rights: Gus gets Pilot", game.Log());
             try
@@ -237,7 +230,6 @@ namespace AllInOneHost.Tests
             {
                 AllInOneHost.Pilot.Ghost.Halt("test");
                 AllInOneHost.Opt.Pilot.Enabled.Value = false;
-                game.Open("Players", "Overview");
                 PressFor("Gus", "Ghost Pilot");
                 game.Close();
             }
@@ -254,7 +246,6 @@ namespace AllInOneHost.Tests
             Vector3 truck = Avatar("Gus").transform.position;
             gus.Run("key F5", "click \"Me\"", "frames 60");
             Assert.Empty(gus.Inside("Teleport To Truck"));
-            game.Open("Players", "Overview");
             PressFor("Gus", "Teleport");
             Assert.Contains("Rights: Gus gets Teleport", game.Log());
             try
@@ -271,7 +262,6 @@ namespace AllInOneHost.Tests
             }
             finally
             {
-                game.Open("Players", "Overview");
                 PressFor("Gus", "Teleport");
                 game.Close();
             }
@@ -287,7 +277,6 @@ namespace AllInOneHost.Tests
             game.FreshLevel();
             game.Calm();
             Avatar("Bob").transform.position = new Vector3(10f, 0f, 20f);
-            game.Open("Players", "Overview");
             PressFor("Gus", "Teleport");
             PressFor("Gus", "Kill");
             Assert.Contains("Rights: Gus gets Kill", game.Log());
@@ -308,7 +297,6 @@ namespace AllInOneHost.Tests
             finally
             {
                 if (Avatar("Bob").deadSet) { Avatar("Bob").Revive(false); game.Run("frames 10"); }
-                game.Open("Players", "Overview");
                 PressFor("Gus", "Teleport");
                 PressFor("Gus", "Kill");
                 game.Close();
@@ -327,7 +315,6 @@ namespace AllInOneHost.Tests
                 gus.Run("key F5", "click \"Players\"", "frames 60");
                 Assert.NotEmpty(gus.Below("Dex", "Teleport To Player"));
                 Assert.Empty(gus.Below("Dex", "Kick"));
-                game.Open("Players", "Overview");
                 PressFor("Gus", "Full Access");
                 Assert.Contains("Rights: Gus gets Full", game.Log());
                 gus.Tap("Dex", "Kick");
@@ -338,7 +325,6 @@ namespace AllInOneHost.Tests
             finally
             {
                 if (PhotonNetwork.PlayerListOthers.Any(p => p.NickName == "Dex")) game.Run("leave Dex");
-                game.Open("Players", "Overview");
                 PressFor("Gus", "Full Access");
                 game.Close();
             }
@@ -456,7 +442,6 @@ namespace AllInOneHost.Tests
                 Assert.Contains("Dot: dead", rex.WorldUntil(w => w.Contains("Dot: dead")));
                 rex.Run("key F5", "click \"Players\"", "frames 60");
                 Assert.Empty(rex.Inside("Revive"));
-                game.Open("Players", "Overview");
                 PressFor("Rex", "Revive");
                 rex.Tap("Dot", "Revive");
                 Assert.Contains("[asks] Rex (allowed) revived Dot", HostLogUntil("[asks] Rex"));
@@ -481,7 +466,6 @@ namespace AllInOneHost.Tests
                 Assert.Contains("Dot: alive, health 100/100, at (-2.5, 0.0, -11.5)", cal.WorldUntil(w => w.Contains("at (-2.5, 0.0, -11.5)")));
                 game.Open("Players", "Carry Player On Back");
                 game.Tap("Disabled");
-                game.Open("Players", "Overview");
                 PressFor("Cal", "Carry");
                 game.Close();
                 cal.Run("frames 90", "down X", "frames 45", "up X", "frames 30");
@@ -504,7 +488,6 @@ namespace AllInOneHost.Tests
             using var lex = Guest.Join(game, "Lex");
             try
             {
-                game.Open("Players", "Overview");
                 PressFor("Lex", "Full Access");
                 game.Close();
                 game.FreshLevel();
@@ -520,7 +503,7 @@ namespace AllInOneHost.Tests
                 lex.Tap("Point 1", "Complete Extraction");
                 Assert.Contains("[asks] Lex (allowed) started finishing an extraction", HostLogUntil("[asks] Lex"));
             }
-            finally { game.Open("Players", "Overview"); PressFor("Lex", "Full Access"); game.Close(); }
+            finally { PressFor("Lex", "Full Access"); game.Close(); }
         }
 
         // A monster of the host's level is one on the guest's too, under the same number: with Full Access the
@@ -531,7 +514,6 @@ namespace AllInOneHost.Tests
             using var lex = Guest.Join(game, "Lex");
             try
             {
-                game.Open("Players", "Overview");
                 PressFor("Lex", "Full Access");
                 game.Close();
                 game.FreshLevel();
@@ -546,7 +528,7 @@ namespace AllInOneHost.Tests
                 string gone = lex.WorldUntil(w => Regex.IsMatch(w, Regex.Escape("[" + beast.name + "]") + " [^\n]*(dead|despawned)"));
                 Assert.True(Regex.IsMatch(gone, Regex.Escape("[" + beast.name + "]") + " [^\n]*(dead|despawned)"), gone);
             }
-            finally { game.Open("Players", "Overview"); PressFor("Lex", "Full Access"); game.Close(); }
+            finally { PressFor("Lex", "Full Access"); game.Close(); }
         }
 
         // ---- helpers ----
@@ -561,10 +543,11 @@ namespace AllInOneHost.Tests
             return log;
         }
 
-        // Clicks the text that reads label in the host's Players page block of one player: in its
+        // Clicks the text that reads label in the host's Players page (Overview) block of one player: in its
         // column, under its Permissions heading (a block is taller than the page shows at once).
         void PressFor(string who, string label)
         {
+            game.Open("Players", "Overview");
             float col = game.Find(who + "  · All In One Host").x;
             Rect last = default;
             for (int i = 0; i < 40; i++)
