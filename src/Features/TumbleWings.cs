@@ -857,9 +857,10 @@ namespace AllInOneHost.Features
         private static string OwnCode()
         {
             int mode = Opt.Me.Wings == null ? 0 : Opt.Me.Wings.Value;
-            // Mode 2 gives "p" and mode 1 gives "b". Any other value gives "0" if a choice was
-            // ever made, otherwise null.
-            return mode == 2 ? "p" : mode == 1 ? "b" : Opt.Me.WingsChosen != null && Opt.Me.WingsChosen.Value ? "0" : null;
+            // Null while no choice was ever made. After one, mode 2 gives "p", mode 1 gives "b" and
+            // any other value gives "0".
+            if (Opt.Me.WingsChosen == null || !Opt.Me.WingsChosen.Value) return null;
+            return mode == 2 ? "p" : mode == 1 ? "b" : "0";
         }
 
         // "aio:wing" on this client's own avatar: "p"/"b"/"0" is its own choice, absent is the host's

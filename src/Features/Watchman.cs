@@ -192,6 +192,8 @@ namespace AllInOneHost.Features
             var tumble = p.tumble;
             // On somebody's back or rolling about is no floor of his own.
             if (tumble != null && (tumble.isTumbling || CarryOnBack.IsRiding(tumble))) return;
+            // Flying or in noclip by this plug-in's own power is no fall.
+            if (World.Mine(p) && Powers.Flying) return;
             Vector3 here = p.transform.position;
             if (Physics.Raycast(here + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 1.5f, ~0, QueryTriggerInteraction.Ignore))
             {

@@ -182,10 +182,10 @@ namespace AllInOneHost.Net
                     string last;
                     if (!Seen.TryGetValue(senderId, out last)) { Seen[senderId] = now; continue; }
                     if (now.Length == 0 || now == last) continue;
-                    Seen[senderId] = now;
                     float flared;
                     if (DoneAt.TryGetValue(senderId, out flared) &&
                         Time.unscaledTime - flared < 0.4f) continue;
+                    Seen[senderId] = now;
                     DoneAt[senderId] = Time.unscaledTime;
                     Carry(sender, current);
                 }
@@ -318,7 +318,7 @@ namespace AllInOneHost.Net
                           did = "teleported " + World.Name(subject) + " to an extraction"; }
                         break;
                     case Deed.PullLoot:
-                        if (Rights.Scope(sayto, Right.Loot)) { Haul.PullTo(sender, Opt.Loot.PullSize.Value, arg > 0 ? arg : 0); did = "teleported valuables to themselves"; done = true; }
+                        if (Rights.Scope(sayto, Right.Loot)) { Haul.PullTo(sender, int.TryParse(target, out int size) ? size : Opt.Loot.PullSize.Value, arg > 0 ? arg : 0); did = "teleported valuables to themselves"; done = true; }
                         break;
                     case Deed.PadOpen:
                         if (Rights.FullOf(sayto)) { string why; done = Pads.Open(Deeds.PointNumbered(arg), out why); did = done ? "opened an extraction" : "could not open it: " + why; }

@@ -72,8 +72,8 @@ namespace AllInOneHost.Pages
             if (Kit.Button("val.pull.go", "Teleport To Me"))
             {
                 if (Bits.Host) Haul.Pull();
-                // Sent to the host when this machine is not the host.
-                else MePage.Asked(Asks.Send(Deed.PullLoot, "", Opt.Loot.PullAmount.Value));
+                // Sent to the host when this machine is not the host, with the size picked here.
+                else MePage.Asked(Asks.Send(Deed.PullLoot, Opt.Loot.PullSize.Value.ToString(), Opt.Loot.PullAmount.Value));
             }
             if (Bits.Host && Haul.Busy && Kit.Button("val.pull.stop", "Cancel", Ui.Tone.Warn)) Haul.Cancel();
             Kit.EndFlow();

@@ -25,6 +25,7 @@ namespace AllInOneHost.Tests
         public GuestTests(Game game) { this.game = game; }
 
         // The guest is seen with its stamp, and asks the host (Players page, "Teleport To Player"): the host does it.
+        // The same ask again 40 of the guest's frames later, while the host's game stood still: the host does it too.
         [Fact]
         public void GuestJoinsTheServedRoomAndItsAskIsCarriedOutOnTheHost()
         {
@@ -34,8 +35,31 @@ namespace AllInOneHost.Tests
             Assert.Contains("Gus", game.World());
             Assert.Equal("1.0.0", gus.Net.CustomProperties["aio:ver"]);
             gus.Run("key F5", "click \"Players\"", "frames 5");
-            gus.Tap("Teleport To Player");
+            Vector2 at = default, was;
+            do { was = at; at = gus.Shown(30).First(t => t.Text == "Teleport To Player" && !float.IsNaN(t.At.x)).At; } while (at != was);
+            string click = "click " + Game.Shot(at.x) + " " + Game.Shot(at.y);
+            gus.Run(click);
             Assert.Contains("[asks] Gus (allowed) teleported to", HostLogUntil("[asks] Gus (allowed) teleported to"));
+            gus.Run(false, "frames 40", click);
+            Assert.Contains("[asks] Gus (allowed) teleported to", HostLogUntil("[asks] Gus (allowed) teleported to"));
+        }
+
+        // The host gives pink wings to a guest who runs the plug-in and never chose his own: the guest's game draws them.
+        [Fact]
+        public void TheHostsWingsHoldOnAGuestWhoNeverChoseHisOwn()
+        {
+            using var gus = Guest.Join(game, "Gus");
+            try
+            {
+                gus.Run("frames 60");
+                PressFor("Gus", "Wings Pink", "Gus  · All In One Host");
+                Assert.Contains("[wings] Gus: pink wings", gus.LogUntil("[wings] Gus: pink wings"));
+            }
+            finally
+            {
+                PressFor("Gus", "Wings Pink", "Gus  · All In One Host");
+                game.Close();
+            }
         }
 
         // Dead on the host, the guest has no Revive to ask with until the host grants it on its Players page;
@@ -170,7 +194,7 @@ namespace AllInOneHost.Tests
         }
 
         // Granted Teleport (its Valuables scope), the guest's Valuables page offers Teleport To Me: the host
-        // brings the level's valuables to him.
+        // brings the level's valuables of the size the guest picked (Small) to him, whatever size the host's own page says.
         [Fact]
         public void AGuestGrantedTeleportPullsTheValuablesToHimOnTheHost()
         {
@@ -184,15 +208,19 @@ namespace AllInOneHost.Tests
             Assert.Contains("Rights: Gal gets Teleport", game.Log());
             try
             {
-                int Near() => UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Count(v => Vector3.Distance(v.transform.position, Avatar("Gal").transform.position) < 4f);
-                int before = Near();
+                int Near(bool small) => UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Count(v => (int)v.volumeType <= 2 == small && Vector3.Distance(v.transform.position, Avatar("Gal").transform.position) < 4f);
+                int small = Near(true), big = Near(false);
+                AllInOneHost.Opt.Loot.PullSize.Value = 2;
+                gal.Tap("Small");
                 gal.Tap("Amount", "Teleport To Me");
                 Assert.Contains("[asks] Gal (allowed) teleported valuables to themselves", HostLogUntil("[asks] Gal"));
-                for (int i = 0; i < 60 && Near() <= before; i++) game.Run("frames 10");
-                Assert.True(Near() > before, game.World());
+                for (int i = 0; i < 60 && Near(true) <= small; i++) game.Run("frames 10");
+                Assert.True(Near(true) > small, game.World());
+                Assert.Equal(big, Near(false));
             }
             finally
             {
+                AllInOneHost.Opt.Loot.PullSize.Value = 0;
                 PressFor("Gal", "Teleport");
                 game.Close();
             }
@@ -544,8 +572,8 @@ namespace AllInOneHost.Tests
         }
 
         // Clicks the text that reads label in the host's Players page (Overview) block of one player: in its
-        // column, under its Permissions heading (a block is taller than the page shows at once).
-        void PressFor(string who, string label)
+        // column, under its Permissions heading or another of its texts (a block is taller than the page shows at once).
+        void PressFor(string who, string label, string heading = "Permissions")
         {
             game.Open("Players", "Overview");
             float col = game.Find(who + "  · All In One Host").x;
@@ -553,7 +581,7 @@ namespace AllInOneHost.Tests
             for (int i = 0; i < 40; i++)
             {
                 var shown = game.Drawn().Where(d => d.Rect.y > 230f && d.Rect.center.y < 630f && d.Rect.height >= 12f && d.Rect.x >= col - 40f && d.Rect.x < col + 480f).ToList();
-                var perm = shown.FirstOrDefault(d => d.Text.Trim() == "Permissions");
+                var perm = shown.FirstOrDefault(d => d.Text.Trim() == heading);
                 var hit = perm.Text == null ? default : shown.Where(d => d.Text.Trim() == label && d.Rect.y > perm.Rect.y).OrderBy(d => d.Rect.y).FirstOrDefault();
                 if (hit.Text != null)
                 {
@@ -687,15 +715,17 @@ namespace AllInOneHost.Tests
                 }
             }
 
-            // Runs the guest's commands and returns what it printed, the host stepping meanwhile.
-            public string Run(params string[] commands)
+            // Runs the guest's commands and returns what it printed, the host stepping meanwhile (or standing still).
+            public string Run(params string[] commands) => Run(true, commands);
+
+            public string Run(bool hostSteps, params string[] commands)
             {
                 string mark = "mark" + (++marks);
                 Say(string.Join("\n", commands) + "\n" + mark);
                 var said = new StringBuilder();
                 for (int i = 0; i < 20000 && !proc.HasExited; i++)
                 {
-                    game.Host.Step(1);
+                    if (hostSteps) game.Host.Step(1);
                     while (lines.TryTake(out string l, i < 5 ? 0 : 2))
                     {
                         if (l == "unknown command: " + mark) return said.ToString();

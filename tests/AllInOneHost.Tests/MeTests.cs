@@ -199,7 +199,7 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void FlyAtItsSpeed_AndNoclipGoesThroughTheFloor()
+        public void FlyAtItsSpeed_NoclipGoesThroughTheFloor_OnlyAFallWithoutThemIsRescued()
         {
             InLevel();
             game.Press("Fly");
@@ -212,13 +212,18 @@ namespace AllInOneHost.Tests
             game.Open("Me");
             game.Press("Noclip", x: 700f);
             game.Close();
-            game.Run("down LeftControl", "frames 30", "up LeftControl");
-            Assert.True(Host.transform.position.y < -2f, "noclip stopped at " + Host.transform.position);
+            // Well below the floor on purpose: the fall rescue leaves him there.
+            game.Run("down LeftControl", "frames 150", "up LeftControl", "frames 30");
+            Assert.True(Host.transform.position.y < -22f, "noclip stopped at " + Host.transform.position);
             game.Open("Me");
             game.Press("Noclip", x: 700f);
             PressBeside("Fly", "−", 2);
             game.Press("Fly");
             game.Close();
+            // Without them he falls on, out of the level, and is put back on the floor.
+            game.Run("frames 60");
+            Assert.InRange(Host.transform.position.y, -0.5f, 1f);
+            Assert.Contains("Host fell out of the level: put back", game.Log());
         }
 
         // ---- your own body --------------------------------------------------------------------
