@@ -102,6 +102,7 @@ namespace Start
                             Step(5);
                             return "";
                         }
+                    case "as": return As(words);
                     case "serve":
                         {
                             // serve [ADDRESS:]PORT — this game's room is served to guest start programs.
@@ -129,6 +130,39 @@ namespace Start
             {
                 return "bad command: " + line + " (" + e.Message + ")\n";
             }
+        }
+
+        // What a joined player's own game (or his mod) does, as input: an RPC on a player's body, a move of his own, an object
+        // made over the network, an event raised.
+        string As(List<string> words)
+        {
+            Player who = PhotonNetwork.PlayerListOthers.FirstOrDefault(x => x.NickName == words[1]);
+            PlayerAvatar body = who != null ? GameBoot.Avatar(who) : null;
+            if (body == null) return "no player named " + words[1] + "\n";
+            Vector3 At(int i) => new Vector3(Num(words[i]), Num(words[i + 1]), Num(words[i + 2]));
+            switch (words[2].ToLowerInvariant())
+            {
+                case "rpc":
+                    {
+                        Player on = LocalRoom.Find(words[3]);
+                        PlayerAvatar target = on != null ? GameBoot.Avatar(on) : null;
+                        if (target == null) return "no player named " + words[3] + "\n";
+                        // true/false and numbers are read as such, other words as text.
+                        object[] args = words.Skip(5).Select(w => bool.TryParse(w, out bool b) ? b
+                            : int.TryParse(w, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : IsNumber(w) ? Num(w) : (object)w).ToArray();
+                        if (!target.photonView.RpcFrom(who, words[4], args)) return "no method " + words[4] + " on " + words[3] + "\n";
+                        break;
+                    }
+                case "move": body.transform.position = words[3] == "by" ? body.transform.position + At(4) : At(3); break;
+                case "make":
+                    if (PhotonNetwork.InstantiateAs(who, words[3], words.Count > 6 ? At(4) : body.transform.position, Quaternion.identity) == null)
+                        return "could not make " + words[3] + "\n";
+                    break;
+                case "event": LocalRoom.Deliver(who, (byte)Num(words[3]), null); break;
+                default: return "unknown: as NAME " + words[2] + " (rpc, move, make, event)\n";
+            }
+            Step(1);
+            return "";
         }
 
         public void Step(int frames)
