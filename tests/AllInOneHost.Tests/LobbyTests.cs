@@ -432,9 +432,7 @@ namespace AllInOneHost.Tests
             game.Players("Bob");
             game.Lobby();
             Watchman.Forgive();
-            var bob = PhotonNetwork.PlayerListOthers.First(p => p.NickName == "Bob");
-            LocalRoom.Deliver(bob, 199, null);
-            LocalRoom.Deliver(bob, 199, null);
+            game.Run("as Bob event 199", "as Bob event 199");
             // The host's own kick is no offence.
             LocalRoom.Deliver(PhotonNetwork.MasterClient, 199, null);
             Page();

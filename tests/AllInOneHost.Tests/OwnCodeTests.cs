@@ -60,8 +60,7 @@ namespace AllInOneHost.Tests
             Assert.False(Watchman.Offended(bob));
             // His own mod moves him: an offence, and he is put back.
             Vector3 before = bob.transform.position;
-            bob.transform.position = before + new Vector3(0f, 0f, 60f);
-            game.Run("frames 60");
+            game.Run("as Bob move by 0 0 60", "frames 60");
             Assert.True(Watchman.Offended(bob), game.Log());
             Assert.Contains("mod teleport put back", Watchman.Why(bob));
             Assert.True(Vector3.Distance(bob.transform.position, before) < 5f);

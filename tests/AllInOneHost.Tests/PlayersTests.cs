@@ -607,6 +607,9 @@ namespace AllInOneHost.Tests
         {
             Ready();
             var bob = Avatar("Bob");
+            // What Bob's mod made: a grenade that he created.
+            UnityEngine.GameObject Made() => UnityEngine.Object.FindObjectsByType<PhotonView>(UnityEngine.FindObjectsSortMode.None)
+                .FirstOrDefault(v => v.name.StartsWith("Item Grenade") && v.CreatorActorNr == Net("Bob").ActorNumber)?.gameObject;
             // Bob's game runs another mod, which puts a key of its own on him.
             Net("Bob").SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["hatmod:hat"] = "top" });
             game.Run("frames 150");
@@ -615,36 +618,31 @@ namespace AllInOneHost.Tests
                 PressIn("Bob", "Kill");
                 Assert.Contains("dead", PlayerLine("Bob"));
                 // Bob's mod revives him: the host stops it.
-                bob.photonView.RpcFrom(Net("Bob"), "ReviveRPC", false);
-                game.Run("frames 5");
+                game.Run("as Bob rpc Bob ReviveRPC false", "frames 5");
                 Assert.Contains("dead", PlayerLine("Bob"));
                 Assert.Contains("Bob sent ReviveRPC on themselves with their own mod: blocked (not allowed)", game.Log());
                 Focus("Bob", out _);
                 Assert.Contains(") CHEAT: ", game.Screen());
                 // Bob's mod spawns a grenade: the host removes it.
-                var made = PhotonNetwork.InstantiateAs(Net("Bob"), "Items/Item Grenade Explosive", bob.transform.position, UnityEngine.Quaternion.identity);
-                game.Run("frames 30");
-                Assert.True(made == null);
+                game.Run("as Bob make \"Items/Item Grenade Explosive\"", "frames 30");
+                Assert.True(Made() == null);
                 Assert.Contains("with their own mod: removed (not allowed)", game.Log());
                 PressIn("Bob", "Allow Their Mods");
                 PressIn("Bob", "Allow Revive");
                 PressIn("Bob", "Allow Spawn");
-                bob.photonView.RpcFrom(Net("Bob"), "ReviveRPC", false);
-                game.Run("frames 5");
+                game.Run("as Bob rpc Bob ReviveRPC false", "frames 5");
                 Assert.Contains("alive", PlayerLine("Bob"));
-                made = PhotonNetwork.InstantiateAs(Net("Bob"), "Items/Item Grenade Explosive", bob.transform.position, UnityEngine.Quaternion.identity);
-                game.Run("frames 30");
-                Assert.True(made != null);
+                game.Run("as Bob make \"Items/Item Grenade Explosive\"", "frames 30");
+                Assert.True(Made() != null);
                 string log = game.Log();
                 Assert.Contains("Bob was allowed to revive with their own mods", log);
                 Assert.Contains("with their own mod (allowed)", log);
-                PhotonNetwork.Destroy(made);
+                PhotonNetwork.Destroy(Made());
                 // Bob's mod sends him 60 m off: with Allow Teleport he stays where it put him.
                 PressIn("Bob", "Allow Teleport");
                 game.Run("frames 330");
                 var far = bob.transform.position + new UnityEngine.Vector3(0f, 0f, 60f);
-                bob.transform.position = far;
-                game.Run("frames 60");
+                game.Run("as Bob move by 0 0 60", "frames 60");
                 Assert.True(UnityEngine.Vector3.Distance(bob.transform.position, far) < 5f, bob.transform.position.ToString());
                 Assert.Contains("Bob teleported themselves 60 m with their own mod (allowed)", game.Log());
             }
