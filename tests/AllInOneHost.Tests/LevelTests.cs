@@ -214,15 +214,18 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void Enemies_RespawnSpeedRetimesTheWaitingAndResetPutsItBack()
+        public void Enemies_RespawnSpeedBringsTheWaitingBackSoonerAndResetPutsItBack()
         {
             InLevel("Enemies");
             game.Press("Kill", 1);
             game.Run("frames 60");
-            game.Press("+", 1, times: 2);
-            game.Run("frames 30");
-            Assert.Contains("respawn speed 2.0x", game.Log());
-            Assert.True(EnemyDirector.instance.despawnedDecreaseMultiplier < 0.99f);
+            // A kill waits 60-120 s; at 10x it comes back within 12 s.
+            game.Press("+", 1, times: 18);
+            game.Run("frames 780");
+            var log = game.Log();
+            Assert.Contains("respawn speed 10.0x", log);
+            Assert.Contains("returned after", log);
+            Assert.True(EnemyDirector.instance.despawnedDecreaseMultiplier < 0.11f);
             game.Press("Reset");
             Assert.Contains("Enemy director timers are reset.", game.Log());
             Assert.Equal(1f, EnemyDirector.instance.despawnedDecreaseMultiplier);

@@ -15,7 +15,7 @@ public class EnemyDirector : MonoBehaviour
     public List<string> debugNoVision = new List<string>();
     public float despawnedDecreaseMultiplier = 1f;
     public float despawnedDecreaseMinutes = 3f;
-    public float despawnedDecreasePercent = 0.5f;
+    public float despawnedDecreasePercent = 0.1f;
     public float despawnedDecreaseTimer;
     public Vector3 investigatePosition;
     public float investigateRadius;
@@ -40,10 +40,10 @@ public class EnemyDirector : MonoBehaviour
         if (despawnedDecreaseTimer <= 0f)
         {
             despawnedDecreaseTimer = despawnedDecreaseMinutes * 60f;
-            despawnedDecreaseMultiplier += despawnedDecreasePercent;
+            despawnedDecreaseMultiplier = Mathf.Max(0f, despawnedDecreaseMultiplier - despawnedDecreasePercent);
         }
         if (RoundDirector.instance != null && RoundDirector.instance.allExtractionPointsCompleted)
-            despawnedDecreaseMultiplier = Mathf.Max(despawnedDecreaseMultiplier, 3f);
+            despawnedDecreaseMultiplier = Mathf.Min(despawnedDecreaseMultiplier, 1f / 3f);
     }
 
     // A noise: spawned monsters nearby go and look.

@@ -76,7 +76,8 @@ public class EnemyParent : MonoBehaviour
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         float wait = Random.Range(DespawnedTimeMin, DespawnedTimeMax);
         if (Enemy != null && Enemy.Health != null && Enemy.Health.dead) wait *= 3f;
-        DespawnedTimer = wait;
+        // The director's multiplier scales the wait as it is set: lower is sooner.
+        DespawnedTimer = wait * (EnemyDirector.instance != null ? EnemyDirector.instance.despawnedDecreaseMultiplier : 1f);
         if (photonView != null) photonView.RPC("DespawnRPC", RpcTarget.All);
         else DespawnRPC();
     }
@@ -101,8 +102,7 @@ public class EnemyParent : MonoBehaviour
             if (SpawnedTimer <= 0f && Enemy != null && Enemy.TargetPlayerAvatar == null) Despawn();
             return;
         }
-        float pace = EnemyDirector.instance != null ? EnemyDirector.instance.despawnedDecreaseMultiplier : 1f;
-        DespawnedTimer -= Time.deltaTime * pace;
+        DespawnedTimer -= Time.deltaTime;
         if (DespawnedTimer <= 0f) Spawn();
     }
 }
