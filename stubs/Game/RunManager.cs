@@ -228,11 +228,12 @@ public class RunManagerPUN : MonoBehaviour
     }
 }
 
-// The room loaded between two levels: it moves everyone on to the level scene.
+// The room loaded between two levels: it moves everyone on to the level scene once the load has
+// taken its time (seconds, as the game's loading screen does).
 public class ReloadScene : MonoBehaviour
 {
     public bool Restarting;
-    float timer = 0.2f;
+    float timer = 1.5f;
 
     void Update()
     {

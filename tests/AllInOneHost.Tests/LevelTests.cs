@@ -379,16 +379,7 @@ namespace AllInOneHost.Tests
         int Arrive()
         {
             game.Log();
-            // The plug-in looks for a newly built level once a second. The game takes seconds to build
-            // one; here it is built within a few frames, which that look may miss: one long frame
-            // while the level is built stands for the game's load.
-            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
-            for (int i = 0; i < 120 && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated; i++) game.Host.Step(1);
-            float frame = EngineLoop.FrameSeconds;
-            EngineLoop.FrameSeconds = 1.1f;
-            try { game.Host.Step(1); }
-            finally { EngineLoop.FrameSeconds = frame; }
-            game.Settle();
+            game.FreshLevel();
             game.Calm();
             game.Whole();
             // The pickups are placed a while after the level starts: what is logged from the change on.
