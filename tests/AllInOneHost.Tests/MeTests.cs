@@ -535,29 +535,33 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void ClaimAll_OnePressAtTheMachineSpendsTheWholeStack()
+        public void ClaimAll_OnePressAtTheMachineSpendsTheChosenAmountAndTheMachineShowsEachCosmetic()
         {
             game.Players("Bob", "Ann");
             game.Lobby();
             game.Open("Me");
             if (Host.deadSet) game.Press("Revive");
-            game.Press("Add", after: "Add / Remove");
-            game.Press("Add", after: "Add / Remove");                             // two Common tokens
-            Assert.True(Tokens.Count >= 2, game.Screen() + game.Log());
-            int unlocked = MetaManager.instance.cosmeticUnlocks.Count;
-            game.Press("Claim All", x: 700f);
-            game.Press("Whole Stack");
+            game.Press("Add", after: "Add / Remove", times: 2);                  // two Common tokens
+            game.Press("Uncommon");
+            game.Press("Add", after: "Add / Remove", times: 3);                  // three Uncommon
+            int common = Tokens.Count(t => t == 0), uncommon = Tokens.Count(t => t == 1);
+            game.Press("Claim All", x: 700f);                                    // Uncommon (Blue), 2 of it
+            PressBeside("Amount per colour", "−", 3);
             game.Close();
             var machine = CosmeticShopMachine.instance.transform.position;
             game.Run("down W", "frames 70", "up W");   // up to the machine, in front of the truck
             Assert.True(Vector3.Distance(Host.transform.position, machine) < 3f, "not at the machine: " + Host.transform.position + " / " + machine);
-            game.Run("key E", "frames 120");
-            Assert.Empty(Tokens);
-            Assert.True(MetaManager.instance.cosmeticUnlocks.Count > unlocked);
-            Assert.Contains("[tokens] claim all", game.Log());
+            game.Log();
+            string log = game.Run("key E", "frames 600", "log");
+            for (int i = 0; i < 10 && !log.Contains("claim all done"); i++) log += game.Run("frames 300", "log");
+            Assert.Contains("[tokens] claim all done", log);
+            Assert.Equal(uncommon - 2, Tokens.Count(t => t == 1));
+            Assert.Equal(common, Tokens.Count(t => t == 0));
+            Assert.Equal(CosmeticShopMachine.State.StateReady, CosmeticShopMachine.instance.stateCurrent);
             game.Open("Me");
-            game.Press("Whole Stack");
+            PressBeside("Amount per colour", "+", 3);
             game.Press("Claim All", x: 700f);
+            game.Press("Common");
             game.Close();
         }
 

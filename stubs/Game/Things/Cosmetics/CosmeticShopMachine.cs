@@ -70,15 +70,6 @@ public class CosmeticShopMachine : MonoBehaviour
         interactingRarity = (SemiFunc.Rarity)_rarity;
         interactingReward = -2;
         interactingPlayerStuck = false;
-        // The player's own client spends the token.
-        var meta = MetaManager.instance;
-        if (meta != null && interactingPlayer == SemiFunc.PlayerGetLocal())
-        {
-            int at = meta.cosmeticTokens.LastIndexOf(_rarity);
-            if (at >= 0) meta.cosmeticTokens.RemoveAt(at);
-            meta.Save();
-            if (CosmeticTokenUI.instance != null) CosmeticTokenUI.instance.Setup();
-        }
     }
 
     public void UpdateState(State _state)
@@ -127,7 +118,8 @@ public class CosmeticShopMachine : MonoBehaviour
             }
             return;
         }
-        if (stateTimer <= 0f && interactingReward == -1) UpdateState(State.StateRshowcurrency);
+        // Once the reward is known: money, or the prize.
+        if (stateTimer <= 0f && interactingReward != -2) UpdateState(interactingReward == -1 ? State.StateRshowcurrency : State.Prize);
     }
 
     // The master picks a locked cosmetic of the token's rarity (or the one asked for); none left means money.
@@ -155,9 +147,17 @@ public class CosmeticShopMachine : MonoBehaviour
         RewardSet();
     }
 
+    // The reward step: the player's own client spends his token and keeps the cosmetic won.
     public void RewardSet()
     {
         var meta = MetaManager.instance;
+        if (meta != null && interactingPlayer == SemiFunc.PlayerGetLocal())
+        {
+            int at = meta.cosmeticTokens.LastIndexOf((int)interactingRarity);
+            if (at >= 0) meta.cosmeticTokens.RemoveAt(at);
+            meta.Save();
+            if (CosmeticTokenUI.instance != null) CosmeticTokenUI.instance.Setup();
+        }
         if (interactingReward >= 0)
         {
             if (meta != null && interactingPlayer == SemiFunc.PlayerGetLocal() && !meta.cosmeticUnlocks.Contains(interactingReward))
