@@ -178,6 +178,9 @@ public class RunManager : MonoBehaviour
         foreach (var p in SemiFunc.PlayerGetList())
             if (p != null && !p.outroDone) { if (restartTimer > -10f) return; p.outroDone = true; }
         restartingDone = true;
+        // The end of a level pays a token for each cosmetic box extracted in it.
+        if (levels.Contains(levelPrevious) && RoundDirector.instance != null && MetaManager.instance != null)
+            foreach (var box in RoundDirector.instance.cosmeticWorldObjectsExtracted) MetaManager.instance.CosmeticTokenAdd(box.rarity);
         if (NetworkManager.instance != null) NetworkManager.instance.DestroyRunObjects();
         SceneManager.LoadScene("Reload");
     }

@@ -678,6 +678,7 @@ namespace AllInOneHost.Tests
             var setup = ValuableDirector.instance.cosmeticWorldObjectSetups.First(b => b.rarity == SemiFunc.Rarity.Rare);
             Photon.Pun.PhotonNetwork.InstantiateRoomObject(setup.prefab.resourcePath, pad + new Vector3(-0.8f, 0.5f, 0f), Quaternion.identity);
             SemiFunc.StatSetRunCurrency(500);
+            int rare = MetaManager.instance.cosmeticTokens.Count(t => t == 2);
             PlayerAvatar.instance.transform.position = pad + new Vector3(4.5f, 0f, 0f);
             game.Run("frames 5", "key G", "frames 240");
             var said = game.Log();
@@ -688,6 +689,7 @@ namespace AllInOneHost.Tests
             StatsManager.instance.itemsPurchased[name] = 0;
             game.FreshLevel();
             Assert.Contains("[keep purchases] '" + name + "': the game had 0, bought and unused 1, put back", game.Log());
+            Assert.Equal(rare + 1, MetaManager.instance.cosmeticTokens.Count(t => t == 2));   // one token for the box, the shop's end pays none
             Put("ShopBoxes", false);
             Put("KeepPurchases", false);
         }

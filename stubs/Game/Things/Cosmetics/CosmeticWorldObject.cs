@@ -1,4 +1,4 @@
-// Stand-in for the game's CosmeticWorldObject: a cosmetic box found in a level; extracted, it gives its rarity's token.
+// Stand-in for the game's CosmeticWorldObject: a cosmetic box found in a level; extracted, it is counted, and the level's end pays its rarity's token.
 using Photon.Pun;
 using UnityEngine;
 
@@ -60,7 +60,7 @@ public class CosmeticWorldObject : MonoBehaviour
 
     public void HealthUpdateRPC(float _healthAmount) { healthAmountTarget = _healthAmount; }
 
-    // Extracted at a point: counted by the round (up to the level's allowance) and its token added.
+    // Extracted at a point: counted by the round (up to the level's allowance); its token comes at the level's end.
     public void ExtractRPC()
     {
         if (extracted) return;
@@ -71,7 +71,6 @@ public class CosmeticWorldObject : MonoBehaviour
         {
             extracted = true;
             round.cosmeticWorldObjectsExtracted.Add(this);
-            if (MetaManager.instance != null) MetaManager.instance.CosmeticTokenAdd(rarity);
         }
         if (SemiFunc.IsMasterClientOrSingleplayer() && physGrabObject != null) physGrabObject.DestroyPhysGrabObject();
     }
