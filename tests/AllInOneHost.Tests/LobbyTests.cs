@@ -56,6 +56,30 @@ namespace AllInOneHost.Tests
             Assert.True(PhotonNetwork.CurrentRoom.IsOpen);
         }
 
+        // The doors broken before a newcomer came are told to him, once his game counts as loaded
+        // (a remote player here never says so: after 30 s of silence).
+        [Fact]
+        public void ANewcomerIsToldOfTheDoorsBrokenBeforeHeCame()
+        {
+            game.Players("Bob");
+            game.FreshLevel();
+            game.Open("Level", "Enemies");
+            game.Press("Kill All Enemies", times: 2);          // none back for a minute or more
+            int doors = UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None).Length;
+            game.Open("Home");
+            game.Press("Break All Doors");
+            game.Close();
+            Open();
+            try
+            {
+                game.Log();
+                string log = game.Run("join Kim");
+                for (int i = 0; i < 50 && !log.Contains("news to Kim: doors"); i++) log += game.Run("frames 60", "log");
+                Assert.True(log.Contains("[late] news to Kim: doors, " + 2 * doors + " message(s)"), log);
+            }
+            finally { game.Run("leave Kim", "frames 30"); }
+        }
+
         [Fact]
         public void LockLobbyAndMaxPlayersTurnNewcomersAway()
         {

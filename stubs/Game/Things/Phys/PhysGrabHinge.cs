@@ -58,11 +58,12 @@ public class PhysGrabHinge : MonoBehaviour
         else DestroyHingeRPC();
     }
 
+    // A dead door leaves play but stays in the scene, switched off.
     public void DestroyHingeRPC()
     {
         if (!broken) HingeBreakRPC(default);
         dead = true;
-        Destroy(gameObject);
+        gameObject.SetActive(false);
     }
 
     // A broken door no longer counts as wall.
