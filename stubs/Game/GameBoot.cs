@@ -17,6 +17,8 @@ public static class GameBoot
     public static string RoomName = "Local Room";
     public static GameObject Managers, Hud;
     static bool started;
+    // The lobby is open to all (a server) unless the host made it private.
+    public static bool PublicLobby => GameManager.instance != null && GameManager.instance.lobbyType != GameManager.LobbyTypes.Private;
 
     // Builds the managers, opens the room with the local player, and loads the lobby (the truck).
     public static void Start()
@@ -60,6 +62,10 @@ public static class GameBoot
         LocalRoom.Open(RoomName, LocalNick, LocalUserId);
         if (GameManager.instance != null && PhotonNetwork.CurrentRoom != null) PhotonNetwork.CurrentRoom.MaxPlayers = GameManager.instance.maxPlayers;
         foreach (var p in PhotonNetwork.PlayerList) AddPlayer(p);
+        // On its way to the truck the game passes the lobby menu, which opens the Steam lobby as
+        // public or private, and its start, which locks it.
+        SteamLobbyManager.instance.UnlockLobby(PublicLobby);
+        SteamLobbyManager.instance.LockLobby();
 
         var run = RunManager.instance;
         run.levelPrevious = run.levelMainMenu;

@@ -40,7 +40,7 @@ public class GameDirector : MonoBehaviour
             if (stateTimer > 0f) return;
             currentState = gameState.Main;
             if (RunManager.instance != null) RunManager.instance.LevelDone();
-            if (SemiFunc.RunIsLobbyMenu() && SteamLobbyManager.instance != null && SemiFunc.IsMasterClient()) SteamLobbyManager.instance.UnlockLobby(true);
+            if (SemiFunc.RunIsLobbyMenu() && SteamLobbyManager.instance != null && SemiFunc.IsMasterClient()) SteamLobbyManager.instance.UnlockLobby(GameBoot.PublicLobby);
         }
         else if (currentState == gameState.Main && RunManager.instance != null && RunManager.instance.restarting)
             currentState = gameState.Outro;

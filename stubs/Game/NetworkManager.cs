@@ -71,10 +71,9 @@ public class SteamLobbyManager : MonoBehaviour
     public Lobby currentLobby;
     public bool privateLobby = true;
 
-    void Awake() { instance = this; }
-
-    void Start()
+    void Awake()
     {
+        instance = this;
         currentLobby = Steamworks.SteamMatchmaking.CreateLobby(GameManager.instance != null ? GameManager.instance.maxPlayers : 6);
         currentLobby.SetPrivate();
     }
