@@ -59,8 +59,7 @@ public static class GameBoot
         bob.AddComponent<CameraBob>();
 
         SceneManager.sceneLoaded += (scene, mode) => SceneLoaded(scene.name);
-        LocalRoom.Open(RoomName, LocalNick, LocalUserId);
-        if (GameManager.instance != null && PhotonNetwork.CurrentRoom != null) PhotonNetwork.CurrentRoom.MaxPlayers = GameManager.instance.maxPlayers;
+        OpenRoom(RoomName);
         foreach (var p in PhotonNetwork.PlayerList) AddPlayer(p);
         // On its way to the truck the game passes the lobby menu, which opens the Steam lobby as
         // public or private, and its start, which locks it.
@@ -73,6 +72,14 @@ public static class GameBoot
         run.restarting = true;
         run.restartingDone = true;
         SceneManager.LoadScene("Main");
+    }
+
+    // The room of a lobby the game hosts; a public one lists the server's name (never the room's own).
+    public static void OpenRoom(string name)
+    {
+        var listed = new ExitGames.Client.Photon.Hashtable();
+        if (PublicLobby && DataDirector.instance != null) listed["server_name"] = DataDirector.instance.networkServerName;
+        LocalRoom.Open(name, LocalNick, LocalUserId, new RoomOptions { MaxPlayers = GameManager.instance != null ? GameManager.instance.maxPlayers : 6, CustomRoomProperties = listed });
     }
 
     static void Part<T>(string name) where T : Component

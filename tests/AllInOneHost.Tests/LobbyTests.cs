@@ -365,6 +365,7 @@ namespace AllInOneHost.Tests
                 Assert.Contains("[save] public server 'Friday2' runs on a new save.", game.Log());
                 Assert.Contains("lobby menu", game.World());
                 Assert.Equal(GameManager.LobbyTypes.Public, gm.lobbyType);
+                Assert.Equal("[ALL IN ONE HOST] Friday2", PhotonNetwork.CurrentRoom.CustomProperties["server_name"]);   // its room lists it, badged
             }
             finally
             {
