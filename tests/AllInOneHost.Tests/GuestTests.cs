@@ -282,7 +282,7 @@ namespace AllInOneHost.Tests
             Assert.Contains("Rights: Gus gets Kill", game.Log());
             try
             {
-                gus.Run("key F5", "click \"Players\"", "frames 60");
+                gus.Run("key F5", "click \"Players\"", "frames 150");     // his game has loaded the level (seconds)
                 Assert.NotEmpty(gus.Below("Host  (host)  · All In One Host", "Teleport To Player"));
                 Assert.Empty(gus.Below("Host  (host)  · All In One Host", "Kill"));
                 gus.Tap("Bob", "Teleport To Me");
