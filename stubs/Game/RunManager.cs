@@ -105,6 +105,8 @@ public class RunManager : MonoBehaviour
         else if (levels.Contains(from) && _completedLevel) { levelsCompleted++; levelCurrent = levelShop[0]; }
         else toRun = true;
         if (toRun) SetRunLevel();
+        // Hosting from the main menu, the game makes the lobby's room anew.
+        if (from == levelMainMenu && levelCurrent == levelLobbyMenu) GameBoot.OpenRoom(null);
 
         // A failed run (the arena, or the team wiped in it) ends the run: its progress goes.
         if (_levelFailed && (SemiFunc.IsLevelArena(from) || levelCurrent == levelLobbyMenu))
@@ -178,6 +180,9 @@ public class RunManager : MonoBehaviour
         foreach (var p in SemiFunc.PlayerGetList())
             if (p != null && !p.outroDone) { if (restartTimer > -10f) return; p.outroDone = true; }
         restartingDone = true;
+        // The end of a level pays a token for each cosmetic box extracted in it.
+        if (levels.Contains(levelPrevious) && RoundDirector.instance != null && MetaManager.instance != null)
+            foreach (var box in RoundDirector.instance.cosmeticWorldObjectsExtracted) MetaManager.instance.CosmeticTokenAdd(box.rarity);
         if (NetworkManager.instance != null) NetworkManager.instance.DestroyRunObjects();
         SceneManager.LoadScene("Reload");
     }
@@ -228,11 +233,12 @@ public class RunManagerPUN : MonoBehaviour
     }
 }
 
-// The room loaded between two levels: it moves everyone on to the level scene.
+// The room loaded between two levels: it moves everyone on to the level scene once the load has
+// taken its time (seconds, as the game's loading screen does).
 public class ReloadScene : MonoBehaviour
 {
     public bool Restarting;
-    float timer = 0.2f;
+    float timer = 1.5f;
 
     void Update()
     {

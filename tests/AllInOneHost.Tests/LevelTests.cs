@@ -214,15 +214,18 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void Enemies_RespawnSpeedRetimesTheWaitingAndResetPutsItBack()
+        public void Enemies_RespawnSpeedBringsTheWaitingBackSoonerAndResetPutsItBack()
         {
             InLevel("Enemies");
             game.Press("Kill", 1);
             game.Run("frames 60");
-            game.Press("+", 1, times: 2);
-            game.Run("frames 30");
-            Assert.Contains("respawn speed 2.0x", game.Log());
-            Assert.True(EnemyDirector.instance.despawnedDecreaseMultiplier < 0.99f);
+            // A kill waits 60-120 s; at 10x it comes back within 12 s.
+            game.Press("+", 1, times: 18);
+            game.Run("frames 780");
+            var log = game.Log();
+            Assert.Contains("respawn speed 10.0x", log);
+            Assert.Contains("returned after", log);
+            Assert.True(EnemyDirector.instance.despawnedDecreaseMultiplier < 0.11f);
             game.Press("Reset");
             Assert.Contains("Enemy director timers are reset.", game.Log());
             Assert.Equal(1f, EnemyDirector.instance.despawnedDecreaseMultiplier);
@@ -376,16 +379,7 @@ namespace AllInOneHost.Tests
         int Arrive()
         {
             game.Log();
-            // The plug-in looks for a newly built level once a second. The game takes seconds to build
-            // one; here it is built within a few frames, which that look may miss: one long frame
-            // while the level is built stands for the game's load.
-            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
-            for (int i = 0; i < 120 && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated; i++) game.Host.Step(1);
-            float frame = EngineLoop.FrameSeconds;
-            EngineLoop.FrameSeconds = 1.1f;
-            try { game.Host.Step(1); }
-            finally { EngineLoop.FrameSeconds = frame; }
-            game.Settle();
+            game.FreshLevel();
             game.Calm();
             game.Whole();
             // The pickups are placed a while after the level starts: what is logged from the change on.
@@ -684,6 +678,7 @@ namespace AllInOneHost.Tests
             var setup = ValuableDirector.instance.cosmeticWorldObjectSetups.First(b => b.rarity == SemiFunc.Rarity.Rare);
             Photon.Pun.PhotonNetwork.InstantiateRoomObject(setup.prefab.resourcePath, pad + new Vector3(-0.8f, 0.5f, 0f), Quaternion.identity);
             SemiFunc.StatSetRunCurrency(500);
+            int rare = MetaManager.instance.cosmeticTokens.Count(t => t == 2);
             PlayerAvatar.instance.transform.position = pad + new Vector3(4.5f, 0f, 0f);
             game.Run("frames 5", "key G", "frames 240");
             var said = game.Log();
@@ -694,6 +689,7 @@ namespace AllInOneHost.Tests
             StatsManager.instance.itemsPurchased[name] = 0;
             game.FreshLevel();
             Assert.Contains("[keep purchases] '" + name + "': the game had 0, bought and unused 1, put back", game.Log());
+            Assert.Equal(rare + 1, MetaManager.instance.cosmeticTokens.Count(t => t == 2));   // one token for the box, the shop's end pays none
             Put("ShopBoxes", false);
             Put("KeepPurchases", false);
         }
