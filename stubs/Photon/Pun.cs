@@ -332,6 +332,7 @@ namespace Photon.Pun
         {
             if (view == null || string.IsNullOrEmpty(methodName)) return;
             parameters ??= new object[0];
+            Player only = to ?? (target == RpcTarget.MasterClient && InRoom ? MasterClient : null);
             var content = new Hashtable { [keyByteZero] = view.ViewID, [keyByteTwo] = ServerTimestamp, [keyByteThree] = methodName, [keyByteFour] = parameters };
             if (InRoom)
             {
@@ -341,8 +342,8 @@ namespace Photon.Pun
                 if (to == null || !to.IsLocal) Send(200, content, actors, group, buffered ? EventCaching.AddToRoomCache : EventCaching.DoNotCache);
                 if (buffered) RoomCache.Add(new EventData(200, content, LocalPlayer.ActorNumber));
             }
-            // One process: every target runs here, once, right away.
-            RunRpc(view, methodName, LocalPlayer, parameters);
+            // One process: every target runs here, once, right away; one addressed to a player of another program runs there only.
+            if (!RoomLink.Elsewhere(only)) RunRpc(view, methodName, LocalPlayer, parameters);
         }
 
         // Runs the method on every component of the view's object that declares it; false when none does.

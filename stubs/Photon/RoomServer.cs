@@ -139,7 +139,7 @@ namespace Photon.Pun
         static bool _relaying;
 
         // An RPC on a view numbered alike everywhere, an object made over the network and its end cross to the other
-        // programs; what came from there does not go back.
+        // programs; an object made or ended from there does not go back.
         static void Relay(byte code, object content, int[] to, ReceiverGroup group)
         {
             if (_relaying || !(content is Hashtable h)) return;
@@ -150,6 +150,14 @@ namespace Photon.Pun
             PhotonView view = PhotonView.Find(id);
             if (view == null || (id >= 1000 && id / 1000 != view.OwnerActorNr) || !args.All(Sendable)) return;
             Broadcast("rpc " + me + Enc(to) + " " + (int)group + " " + id + " " + Enc(view.name) + " " + Enc(h[(byte)3]) + " " + Enc(args), null);
+        }
+
+        // Whether a player plays in another start program (for a guest, everyone else): what is addressed to him runs there.
+        internal static bool Elsewhere(Player p)
+        {
+            if (p == null || p.IsLocal) return false;
+            if (_server != null) return true;
+            lock (Links) return Links.Any(l => l.Actor == p.ActorNumber);
         }
 
         static bool Sendable(object v) => v == null || v is string || v is bool || v is byte || v is short || v is int || v is long || v is float || v is double
@@ -293,13 +301,11 @@ namespace Photon.Pun
                         if (sender == null) return;
                         // The server passes it on to the other guests; each takes what is meant for it.
                         if (_server == null) Broadcast(line, from);
-                        int me = PhotonNetwork.LocalPlayer.ActorNumber;
-                        if (to != null ? !to.Contains(me) : group == ReceiverGroup.MasterClient && !PhotonNetwork.IsMasterClient) return;
+                        if (to != null ? !to.Any(a => room.GetPlayer(a) is Player p && !Elsewhere(p)) : group == ReceiverGroup.MasterClient && !PhotonNetwork.IsMasterClient) return;
                         PhotonView view = PhotonView.Find(Int(w[4]));
                         if (view == null || view.name != (string)Dec(w[5])) return;
-                        _relaying = true;
-                        try { PhotonNetwork.RunRpc(view, (string)Dec(w[6]), sender, (object[])Dec(w[7])); }
-                        finally { _relaying = false; }
+                        // What it does in turn (a hurt body's new health, a grab the host links) crosses too.
+                        PhotonNetwork.RunRpc(view, (string)Dec(w[6]), sender, (object[])Dec(w[7]));
                         return;
                     }
             }

@@ -355,6 +355,27 @@ namespace AllInOneHost.Tests
             Assert.DoesNotContain(row, Table());
         }
 
+        // A monster's hit on the host lands in the guest's own program: his health drops on both machines until he ticks
+        // his own God Mode (Me page); then a deadly hit leaves him as he was.
+        [Fact]
+        public void AGuestsOwnGodModeKeepsTheHostsHitsOffHim()
+        {
+            using var gus = Guest.Join(game, "Gus");
+            game.FreshLevel();
+            game.Calm();
+            var health = Avatar("Gus").playerHealth;
+            health.Hurt(30, false, 0);
+            Assert.Contains("Gus (you): alive, health 70/100", gus.WorldUntil(w => w.Contains("health 70/100")));
+            for (int i = 0; i < 100 && health.health != 70; i++) game.Run("frames 5");
+            Assert.Equal(70, health.health);
+            gus.Run("key F5", "click \"Me\"", "frames 30");
+            gus.Tap("God Mode");
+            Assert.Contains("[god] own god mode on", gus.LogUntil("[god] own god mode"));
+            health.Hurt(999, false, 0);
+            Assert.Contains("Gus (you): alive, health 70/100, at", gus.Run("frames 30", "world"));
+            Assert.Contains("Gus: alive, health 70/100", game.World());
+        }
+
         // A guest's personal cap holds his own upgrades on his own machine (Me page): what he gave himself in his own
         // room (All Upgrades +5) is held at Max Level 2 once he plays in the host's room.
         [Fact]

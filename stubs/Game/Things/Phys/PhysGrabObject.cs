@@ -93,6 +93,9 @@ public class PhysGrabObject : MonoBehaviour
     {
         var grabber = PhotonView.Find(playerPhotonID).GetComponent<PhysGrabber>();
         grabbedLocal = grabber.isLocal || grabbedLocal;
+        // The host's word reaches every program: the thing is held by him there too.
+        if (!playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
+        grabbed = true;
     }
 
     public void GrabEnded(PhysGrabber player)
