@@ -79,15 +79,17 @@ public class LevelGenerator : MonoBehaviour
             foreach (var p in PhotonNetwork.PlayerList) if (!ModulesReadyPlayerList.Contains(p)) ModulesReadyPlayerList.Add(p);
         float waited = 0f;
         while (!PlayersReadyCheck(ModulesReadyPlayerList) && waited < 10f) { waited += Time.deltaTime; yield return null; }
-        foreach (var m in Modules) m.SetupConnections();
-        if (SemiFunc.IsMultiplayer() && PhotonView != null) PhotonView.RPC("NavMeshSetupRPC", RpcTarget.All);
-        else NavMeshSetupRPC();
+        // The master sets the rooms up and makes the walkable area, for everyone.
+        if (SemiFunc.IsMasterClientOrSingleplayer())
+        {
+            foreach (var m in Modules) m.SetupConnections();
+            if (SemiFunc.IsMultiplayer() && PhotonView != null) PhotonView.RPC("NavMeshSetupRPC", RpcTarget.All);
+            else NavMeshSetupRPC();
+        }
 
         State = LevelState.Items;
         try { LevelStock.Fill(this); }
         catch (System.Exception e) { Debug.LogException(e); }
-        // A guest's rooms stand: the room's objects and calls that waited come in now.
-        PhotonNetwork.IsMessageQueueRunning = true;
         State = LevelState.PlayerSpawn;
         yield return null;
         PlayerSpawn();

@@ -196,6 +196,8 @@ public class RunManager : MonoBehaviour
         restartingDone = false;
         lobbyJoin = false;
         gameOver = false;
+        // A guest's level stands: the room's objects and calls that waited come in now (a next change among them).
+        PhotonNetwork.IsMessageQueueRunning = true;
     }
 }
 

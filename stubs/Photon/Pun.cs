@@ -202,7 +202,8 @@ namespace Photon.Pun
         internal static void Send(byte code, object content, int[] to, ReceiverGroup receivers, EventCaching caching)
         {
             Sent.Add(new Outgoing { Code = code, Content = content, TargetActors = to, Receivers = receivers, Caching = caching });
-            Relay?.Invoke(code, content, to, receivers);
+            // A removal from the room's store goes to no one.
+            if (caching != EventCaching.RemoveFromRoomCache) Relay?.Invoke(code, content, to, receivers);
             if (Sent.Count > 2000) Sent.RemoveRange(0, 1000);
         }
 
@@ -526,14 +527,24 @@ namespace Photon.Pun
 
         protected internal void Awake()
         {
-            if (OwnerActorNr < 0) OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
+            // A view given no owner is the scene's: it belongs to the room.
+            if (OwnerActorNr < 0) OwnerActorNr = 0;
             if (Pending != null) TakeMaking(Pending);
             else if (_viewId == 0 || (Views.TryGetValue(_viewId, out PhotonView other) && other != null && !ReferenceEquals(other, this)))
             {
                 _viewId = 0;
-                ViewID = Allocate(Math.Max(0, OwnerActorNr));
+                ViewID = OwnerActorNr > 0 ? Allocate(OwnerActorNr) : SceneId();
             }
             else Views[_viewId] = this;
+        }
+
+        // The room's views that a program makes itself (a scene's) take the highest free numbers below 1000 in the order
+        // they are made, the room objects made over the network counting upwards, so every program that builds the same
+        // scene numbers its views alike.
+        static int SceneId()
+        {
+            for (int id = 999; id > 0; id--) if (Find(id) == null && !Reserved.Contains(id)) return id;
+            return Allocate(0);
         }
 
         internal void TakeMaking(Making m)

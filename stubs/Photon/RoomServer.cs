@@ -3,8 +3,9 @@
 // guest->server: hello NICK UID PLUGIN | pp ACTOR KEY VALUE | rp KEY VALUE
 // server->guest: room NAME | you ACTOR | add ACTOR NICK UID | master ACTOR | pp .. | rp .. | del ACTOR | ready
 // both ways: rpc SENDER TO GROUP VIEW OBJECT METHOD ARGS, an RPC on a view numbered alike everywhere (a player's own,
-// or a room object's) | inst SENDER EVENT, an object made over the network | gone SENDER ID, one destroyed; while this
-// program's message queue is paused (a level loading) these wait
+// or a room object's) | inst SENDER EVENT, an object made over the network | gone SENDER ID, one destroyed | ev SENDER
+// CODE TO GROUP CONTENT, a plug-in's own event; while this program's message queue is paused (a level loading) these
+// wait. After ready, the server sends a newcomer what the room keeps (its store of these), in order.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,6 +16,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using ExitGames.Client.Photon;
 using Photon.Realtime;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 using Quaternion = UnityEngine.Quaternion;
@@ -29,6 +31,8 @@ namespace Photon.Pun
             public TcpClient Tcp;
             public StreamWriter Out;
             public int Actor;
+            // While a newcomer is let in: what the room sends meanwhile, for after what it keeps.
+            public List<string> Later;
             public void Send(string line) { try { lock (this) { Out.Write(line + "\n"); Out.Flush(); } } catch (Exception) { } }
         }
 
@@ -138,18 +142,26 @@ namespace Photon.Pun
 
         static bool _relaying;
 
-        // An RPC on a view numbered alike everywhere, an object made over the network and its end cross to the other
-        // programs; an object made or ended from there does not go back.
+        // What goes to the other programs; an object made or ended from there does not go back.
         static void Relay(byte code, object content, int[] to, ReceiverGroup group)
         {
-            if (_relaying || !(content is Hashtable h)) return;
-            string me = PhotonNetwork.LocalPlayer.ActorNumber + " ";
-            if (code == 202 && Sendable(h[(byte)5])) Broadcast("inst " + me + Enc(h), null);
-            if (code == 204 && h[(byte)0] is int made) Broadcast("gone " + me + made, null);
-            if (code != 200 || !(h[(byte)0] is int id) || !(h[(byte)4] is object[] args)) return;
+            string line = _relaying ? null : Line(PhotonNetwork.LocalPlayer.ActorNumber, code, content, to, group);
+            if (line != null) Broadcast(line, null);
+        }
+
+        // An event as the line that carries it: an RPC on a view numbered alike everywhere, an object made over the network
+        // and its end, a plug-in's own event (codes under 200); null for what stays in this program.
+        static string Line(int sender, byte code, object content, int[] to, ReceiverGroup group)
+        {
+            string me = sender + " ";
+            if (code < 200) return Sendable(content) ? "ev " + me + code + " " + Enc(to) + " " + (int)group + " " + Enc(content) : null;
+            if (!(content is Hashtable h)) return null;
+            if (code == 202) return Sendable(h[(byte)5]) ? "inst " + me + Enc(h) : null;
+            if (code == 204) return h[(byte)0] is int made ? "gone " + me + made : null;
+            if (code != 200 || !(h[(byte)0] is int id) || !(h[(byte)4] is object[] args)) return null;
             PhotonView view = PhotonView.Find(id);
-            if (view == null || (id >= 1000 && id / 1000 != view.OwnerActorNr) || !args.All(Sendable)) return;
-            Broadcast("rpc " + me + Enc(to) + " " + (int)group + " " + id + " " + Enc(view.name) + " " + Enc(h[(byte)3]) + " " + Enc(args), null);
+            if (view == null || (id >= 1000 && id / 1000 != view.OwnerActorNr) || !args.All(Sendable)) return null;
+            return "rpc " + me + Enc(to) + " " + (int)group + " " + id + " " + Enc(view.name) + " " + Enc(h[(byte)3]) + " " + Enc(args);
         }
 
         // Whether a player plays in another start program (for a guest, everyone else): what is addressed to him runs there.
@@ -160,7 +172,7 @@ namespace Photon.Pun
             lock (Links) return Links.Any(l => l.Actor == p.ActorNumber);
         }
 
-        static bool Sendable(object v) => v == null || v is string || v is bool || v is byte || v is short || v is int || v is long || v is float || v is double
+        static bool Sendable(object v) => v == null || v is string || v is bool || v is byte || v is short || v is int || v is long || v is float || v is double || v is Enum
             || v is Vector3 || v is Quaternion || v is string[] || v is int[] || (v is object[] a && a.All(Sendable))
             || (v is Hashtable t && t.All(kv => Sendable(kv.Key) && Sendable(kv.Value)));
 
@@ -173,7 +185,7 @@ namespace Photon.Pun
         static void Broadcast(string line, Link except)
         {
             if (_server != null) { _server.Send(line); return; }
-            lock (Links) foreach (Link l in Links) if (l != except && l.Actor != 0) l.Send(line);
+            lock (Links) foreach (Link l in Links) if (l != except && l.Later != null) l.Later.Add(line); else if (l != except && l.Actor != 0) l.Send(line);
         }
 
         static void Read(Link link)
@@ -195,7 +207,7 @@ namespace Photon.Pun
             while (PhotonNetwork.IsMessageQueueRunning && Held.Count > 0) Take(Held.Dequeue());
             while (Inbox.TryDequeue(out var item))
             {
-                if (Held.Count > 0 || (!PhotonNetwork.IsMessageQueueRunning && (item.Item2.StartsWith("rpc ") || item.Item2.StartsWith("inst ") || item.Item2.StartsWith("gone "))))
+                if (Held.Count > 0 || (!PhotonNetwork.IsMessageQueueRunning && new[] { "rpc ", "inst ", "gone ", "ev " }.Any(item.Item2.StartsWith)))
                     Held.Enqueue(item);
                 else Take(item);
             }
@@ -217,8 +229,10 @@ namespace Photon.Pun
             {
                 case "hello":
                     {
+                        from.Later = new List<string>();
+                        lock (Links) Links.Add(from);
                         Player p = LocalRoom.Join((string)Dec(w[1]), (string)Dec(w[2]), w[3] == "1");
-                        if (p == null) { from.Tcp.Close(); return; }
+                        if (p == null) { lock (Links) Links.Remove(from); from.Tcp.Close(); return; }
                         from.Send("room " + Enc(room.Name));
                         from.Send("you " + p.ActorNumber);
                         foreach (Player o in PhotonNetwork.PlayerList)
@@ -230,7 +244,15 @@ namespace Photon.Pun
                         from.Send("master " + room.MasterClientId);
                         from.Send("ready");
                         from.Actor = p.ActorNumber;
-                        lock (Links) Links.Add(from);
+                        // What the room keeps for newcomers follows, in its order (the objects made over the network and
+                        // what was sent to be kept; a room object's maker is the host), then what it sent as he came in.
+                        foreach (EventData e in PhotonNetwork.RoomCache.ToList())
+                        {
+                            string kept = Line(e.Sender > 0 ? e.Sender : room.MasterClientId, e.Code, e.CustomData, null, ReceiverGroup.Others);
+                            if (kept != null) from.Send(kept);
+                        }
+                        foreach (string later in from.Later) from.Send(later);
+                        from.Later = null;
                         return;
                     }
                 case "add":
@@ -293,6 +315,17 @@ namespace Photon.Pun
                         finally { _relaying = false; }
                         return;
                     }
+                case "ev":
+                    {
+                        Player sender = room?.GetPlayer(Int(w[1]));
+                        var to = (int[])Dec(w[3]);
+                        if (sender == null) return;
+                        if (_server == null) Broadcast(line, from);
+                        int me = PhotonNetwork.LocalPlayer.ActorNumber;
+                        if (to != null ? !to.Contains(me) : (ReceiverGroup)Int(w[4]) == ReceiverGroup.MasterClient && !PhotonNetwork.IsMasterClient) return;
+                        LocalRoom.Deliver(sender, (byte)Int(w[2]), Dec(w[5]));
+                        return;
+                    }
                 case "rpc":
                     {
                         Player sender = room?.GetPlayer(Int(w[1]));
@@ -343,6 +376,7 @@ namespace Photon.Pun
                 case Vector3 v3: return "V(" + Enc(v3.x) + "," + Enc(v3.y) + "," + Enc(v3.z) + ")";
                 case Quaternion q: return "Q(" + Enc(q.x) + "," + Enc(q.y) + "," + Enc(q.z) + "," + Enc(q.w) + ")";
                 case object[] oo: return "a(" + string.Join(",", oo.Select(Enc)) + ")";
+                case Enum e: return Enc(Convert.ChangeType(e, e.GetTypeCode(), c));
                 default: return "s" + Convert.ToBase64String(Encoding.UTF8.GetBytes(v.ToString()));
             }
         }

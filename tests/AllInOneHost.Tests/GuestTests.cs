@@ -376,6 +376,33 @@ namespace AllInOneHost.Tests
             Assert.Contains("Gus: alive, health 70/100", game.World());
         }
 
+        // A guest who keeps his mod list private hands it to the host alone (an event of the plug-in's own): the host's
+        // Mod List shows it under his name.
+        [Fact]
+        public void AGuestsPrivateModListReachesTheHostsModList()
+        {
+            using var gus = Guest.Join(game, "Gus");
+            Assert.Contains("[mods] handed my list of 1 mods to the host alone", gus.LogUntil("[mods] handed my list"));
+            var row = new Regex(@"\) Gus  · All In One Host 1\.0\.0\n\([^)]*\) AllInOneHost\n");
+            string shown = game.Open("Players", "Mod List");
+            for (int i = 0; i < 20 && !row.IsMatch(shown); i++) shown = game.Run("frames 30", "screen");
+            Assert.Matches(row, shown);
+            game.Close();
+        }
+
+        // A guest who joins while the host plays a level (Late Join) plays that level: what the room keeps brings him
+        // there with its things, and the host's plug-in tells him the rest until he is up to date.
+        [Fact]
+        public void AGuestWhoJoinsMidLevelPlaysTheHostsLevel()
+        {
+            game.FreshLevel();
+            game.Calm();
+            using var lia = Guest.Join(game, "Lia", here: true);
+            Assert.Contains("[late] Lia is up to date", HostLogUntil("[late] Lia is up to date"));
+            string loot = Regex.Match(game.World(), "Valuables: .*").Value;
+            Assert.Contains(loot, lia.Run("world"));
+        }
+
         // A guest's personal cap holds his own upgrades on his own machine (Me page): what he gave himself in his own
         // room (All Upgrades +5) is held at Max Level 2 once he plays in the host's room.
         [Fact]
@@ -393,29 +420,33 @@ namespace AllInOneHost.Tests
             Assert.Contains("upgrades: Health 2,", pia.Run("world"));
         }
 
-        // A guest's own battery items stay full under Infinite Battery (Mine) (Me page): the gun he picked up is
-        // his, in the host's room too; its shots drain it until the switch is on, then it is topped up on his machine.
+        // A guest's own battery items stay full under Infinite Battery (Mine) (Me page): the gun he picks up in the host's
+        // level is his; its shots drain it until the switch is on, then it is topped up on his machine.
         [Fact]
         public void AGuestsOwnGunStaysChargedUnderInfiniteBatteryMine()
         {
-            using var pia = Guest.Alone(game, "Pia");
-            pia.Run("key F5", "click \"Home\"", "frames 5");
-            pia.Tap("Launch Next Level");
-            pia.WorldUntil(w => w.Contains("Item Gun Handgun"));
-            pia.Run("click \"Spawn\"", "frames 30", "click \"Guns\"", "frames 10");
-            pia.Tap("Despawn All Enemies");                               // nothing to hurt him or to get in reach
-            pia.Run("click \"Me\"", "frames 10");
-            pia.Tap("God Mode");
-            pia.Tap("Teleport To Extraction");                           // away from the truck's other items
-            pia.WorldUntil(w => Regex.IsMatch(w, @"Pia \(you\): [^\n]* at \(0\.0, -?0\.0, 3\d\.\d\)"));
-            pia.Run("click \"Spawn\"", "frames 30");
-            pia.Tap("Gun Handgun");
-            pia.Run("key F5", "frames 30", "key G", "frames 5");
-            pia.Connect();
-            Assert.Contains("Item Gun Handgun, battery 80%, held", pia.Run("key E", "frames 5", "key E", "frames 20", "world"));
-            pia.Run("key F5", "click \"Me\"", "frames 10");
-            pia.Tap("Infinite Battery (Mine)");
-            Assert.Contains("Item Gun Handgun, battery 100%, held", pia.Run("key F5", "key E", "frames 20", "world"));
+            using var pia = Guest.Join(game, "Pia");
+            game.FreshLevel();
+            game.Calm();                                                 // nothing to hurt her or to get in reach
+            PressFor("Pia", "Teleport");
+            PressFor("Pia", "Spawn");
+            try
+            {
+                pia.Run("key F5", "click \"Me\"", "frames 30");
+                pia.Tap("Teleport To Extraction");                       // away from the truck's other items
+                pia.WorldUntil(w => Regex.IsMatch(w, @"Pia \(you\): [^\n]*, [12]\d\.\d\)"));
+                pia.Run("click \"Spawn\"", "frames 30");
+                for (int i = 0; i < 40 && pia.Inside("Refresh").Count == 0; i++) pia.Run("frames 30");
+                pia.Run("click \"Search\" 2", "type handgun", "frames 5");
+                pia.Tap("Gun Handgun");
+                pia.WorldUntil(w => Regex.IsMatch(w, @"Item Gun Handgun, battery 100%, on the floor \([^\n]*, [12]\d\.\d\)"));
+                pia.Run("key F5", "frames 30", "key G", "frames 5");
+                Assert.Contains("Item Gun Handgun, battery 80%, held", pia.Run("key E", "frames 5", "key E", "frames 20", "world"));
+                pia.Run("key F5", "click \"Me\"", "frames 10");
+                pia.Tap("Infinite Battery (Mine)");
+                Assert.Contains("Item Gun Handgun, battery 100%, held", pia.Run("key F5", "key E", "frames 20", "world"));
+            }
+            finally { PressFor("Pia", "Teleport"); PressFor("Pia", "Spawn"); game.Close(); }
         }
 
         // In the lobby of a host without the plug-in, a guest moves himself once Self Teleport is on (Lobby page):
@@ -482,9 +513,11 @@ namespace AllInOneHost.Tests
             try
             {
                 cal.WorldUntil(w => w.Contains("Dot: alive"));
-                // The host puts Dot in front of Cal, who stands at his first seat, facing ahead: on both machines.
-                Avatar("Dot").photonView.RPC("SpawnRPC", Photon.Pun.RpcTarget.All, new Vector3(-2.5f, 0f, -11.5f), Quaternion.identity, false);
-                Assert.Contains("Dot: alive, health 100/100, at (-2.5, 0.0, -11.5)", cal.WorldUntil(w => w.Contains("at (-2.5, 0.0, -11.5)")));
+                // The host puts Dot in front of Cal, who stands where the host placed him, facing ahead: on both machines.
+                Vector3 front = Avatar("Cal").transform.position + Vector3.forward * 1.5f;
+                Avatar("Dot").photonView.RPC("SpawnRPC", Photon.Pun.RpcTarget.All, front, Quaternion.identity, false);
+                string at = string.Format(CultureInfo.InvariantCulture, "Dot: alive, health 100/100, at ({0:0.0}, {1:0.0}, {2:0.0})", front.x, front.y, front.z);
+                Assert.Contains(at, cal.WorldUntil(w => w.Contains(at)));
                 game.Open("Players", "Carry Player On Back");
                 game.Tap("Disabled");
                 PressFor("Cal", "Carry");
@@ -517,6 +550,7 @@ namespace AllInOneHost.Tests
                 lex.Tap("Point 1", "Open");
                 Assert.Contains("[asks] Lex (allowed) opened an extraction", HostLogUntil("[asks] Lex"));
                 Assert.Contains("Extraction Point 1: Active", game.World());
+                Assert.Contains("Extraction Point 1: Active", lex.WorldUntil(w => w.Contains("Extraction Point 1: Active")));
                 lex.TapRow("Open", "Teleport Me There");
                 Assert.Contains("[asks] Lex (allowed) teleported to an extraction", HostLogUntil("[asks] Lex"));
                 string there = lex.WorldUntil(w => Regex.IsMatch(w, @"Lex \(you\): [^\n]*, [23]\d\.\d\)"));
@@ -653,10 +687,10 @@ namespace AllInOneHost.Tests
             // A start program in a room of its own: a guest to be, or (with --no-plugin --host-room) a host without the plug-in.
             public static Guest Alone(Game game, string nick, params string[] flags) => new Guest(game, nick, flags);
 
-            // The host in its lobby (open to newcomers) while the guest boots, joins and stamps itself.
-            public static Guest Join(Game game, string nick)
+            // The host in its lobby (or, here, where it plays; open to newcomers) while the guest boots, joins and stamps itself.
+            public static Guest Join(Game game, string nick, bool here = false)
             {
-                int port = Serve(game);
+                int port = Serve(game, here);
                 var g = new Guest(game, nick, "--join-room", "127.0.0.1:" + port);
                 try { return g.Stamped(); }
                 catch { g.Dispose(); throw; }
@@ -669,10 +703,10 @@ namespace AllInOneHost.Tests
                 Stamped();
             }
 
-            static int Serve(Game game)
+            static int Serve(Game game, bool here = false)
             {
                 game.Close();
-                game.Lobby();
+                if (!here) game.Lobby();
                 for (int i = 0; i < 600 && !PhotonNetwork.CurrentRoom.IsOpen; i++) game.Host.Step(1);
                 int port = FreePort();
                 Assert.StartsWith("serving", game.Run("serve 127.0.0.1:" + port));
@@ -688,6 +722,9 @@ namespace AllInOneHost.Tests
                     Thread.Sleep(5);
                 }
                 Assert.True(Net != null && Net.CustomProperties.ContainsKey("aio:ver"), nick + " did not join:\n" + string.Join("\n", lines));
+                // What the room keeps (its level changes) brings his game to the host's level.
+                string level = game.World().Split('\n')[0];
+                Assert.StartsWith(level, WorldUntil(w => w.StartsWith(level)));
                 game.Log();
                 return this;
             }
