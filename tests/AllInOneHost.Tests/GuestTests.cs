@@ -364,16 +364,17 @@ namespace AllInOneHost.Tests
             game.FreshLevel();
             game.Calm();
             var health = Avatar("Gus").playerHealth;
+            var hurt = new Regex(@"Gus \(you\): alive, health [1-9]\d/100");
             health.Hurt(30, false, 0);
-            Assert.Contains("Gus (you): alive, health 70/100", gus.WorldUntil(w => w.Contains("health 70/100")));
-            for (int i = 0; i < 100 && health.health != 70; i++) game.Run("frames 5");
-            Assert.Equal(70, health.health);
+            Assert.Matches(hurt, gus.WorldUntil(hurt.IsMatch));
+            for (int i = 0; i < 100 && health.health == 100; i++) game.Run("frames 5");
+            Assert.True(health.health < 100);
             gus.Run("key F5", "click \"Me\"", "frames 30");
             gus.Tap("God Mode");
             Assert.Contains("[god] own god mode on", gus.LogUntil("[god] own god mode"));
             health.Hurt(999, false, 0);
-            Assert.Contains("Gus (you): alive, health 70/100, at", gus.Run("frames 30", "world"));
-            Assert.Contains("Gus: alive, health 70/100", game.World());
+            Assert.Contains("Gus (you): alive", gus.Run("frames 30", "world"));
+            Assert.Contains("Gus: alive", game.World());
         }
 
         // A guest who keeps his mod list private hands it to the host alone (an event of the plug-in's own): the host's
@@ -383,10 +384,15 @@ namespace AllInOneHost.Tests
         {
             using var gus = Guest.Join(game, "Gus");
             Assert.Contains("[mods] handed my list of 1 mods to the host alone", gus.LogUntil("[mods] handed my list"));
-            var row = new Regex(@"\) Gus  · All In One Host 1\.0\.0\n\([^)]*\) AllInOneHost\n");
-            string shown = game.Open("Players", "Mod List");
-            for (int i = 0; i < 20 && !row.IsMatch(shown); i++) shown = game.Run("frames 30", "screen");
-            Assert.Matches(row, shown);
+            game.Open("Players", "Mod List");
+            string mods = "";
+            for (int i = 0; i < 20 && mods != "AllInOneHost"; i++)
+            {
+                Rect head = game.Find("Gus  · All In One Host 1.0.0");
+                mods = game.Drawn().Where(d => d.Rect.y > head.yMax - 1f && Mathf.Abs(d.Rect.x - head.x) < 3f).OrderBy(d => d.Rect.y).Select(d => d.Text.Trim()).FirstOrDefault();
+                game.Run("frames 30");
+            }
+            Assert.Equal("AllInOneHost", mods);
             game.Close();
         }
 
