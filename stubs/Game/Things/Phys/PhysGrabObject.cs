@@ -100,6 +100,22 @@ public class PhysGrabObject : MonoBehaviour
 
     public void GrabEnded(PhysGrabber player)
     {
+        GrabPlayerRemove(player);
+        // The release goes to the host as the grab does, and the host tells everyone.
+        if (SemiFunc.IsMultiplayer() && photonView != null && player != null && player.photonView != null)
+            photonView.RPC("GrabEndedRPC", RpcTarget.MasterClient, player.photonView.ViewID);
+    }
+
+    public void GrabEndedRPC(int playerPhotonID, PhotonMessageInfo _info = default) => photonView.RPC("GrabUnlinkRPC", RpcTarget.All, playerPhotonID);
+
+    public void GrabUnlinkRPC(int playerPhotonID)
+    {
+        var view = PhotonView.Find(playerPhotonID);
+        if (view != null) GrabPlayerRemove(view.GetComponent<PhysGrabber>());
+    }
+
+    void GrabPlayerRemove(PhysGrabber player)
+    {
         playerGrabbing.Remove(player);
         grabbed = playerGrabbing.Count > 0;
         if (player != null && player.isLocal) grabbedLocal = false;
