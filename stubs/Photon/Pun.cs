@@ -202,7 +202,8 @@ namespace Photon.Pun
         internal static void Send(byte code, object content, int[] to, ReceiverGroup receivers, EventCaching caching)
         {
             Sent.Add(new Outgoing { Code = code, Content = content, TargetActors = to, Receivers = receivers, Caching = caching });
-            Relay?.Invoke(code, content, to, receivers);
+            // A removal from the room's store goes to no one.
+            if (caching != EventCaching.RemoveFromRoomCache) Relay?.Invoke(code, content, to, receivers);
             if (Sent.Count > 2000) Sent.RemoveRange(0, 1000);
         }
 
@@ -332,6 +333,7 @@ namespace Photon.Pun
         {
             if (view == null || string.IsNullOrEmpty(methodName)) return;
             parameters ??= new object[0];
+            Player only = to ?? (target == RpcTarget.MasterClient && InRoom ? MasterClient : null);
             var content = new Hashtable { [keyByteZero] = view.ViewID, [keyByteTwo] = ServerTimestamp, [keyByteThree] = methodName, [keyByteFour] = parameters };
             if (InRoom)
             {
@@ -341,8 +343,8 @@ namespace Photon.Pun
                 if (to == null || !to.IsLocal) Send(200, content, actors, group, buffered ? EventCaching.AddToRoomCache : EventCaching.DoNotCache);
                 if (buffered) RoomCache.Add(new EventData(200, content, LocalPlayer.ActorNumber));
             }
-            // One process: every target runs here, once, right away.
-            RunRpc(view, methodName, LocalPlayer, parameters);
+            // One process: every target runs here, once, right away; one addressed to a player of another program runs there only.
+            if (!RoomLink.Elsewhere(only)) RunRpc(view, methodName, LocalPlayer, parameters);
         }
 
         // Runs the method on every component of the view's object that declares it; false when none does.
@@ -525,14 +527,24 @@ namespace Photon.Pun
 
         protected internal void Awake()
         {
-            if (OwnerActorNr < 0) OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
+            // A view given no owner is the scene's: it belongs to the room.
+            if (OwnerActorNr < 0) OwnerActorNr = 0;
             if (Pending != null) TakeMaking(Pending);
             else if (_viewId == 0 || (Views.TryGetValue(_viewId, out PhotonView other) && other != null && !ReferenceEquals(other, this)))
             {
                 _viewId = 0;
-                ViewID = Allocate(Math.Max(0, OwnerActorNr));
+                ViewID = OwnerActorNr > 0 ? Allocate(OwnerActorNr) : SceneId();
             }
             else Views[_viewId] = this;
+        }
+
+        // The room's views that a program makes itself (a scene's) take the highest free numbers below 1000 in the order
+        // they are made, the room objects made over the network counting upwards, so every program that builds the same
+        // scene numbers its views alike.
+        static int SceneId()
+        {
+            for (int id = 999; id > 0; id--) if (Find(id) == null && !Reserved.Contains(id)) return id;
+            return Allocate(0);
         }
 
         internal void TakeMaking(Making m)

@@ -93,9 +93,28 @@ public class PhysGrabObject : MonoBehaviour
     {
         var grabber = PhotonView.Find(playerPhotonID).GetComponent<PhysGrabber>();
         grabbedLocal = grabber.isLocal || grabbedLocal;
+        // The host's word reaches every program: the thing is held by him there too.
+        if (!playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
+        grabbed = true;
     }
 
     public void GrabEnded(PhysGrabber player)
+    {
+        GrabPlayerRemove(player);
+        // The release goes to the host as the grab does, and the host tells everyone.
+        if (SemiFunc.IsMultiplayer() && photonView != null && player != null && player.photonView != null)
+            photonView.RPC("GrabEndedRPC", RpcTarget.MasterClient, player.photonView.ViewID);
+    }
+
+    public void GrabEndedRPC(int playerPhotonID, PhotonMessageInfo _info = default) => photonView.RPC("GrabUnlinkRPC", RpcTarget.All, playerPhotonID);
+
+    public void GrabUnlinkRPC(int playerPhotonID)
+    {
+        var view = PhotonView.Find(playerPhotonID);
+        if (view != null) GrabPlayerRemove(view.GetComponent<PhysGrabber>());
+    }
+
+    void GrabPlayerRemove(PhysGrabber player)
     {
         playerGrabbing.Remove(player);
         grabbed = playerGrabbing.Count > 0;
