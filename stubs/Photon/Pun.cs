@@ -579,17 +579,26 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters) => PhotonNetwork.Rpc(this, methodName, target, null, parameters);
         public void RPC(string methodName, Player targetPlayer, params object[] parameters) => PhotonNetwork.Rpc(this, methodName, RpcTarget.All, targetPlayer, parameters);
 
-        // Stand-in only: an RPC that `sender` (a remote player) called; it runs here and arrives as their event.
+        // Stand-in only: an RPC that `sender` (a remote player) called; it runs here and arrives as their event: one of the
+        // game's own methods by its shortcut in the RPC list (no name), any other by name.
         public bool RpcFrom(Player sender, string methodName, params object[] parameters)
         {
             parameters ??= new object[0];
             if (sender != null && !sender.IsLocal)
-                PhotonNetwork.NetworkingClient.OnEvent(new EventData(200, new Hashtable
+            {
+                var content = new Hashtable { [PhotonNetwork.keyByteZero] = ViewID, [PhotonNetwork.keyByteFour] = parameters };
+                if (GetComponents<MonoBehaviour>().Any(c => c != null && c.GetType().Assembly.GetName().Name == "Assembly-CSharp" && c.GetType().GetMember(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Length > 0))
                 {
-                    [PhotonNetwork.keyByteZero] = ViewID, [PhotonNetwork.keyByteThree] = methodName, [PhotonNetwork.keyByteFour] = parameters
-                }, sender.ActorNumber));
+                    if (!RpcList.Contains(methodName)) RpcList.Add(methodName);
+                    content[PhotonNetwork.keyByteFive] = (byte)RpcList.IndexOf(methodName);
+                }
+                else content[PhotonNetwork.keyByteThree] = methodName;
+                PhotonNetwork.NetworkingClient.OnEvent(new EventData(200, content, sender.ActorNumber));
+            }
             return PhotonNetwork.RunRpc(this, methodName, sender ?? PhotonNetwork.LocalPlayer, parameters);
         }
+
+        static readonly List<string> RpcList = new List<string>();
 
         public override string ToString() => "View " + ViewID + " on " + (gameObject != null ? gameObject.name : "null") + " (owner " + OwnerActorNr + ")";
     }
