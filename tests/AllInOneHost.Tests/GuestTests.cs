@@ -425,16 +425,21 @@ namespace AllInOneHost.Tests
         }
 
         // A guest who joins while the host plays a level (Late Join) plays that level: what the room keeps brings him
-        // there with its things, and the host's plug-in tells him the rest until he is up to date.
+        // there with its things, and the host's plug-in tells him the rest (the open point) until he is up to date.
         [Fact]
         public void AGuestWhoJoinsMidLevelPlaysTheHostsLevel()
         {
             game.FreshLevel();
             game.Calm();
+            game.Open("Level", "Extraction");
+            game.Press("Open Next Extraction");
+            game.Close();
             using var lia = Guest.Join(game, "Lia", here: true);
             Assert.Contains("[late] Lia is up to date", HostLogUntil("[late] Lia is up to date"));
-            string loot = Regex.Match(game.World(), "Valuables: .*").Value;
-            Assert.Contains(loot, lia.Run("world"));
+            var host = game.World();
+            string world = lia.Run("world");
+            Assert.Contains(Regex.Match(host, "Valuables: .*").Value, world);
+            Assert.Contains(Regex.Match(host, "Extraction Point 1: Active.*").Value, world);
         }
 
         // A guest's personal cap holds his own upgrades on his own machine (Me page): what he gave himself in his own

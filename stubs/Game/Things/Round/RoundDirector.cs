@@ -43,7 +43,7 @@ public class RoundDirector : MonoBehaviour
         if (extractionPointCurrent != null) extractionPointCurrent.ActivateByDirector(GoalPerPoint());
     }
 
-    public void ExtractionPointActivateRPC(int photonViewID)
+    public void ExtractionPointActivateRPC(int photonViewID, PhotonMessageInfo _info = default)
     {
         extractionPointActive = true;
         foreach (var go in extractionPointList)
@@ -53,6 +53,8 @@ public class RoundDirector : MonoBehaviour
             bool chosen = ep.photonView != null && ep.photonView.ViewID == photonViewID;
             if (chosen) extractionPointCurrent = ep;
             ep.isLocked = !chosen;
+            // On the other machines the activation sets the point going; the master sets it through its state.
+            if (chosen && !SemiFunc.IsMasterClientOrSingleplayer()) ep.StateSetRPC(ExtractionPoint.State.Active, _info);
         }
     }
 
