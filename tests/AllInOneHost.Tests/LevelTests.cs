@@ -454,28 +454,24 @@ namespace AllInOneHost.Tests
             game.Close();
         }
 
-        // The cube the plug-in holds over a pad's button: its health is the progress bar.
-        static NotValuableObject PadCube() => UnityEngine.Object.FindObjectsByType<NotValuableObject>(FindObjectsSortMode.None)
-            .FirstOrDefault(n => n.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name == "PadPin"));
-
+        // The cube the plug-in holds over a pad's button: its health is the progress bar, as the world shows it.
         [Fact]
         public void ExtractionControl_TheProgressBarFillsWithTheHaulAndReadsFullWhenOff()
         {
             InLevel("Extraction", calm: true);
             game.Press("Open Next Extraction");
             game.Run("frames 90");
-            var cube = PadCube();
-            Assert.NotNull(cube);
-            Assert.Equal(1, cube.healthCurrent);
+            string Bar() => game.World().Split('\n').First(l => l.Contains(Point(1).name + ":"));
+            Assert.EndsWith(", button cube health 1/100", Bar());
             var loot = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).OrderBy(v => v.dollarValueCurrent).First();
             loot.transform.position = Point(1).transform.position + Vector3.up * 0.5f;
             game.Run("frames 10");
             int part = Mathf.Max(1, Mathf.RoundToInt(100f * Point(1).haulCurrent / Point(1).haulGoal));
             Assert.True(part > 1 && part < 100, Point(1).haulCurrent + " of " + Point(1).haulGoal);
-            Assert.Equal(part, cube.healthCurrent);
+            Assert.EndsWith(", button cube health " + part + "/100", Bar());
             Flag("Progress Bar", "PadBar", false);
             game.Run("frames 10");
-            Assert.Equal(100, cube.healthCurrent);
+            Assert.EndsWith(", button cube health 100/100", Bar());
             Flag("Progress Bar", "PadBar", true);
             game.Close();
         }

@@ -622,6 +622,19 @@ public static class LevelStock
         return "on the floor " + P(thing.transform.position);
     }
 
+    // A cube stood over a point's button (a box taken out of the round's own): its health may be a progress bar.
+    static NotValuableObject ButtonCube(ExtractionPoint ep)
+    {
+        var button = ep.shopStation != null ? ep.shopStation.GetComponentInChildren<StaticGrabObject>(true) : null;
+        if (button == null) return null;
+        foreach (var box in Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None))
+        {
+            Vector3 d = box.transform.position - button.transform.position;
+            if (new Vector2(d.x, d.z).magnitude < 0.5f && !RoundDirector.instance.cosmeticWorldObjects.Contains(box)) return box.GetComponent<NotValuableObject>();
+        }
+        return null;
+    }
+
     public static void Describe(StringBuilder sb)
     {
         var director = EnemyDirector.instance;
@@ -669,7 +682,9 @@ public static class LevelStock
                 if (ep == null) continue;
                 sb.Append("  ").Append(ep.name).Append(": ").Append(ep.currentState).Append(ep.isLocked ? " (locked)" : "")
                   .Append(ep.isShop ? ", cost $" + ep.haulCurrent + "K" : ", goal " + D(ep.haulGoal) + ", haul " + D(ep.haulCurrent))
-                  .Append(", at ").Append(P(ep.transform.position)).Append('\n');
+                  .Append(", at ").Append(P(ep.transform.position));
+                var cube = ButtonCube(ep);
+                sb.Append(cube != null ? ", button cube health " + cube.healthCurrent + "/" + Mathf.RoundToInt(cube.healthMax) : "").Append('\n');
             }
             if (round.cosmeticWorldObjects.Count > 0 || round.cosmeticWorldObjectsExtracted.Count > 0)
             {
