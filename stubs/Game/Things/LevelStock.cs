@@ -559,7 +559,7 @@ public static class LevelStock
         var area = Child(go, "Extraction Area", Vector3.zero);
         var box = area.AddComponent<BoxCollider>();
         box.isTrigger = true;
-        box.size = new Vector3(3f, 2.5f, 3f);
+        box.size = new Vector3(3.8f, 2.5f, 3.8f);   // room for the 4 x 4 layouts laid on it
         box.center = new Vector3(0f, 1.25f, 0f);
         var tube = Child(go, "Extraction Tube", Vector3.up * 3f);
         Child(tube, "Screen", Vector3.zero).AddComponent<TextMeshPro>();
@@ -567,7 +567,7 @@ public static class LevelStock
         var hurt = Child(tube, "Hurt Colliders", Vector3.down * 3f);
         var blade = hurt.AddComponent<BoxCollider>();
         blade.isTrigger = true;
-        blade.size = new Vector3(3f, 2.5f, 3f);
+        blade.size = box.size;
         blade.center = new Vector3(0f, 1.25f, 0f);
         var h = hurt.AddComponent<HurtCollider>();
         h.playerDamage = 25;
