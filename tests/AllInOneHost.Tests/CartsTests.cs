@@ -518,7 +518,8 @@ namespace AllInOneHost.Tests
                 var cart = Carts()[1];
                 Press("Open & Enter");
                 Assert.StartsWith("opening the extraction and driving in (cart 2", AllInOneHost.Pilot.Ghost.Status);
-                game.Run("frames 360");
+                // Round by the room's doorway, slower at its door, to the end of the trip.
+                for (int i = 0; i < 90 && !AllInOneHost.Pilot.Ghost.Status.StartsWith("idle"); i++) game.Run("frames 10");
                 var pad = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)
                     .OrderBy(p => Vector3.Distance(p.transform.position, cart.transform.position)).First();
                 string world = game.World();
@@ -643,6 +644,42 @@ namespace AllInOneHost.Tests
                 Assert.True(frames > 290, frames + " frames");
             }
             finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.StuckTimeout); }
+        }
+
+        // Sends cart 1 to the extraction, round the bend into its room by the doorway, and gives
+        // its slowest speed on the way (over tenths of a second) once it has got going.
+        float SlowestIntoTheRoom()
+        {
+            game.Calm();
+            var cart = Carts()[0];
+            var pad = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).OrderBy(p => Vector3.Distance(p.transform.position, cart.transform.position)).First();
+            Press("Cart 1");
+            Press("To Extraction");
+            float slowest = float.MaxValue, speed = 0f;
+            Vector3 was = cart.transform.position;
+            for (int i = 0; i < 300 && Vector3.Distance(cart.transform.position, pad.transform.position) > 7f; i++)
+            {
+                game.Run("frames 6");
+                Vector3 moved = cart.transform.position - was;
+                was = cart.transform.position;
+                if (speed > 2f) slowest = Mathf.Min(slowest, new Vector2(moved.x, moved.z).magnitude / 0.1f);
+                else speed = new Vector2(moved.x, moved.z).magnitude / 0.1f;
+            }
+            return slowest;
+        }
+
+        [Fact]
+        public void CornerSpeedIsTheCartsSpeedThroughTheBendAtARoomsDoorway()
+        {
+            Pilot();
+            try
+            {
+                DragLeft("Corner Speed");
+                Assert.Equal(0.5f, Opt.Pilot.CornerSpeed.Value, 3);
+                float slowest = SlowestIntoTheRoom();
+                Assert.True(slowest < 0.8f, slowest + " m/s");   // the door alone (1.5) and the turn keep it over 1.5
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.CornerSpeed); }
         }
 
         // Drags the slider on the row that reads label as far left as it goes.

@@ -5,6 +5,7 @@ using System.Text;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.AI;
 
 public static class LevelStock
 {
@@ -391,6 +392,7 @@ public static class LevelStock
     public static void Fill(LevelGenerator generator)
     {
         Catalogue();
+        NavMesh.Doorways.Clear();
         var run = RunManager.instance;
         if (generator == null || run == null || run.levelCurrent == null) return;
         Level level = run.levelCurrent;
@@ -419,7 +421,7 @@ public static class LevelStock
         {
             Vector3 floor = RoomCentre(generator, false);
             PointAt(floor + new Vector3(0f, 0f, -4f), 0);
-            var door = DoorAt(floor + new Vector3(-6f, 0f, 0f), "Shop Keycard Door");
+            var door = DoorAt(floor + new Vector3(-6f, 0f, 0f), Quaternion.identity, "Shop Keycard Door");
             door.AddComponent<ShopKeycardDoor>().hingedPhysGrabObject = door.GetComponent<PhysGrabObject>();
             if (host)
             {
@@ -454,8 +456,15 @@ public static class LevelStock
             byFar[i].Extraction = true;
         }
 
-        // A door at the near side of each room.
-        foreach (var r in rooms) DoorAt(r.transform.position + new Vector3(0f, 0f, -r.size.z / 2f + 0.2f), "Door " + (r.Module != null ? r.Module.name : r.name));
+        // A door in the side of each room that faces the middle of the level (the near side for a room on it); paths go by it.
+        foreach (var r in rooms)
+        {
+            Vector3 c = r.transform.position, outward = c.x < -1f ? Vector3.right : c.x > 1f ? Vector3.left : Vector3.back;
+            Quaternion turn = Quaternion.LookRotation(outward);
+            Vector3 middle = c + Vector3.Scale(outward, r.size / 2f) - outward * 0.2f;
+            DoorAt(middle - turn * Vector3.right * 0.6f, turn, "Door " + (r.Module != null ? r.Module.name : r.name));
+            NavMesh.Doorways.Add((new Bounds(c, r.size), middle + outward * 1.5f, middle - outward * 1.5f));
+        }
         PitAt(new Vector3(-30f, 0f, 40f));
 
         // Valuable spots at the path points outside the truck, sizes in turn.
@@ -579,11 +588,11 @@ public static class LevelStock
         go.SetActive(true);
     }
 
-    static GameObject DoorAt(Vector3 at, string name)
+    static GameObject DoorAt(Vector3 at, Quaternion turn, string name)
     {
         var go = new GameObject(name);
         go.SetActive(false);
-        go.transform.position = at;
+        go.transform.SetPositionAndRotation(at, turn);
         go.AddComponent<PhotonView>();
         var box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(1.2f, 2.2f, 0.1f);

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: navigation (straight paths over the floor), NavMeshSurface and the profiler recorder.
+// Stand-in for the Unity engine: navigation (straight paths over the floor, by the rooms' doorways), NavMeshSurface and the profiler recorder.
 using System;
 using System.Collections.Generic;
 
@@ -133,11 +133,21 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
             => SamplePosition(sourcePosition, out hit, maxDistance, filter.areaMask);
 
+        // The level's rooms, each with its way in: a point outside its doorway and one inside. The level is built
+        // in code and tells them as it builds them.
+        public static readonly List<(Bounds Room, Vector3 Outside, Vector3 Inside)> Doorways = new List<(Bounds, Vector3, Vector3)>();
+        static bool In(Bounds room, Vector3 p) => p.x >= room.min.x && p.x <= room.max.x && p.z >= room.min.z && p.z <= room.max.z;
+
+        // Straight, except that a path out of a room or into one goes by its doorway.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.ClearCorners();
             if (float.IsNaN(sourcePosition.x) || float.IsNaN(targetPosition.x)) return false;
-            path._corners = new[] { sourcePosition, targetPosition };
+            var corners = new List<Vector3> { sourcePosition };
+            foreach (var d in Doorways) if (In(d.Room, sourcePosition) && !In(d.Room, targetPosition)) { corners.Add(d.Inside); corners.Add(d.Outside); }
+            foreach (var d in Doorways) if (!In(d.Room, sourcePosition) && In(d.Room, targetPosition)) { corners.Add(d.Outside); corners.Add(d.Inside); }
+            corners.Add(targetPosition);
+            path._corners = corners.ToArray();
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
