@@ -669,6 +669,21 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
+        public void DoorSpeedIsTheCartsSpeedCloseToADoor()
+        {
+            Pilot();
+            try
+            {
+                DragLeft("Door Speed");
+                Assert.Equal(0.5f, Opt.Pilot.DoorSpeed.Value, 3);
+                float slowest = SlowestIntoTheRoom();
+                Assert.True(slowest < 0.8f, slowest + " m/s");   // the corner alone (2.2) and the turn keep it over 1.5
+                Assert.Contains("[pilot] cart 1: breaking door 'Door Module - ", game.Log());
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.DoorSpeed); }
+        }
+
+        [Fact]
         public void CornerSpeedIsTheCartsSpeedThroughTheBendAtARoomsDoorway()
         {
             Pilot();

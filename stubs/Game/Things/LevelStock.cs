@@ -592,6 +592,7 @@ public static class LevelStock
     {
         var go = new GameObject(name);
         go.SetActive(false);
+        go.layer = LayerMask.NameToLayer("PhysGrabObjectHinge");
         go.transform.SetPositionAndRotation(at, turn);
         go.AddComponent<PhotonView>();
         var box = go.AddComponent<BoxCollider>();

@@ -49,6 +49,8 @@ public class PhysGrabHinge : MonoBehaviour
         if (impactDetector != null) impactDetector.isBrokenHinge = true;
         if (physGrabObject != null) physGrabObject.heavyBreakImpulse = true;
         WallTagSet();
+        // Off its hinge the door is a loose thing: it leaves the hinge layer.
+        foreach (var t in GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("PhysGrabObject");
     }
 
     public void DestroyHinge()
