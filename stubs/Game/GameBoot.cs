@@ -56,6 +56,8 @@ public static class GameBoot
         bob.transform.SetParent(cam.transform, false);
         bob.AddComponent<CameraBob>();
 
+        // Loose things (loot, items, a door off its hinge) stop nobody sideways and are stopped by nothing.
+        for (int layer = 0; layer < 32; layer++) Physics.IgnoreLayerCollision(LayerMask.NameToLayer("PhysGrabObject"), layer);
         SceneManager.sceneLoaded += (scene, mode) => SceneLoaded(scene.name);
         LocalRoom.Open(RoomName, LocalNick, LocalUserId);
         if (GameManager.instance != null && PhotonNetwork.CurrentRoom != null) PhotonNetwork.CurrentRoom.MaxPlayers = GameManager.instance.maxPlayers;
@@ -181,6 +183,7 @@ public static class GameBoot
         bool local = p.IsLocal;
         var go = new GameObject("PlayerAvatar - " + p.NickName);
         go.tag = "Player";
+        go.layer = LayerMask.NameToLayer("Player");
         go.SetActive(false);
         go.transform.position = at;
         go.AddComponent<PhotonView>().OwnerActorNr = p.ActorNumber;
@@ -239,6 +242,7 @@ public static class GameBoot
         // The head left at death: its own object in the level, hidden until then.
         var head = new GameObject("PlayerDeathHead - " + p.NickName);
         head.SetActive(false);
+        head.layer = LayerMask.NameToLayer("PhysGrabObject");
         head.AddComponent<PhotonView>().OwnerActorNr = p.ActorNumber;
         head.AddComponent<Rigidbody>();
         var hcol = head.AddComponent<SphereCollider>();

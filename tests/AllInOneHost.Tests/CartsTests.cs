@@ -616,7 +616,7 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void StuckTimeoutIsHowLongAWedgedCartTriesBeforeBackingOut()
+        public void StuckTimeoutIsHowLongACartBlockedByAPlayerTriesBeforeBackingOut()
         {
             Pilot();
             try
@@ -625,20 +625,14 @@ namespace AllInOneHost.Tests
                 for (int i = 0; i < 4; i++) Press("+", "Stuck Timeout");
                 Assert.Equal(5f, Opt.Pilot.StuckTimeout.Value, 3);
                 Press("Cart 1");
-                Press("To Extraction");
-                game.Log();
+                // The host stands right in front of the cart, in its way.
+                game.Whole();
                 var cart = Carts()[0];
-                Vector3 spot = cart.transform.position;
-                // Wedged where it stands, though nothing fixed touches it: held in place each frame.
-                string log = "";
+                Me.transform.position = cart.transform.position + cart.transform.forward * 1.5f;
+                Press("To Extraction");
+                string log = game.Log();
                 int frames = 0;
-                for (; frames < 420 && !log.Contains("stuck ("); frames++)
-                {
-                    cart.transform.position = spot;
-                    game.Host.Step(1);
-                    if (frames % 20 == 0) log += game.Log();
-                }
-                log += game.Log();
+                for (; frames < 420 && !log.Contains("stuck ("); frames += 10) log += game.Run("frames 10") + game.Log();
                 Assert.Contains("[pilot] cart 1: stuck (moved 0.", log);
                 Assert.Contains(" m in 5.0 s), backing out", log);
                 Assert.True(frames > 290, frames + " frames");

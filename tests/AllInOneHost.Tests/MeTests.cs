@@ -93,13 +93,14 @@ namespace AllInOneHost.Tests
             InLevel();
             game.Press("Infinite Energy", x: 700f);
             game.Close();
-            game.Run("down LeftShift", "down W", "frames 200", "up W", "up LeftShift");
+            // Off to the left, clear of the cart in front of his seat.
+            game.Run("down LeftShift", "down A", "frames 200", "up A", "up LeftShift");
             Assert.Contains("energy 40/40", Me());
-            Assert.True(Host.transform.position.z > -4f, "did not sprint: " + Host.transform.position);
+            Assert.True(Host.transform.position.x < -12f, "did not sprint: " + Host.transform.position);
             game.Open("Me");
             game.Press("Infinite Energy", x: 700f);
             game.Close();
-            game.Run("down LeftShift", "down W", "frames 200", "up W", "up LeftShift");
+            game.Run("down LeftShift", "down A", "frames 200", "up A", "up LeftShift");
             Assert.True(PlayerController.instance.EnergyCurrent < 40f);
         }
 
@@ -180,7 +181,8 @@ namespace AllInOneHost.Tests
             game.Press("God Mode", x: 700f);
             game.Press("Teleport To Truck");
             game.Close();
-            game.Run("down S", "frames 50", "up S", "key G", "frames 3");
+            // A step aside past Ann, then back to the gun.
+            game.Run("down D", "frames 10", "up D", "down S", "frames 50", "up S", "key G", "frames 3");
             Assert.Contains("holding Item Gun", Me());
             game.Open("Home");
             game.Run("click \"Teleport Enemies To Me\"", "frames 3");   // a monster in range

@@ -267,6 +267,7 @@ public static class LevelStock
 
     static void Physical(GameObject go, Vector3 size, float mass)
     {
+        go.layer = LayerMask.NameToLayer("PhysGrabObject");
         go.AddComponent<PhotonView>();
         var box = go.AddComponent<BoxCollider>();
         box.size = size;
@@ -323,6 +324,7 @@ public static class LevelStock
             go.AddComponent<ItemEquippable>();
         if (cart)
         {
+            go.layer = LayerMask.NameToLayer("PhysGrabObjectCart");
             var bed = Child(go, "In Cart", new Vector3(0f, size.y, 0f));
             var inside = bed.AddComponent<BoxCollider>();
             inside.isTrigger = true;

@@ -144,7 +144,13 @@ namespace UnityEngine
         public Vector3 angularVelocity { get => _sleeping ? Vector3.zero : _w; set { _w = value; if (value != Vector3.zero) WakeUp(); } }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) { transform.position = position; WakeUp(); }
+        public void MovePosition(Vector3 position)
+        {
+            Vector3 d = position - transform.position;
+            if (!isKinematic && detectCollisions) d = Sideways(d, false);
+            transform.position += d;
+            WakeUp();
+        }
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -165,7 +171,7 @@ namespace UnityEngine
         public void WakeUp() { _sleeping = false; _still = 0; }
         public bool IsSleeping() => _sleeping;
 
-        // One fixed step: gravity, damping, constraints, moving the transform, resting on what is below.
+        // One fixed step: gravity, damping, constraints, moving the transform (stopped sideways by what is in the way), resting on what is below.
         internal void Step(float dt)
         {
             if (isKinematic || _sleeping || _go == null || !_go.activeInHierarchy) return;
@@ -182,6 +188,7 @@ namespace UnityEngine
             if (_w.magnitude > maxAngularVelocity) _w = _w.normalized * maxAngularVelocity;
             Transform t = transform;
             Vector3 move = _v * dt;
+            if (detectCollisions) move = Sideways(move, true);
             if (move.y < 0f && detectCollisions)
             {
                 float bottom = Bottom(out Vector3 probe);
@@ -200,6 +207,46 @@ namespace UnityEngine
             if (_w.sqrMagnitude > 1e-10f) t.rotation = Quaternion.AngleAxis(_w.magnitude * dt * Mathf.Rad2Deg, _w) * t.rotation;
             if (_v.sqrMagnitude < Physics.sleepThreshold && _w.sqrMagnitude < Physics.sleepThreshold) { if (++_still > 25) Sleep(); }
             else _still = 0;
+        }
+
+        // Sideways the body stops at the solid colliders in its way (above a low step) whose layers meet its
+        // own, and slides along them; one it already overlaps only keeps it from going deeper.
+        Vector3 Sideways(Vector3 move, bool stopVelocity)
+        {
+            if (move.x == 0f && move.z == 0f) return move;
+            bool any = false;
+            Bounds me = default;
+            var own = new List<Collider>();
+            foreach (Collider c in _go.GetComponentsInChildren<Collider>())
+            {
+                if (!c.enabled || c.isTrigger || c.attachedRigidbody != this) continue;
+                own.Add(c);
+                if (!any) { me = c.bounds; any = true; } else me.Encapsulate(c.bounds);
+            }
+            if (!any) return move;
+            var walls = new List<Bounds>();
+            foreach (Collider c in Collider.All.ToArray())
+            {
+                if (!Colliders.Usable(c, Physics.AllLayers, QueryTriggerInteraction.Ignore) || c.attachedRigidbody == this || c.transform.IsChildOf(transform)
+                    || Physics.GetIgnoreLayerCollision(_go.layer, c._go.layer) || own.Exists(o => Physics.Ignores(o, c))) continue;
+                Bounds b = c.bounds;
+                if (b.max.y > me.min.y + Physics.StepHeight && b.min.y < me.max.y) walls.Add(b);
+            }
+            for (int a = 0; a <= 2; a += 2)
+            {
+                int o = 2 - a;
+                float m = move[a];
+                foreach (Bounds b in walls)
+                {
+                    if (m == 0f || b.max[o] <= me.min[o] + 1e-3f || b.min[o] >= me.max[o] - 1e-3f) continue;
+                    bool inside = me.max[a] > b.min[a] + 1e-3f && me.min[a] < b.max[a] - 1e-3f;
+                    if (m > 0f && (inside ? me.center[a] < b.center[a] : me.max[a] <= b.min[a] + 1e-3f && me.max[a] + m > b.min[a])) m = inside ? 0f : Math.Max(0f, b.min[a] - me.max[a]);
+                    else if (m < 0f && (inside ? me.center[a] > b.center[a] : me.min[a] >= b.max[a] - 1e-3f && me.min[a] + m < b.max[a])) m = inside ? 0f : Math.Min(0f, b.max[a] - me.min[a]);
+                }
+                if (m != move[a]) { move[a] = m; if (stopVelocity) _v[a] = 0f; }
+                me.center += a == 0 ? new Vector3(m, 0f, 0f) : new Vector3(0f, 0f, m);
+            }
+            return move;
         }
 
         // Lowest point of the body's own colliders, and a point there to probe from; NaN when no solid collider is on (nothing to rest on anything).
@@ -333,7 +380,10 @@ namespace UnityEngine
         public static int defaultSolverVelocityIterations { get; set; } = 1;
         public static float sleepThreshold { get; set; } = 0.005f;
         public static bool queriesHitTriggers { get; set; } = true;
+        // How high a thing may stand before it stops a body sideways (lower ones are floor and steps).
+        internal const float StepHeight = 0.3f;
         static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
+        static readonly bool[,] IgnoredLayers = new bool[32, 32];
 
         public static void Simulate(float step) { foreach (Rigidbody b in Rigidbody.All.ToArray()) if (!b._dead) b.Step(step); }
         public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
@@ -342,6 +392,9 @@ namespace UnityEngine
             var key = Pair(collider1, collider2);
             if (ignore) Ignored.Add(key); else Ignored.Remove(key);
         }
+        internal static bool Ignores(Collider a, Collider b) => Ignored.Contains(Pair(a, b));
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { IgnoredLayers[layer1, layer2] = ignore; IgnoredLayers[layer2, layer1] = ignore; }
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => IgnoredLayers[layer1, layer2];
         static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
 
         static List<RaycastHit> Cast(Vector3 o, Vector3 dir, float radius, float max, int mask, QueryTriggerInteraction q, Rigidbody skip = null)
