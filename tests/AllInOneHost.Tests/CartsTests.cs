@@ -392,7 +392,7 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void CrushOnImpactKillsAnEnemyAHeldCartIsPushedInto()
+        public void CrushOnImpactKillsTheTwoMonstersAHeldCartIsCarriedInto()
         {
             Level("Carts");
             try
@@ -401,20 +401,27 @@ namespace AllInOneHost.Tests
                 Press("Crush On Impact");
                 Assert.True(Opt.Carts.CrushOnImpact.Value);
                 game.Close();
+                game.Calm();   // no monster wanders up first
                 var cart = Carts()[0];
-                // Up to the cart, take hold of it, and push it on into a monster standing ahead.
-                game.Run("down W", "frames 95", "up W", "frames 5", "key G", "frames 5");
-                Assert.True(cart.physGrabObject.playerGrabbing.Count > 0, Me.transform.position + " " + Me.transform.forward + " " + PhysGrabber.instance.grabbed + " " + (PhysGrabber.instance.grabbedPhysGrabObject != null ? PhysGrabber.instance.grabbedPhysGrabObject.name : "-") + " " + cart.transform.position);
-                var enemy = EnemyDirector.instance.enemiesSpawned.Select(p => p.GetComponentInChildren<Enemy>(true)).First(e => e != null && !e.Health.dead);
-                enemy.transform.position = cart.transform.position + Me.transform.forward * 1.6f;
-                enemy.SetState(EnemyState.Stunned, 5f);   // standing still: a chase would carry it past the cart
-                game.Run("down W", "frames 30", "up W", "frames 5");
-                string log = game.Log();
-                Assert.True(enemy.Health.dead, enemy.name + " at " + enemy.transform.position + ", cart at " + cart.transform.position + ", held by " + cart.physGrabObject.playerGrabbing.Count + "\n" + game.World());
-                Assert.Contains("[cart crush] rammed by a held cart", log);
-                Assert.Contains("[cart crush] an enemy was crushed (run over)", log);
+                // Up to the cart (it stops him) and take hold of it: of it by name, as something an
+                // earlier test left may lie nearer than the cart, where the grab key would take that.
+                game.Run("down W", "frames 95", "up W", "frames 5");
+                PhysGrabber.instance.GrabStart(cart.physGrabObject);
+                game.Run("frames 5");
+                Assert.True(cart.physGrabObject.playerGrabbing.Count > 0, Me.transform.position + " " + cart.transform.position);
+                // Two monsters stand side by side ahead; he carries the cart on into them.
+                var two = EnemyDirector.instance.enemiesSpawned.Where(p => p != null).Take(2).Select(p => p.Enemy).ToList();
+                for (int i = 0; i < 2; i++)
+                {
+                    two[i].EnemyParent.Spawn();
+                    two[i].EnemyTeleported(Me.transform.position + Me.transform.forward * 3.5f + Me.transform.right * (i - 0.5f));
+                    two[i].SetState(EnemyState.Stunned, 5f);   // standing still
+                }
+                game.Run("down W", "frames 60", "up W", "frames 5");
+                Assert.All(two, e => Assert.True(e.Health.dead, e.name + " at " + e.transform.position + ", cart at " + cart.transform.position + "\n" + game.World()));
+                Assert.Contains("[cart crush] an enemy was crushed (", game.Log());   // on the touch, or rammed first
             }
-            finally { game.Run("key G", "frames 2"); Reset(Opt.Carts.CrushOnImpact); }
+            finally { PhysGrabber.instance.ReleaseObject(); Reset(Opt.Carts.CrushOnImpact); }
         }
 
         [Fact]

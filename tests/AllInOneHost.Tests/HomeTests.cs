@@ -507,16 +507,14 @@ namespace AllInOneHost.Tests
             var start = cart.transform.position;
             for (int i = 0; i < 60 && enemy.Health.healthCurrent > 0; i++)
             {
-                // The stand-in's monsters carry only a trigger box, so the cart meets the body's
-                // own point: a floating one, at the height of the lifted cart.
-                enemy.transform.position = start + new Vector3(2f, 0.6f, 0f);
+                enemy.transform.position = start + new Vector3(2f, 0f, 0f);
                 bob.transform.position = start + new Vector3(0.04f * i - 1.5f, 0f, 0f);
                 cart.transform.position = start + new Vector3(0.04f * i, 0f, 0f);
                 game.Run("frames 1");
             }
             var log = game.Log();
             Assert.True(enemy.Health.healthCurrent <= 0, "enemy health " + enemy.Health.healthCurrent);
-            Assert.Contains("[cart crush] rammed by a held cart", log);
+            Assert.Contains("[cart crush] an enemy was crushed", log);
             game.Open("Home");
             Flag("Cart Crush On Impact", Opt.Carts.CrushOnImpact, false);
             Done();

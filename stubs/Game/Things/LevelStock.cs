@@ -375,10 +375,15 @@ public static class LevelStock
             attack.AddComponent<FloaterAttackLogic>();
         }
         var rbGo = Child(body, "Rigidbody", Vector3.zero);
+        rbGo.layer = LayerMask.NameToLayer("Enemy");
+        rbGo.AddComponent<Rigidbody>().isKinematic = true;   // a solid body that moves with the monster
         var col = rbGo.AddComponent<BoxCollider>();
         col.size = new Vector3(0.8f, 1.6f, 0.8f);
         col.center = new Vector3(0f, 0.8f, 0f);
         col.isTrigger = true;
+        var solid = rbGo.AddComponent<BoxCollider>();
+        solid.size = col.size;
+        solid.center = col.center;
         rbGo.AddComponent<PhotonView>();
         rbGo.AddComponent<PhysGrabObject>();   // players grab monsters too
         rbGo.AddComponent<EnemyRigidbody>();
