@@ -698,6 +698,42 @@ namespace AllInOneHost.Tests
             finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.CornerSpeed); }
         }
 
+        [Fact]
+        public void TwoStorageCartsMeetingNeitherPassesThroughNorTakesTheOthersChest()
+        {
+            Pilot();
+            game.Calm();
+            try
+            {
+                Opt.Carts.Storage.Value = true;
+                var carts = Carts();
+                var loot = Loot().First();
+                float worth = loot.dollarValueCurrent;
+                Lay(loot, carts[1], 0f);
+                game.Run("frames 30");
+                Assert.Equal(Mathf.RoundToInt(worth), AllInOneHost.Features.CartBank.Banked);   // cart 2's chest
+                // Cart 1 set down on cart 2's spot: the hidden chest touches nothing, so cart 1 does not count it.
+                Vector3 home = carts[0].transform.position;
+                carts[0].transform.position = carts[1].transform.position;
+                game.Run("frames 30");
+                Assert.DoesNotContain(carts[0].itemsInCart, o => o.GetComponent<ValuableObject>() != null);
+                Assert.Equal(Mathf.RoundToInt(worth), AllInOneHost.Features.CartBank.Banked);
+                // Back home, with cart 2 in its way as it drives off to the extraction.
+                carts[1].transform.position = home + carts[0].transform.forward * 3f;
+                carts[0].transform.position = home;
+                Press("Cart 1");
+                Press("To Extraction");
+                for (int i = 0; i < 40; i++)
+                {
+                    game.Run("frames 10");
+                    Assert.True(Vector3.Distance(carts[0].transform.position, carts[1].transform.position) > 1.3f, carts[0].transform.position + " " + carts[1].transform.position);
+                }
+                Assert.Equal(Mathf.RoundToInt(worth), AllInOneHost.Features.CartBank.Banked);
+                Assert.Empty(carts[0].itemsInCart);
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Carts.Storage); }
+        }
+
         // Drags the slider on the row that reads label as far left as it goes.
         void DragLeft(string label)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the game's PhysGrabCart: a cart whose box holds things; it counts what is inside and shows the sum.
+// Stand-in for the game's PhysGrabCart: a cart whose box holds things; it counts what touches the box and shows the sum.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -50,9 +50,14 @@ public class PhysGrabCart : MonoBehaviour
         foreach (var o in itemsInCart) if (o != null && o.impactDetector != null) { o.impactDetector.inCart = false; o.impactDetector.currentCart = null; }
         itemsInCart.Clear();
         int haul = 0;
-        foreach (var o in Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None))
+        // In the cart is what touches its box: a thing with all its colliders off touches nothing.
+        var box = inCart != null ? inCart.GetComponent<BoxCollider>() : null;
+        var touching = box == null ? new Collider[0] : Physics.OverlapBox(inCart.TransformPoint(box.center), Vector3.Scale(box.size / 2f, inCart.lossyScale),
+            inCart.rotation, Physics.AllLayers, QueryTriggerInteraction.Collide);
+        foreach (var c in touching)
         {
-            if (o == null || o == physGrabObject || o.dead || !Holds(o.transform.position)) continue;
+            var o = c.GetComponentInParent<PhysGrabObject>();
+            if (o == null || o == physGrabObject || o.dead || itemsInCart.Contains(o)) continue;
             itemsInCart.Add(o);
             if (o.impactDetector != null) { o.impactDetector.inCart = true; o.impactDetector.currentCart = this; }
             var v = o.GetComponent<ValuableObject>();
