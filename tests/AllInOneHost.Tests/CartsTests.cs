@@ -392,7 +392,7 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void CrushOnImpactKillsAnEnemyAHeldCartIsPushedInto()
+        public void CrushOnImpactKillsTheTwoMonstersAHeldCartIsCarriedInto()
         {
             Level("Carts");
             try
@@ -401,20 +401,27 @@ namespace AllInOneHost.Tests
                 Press("Crush On Impact");
                 Assert.True(Opt.Carts.CrushOnImpact.Value);
                 game.Close();
+                game.Calm();   // no monster wanders up first
                 var cart = Carts()[0];
-                // Up to the cart, take hold of it, and push it on into a monster standing ahead.
-                game.Run("down W", "frames 95", "up W", "frames 5", "key G", "frames 5");
-                Assert.True(cart.physGrabObject.playerGrabbing.Count > 0, Me.transform.position + " " + Me.transform.forward + " " + PhysGrabber.instance.grabbed + " " + (PhysGrabber.instance.grabbedPhysGrabObject != null ? PhysGrabber.instance.grabbedPhysGrabObject.name : "-") + " " + cart.transform.position);
-                var enemy = EnemyDirector.instance.enemiesSpawned.Select(p => p.GetComponentInChildren<Enemy>(true)).First(e => e != null && !e.Health.dead);
-                enemy.transform.position = cart.transform.position + Me.transform.forward * 1.6f;
-                enemy.SetState(EnemyState.Stunned, 5f);   // standing still: a chase would carry it past the cart
-                game.Run("down W", "frames 30", "up W", "frames 5");
-                string log = game.Log();
-                Assert.True(enemy.Health.dead, enemy.name + " at " + enemy.transform.position + ", cart at " + cart.transform.position + ", held by " + cart.physGrabObject.playerGrabbing.Count + "\n" + game.World());
-                Assert.Contains("[cart crush] rammed by a held cart", log);
-                Assert.Contains("[cart crush] an enemy was crushed (run over)", log);
+                // Up to the cart (it stops him) and take hold of it: of it by name, as something an
+                // earlier test left may lie nearer than the cart, where the grab key would take that.
+                game.Run("down W", "frames 95", "up W", "frames 5");
+                PhysGrabber.instance.GrabStart(cart.physGrabObject);
+                game.Run("frames 5");
+                Assert.True(cart.physGrabObject.playerGrabbing.Count > 0, Me.transform.position + " " + cart.transform.position);
+                // Two monsters stand side by side ahead; he carries the cart on into them.
+                var two = EnemyDirector.instance.enemiesSpawned.Where(p => p != null).Take(2).Select(p => p.Enemy).ToList();
+                for (int i = 0; i < 2; i++)
+                {
+                    two[i].EnemyParent.Spawn();
+                    two[i].EnemyTeleported(Me.transform.position + Me.transform.forward * 3.5f + Me.transform.right * (i - 0.5f));
+                    two[i].SetState(EnemyState.Stunned, 5f);   // standing still
+                }
+                game.Run("down W", "frames 60", "up W", "frames 5");
+                Assert.All(two, e => Assert.True(e.Health.dead, e.name + " at " + e.transform.position + ", cart at " + cart.transform.position + "\n" + game.World()));
+                Assert.Contains("[cart crush] an enemy was crushed (", game.Log());   // on the touch, or rammed first
             }
-            finally { game.Run("key G", "frames 2"); Reset(Opt.Carts.CrushOnImpact); }
+            finally { PhysGrabber.instance.ReleaseObject(); Reset(Opt.Carts.CrushOnImpact); }
         }
 
         [Fact]
@@ -518,7 +525,8 @@ namespace AllInOneHost.Tests
                 var cart = Carts()[1];
                 Press("Open & Enter");
                 Assert.StartsWith("opening the extraction and driving in (cart 2", AllInOneHost.Pilot.Ghost.Status);
-                game.Run("frames 360");
+                // Round by the room's doorway, slower at its door, to the end of the trip.
+                for (int i = 0; i < 90 && !AllInOneHost.Pilot.Ghost.Status.StartsWith("idle"); i++) game.Run("frames 10");
                 var pad = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None)
                     .OrderBy(p => Vector3.Distance(p.transform.position, cart.transform.position)).First();
                 string world = game.World();
@@ -615,7 +623,7 @@ namespace AllInOneHost.Tests
         }
 
         [Fact]
-        public void StuckTimeoutIsHowLongAWedgedCartTriesBeforeBackingOut()
+        public void StuckTimeoutIsHowLongACartBlockedByAPlayerTriesBeforeBackingOut()
         {
             Pilot();
             try
@@ -624,25 +632,106 @@ namespace AllInOneHost.Tests
                 for (int i = 0; i < 4; i++) Press("+", "Stuck Timeout");
                 Assert.Equal(5f, Opt.Pilot.StuckTimeout.Value, 3);
                 Press("Cart 1");
-                Press("To Extraction");
-                game.Log();
+                // The host stands right in front of the cart, in its way.
+                game.Whole();
                 var cart = Carts()[0];
-                Vector3 spot = cart.transform.position;
-                // Wedged where it stands, though nothing fixed touches it: held in place each frame.
-                string log = "";
+                Me.transform.position = cart.transform.position + cart.transform.forward * 1.5f;
+                Press("To Extraction");
+                string log = game.Log();
                 int frames = 0;
-                for (; frames < 420 && !log.Contains("stuck ("); frames++)
-                {
-                    cart.transform.position = spot;
-                    game.Host.Step(1);
-                    if (frames % 20 == 0) log += game.Log();
-                }
-                log += game.Log();
+                for (; frames < 420 && !log.Contains("stuck ("); frames += 10) log += game.Run("frames 10") + game.Log();
                 Assert.Contains("[pilot] cart 1: stuck (moved 0.", log);
                 Assert.Contains(" m in 5.0 s), backing out", log);
                 Assert.True(frames > 290, frames + " frames");
             }
             finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.StuckTimeout); }
+        }
+
+        // Sends cart 1 to the extraction, round the bend into its room by the doorway, and gives
+        // its slowest speed on the way (over tenths of a second) once it has got going.
+        float SlowestIntoTheRoom()
+        {
+            game.Calm();
+            var cart = Carts()[0];
+            var pad = UnityEngine.Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None).OrderBy(p => Vector3.Distance(p.transform.position, cart.transform.position)).First();
+            Press("Cart 1");
+            Press("To Extraction");
+            float slowest = float.MaxValue, speed = 0f;
+            Vector3 was = cart.transform.position;
+            for (int i = 0; i < 300 && Vector3.Distance(cart.transform.position, pad.transform.position) > 7f; i++)
+            {
+                game.Run("frames 6");
+                Vector3 moved = cart.transform.position - was;
+                was = cart.transform.position;
+                if (speed > 2f) slowest = Mathf.Min(slowest, new Vector2(moved.x, moved.z).magnitude / 0.1f);
+                else speed = new Vector2(moved.x, moved.z).magnitude / 0.1f;
+            }
+            return slowest;
+        }
+
+        [Fact]
+        public void DoorSpeedIsTheCartsSpeedCloseToADoor()
+        {
+            Pilot();
+            try
+            {
+                DragLeft("Door Speed");
+                Assert.Equal(0.5f, Opt.Pilot.DoorSpeed.Value, 3);
+                float slowest = SlowestIntoTheRoom();
+                Assert.True(slowest < 0.8f, slowest + " m/s");   // the corner alone (2.2) and the turn keep it over 1.5
+                Assert.Contains("[pilot] cart 1: breaking door 'Door Module - ", game.Log());
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.DoorSpeed); }
+        }
+
+        [Fact]
+        public void CornerSpeedIsTheCartsSpeedThroughTheBendAtARoomsDoorway()
+        {
+            Pilot();
+            try
+            {
+                DragLeft("Corner Speed");
+                Assert.Equal(0.5f, Opt.Pilot.CornerSpeed.Value, 3);
+                float slowest = SlowestIntoTheRoom();
+                Assert.True(slowest < 0.8f, slowest + " m/s");   // the door alone (1.5) and the turn keep it over 1.5
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Pilot.CornerSpeed); }
+        }
+
+        [Fact]
+        public void TwoStorageCartsMeetingNeitherPassesThroughNorTakesTheOthersChest()
+        {
+            Pilot();
+            game.Calm();
+            try
+            {
+                Opt.Carts.Storage.Value = true;
+                var carts = Carts();
+                var loot = Loot().First();
+                float worth = loot.dollarValueCurrent;
+                Lay(loot, carts[1], 0f);
+                game.Run("frames 30");
+                Assert.Equal(Mathf.RoundToInt(worth), AllInOneHost.Features.CartBank.Banked);   // cart 2's chest
+                // Cart 1 set down on cart 2's spot: the hidden chest touches nothing, so cart 1 does not count it.
+                Vector3 home = carts[0].transform.position;
+                carts[0].transform.position = carts[1].transform.position;
+                game.Run("frames 30");
+                Assert.DoesNotContain(carts[0].itemsInCart, o => o.GetComponent<ValuableObject>() != null);
+                Assert.Equal(Mathf.RoundToInt(worth), AllInOneHost.Features.CartBank.Banked);
+                // Back home, with cart 2 in its way as it drives off to the extraction.
+                carts[1].transform.position = home + carts[0].transform.forward * 3f;
+                carts[0].transform.position = home;
+                Press("Cart 1");
+                Press("To Extraction");
+                for (int i = 0; i < 40; i++)
+                {
+                    game.Run("frames 10");
+                    Assert.True(Vector3.Distance(carts[0].transform.position, carts[1].transform.position) > 1.3f, carts[0].transform.position + " " + carts[1].transform.position);
+                }
+                Assert.Equal(Mathf.RoundToInt(worth), AllInOneHost.Features.CartBank.Banked);
+                Assert.Empty(carts[0].itemsInCart);
+            }
+            finally { AllInOneHost.Pilot.Ghost.Halt("test"); Reset(PilotSetup); Reset(Opt.Carts.Storage); }
         }
 
         // Drags the slider on the row that reads label as far left as it goes.

@@ -5,6 +5,7 @@ using System.Text;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.AI;
 
 public static class LevelStock
 {
@@ -266,6 +267,7 @@ public static class LevelStock
 
     static void Physical(GameObject go, Vector3 size, float mass)
     {
+        go.layer = LayerMask.NameToLayer("PhysGrabObject");
         go.AddComponent<PhotonView>();
         var box = go.AddComponent<BoxCollider>();
         box.size = size;
@@ -322,6 +324,7 @@ public static class LevelStock
             go.AddComponent<ItemEquippable>();
         if (cart)
         {
+            go.layer = LayerMask.NameToLayer("PhysGrabObjectCart");
             var bed = Child(go, "In Cart", new Vector3(0f, size.y, 0f));
             var inside = bed.AddComponent<BoxCollider>();
             inside.isTrigger = true;
@@ -372,10 +375,15 @@ public static class LevelStock
             attack.AddComponent<FloaterAttackLogic>();
         }
         var rbGo = Child(body, "Rigidbody", Vector3.zero);
+        rbGo.layer = LayerMask.NameToLayer("Enemy");
+        rbGo.AddComponent<Rigidbody>().isKinematic = true;   // a solid body that moves with the monster
         var col = rbGo.AddComponent<BoxCollider>();
         col.size = new Vector3(0.8f, 1.6f, 0.8f);
         col.center = new Vector3(0f, 0.8f, 0f);
         col.isTrigger = true;
+        var solid = rbGo.AddComponent<BoxCollider>();
+        solid.size = col.size;
+        solid.center = col.center;
         rbGo.AddComponent<PhotonView>();
         rbGo.AddComponent<PhysGrabObject>();   // players grab monsters too
         rbGo.AddComponent<EnemyRigidbody>();
@@ -391,6 +399,7 @@ public static class LevelStock
     public static void Fill(LevelGenerator generator)
     {
         Catalogue();
+        NavMesh.Doorways.Clear();
         var run = RunManager.instance;
         if (generator == null || run == null || run.levelCurrent == null) return;
         Level level = run.levelCurrent;
@@ -419,7 +428,7 @@ public static class LevelStock
         {
             Vector3 floor = RoomCentre(generator, false);
             PointAt(floor + new Vector3(0f, 0f, -4f), 0);
-            var door = DoorAt(floor + new Vector3(-6f, 0f, 0f), "Shop Keycard Door");
+            var door = DoorAt(floor + new Vector3(-6f, 0f, 0f), Quaternion.identity, "Shop Keycard Door");
             door.AddComponent<ShopKeycardDoor>().hingedPhysGrabObject = door.GetComponent<PhysGrabObject>();
             if (host)
             {
@@ -454,8 +463,15 @@ public static class LevelStock
             byFar[i].Extraction = true;
         }
 
-        // A door at the near side of each room.
-        foreach (var r in rooms) DoorAt(r.transform.position + new Vector3(0f, 0f, -r.size.z / 2f + 0.2f), "Door " + (r.Module != null ? r.Module.name : r.name));
+        // A door in the side of each room that faces the middle of the level (the near side for a room on it); paths go by it.
+        foreach (var r in rooms)
+        {
+            Vector3 c = r.transform.position, outward = c.x < -1f ? Vector3.right : c.x > 1f ? Vector3.left : Vector3.back;
+            Quaternion turn = Quaternion.LookRotation(outward);
+            Vector3 middle = c + Vector3.Scale(outward, r.size / 2f) - outward * 0.2f;
+            DoorAt(middle - turn * Vector3.right * 0.6f, turn, "Door " + (r.Module != null ? r.Module.name : r.name));
+            NavMesh.Doorways.Add((new Bounds(c, r.size), middle + outward * 1.5f, middle - outward * 1.5f));
+        }
         PitAt(new Vector3(-30f, 0f, 40f));
 
         // Valuable spots at the path points outside the truck, sizes in turn.
@@ -559,7 +575,7 @@ public static class LevelStock
         var area = Child(go, "Extraction Area", Vector3.zero);
         var box = area.AddComponent<BoxCollider>();
         box.isTrigger = true;
-        box.size = new Vector3(3f, 2.5f, 3f);
+        box.size = new Vector3(3.8f, 2.5f, 3.8f);   // room for the 4 x 4 layouts laid on it
         box.center = new Vector3(0f, 1.25f, 0f);
         var tube = Child(go, "Extraction Tube", Vector3.up * 3f);
         Child(tube, "Screen", Vector3.zero).AddComponent<TextMeshPro>();
@@ -567,7 +583,7 @@ public static class LevelStock
         var hurt = Child(tube, "Hurt Colliders", Vector3.down * 3f);
         var blade = hurt.AddComponent<BoxCollider>();
         blade.isTrigger = true;
-        blade.size = new Vector3(3f, 2.5f, 3f);
+        blade.size = box.size;
         blade.center = new Vector3(0f, 1.25f, 0f);
         var h = hurt.AddComponent<HurtCollider>();
         h.playerDamage = 25;
@@ -579,11 +595,12 @@ public static class LevelStock
         go.SetActive(true);
     }
 
-    static GameObject DoorAt(Vector3 at, string name)
+    static GameObject DoorAt(Vector3 at, Quaternion turn, string name)
     {
         var go = new GameObject(name);
         go.SetActive(false);
-        go.transform.position = at;
+        go.layer = LayerMask.NameToLayer("PhysGrabObjectHinge");
+        go.transform.SetPositionAndRotation(at, turn);
         go.AddComponent<PhotonView>();
         var box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(1.2f, 2.2f, 0.1f);
@@ -620,6 +637,19 @@ public static class LevelStock
         var held = thing.GetComponent<PhysGrabObject>();
         if (held != null && held.grabbed) return "held";
         return "on the floor " + P(thing.transform.position);
+    }
+
+    // A cube stood over a point's button (a box taken out of the round's own): its health may be a progress bar.
+    static NotValuableObject ButtonCube(ExtractionPoint ep)
+    {
+        var button = ep.shopStation != null ? ep.shopStation.GetComponentInChildren<StaticGrabObject>(true) : null;
+        if (button == null) return null;
+        foreach (var box in Object.FindObjectsByType<CosmeticWorldObject>(FindObjectsSortMode.None))
+        {
+            Vector3 d = box.transform.position - button.transform.position;
+            if (new Vector2(d.x, d.z).magnitude < 0.5f && !RoundDirector.instance.cosmeticWorldObjects.Contains(box)) return box.GetComponent<NotValuableObject>();
+        }
+        return null;
     }
 
     public static void Describe(StringBuilder sb)
@@ -669,7 +699,9 @@ public static class LevelStock
                 if (ep == null) continue;
                 sb.Append("  ").Append(ep.name).Append(": ").Append(ep.currentState).Append(ep.isLocked ? " (locked)" : "")
                   .Append(ep.isShop ? ", cost $" + ep.haulCurrent + "K" : ", goal " + D(ep.haulGoal) + ", haul " + D(ep.haulCurrent))
-                  .Append(", at ").Append(P(ep.transform.position)).Append('\n');
+                  .Append(", at ").Append(P(ep.transform.position));
+                var cube = ButtonCube(ep);
+                sb.Append(cube != null ? ", button cube health " + cube.healthCurrent + "/" + Mathf.RoundToInt(cube.healthMax) : "").Append('\n');
             }
             if (round.cosmeticWorldObjects.Count > 0 || round.cosmeticWorldObjectsExtracted.Count > 0)
             {
