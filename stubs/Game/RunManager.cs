@@ -105,7 +105,8 @@ public class RunManager : MonoBehaviour
         else if (levels.Contains(from) && _completedLevel) { levelsCompleted++; levelCurrent = levelShop[0]; }
         else toRun = true;
         if (toRun) SetRunLevel();
-        // Hosting from the main menu, the game makes the lobby's room anew.
+        // The main menu is played out of any room; hosting from it, the game makes the lobby's room anew.
+        if (levelCurrent == levelMainMenu) LocalRoom.Close();
         if (from == levelMainMenu && levelCurrent == levelLobbyMenu) GameBoot.OpenRoom(null);
 
         // A failed run (the arena, or the team wiped in it) ends the run: its progress goes.

@@ -135,6 +135,7 @@ namespace Photon.Pun
             Player old = LocalPlayer;
             var me = new Player(old.NickName, created ? 1 : room.NextActor(), true, old.UserId);
             if (created) room.NextActorNumber = 2;
+            RoomCache.Clear();   // what an old room kept is not this one's
             foreach (var kv in old.CustomProperties) me.CustomProperties[kv.Key] = kv.Value;
             me.RoomReference = room;
             room.Players[me.ActorNumber] = me;
@@ -678,14 +679,18 @@ namespace Photon.Pun
 
         public static void Open(string roomName, string localNick, string localUserId, RoomOptions options = null)
         {
-            if (PhotonNetwork.InRoom)
-            {
-                foreach (Player p in PhotonNetwork.PlayerListOthers) Leave(p);
-                PhotonNetwork.LeaveRoom(false);
-            }
+            Close();
             PhotonNetwork.LocalPlayer.NickName = localNick;
             PhotonNetwork.LocalPlayer.UserId = localUserId;
             PhotonNetwork.CreateRoom(roomName, options ?? new RoomOptions { MaxPlayers = 6 }, null, null);
+        }
+
+        // This game leaves its room, and the remote players with it.
+        public static void Close()
+        {
+            if (!PhotonNetwork.InRoom) return;
+            foreach (Player p in PhotonNetwork.PlayerListOthers) Leave(p);
+            PhotonNetwork.LeaveRoom(false);
         }
 
         // A remote player enters (the next actor number); null when the room refuses them.
