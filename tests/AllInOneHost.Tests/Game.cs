@@ -105,13 +105,18 @@ namespace AllInOneHost.Tests
         }
 
         /// <summary>
-        /// Sends the level's monsters away (despawned: they come back only after their timer, 20 s
-        /// or more), so none wanders near the host while a test that is not about them runs.
+        /// Sends the level's monsters away (despawned, for ten minutes: a test with a guest's game
+        /// runs long), so none wanders near the players while a test that is not about them runs.
         /// </summary>
         public void Calm()
         {
             if (EnemyDirector.instance == null) return;
-            foreach (var enemy in EnemyDirector.instance.enemiesSpawned.ToList()) if (enemy != null && enemy.Spawned) enemy.Despawn();
+            foreach (var enemy in EnemyDirector.instance.enemiesSpawned.ToList())
+            {
+                if (enemy == null) continue;
+                if (enemy.Spawned) enemy.Despawn();
+                enemy.DespawnedTimer = 600f;
+            }
             Host.Step(10);
         }
 

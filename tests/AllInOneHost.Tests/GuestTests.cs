@@ -439,7 +439,7 @@ namespace AllInOneHost.Tests
             var host = game.World();
             string world = lia.Run("world");
             Assert.Contains(Regex.Match(host, "Valuables: .*").Value, world);
-            Assert.Contains(Regex.Match(host, "Extraction Point 1: Active.*").Value, world);
+            Assert.Contains(Regex.Match(host, @"Extraction Point 1: Active, goal \$[\d,]+").Value, world);
         }
 
         // A guest's personal cap holds his own upgrades on his own machine (Me page): what he gave himself in his own
