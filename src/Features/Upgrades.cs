@@ -992,6 +992,9 @@ namespace AllInOneHost.Features
                     LastLook.Clear();
                     return;
                 }
+                // While a level loads the player list is empty: that is no one leaving, so the
+                // look waits until the level stands.
+                if (!World.LevelReady) return;
                 var everyone = World.Everyone();
                 var present = new HashSet<string>();
                 foreach (PlayerAvatar player in everyone)

@@ -126,13 +126,15 @@ namespace AllInOneHost.Tests
         }
 
         // The host picks an upgrade up (grab key, then use key): the others get it too, unless it
-        // is ticked to be skipped.
+        // is ticked to be skipped. A level change is no one leaving: once the skip is ticked off and
+        // the join wait is over, nobody is caught up to the host's skipped upgrade as a new joiner.
         [Fact]
         public void AnUpgradePickedUpReachesTheOthersUnlessSkipped()
         {
             Ready("Sharing Upgrades");
             try
             {
+                game.FreshLevel();
                 PickUp("Item Upgrade Player Health");
                 Assert.All(new[] { "Host", "Bob", "Ann" }, n => Assert.Equal(1, Level(n, "Health")));
 
@@ -141,6 +143,9 @@ namespace AllInOneHost.Tests
                 Assert.Equal(1, Level("Host", "Stamina"));
                 Assert.Equal(0, Level("Bob", "Stamina"));
                 Assert.Contains("is in the skip list: not given to the others", game.Log());
+                Press("Upgrade Player Energy", "Individual Upgrades");
+                game.Run("frames 600");
+                Assert.Equal(0, Level("Bob", "Stamina"));
             }
             finally { Reset("Sharing Upgrades Skip", ""); NoUpgrades(); game.Close(); }
         }
