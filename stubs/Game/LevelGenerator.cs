@@ -90,9 +90,11 @@ public class LevelGenerator : MonoBehaviour
         State = LevelState.Items;
         try { LevelStock.Fill(this); }
         catch (System.Exception e) { Debug.LogException(e); }
+        // The bodies go to the truck before the level's things run a frame (at the origin a
+        // player would find the loot near it).
         State = LevelState.PlayerSpawn;
-        yield return null;
         PlayerSpawn();
+        yield return null;
         State = LevelState.Done;
         GenerateDone();
     }
