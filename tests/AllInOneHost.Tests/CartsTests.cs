@@ -237,6 +237,17 @@ namespace AllInOneHost.Tests
                 Press("Valuables", "Types");
                 Press("Teleport To Destination");
                 Assert.True(Shows("Tick at least one type first."), game.Screen());
+                // The carts brought to the host end side by side on the floor by him, neither in the other.
+                Press("Carts", "Types");
+                Press("Me", "Destination");
+                game.Close();
+                game.Run("down W", "frames 30", "up W");
+                game.Open("Valuables");
+                Press("Teleport To Destination");
+                game.Run("frames 60");
+                Vector3 me = Me.transform.position;
+                Assert.All(Carts(), c => Assert.True(Vector3.Distance(c.transform.position, me) < 6f && Mathf.Abs(c.transform.position.y - me.y) < 0.5f
+                    && !c.itemsInCart.Any(o => o.GetComponent<PhysGrabCart>() != null), c.name + "\n" + game.World()));
             }
             finally
             {

@@ -203,7 +203,9 @@ namespace AllInOneHost.Tests
             game.Press("Teleport Enemies To Me");
             Assert.Matches(@"\[enemy\] pulled [1-9]\d* to the host", game.Log());
             var me = PlayerAvatar.instance.transform.position;
-            Assert.All(EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned), e => Assert.True(Vector3.Distance(e.Enemy.transform.position, me) < 6f));
+            game.Run("frames 60");
+            // Each stands on the floor beside the host, not on another monster.
+            Assert.All(EnemyDirector.instance.enemiesSpawned.Where(e => e.Spawned), e => Assert.True(Vector3.Distance(e.Enemy.transform.position, me) < 6f && Mathf.Abs(e.Enemy.transform.position.y - me.y) < 0.3f, e.name + "\n" + game.World()));
             game.Press("Kill All Enemies", times: 2);
             Assert.Matches(@"Killed [1-9]\d* enemy", game.Log());
             game.Run("frames 60");

@@ -726,7 +726,8 @@ public static class LevelStock
         if (machine != null)
             sb.Append("Cosmetic machine: ").Append(machine.stateCurrent).Append(machine.interactingPlayer != null ? ", used by " + SemiFunc.PlayerGetName(machine.interactingPlayer) : "")
               .Append(MetaManager.instance != null ? ", tokens [" + string.Join(",", MetaManager.instance.cosmeticTokens) + "], unlocked " + MetaManager.instance.cosmeticUnlocks.Count : "").Append('\n');
-        var doors = Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None);
+        // Every door of the level, the broken ones switched off among them.
+        var doors = Object.FindObjectsByType<PhysGrabHinge>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         if (doors.Length > 0)
         {
             int broken = 0;

@@ -1,4 +1,5 @@
 // Stand-in for the game's Enemy: the body of a monster that roams, chases the nearest player and hurts him by touch.
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 
@@ -155,11 +156,15 @@ public class Enemy : MonoBehaviour
         }
     }
 
-    // A monster walks on the floor: it settles onto whatever is below it.
+    // A monster walks on the floor: it settles onto the ground below it.
     void Ground(float dt)
     {
         Vector3 at = Root.position;
-        if (!Physics.Raycast(at + Vector3.up, Vector3.down, out RaycastHit hit, 20f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) return;
+        // The floor below: past the bodies there (its own, other monsters', a player's).
+        var hits = Physics.RaycastAll(at + Vector3.up, Vector3.down, 20f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+            .Where(h => h.rigidbody == null).OrderBy(h => h.distance).ToList();
+        if (hits.Count == 0) return;
+        var hit = hits[0];
         if (Mathf.Abs(hit.point.y - at.y) > 0.01f) Root.position = new Vector3(at.x, Mathf.MoveTowards(at.y, hit.point.y, 5f * dt), at.z);
     }
 

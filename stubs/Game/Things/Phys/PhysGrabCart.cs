@@ -51,6 +51,7 @@ public class PhysGrabCart : MonoBehaviour
         itemsInCart.Clear();
         int haul = 0;
         // In the cart is what touches its box: a thing with all its colliders off touches nothing.
+        // A cart holds loose things: not another cart, nor a door still on its hinge.
         var box = inCart != null ? inCart.GetComponent<BoxCollider>() : null;
         var touching = box == null ? new Collider[0] : Physics.OverlapBox(inCart.TransformPoint(box.center), Vector3.Scale(box.size / 2f, inCart.lossyScale),
             inCart.rotation, Physics.AllLayers, QueryTriggerInteraction.Collide);
@@ -58,6 +59,8 @@ public class PhysGrabCart : MonoBehaviour
         {
             var o = c.GetComponentInParent<PhysGrabObject>();
             if (o == null || o == physGrabObject || o.dead || itemsInCart.Contains(o)) continue;
+            var hinge = o.GetComponent<PhysGrabHinge>();
+            if (o.GetComponent<PhysGrabCart>() != null || (hinge != null && !hinge.broken)) continue;
             itemsInCart.Add(o);
             if (o.impactDetector != null) { o.impactDetector.inCart = true; o.impactDetector.currentCart = this; }
             var v = o.GetComponent<ValuableObject>();
