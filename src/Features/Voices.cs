@@ -166,7 +166,7 @@ namespace AllInOneHost.Features
                 // After leaving, _shown is cleared so the next room gets the list on the first
                 // check.
                 if (Touched.Count > 0) GiveAllBack();                     // left the room: the game's own voices back
-                FromHost.Clear(); _shown = null;
+                FromHost.Clear(); _shown = null; _hostText = string.Empty;
                 return;
             }
             float now = Time.unscaledTime;
