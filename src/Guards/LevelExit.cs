@@ -55,6 +55,7 @@ namespace AllInOneHost.Guards
                 }
                 if (__instance.restartingDone)
                 {
+                    _exitSince = -1f;
                     return;
                 }
                 if (_exitSince < 0f)
