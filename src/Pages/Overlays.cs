@@ -76,10 +76,10 @@ namespace AllInOneHost.Pages
                 if (Pockets.ViewerOpen && Opt.Me.SlotViewer.Value && World.Host) Viewer();
                 if (_panel)
                 {
-                    // Hosting ended, so the panel shuts itself. This sets the field directly and
-                    // skips the setter, so Deck.GiveMouseBack is not called here. The finally
+                    // Hosting ended, so the panel shuts itself. This goes through the setter so
+                    // the mouse is handed back. The finally
                     // block still restores Kit.S.
-                    if (!World.Host) { _panel = false; return; }
+                    if (!World.Host) { PanelOpen = false; return; }
                     Panel();
                 }
             }
