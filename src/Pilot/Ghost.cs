@@ -263,10 +263,10 @@ namespace AllInOneHost.Pilot
                 bool pocket = form == 1;
                 List<string> holes = new List<string>();
                 foreach (int g in gone)
-                    if (Numbers[g].Pocket == pocket) holes.Add(Numbers[g].Number.ToString());
+                    if (Numbers.ContainsKey(g) && Numbers[g].Pocket == pocket) holes.Add(Numbers[g].Number.ToString());
                 if (holes.Count == 0) continue;
                 foreach (int g in gone)
-                    if (Numbers[g].Pocket == pocket) Numbers.Remove(g);
+                    if (Numbers.ContainsKey(g) && Numbers[g].Pocket == pocket) Numbers.Remove(g);
                 List<Numbered> left = new List<Numbered>();
                 foreach (Numbered n in Numbers.Values)
                     if (n.Pocket == pocket) left.Add(n);

@@ -609,6 +609,10 @@ namespace AllInOneHost.Tests
                 game.Run("frames 30");
                 Assert.True(Vector3.Distance(carts[0].transform.position, first) < 0.2f);
                 Assert.Contains("stopped from the window", game.Log());
+                // Cart 1 gone from the level: the picked cart 2 counts as cart 1 from then on.
+                UnityEngine.Object.Destroy(carts[0].gameObject);
+                game.Run("frames 60");
+                Assert.StartsWith("idle (cart 1", AllInOneHost.Pilot.Ghost.Status);
             }
             finally { AllInOneHost.Pilot.Ghost.Halt("test"); AllInOneHost.Pilot.Ghost.HaltOthers("test"); Reset(PilotSetup); }
         }
