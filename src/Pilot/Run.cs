@@ -302,6 +302,7 @@ namespace AllInOneHost.Pilot
             string why;
             if (!FindGoal(errand, me, out why))
             {
+                Glide(false); LetGoOfCargo(); LetGoOfLying(); NoDrag(false);
                 Going = false; stage = Stage.Idle;
                 Tell(why, true); Line(3, 2.5f);
                 return;
@@ -318,6 +319,7 @@ namespace AllInOneHost.Pilot
                 {
                     Tell("still no route there", true);
                     Line(3, 2.5f);
+                    Glide(false); LetGoOfCargo(); LetGoOfLying(); NoDrag(false);
                     Going = false; stage = Stage.Idle; follow = null; followWho = null;
                     return;
                 }
