@@ -18,6 +18,14 @@ namespace AllInOneHost.Pilot
         // far a landing spot may be moved sideways to reach the floor.
         private const float LeastRise = 0.4f;
 
+        // Where the flight laid last begins in the route. Points from there on
+        // are not taken out when an earlier flight is laid.
+        private static int laidFrom;
+
+        // The head of the flight before the one being laid. Points from there
+        // back are not taken out for the line-up point.
+        private static int earlierHead;
+
         private static Vector3 Flat(Vector3 v) => Atlas.Flat(v);
 
         // Every up or down flight in the route laid as one straight line:
@@ -31,11 +39,13 @@ namespace AllInOneHost.Pilot
                 if (route == null || route.Count < 3) return done;
 
                 List<int[]> flights = Flights(route);
+                laidFrom = route.Count;
                 // Flights are laid from the last back to the first. Lay removes and inserts
                 // points, which shifts every index after its flight, so the indices of earlier
                 // flights stay valid.
                 for (int f = flights.Count - 1; f >= 0; f--)
                 {
+                    earlierHead = f > 0 ? flights[f - 1][1] : 0;
                     if (Lay(route, flights[f][0], flights[f][1], halfL))
                         done++;
                 }
@@ -123,9 +133,9 @@ namespace AllInOneHost.Pilot
             Vector3 base0 = mid.position;
             NavMeshHit outHit, inHit;
             // NavMesh.Raycast returns true when it meets an edge. An edge not met within 6 m
-            // counts as 0.
-            float outward = NavMesh.Raycast(base0, base0 - side * 6f, out outHit, NavMesh.AllAreas) ? outHit.distance : 0f;
-            float inward = NavMesh.Raycast(base0, base0 + side * 6f, out inHit, NavMesh.AllAreas) ? inHit.distance : 0f;
+            // counts as 6 m.
+            float outward = NavMesh.Raycast(base0, base0 - side * 6f, out outHit, NavMesh.AllAreas) ? outHit.distance : 6f;
+            float inward = NavMesh.Raycast(base0, base0 + side * 6f, out inHit, NavMesh.AllAreas) ? inHit.distance : 6f;
             // This is half the difference of the two edge distances, capped at 1 m either way.
             // With 2 m to one edge and 1 m to the other, the line moves 0.5 m towards the far
             // edge, leaving 1.5 m on each side.
@@ -162,11 +172,13 @@ namespace AllInOneHost.Pilot
             // and within 0.3 m of its height.
             if (footLanded)
                 while (from > 1
+                    && from - 1 > earlierHead
                     && Flat(pts[from - 1] - foot).magnitude < reach
                     && Mathf.Abs(pts[from - 1].y - foot.y) < 0.3f)
                     from--;
             if (headLanded)
                 while (to < pts.Count - 2
+                    && to + 1 < laidFrom
                     && Flat(pts[to + 1] - head).magnitude < exit
                     && Mathf.Abs(pts[to + 1].y - head.y) < 0.3f)
                     to++;
@@ -174,6 +186,7 @@ namespace AllInOneHost.Pilot
             // The route can grow or shrink here, so later indices move.
             pts.RemoveRange(from, to - from + 1);
             pts.InsertRange(from, built);
+            laidFrom = from;
             HostPlugin.Journal.LogInfo("[pilot] stairs " + (rise > 0f ? "up" : "down")
                 + ", " + Mathf.Abs(rise).ToString("0.0") + " m high: one straight line through the middle ("
                 + offside.ToString("0.00") + " m sideways; line-up point " + (footLanded ? "set" : "no room")
