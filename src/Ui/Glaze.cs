@@ -235,7 +235,7 @@ internal static class Glaze
                 float edge = -Edge(px, py, wide, tall, radius);
                 // The fill reaches its 0.55 grey once the pixel is 1.5 * scale deep; outside the
                 // box it is zero.
-                float back = 0.55f * Mathf.Clamp01((1.5f * scale - edge) / step + 0.5f);
+                float back = 0.55f * Mathf.Clamp01((edge - 1.5f * scale) / step + 0.5f);
                 float a = Raster.Phi((1f * scale - edge) / (3f * scale));
                 float b = Raster.Phi((3f * scale - edge) / (9f * scale));
                 Color top = Lay(new Color(near.r * a, near.g * a, near.b * a, a),
