@@ -154,6 +154,8 @@ public class RunManager : MonoBehaviour
             if (restartTimer <= 0f && !waitToChangeScene) RestartScene();
             return;
         }
+        // Outside a change it is called each frame too, and does nothing.
+        RestartScene();
         if (cosmeticWorldObjectCooldown > 0f) cosmeticWorldObjectCooldown -= Time.deltaTime;
         AllPlayersDeadCheck();
     }
