@@ -1213,7 +1213,7 @@ namespace AllInOneHost.Features
                     // At most 20 removals are kept; the oldest goes first.
                     Recent.Add(record); if (Recent.Count > UndoKeep) Recent.RemoveAt(0);
                     // The undo hint is shown unless bringing it back would be refused.
-                    if (record.Refusal == null) _hintUntil = Time.unscaledTime + 7f;
+                    if (record.Refusal == null) _hintUntil = Time.unscaledTime + HintSeconds;
                 }
                 return "Removed " + label;
             }
@@ -1271,9 +1271,9 @@ namespace AllInOneHost.Features
             // clears the list.
             Recent.RemoveAll(g => g == null || !ReferenceEquals(g.Level, LevelGenerator.Instance));
             for (int i = Recent.Count - 1; i >= 0; i--)
-                if (Time.unscaledTime - Recent[i].When > 7f)
+                if (Time.unscaledTime - Recent[i].When > UndoSeconds)
                 {
-                    HostPlugin.Journal.LogInfo("[delete] '" + Recent[i].Label + "' stays removed: the " + 7f.ToString("0") + " s to undo are over");
+                    HostPlugin.Journal.LogInfo("[delete] '" + Recent[i].Label + "' stays removed: the " + UndoSeconds.ToString("0") + " s to undo are over");
                     Recent.RemoveAt(i);
                     // Remembered so that for 30 s Undo can say "too late" instead of "nothing to
                     // bring back".
@@ -1287,7 +1287,7 @@ namespace AllInOneHost.Features
             get
             {
                 if (Recent.Count == 0) return 0;
-                float left = 7f - (Time.unscaledTime - Recent[Recent.Count - 1].When);
+                float left = UndoSeconds - (Time.unscaledTime - Recent[Recent.Count - 1].When);
                 // Rounded up and never below 1. Example: 2.3 s after the removal, 4.7 s are left
                 // and 5 is shown.
                 return Mathf.Max(1, Mathf.CeilToInt(left));
@@ -1407,7 +1407,7 @@ namespace AllInOneHost.Features
             Draw.Line(chip, HintAmber, 1.5f, chip.height * 0.5f);
             Mat.Put(chip, _hintCount, 20f, HintAmber, true, TextAnchor.MiddleCenter, false);
             // A bar under both shows what part of the seven seconds is left.
-            float seconds = Mathf.Clamp01((7f - (Time.unscaledTime - Recent[Recent.Count - 1].When)) / 7f);
+            float seconds = Mathf.Clamp01((UndoSeconds - (Time.unscaledTime - Recent[Recent.Count - 1].When)) / UndoSeconds);
             Rect bar = new Rect(sx, top + size + 2, width, 4);
             Draw.Fill(bar, new Color(0f, 0f, 0f, 0.5f), 2f);
             // Once any time is left, the filled part is at least 4 px wide.

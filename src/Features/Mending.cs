@@ -700,7 +700,7 @@ namespace AllInOneHost.Features
             {
                 // Only the full and closed answers are retried. Any other answer resets the count
                 // and stays the game's.
-                if (returnCode != 32765 && returnCode != 32764) { _retries = 0; return true; }
+                if (returnCode != RoomFull && returnCode != RoomClosed) { _retries = 0; return true; }
                 string room = DataDirector.instance != null ? DataDirector.instance.networkJoinServerName : null;
                 if (string.IsNullOrEmpty(room)) return true;
                 // A new room name starts a new count.

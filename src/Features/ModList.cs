@@ -221,8 +221,7 @@ namespace AllInOneHost.Features {
             if (!World.Host) return;
             if (!(content is object[] p) || p.Length < 2) return;
             var mods = new List<Mod>();
-            // The cap is the same 500 as MostMods.
-            Unpack(p[1] as string, mods, 500);
+            Unpack(p[1] as string, mods, MostMods);
             // Each hand-over replaces the last one from that actor. The map is cleared only when
             // we leave a room.
             Handed[from] = new KeyValuePair<string, List<Mod>>(p[0] as string ?? "", mods);

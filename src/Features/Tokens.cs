@@ -67,7 +67,7 @@ namespace AllInOneHost.Features
             internal int Allow = 7;
             internal int Used;
             internal DateTime Last = DateTime.MinValue;     // the latest date seen
-            internal readonly int[] OnHand = new int[4];    // the given tokens still in the stack, by colour
+            internal readonly int[] OnHand = new int[Colours];    // the given tokens still in the stack, by colour
             internal bool ColoursNoted;
             internal int Loose;                               // given tokens whose colour is not known
 
@@ -1429,11 +1429,11 @@ namespace AllInOneHost.Features
         {
             internal int Batch = -1;
             internal int Way = -1;
-            internal readonly int[] Paid = new int[4];
+            internal readonly int[] Paid = new int[Colours];
             internal int RoundTicket;
         }
         private static Mode _modeShown = Mode.None;
-        private static readonly int[] CashAsked = new int[4];
+        private static readonly int[] CashAsked = new int[Colours];
         private static string _lastPut = string.Empty;
 
         private enum Mode { None, Rounds, AllAtOnce = 6 }

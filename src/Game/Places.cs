@@ -208,7 +208,7 @@ namespace AllInOneHost.Game
                 // A ray comes down 4 m in front of the point. If nothing is within a metre and a
                 // half of the pad's own height there is no floor in that direction.
                 Vector3 ground;
-                if (!FloorNear(pad + ahead * 4f, pad.y, floors, out ground)) { return false; }
+                if (!FloorNear(pad + ahead * FrontReach, pad.y, floors, out ground)) { return false; }
 
                 // A wall between the pad and this spot rules the whole front out.
                 if (WallBetween(pad + Vector3.up, ground + Vector3.up, ep, floors)) { return false; }

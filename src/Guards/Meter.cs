@@ -41,7 +41,7 @@ namespace AllInOneHost.Guards
         /// <summary>
         /// Matches Every, so the first line comes 30 s into the game.
         /// </summary>
-        private static float _reportAt = 30.0f;
+        private static float _reportAt = Every;
         /// <summary>
         /// Zero until the first frame start is seen; then the stopwatch reading of the latest one.
         /// </summary>

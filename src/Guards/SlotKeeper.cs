@@ -90,7 +90,7 @@ namespace AllInOneHost.Guards
             try
             {
                 // The same -1 reason as in AfterAsked.
-                if (state != 2 || !SemiFunc.IsMultiplayer() || ownerId != Me || ownerId == -1 || __instance == null) return;
+                if (state != (int)ItemEquippable.ItemState.Equipped || !SemiFunc.IsMultiplayer() || ownerId != Me || ownerId == -1 || __instance == null) return;
                 if (Inventory.instance != null && Inventory.instance.IsItemEquipped(__instance)) return;
                 Follow(__instance, spotIndex);
             }

@@ -38,7 +38,7 @@ namespace AllInOneHost.Pages
 
         void Powers()
         {
-            if (!Kit.Card("powers", "Powers", 1, 0)) return;
+            if (!Kit.Card("powers", "Powers", 1, PowersLane)) return;
 
             Deeds.GodSelf = Kit.Toggle("me.god", "God Mode", "Nothing hurts you and you cannot die. Only you.", Deeds.GodSelf);
             Features.Powers.Tireless = Kit.Option("me.energy", "Infinite Energy", "Your energy bar never runs out.", Features.Powers.Tireless);
@@ -123,7 +123,7 @@ namespace AllInOneHost.Pages
 
         void PersonalCap()
         {
-            if (!Kit.Card("personalcap", "Personal Upgrades Cap", 1, 1)) return;
+            if (!Kit.Card("personalcap", "Personal Upgrades Cap", 1, CapLane)) return;
             Bits.Option(Opt.Me.PersonalCap, "Enabled", "Your own upgrades never go above the limits below, in any lobby. Nobody else is touched.");
             Bits.SlideRow(Opt.Me.PersonalMax, "Max Level", 0, 100, NoLimit);
             if (Opt.Me.PersonalCap.Value)
@@ -157,10 +157,10 @@ namespace AllInOneHost.Pages
             {
                 float extra = Opt.Me.SlotCount.Value;
                 bool on = Kit.Option(Bits.KeyOf(Opt.Me.ExtraSlots), "Extra Slots", "More inventory slots after the game's three. Used from the next level or a level reload.",
-                    true, Bits.KeyOf(Opt.Me.SlotCount), ref extra, 1f, 7f, 1f, v => (3 + Mathf.RoundToInt(v)).ToString(CultureInfo.InvariantCulture));
+                    true, Bits.KeyOf(Opt.Me.SlotCount), ref extra, 1f, Opt.Me.MostExtraSlots, 1f, v => (3 + Mathf.RoundToInt(v)).ToString(CultureInfo.InvariantCulture));
                 // The slider gives a float, so it is rounded and clamped back to 1..7 extra slots
                 // before it is stored. The label shows 3 plus that, so 4..10 slots in all.
-                int chosen = Mathf.Clamp(Mathf.RoundToInt(extra), 1, 7);
+                int chosen = Mathf.Clamp(Mathf.RoundToInt(extra), 1, Opt.Me.MostExtraSlots);
                 if (chosen != Opt.Me.SlotCount.Value) Opt.Me.SlotCount.Value = chosen;
                 // The slot count above is written first, so unticking turns the feature off but
                 // keeps the chosen count for the next time it is on.
@@ -192,7 +192,7 @@ namespace AllInOneHost.Pages
 
         void Appearance()
         {
-            if (!Kit.Card("appearance", "Appearance", 1, 2)) return;
+            if (!Kit.Card("appearance", "Appearance", 1, LookLane)) return;
 
             Kit.Heading("Eye Color");
             string[] eyes = Opt.Me.EyeLooks;
@@ -330,7 +330,7 @@ namespace AllInOneHost.Pages
             Kit.Heading("Add / Remove");
             Kit.Raw(Tr.T("Token Abuse Limit is being applied"), Kit.Bad, 13f, true);
             Kit.Raw(Tr.F("This week: {0} tokens ({1} tokens left to use).", Tokens.Allowance, Tokens.StillFree), Kit.Body, 12f);
-            Kit.Note(Tr.F("Every week {0} tokens. For every 2 left over you get 1 more next week (at most {1} more). Each new month starts again at {0}.", 7, 2));
+            Kit.Note(Tr.F("Every week {0} tokens. For every 2 left over you get 1 more next week (at most {1} more). Each new month starts again at {0}.", Tokens.WeekStart, Tokens.MostBonus));
             Kit.Note("Given tokens you remove come back to this week's tokens. Given tokens used at the cosmetic machine do not.");
             Kit.Flow(false);
             string[] names = { "Common", "Uncommon", "Rare", "Ultra Rare" };

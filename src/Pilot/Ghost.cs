@@ -602,7 +602,7 @@ namespace AllInOneHost.Pilot
             Atlas.ForgetPassing();
             Run.LevelPartsOut();
             // 0.62 is used as the half width when no cart has been picked yet.
-            Atlas.Prepare(_picked != null ? _picked.HalfWidth : 0.62f);
+            Atlas.Prepare(_picked != null ? _picked.HalfWidth : Run.DefaultHalfWidth);
             // The bake counts as done only once the atlas is busy or ready. Otherwise it is tried
             // again a second later.
             if (!Atlas.Busy && !Atlas.Ready) return;

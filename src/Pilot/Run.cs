@@ -238,8 +238,8 @@ namespace AllInOneHost.Pilot
             {
                 // Mode 0 hides the line, mode 1 shows it while driving, and modes 2 and 3 show it
                 // until lineUntil.
-                if (LineMode == 0) return false;
-                if (LineMode == 1) return Going;
+                if (LineMode == Ghost.LineNone) return false;
+                if (LineMode == Ghost.LineDriving) return Going;
                 return Time.time <= lineUntil;
             }
         }
@@ -304,7 +304,7 @@ namespace AllInOneHost.Pilot
             {
                 Glide(false); LetGoOfCargo(); LetGoOfLying(); NoDrag(false);
                 Going = false; stage = Stage.Idle;
-                Tell(why, true); Line(3, 2.5f);
+                Tell(why, true); Line(Ghost.LineNoRoute, 2.5f);
                 return;
             }
 
@@ -318,7 +318,7 @@ namespace AllInOneHost.Pilot
                     && (Cart.transform.position - failPos).magnitude < 0.5f)
                 {
                     Tell("still no route there", true);
-                    Line(3, 2.5f);
+                    Line(Ghost.LineNoRoute, 2.5f);
                     Glide(false); LetGoOfCargo(); LetGoOfLying(); NoDrag(false);
                     Going = false; stage = Stage.Idle; follow = null; followWho = null;
                     return;
@@ -365,7 +365,7 @@ namespace AllInOneHost.Pilot
             dropSpot = Vector3.zero;
             stuckRef = Cart.transform.position;
             stuckRefTime = Time.time;
-            Line(1, 0f);
+            Line(Ghost.LineDriving, 0f);
             Log(Ghost.Contents(Cart) + ", " + Ghost.JobText(errand) + " at " + goal.ToString("0.0") + ", cart " +
                 (halfW * 2).ToString("0.00") + " m wide and " + (halfL * 2).ToString("0.00") + " m long");
             Atlas.Prepare(halfW);
@@ -665,9 +665,9 @@ namespace AllInOneHost.Pilot
                     slowUntil = 0f;
                     crawlSince = 0f;
                 }
-                if (kind == Arrived) Line(2, 2f);
-                else if (kind == Failed) Line(3, 3f);
-                else if (kind == Stopped) Line(0, 0f);
+                if (kind == Arrived) Line(Ghost.LineParked, 2f);
+                else if (kind == Failed) Line(Ghost.LineNoRoute, 3f);
+                else if (kind == Stopped) Line(Ghost.LineNone, 0f);
             }
             catch (Exception ex)
             {

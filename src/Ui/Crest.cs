@@ -153,8 +153,8 @@ namespace AllInOneHost.Ui
                         // the gloss tops out at a quarter.
                         return Cover(Oval(x - Hub, y - 37f, 14f, 5.5f)) * 0.5f * (1f - fade);
                     }, null);
-                float[] spark = Spark(6f);
-                star = Paint(Around(0f, 0f, 6f), false, (x, y) => Cover(Edge(spark, x, y)), null);
+                float[] spark = Spark(StarRadius);
+                star = Paint(Around(0f, 0f, StarRadius), false, (x, y) => Cover(Edge(spark, x, y)), null);
 
                 built = true;
             }
@@ -345,7 +345,7 @@ namespace AllInOneHost.Ui
                 float grow = Stage(s, GlintAt[i], Pace);
                 // Grows to about 1.1 halfway (0.4 + 0.7) and settles at 0.8, scaled by the glint's
                 // radius against the star's 6 units.
-                float size = (grow * 0.8f + Mathf.Sin(Mathf.PI * grow) * 0.7f) * GlintR[i] / 6f;
+                float size = (grow * 0.8f + Mathf.Sin(Mathf.PI * grow) * 0.7f) * GlintR[i] / StarRadius;
                 Vector2 spot = new Vector2(GlintX[i], GlintY[i]);
                 Put(star, new Color(1f, 1f, 1f, glint), (1f - grow) * 90f, size, spot, spot);
             }

@@ -155,7 +155,7 @@ internal static class Hues
         // Every tier of 3 or more shares the top colour; 1, 0 and negatives share the mildest one.
         if (tier >= 3)
         {
-            return new Color(0.95f, 0.22f, 0.20f);
+            return Red;
         }
         if (tier == 2)
         {
@@ -174,7 +174,7 @@ internal static class Hues
         {
             return new Color(1.00f, 0.60f, 0.15f);
         }
-        return new Color(0.95f, 0.22f, 0.20f);
+        return Red;
     }
 
     // One tint per catalog group.

@@ -88,7 +88,7 @@ internal static class Ink
         var clip = Kit.View;
         float beyond = 48f + r.height;
         if (r.yMax + beyond < clip.yMin || r.y - beyond > clip.yMax) { Draw.Skipped++; return; }
-        Draw.Handed[6]++;
+        Draw.Handed[(int)Draw.Layer.Text]++;
         if (Kit.OnLight && !Keep) colour = OnPaper(colour);
         var style = Pick(size, bold, wrap);
         // The cached style is shared by every text of that size, so alignment and colour are set

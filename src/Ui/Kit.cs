@@ -18,8 +18,8 @@ namespace AllInOneHost.Ui
         private static string sheetName;
         private static float sheetX, sheetY, sheetW, colW;
         private static int cols;
-        private static readonly float[] ColBottom = new float[8];
-        private static readonly float[] Tall = new float[8];
+        private static readonly float[] ColBottom = new float[AllColumns];
+        private static readonly float[] Tall = new float[AllColumns];
         private static readonly List<string> SavedCards = new List<string>();
         private static readonly List<int> SavedColumns = new List<int>();
         private static readonly List<string> Without = new List<string>();

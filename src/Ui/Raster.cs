@@ -1459,7 +1459,7 @@ internal static class Raster
     /// Pixels per card unit for the edge antialiasing; 2 matches Fine. PaintCast swaps it while
     /// painting.
     /// </summary>
-    private static float density = 2f;
+    private static float density = Fine;
     /// <summary>
     /// Half of the card's 86 by 46 unit box. With a corner radius of 23, the ends are full
     /// semicircles.

@@ -320,7 +320,7 @@ namespace AllInOneHost.Ui
                 job.Pixels = Drawings.Paint(job.Drawing, out job.Luminance);
                 // Finish builds a Side-by-Side texture, so this must match the side the drawing is
                 // painted at.
-                job.Side = 40;
+                job.Side = Drawings.Size;
                 job.Slot.Own = true;
             }
         }
