@@ -2231,10 +2231,9 @@ namespace AllInOneHost.Features
             var ids = new List<string>();
             foreach (var seat in mine)
             {
-                var seat2 = seat;
-                var thing = ThingByView(seat2.Thing);
-                names.Add(thing != null ? LabelOf(thing, seat2.What) : "?");
-                ids.Add(seat2.Thing.ToString());
+                var thing = ThingByView(seat.Thing);
+                names.Add(thing != null ? LabelOf(thing, seat.What) : "?");
+                ids.Add(seat.Thing.ToString());
             }
             var who = names.Count <= 2 ? string.Join(", ", names.ToArray()) : Tr.F("{0} players", names.Count);
             return Briefly("m" + string.Join(",", ids.ToArray()), who + "   " + carryKey + Tr.T("put down"));

@@ -672,7 +672,7 @@ namespace AllInOneHost.Features
             _timeoutDone = true;
             try
             {
-                PhotonPeer peer = (PhotonPeer)PhotonNetwork.NetworkingClient.LoadBalancingPeer;
+                PhotonPeer peer = PhotonNetwork.NetworkingClient.LoadBalancingPeer;
                 // Seconds to milliseconds: 30 becomes 30000.
                 peer.DisconnectTimeout = LongTimeout * 1000;
                 peer.SentCountAllowance = 10;
@@ -892,9 +892,9 @@ namespace AllInOneHost.Features
             try
             {
                 // Name from the player body, then the view owner's nickname, then "a player".
-                PlayerVoiceChat chat = (bool)part ? part.GetComponent<PlayerVoiceChat>() : null;
+                PlayerVoiceChat chat = part ? part.GetComponent<PlayerVoiceChat>() : null;
                 if (chat && chat.playerAvatar) return SemiFunc.PlayerGetName(chat.playerAvatar);
-                PhotonView view = (bool)part ? part.GetComponent<PhotonView>() : null;
+                PhotonView view = part ? part.GetComponent<PhotonView>() : null;
                 return view != null && view.Owner != null ? view.Owner.NickName : "a player";
             }
             catch (Exception) { return "a player"; }

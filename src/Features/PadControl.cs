@@ -385,7 +385,7 @@ namespace AllInOneHost.Features
             {
                 PhotonView view = cube.GetComponent<PhotonView>();
                 if (!PadControl.IsOurBox(view)) return;
-                owner = ByPointView(((object[])view.InstantiationData)[4]);
+                owner = ByPointView(view.InstantiationData[4]);
             }
 
             // This runs on every client. It takes the cube out of the round's cosmetic list and

@@ -386,11 +386,10 @@ namespace AllInOneHost.Features
         private static int MoneyOf(int tokenKind)
         {
             // Unknown kinds pay 0, and a money plan worth 0 pays nothing.
-            int money = tokenKind == 0 ? 2
+            return tokenKind == 0 ? 2
                 : tokenKind == 1 ? 4
                 : tokenKind == 2 ? 8
                 : tokenKind == 3 ? 15 : 0;
-            return money;
         }
 
         private static void AddMoney(int amount)

@@ -214,7 +214,7 @@ namespace AllInOneHost.Game
                 var w = r.Known[i];
                 // Destroyed entries leave Known, but their ids stay in Ids until Renumber runs.
                 if (w == null) r.Known.RemoveAt(i);
-                else if (w.gameObject.activeInHierarchy) into.Add((T)(object)w);
+                else if (w.gameObject.activeInHierarchy) into.Add((T)w);
             }
 
             // The ids are rebuilt once they run well ahead of what is still held.

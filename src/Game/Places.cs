@@ -488,10 +488,9 @@ namespace AllInOneHost.Game
                 // RunManager.ChangeLevel takes the debug level when one is set; it is set for this
                 // one call only.
                 run.debugLevel = level;
-                var how = RunManager.ChangeLevelType.Normal;
                 // The finally clears the debug level even if ChangeLevel throws, so later level
                 // changes are not forced to this level.
-                try { run.ChangeLevel(false, false, how); }
+                try { run.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal); }
                 finally { run.debugLevel = null; }
                 return true;
             }

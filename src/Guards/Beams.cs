@@ -280,7 +280,7 @@ namespace AllInOneHost.Guards
             Quietly(() => MarkKnocks(door.impactDetector));
             Quietly(() => door.broken = true);
             Quietly(() => door.WallTagSet());
-            Quietly(() => Relayer(((Component)door).transform,
+            Quietly(() => Relayer(door.transform,
                 LayerMask.NameToLayer("PhysGrabObject")));
             Note("door", "a door broken before this player joined threw on its break message: marked broken anyway");
             // Null swallows the NullReferenceException once the steps have been tried.
@@ -309,10 +309,10 @@ namespace AllInOneHost.Guards
         /// </summary>
         private static void Relayer(Transform door, int layer)
         {
-            ((Component)door).gameObject.layer = layer;
+            door.gameObject.layer = layer;
             foreach (Transform child in door)
             {
-                ((Component)child).gameObject.layer = layer;
+                child.gameObject.layer = layer;
             }
         }
     }
@@ -398,13 +398,13 @@ namespace AllInOneHost.Guards
             Enemy enemy = controller == null ? null : controller.enemy;
             EnemyParent parent = enemy == null ? null : enemy.EnemyParent;
             EnemyHealth health = enemy == null ? null : enemy.GetComponentInChildren<EnemyHealth>(true);
-            bool living = parent != null && ((Component)parent).gameObject.activeInHierarchy && parent.Spawned;
+            bool living = parent != null && parent.gameObject.activeInHierarchy && parent.Spawned;
             // Without an EnemyHealth the enemy never counts as dead here; zero or negative health
             // counts as dead even while the dead flag is unset.
             bool dead = health != null && (health.dead || health.healthCurrent <= 0);
             // Each part must hold: an enabled controller, a spawned parent active in the scene,
             // and not dead.
-            bool active = (controller != null && ((Behaviour)controller).isActiveAndEnabled) && living && !dead;
+            bool active = (controller != null && controller.isActiveAndEnabled) && living && !dead;
             int held = attack.capturedPlayerAvatars == null ? 0 : attack.capturedPlayerAvatars.Count;
             string summary = "attack " + state + ", mentalist "
                 + (controller == null ? "missing" : controller.currentState.ToString())

@@ -364,8 +364,7 @@ namespace AllInOneHost.Guards
         {
             // Only one count runs at a time.
             if (_countStep >= 0 || fps <= 0 || fps >= SlowFps) return;
-            bool play = Game.World.RunLevel && Game.World.LevelReady;
-            if (!play) return;
+            if (!Game.World.RunLevel || !Game.World.LevelReady) return;
             LevelGenerator levelInfo = LevelGenerator.Instance;
             // Compared as references, so a level is counted at most once, and a new LevelGenerator
             // object counts as a new level.

@@ -127,8 +127,7 @@ namespace AllInOneHost.Net
         /// from the player's properties.</summary>
         static object[] Current(PlayerAvatar who)
         {
-            object raw = Wire.Get(World.NetOf(who), "aio:ask");
-            return raw as object[];
+            return Wire.Get(World.NetOf(who), "aio:ask") as object[];
         }
 
         /// <summary>What tells one request from the next: its session and

@@ -721,8 +721,7 @@ namespace AllInOneHost.Pilot
 
             try
             {
-                NavMeshBuildSettings settings = NavMesh.GetSettingsByID(MonsterAgent);
-                return settings.agentRadius;
+                return NavMesh.GetSettingsByID(MonsterAgent).agentRadius;
             }
             catch (Exception)
             {

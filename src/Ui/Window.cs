@@ -298,7 +298,7 @@ internal static class Window
         float fsTitle = U(TitleSize), fsVersion = U(VersionSize), fsPlace = U(PlaceSize);
         var pad = U(20f);
         var cy = top + (h - e) * 0.5f;
-        float gap = pad + e + U(14f), title = gap;
+        float title = pad + e + U(14f);
         var tw = Ink.Measure("All In One Host", fsTitle, true);
         // Hovering the crest or the title once the crest has settled plays it again.
         if (Draw.Painting)
@@ -664,8 +664,7 @@ internal static class Window
             var hot = i == TabIndex;
             var tintA = Motion.Ease(tabTints[i], hot ? 1f : 0f, 0.25f);
             var ink = Color.Lerp(new Color(1f, 1f, 1f, 0.8f), Color.white, tintA);
-            var tabsId = tabIds[i];
-            var press = Motion.Press(tabPresses[i], Kit.Held(tabsId), 0.88f);
+            var press = Motion.Press(tabPresses[i], Kit.Held(id), 0.88f);
             var saved = GUI.matrix;
             // The press scale applies only while painting, and the matrix is put back after each
             // tab, so later tabs draw unscaled.
