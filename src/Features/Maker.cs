@@ -11,7 +11,7 @@ using Photon.Pun;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.AI;
-using Mat = AllInOneHost.Ui.Ink;
+using Ink = AllInOneHost.Ui.Ink;
 using Draw = AllInOneHost.Ui.Draw;
 using Icon = AllInOneHost.Ui.Icon;
 
@@ -1389,9 +1389,9 @@ namespace AllInOneHost.Features
             // The text is rebuilt only when the whole seconds change, not on every frame.
             if (left != _hintShown) { _hintShown = left; _hintCount = left.ToString(CultureInfo.InvariantCulture) + " s"; }
             string words = AllInOneHost.Ui.Tr.T("Press Ctrl+Z to undo.");
-            float size = Mat.Line(20, true) + 18;
-            float firstWidth = Mat.Measure(words, 20, true).x;
-            float timerWidth = Mat.Measure(_hintCount, 20, true).x + 26;
+            float size = Ink.Line(20, true) + 18;
+            float firstWidth = Ink.Measure(words, 20, true).x;
+            float timerWidth = Ink.Measure(_hintCount, 20, true).x + 26;
             float width = firstWidth + 14 + timerWidth;
             // Example: words 200 px wide and a timer text 20 px wide give a chip of 46 px and a
             // total of 260 px. On a 1920 px screen the hint starts at x 830.
@@ -1399,13 +1399,13 @@ namespace AllInOneHost.Features
             float top = Mathf.Round(Screen.height * 0.88f - size);
             Rect plate = new Rect(sx, top, firstWidth + 4, size);
             // A dark copy one pixel down and right serves as a shadow.
-            Mat.Put(new Rect(plate.x + 1, plate.y + 1, plate.width, plate.height), words, 20f, new Color(0f, 0f, 0f, 0.85f), true, TextAnchor.MiddleLeft, false);
-            Mat.Put(plate, words, 20f, Color.white, true, TextAnchor.MiddleLeft, false);
+            Ink.Put(new Rect(plate.x + 1, plate.y + 1, plate.width, plate.height), words, 20f, new Color(0f, 0f, 0f, 0.85f), true, TextAnchor.MiddleLeft, false);
+            Ink.Put(plate, words, 20f, Color.white, true, TextAnchor.MiddleLeft, false);
             // The seconds left, in a rounded chip beside the words.
             Rect chip = new Rect(sx + firstWidth + 14, top + 5, timerWidth, size - 10);
             Draw.Fill(chip, new Color(0f, 0f, 0f, 0.6f), chip.height * 0.5f);
             Draw.Line(chip, HintAmber, 1.5f, chip.height * 0.5f);
-            Mat.Put(chip, _hintCount, 20f, HintAmber, true, TextAnchor.MiddleCenter, false);
+            Ink.Put(chip, _hintCount, 20f, HintAmber, true, TextAnchor.MiddleCenter, false);
             // A bar under both shows what part of the seven seconds is left.
             float seconds = Mathf.Clamp01((UndoSeconds - (Time.unscaledTime - Recent[Recent.Count - 1].When)) / UndoSeconds);
             Rect bar = new Rect(sx, top + size + 2, width, 4);

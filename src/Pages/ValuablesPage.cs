@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using V = AllInOneHost.Game.Loot;
 
 namespace AllInOneHost.Pages
 {
@@ -94,10 +93,10 @@ namespace AllInOneHost.Pages
             if (!Kit.Card("val.group", "Teleport By Type")) return;
             Kit.Heading("Types");
             Kit.Flow(false);
-            foreach (string kind in V.Kinds)
+            foreach (string kind in Game.Loot.Kinds)
             {
                 bool on = Kinds.Contains(kind);
-                if (Kit.Check("val.kind." + kind, V.KindName(kind), on, "Valuables") != on)
+                if (Kit.Check("val.kind." + kind, Game.Loot.KindName(kind), on, "Valuables") != on)
                 {
                     if (on) Kinds.Remove(kind);
                     else Kinds.Add(kind);
