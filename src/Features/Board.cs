@@ -94,10 +94,10 @@ namespace AllInOneHost.Features
             Hooks.For("Server Tag", () => Opt.Room.ServerTag.Value);
 
             Type pn = typeof(PhotonNetwork);
-            Type[] three = { typeof(string), typeof(RoomOptions), typeof(TypedLobby), typeof(string[]) };
-            Hooks.On(AccessTools.Method(pn, "CreateRoom", three), "PhotonNetwork.CreateRoom",
+            Type[] four = { typeof(string), typeof(RoomOptions), typeof(TypedLobby), typeof(string[]) };
+            Hooks.On(AccessTools.Method(pn, "CreateRoom", four), "PhotonNetwork.CreateRoom",
                      typeof(Board), nameof(Born));
-            Hooks.On(AccessTools.Method(pn, "JoinOrCreateRoom", three), "PhotonNetwork.JoinOrCreateRoom",
+            Hooks.On(AccessTools.Method(pn, "JoinOrCreateRoom", four), "PhotonNetwork.JoinOrCreateRoom",
                      typeof(Board), nameof(Born));
 
             Type[] eight = { typeof(ExitGames.Client.Photon.Hashtable), typeof(byte), typeof(MatchmakingMode),
@@ -231,10 +231,10 @@ namespace AllInOneHost.Features
 
             // Tries are counted per room and per tag state, so switching the tag on or off in the
             // same lobby earns two fresh attempts.
-            string room_ = room.Name + (tag ? "|on" : "|off");
-            if (room_ != _badgeFor)
+            string badgeKey = room.Name + (tag ? "|on" : "|off");
+            if (badgeKey != _badgeFor)
             {
-                _badgeFor = room_;
+                _badgeFor = badgeKey;
                 _badgeTries = 0;
             }
             // After two re-publishes the count is pushed to 3, so the warning is logged once and
@@ -438,13 +438,13 @@ namespace AllInOneHost.Features
         /// but has no avatar behind them yet.</summary>
         static void Survey(float now)
         {
-            var now2 = new Dictionary<int, string>();
+            var present = new Dictionary<int, string>();
             foreach (Player p in PhotonNetwork.PlayerList)
             {
                 if (p != null)
                 {
                     // A player with no nickname is shown as "Player " plus their actor number.
-                    now2[p.ActorNumber] = string.IsNullOrEmpty(p.NickName) ? "Player " + p.ActorNumber : p.NickName;
+                    present[p.ActorNumber] = string.IsNullOrEmpty(p.NickName) ? "Player " + p.ActorNumber : p.NickName;
                 }
             }
 
@@ -452,7 +452,7 @@ namespace AllInOneHost.Features
             // when we enter are neither announced as joined nor listed as loading.
             if (_rosterReady)
             {
-                foreach (KeyValuePair<int, string> kv in now2)
+                foreach (KeyValuePair<int, string> kv in present)
                 {
                     if (!Roster.ContainsKey(kv.Key))
                     {
@@ -468,7 +468,7 @@ namespace AllInOneHost.Features
                 }
                 foreach (KeyValuePair<int, string> kv in Roster)
                 {
-                    if (!now2.ContainsKey(kv.Key))
+                    if (!present.ContainsKey(kv.Key))
                     {
                         FirstSeen.Remove(kv.Key);
                         Push(new Note { Lead = AllInOneHost.Ui.Tr.T("Left: "), Who = kv.Value, Tint = Bad, Until = now + ArrivalShown });
@@ -478,7 +478,7 @@ namespace AllInOneHost.Features
             }
 
             Roster.Clear();
-            foreach (KeyValuePair<int, string> kv in now2)
+            foreach (KeyValuePair<int, string> kv in present)
             {
                 Roster[kv.Key] = kv.Value;
             }
@@ -497,7 +497,7 @@ namespace AllInOneHost.Features
             {
                 // Matching is by display name, so when two players share a name, one avatar with
                 // that name takes both off the loading list.
-                if (!now2.TryGetValue(kv.Key, out string who) || named.Contains(who)
+                if (!present.TryGetValue(kv.Key, out string who) || named.Contains(who)
                     || now - kv.Value > LoadingLimit)
                 {
                     stale.Add(kv.Key);

@@ -159,11 +159,11 @@ namespace AllInOneHost.Features {
 			if (_layers == 0) _layers = LayerMask.GetMask("Player", "Default", "Enemy") | (int) SemiFunc.LayerMaskGetPhysGrabObject();
 			Found.Clear(); Listed.Clear();
 			foreach (Reach spot in Reaches) {
-				int layers = Physics.OverlapBoxNonAlloc(spot.Mid, spot.Half, Touched, spot.Turn, _layers, QueryTriggerInteraction.Collide);
+				int touching = Physics.OverlapBoxNonAlloc(spot.Mid, spot.Half, Touched, spot.Turn, _layers, QueryTriggerInteraction.Collide);
 				// Each slot is cleared after use so the shared array holds no colliders between
 				// looks. Listed keeps a name that several blades touch to one line. Anything past
 				// the array's 160 slots is not seen.
-				for (int i = 0; i < layers; ++i) { string who = Allowed(Touched[i], spot.Hits); Touched[i] = null; if (who != null && Listed.Add(who)) Found.Add(who); }
+				for (int i = 0; i < touching; ++i) { string who = Allowed(Touched[i], spot.Hits); Touched[i] = null; if (who != null && Listed.Add(who)) Found.Add(who); }
 			}
 			Joined.Length = 0;
 			for (int i = 0; i < Found.Count; ++i) Joined.Append(Found[i]).Append('\n');
@@ -265,8 +265,8 @@ namespace AllInOneHost.Features {
 		private static string Naming(Collider hit) {
 			if (!hit.CompareTag("Player") && !hit.CompareTag("Phys Grab Object")) return null;
 			PlayerAvatar player = null;
-			PlayerTumble walking = hit.GetComponentInParent<PlayerTumble>();
-			if (walking != null) player = walking.playerAvatar;
+			PlayerTumble tumble = hit.GetComponentInParent<PlayerTumble>();
+			if (tumble != null) player = tumble.playerAvatar;
 			if (player == null) player = hit.GetComponentInParent<PlayerAvatar>();
 			if (player == null) { PlayerController controller = hit.GetComponentInParent<PlayerController>(); player = controller == null ? null : controller.playerAvatarScript; }
 			if (player != null) return "P" + SemiFunc.PlayerGetName(player);

@@ -106,13 +106,13 @@ namespace AllInOneHost.Features
             // Phase step per sample. At 880 Hz and 44,100 Hz it is about 0.125 radians.
             float step = 2f * Mathf.PI * pitch / BellRate;
             const float attackSeconds = 0.004f;
-            const float healthOverall = 7.5f;
+            const float decay = 7.5f;
             for (int i = begin; i < wave.Length; i++)
             {
                 float t = (i - begin) / (float)BellRate;
                 // The envelope rises linearly over the first 4 ms, then decays by e^(-7.5 t). That
                 // halves about every 92 ms and is near 1.6 % by the end of the 0.55 s.
-                float envelope = (t < attackSeconds ? t / attackSeconds : 1f) * Mathf.Exp(-healthOverall * t);
+                float envelope = (t < attackSeconds ? t / attackSeconds : 1f) * Mathf.Exp(-decay * t);
                 float phase = step * (i - begin);
                 wave[i] += strength * envelope * (Mathf.Sin(phase) + 0.25f * Mathf.Sin(2f * phase));
             }
@@ -489,9 +489,9 @@ namespace AllInOneHost.Features
                 GameDirector gd = GameDirector.instance;
                 if (gd == null)
                     return false;
-                GameDirector.gameState contents = gd.currentState;
-                return contents == GameDirector.gameState.Main
-                    || contents == GameDirector.gameState.Ending;
+                GameDirector.gameState state = gd.currentState;
+                return state == GameDirector.gameState.Main
+                    || state == GameDirector.gameState.Ending;
             }
             catch (Exception)
             {

@@ -211,17 +211,17 @@ namespace AllInOneHost.Net
                 Deed deed = (Deed)(int)ask[2];
                 string target = ask[3] as string ?? "";
                 int arg = (int)ask[4];
-                string sayto = World.Id(sender);
+                string senderId = World.Id(sender);
                 PlayerAvatar subject = target.Length > 0 ? World.ById(target) : null;
                 bool done = false;
                 string did = string.Empty;
                 switch (deed)
                 {
                     case Deed.MeTruck:
-                        if (Rights.Scope(sayto, Right.Access)) { done = Deeds.ToTruck(sender); did = "teleported to the truck"; }
+                        if (Rights.Scope(senderId, Right.Access)) { done = Deeds.ToTruck(sender); did = "teleported to the truck"; }
                         break;
                     case Deed.MePad:
-                        if (Rights.Scope(sayto, Right.Access)) { done = Deeds.ToExtraction(sender, Deeds.PointNumbered(arg)); did = "teleported to an extraction"; }
+                        if (Rights.Scope(senderId, Right.Access)) { done = Deeds.ToExtraction(sender, Deeds.PointNumbered(arg)); did = "teleported to an extraction"; }
                         break;
                     case Deed.MeFriend:
                         if (subject != null && subject != sender)
@@ -229,7 +229,7 @@ namespace AllInOneHost.Net
                           did = "teleported to " + World.Name(subject); }
                         break;
                     case Deed.PilotCall: case Deed.PilotPad: case Deed.PilotTruck: case Deed.PilotEnter:
-                        if (Rights.PilotOf(sayto))
+                        if (Rights.PilotOf(senderId))
                         {
                             Errand what = deed == Deed.PilotTruck ? Errand.Truck
                                 : deed == Deed.PilotPad ? Errand.Pad
@@ -239,44 +239,44 @@ namespace AllInOneHost.Net
                         }
                         break;
                     case Deed.PilotNext:
-                        if (Rights.PilotOf(sayto)) { did = "Ghost Pilot: " + Ghost.NextFor(sender); done = true; }
+                        if (Rights.PilotOf(senderId)) { did = "Ghost Pilot: " + Ghost.NextFor(sender); done = true; }
                         break;
                     case Deed.PilotHalt:
-                        if (Rights.PilotOf(sayto)) { Ghost.Halt("stopped by " + name); did = "stopped the cart"; done = true; }
+                        if (Rights.PilotOf(senderId)) { Ghost.Halt("stopped by " + name); did = "stopped the cart"; done = true; }
                         break;
                     case Deed.Steady: case Deed.Unseen:
-                        if (!string.IsNullOrEmpty(sayto) && !World.Mine(sender))
+                        if (!string.IsNullOrEmpty(senderId) && !World.Mine(sender))
                         {
                             HashSet<string> marks = deed == Deed.Unseen ? Powers.Unseen : Powers.Steady;
-                            if (arg == 1) marks.Add(sayto);
-                            else marks.Remove(sayto);
+                            if (arg == 1) marks.Add(senderId);
+                            else marks.Remove(senderId);
                             Link.Dirty();
                             did = "switched " + (deed == Deed.Unseen ? "No Aggro Enemies" : "No Knockdown") + (arg == 1 ? " on" : " off") + " for themselves";
                             done = true;
                         }
                         break;
                     case Deed.RaiseMe:
-                        if (Rights.ReviveOf(sayto)) { done = Deeds.Revive(sender); did = "revived themselves"; }
+                        if (Rights.ReviveOf(senderId)) { done = Deeds.Revive(sender); did = "revived themselves"; }
                         break;
                     case Deed.RaiseFriend:
-                        if (Rights.ReviveOf(sayto) && subject != null) { done = Deeds.Revive(subject); did = "revived " + World.Name(subject); }
+                        if (Rights.ReviveOf(senderId) && subject != null) { done = Deeds.Revive(subject); did = "revived " + World.Name(subject); }
                         break;
                     case Deed.Boot:
-                        if (Rights.FullOf(sayto) && subject != null && subject != sender && !World.Mine(subject))
+                        if (Rights.FullOf(senderId) && subject != null && subject != sender && !World.Mine(subject))
                         { string n = World.Name(subject); done = Bans.Kick(subject);
                           did = done ? "kicked " + n : "could not kick " + n + " (" + Moves.Why + ")"; }
                         break;
                     case Deed.Slay:
-                        if (Rights.KillOf(sayto) && subject != null && subject != sender
+                        if (Rights.KillOf(senderId) && subject != null && subject != sender
                             && !World.Mine(subject) && !World.Dead(subject))
                         { done = Deeds.Kill(subject); did = (done ? "killed " : "could not kill ") + World.Name(subject); }
                         break;
                     case Deed.Wings:
-                        if (Rights.WingsOf(sayto) && subject != null)
+                        if (Rights.WingsOf(senderId) && subject != null)
                         { TumbleWings.Give(subject, arg, sender); did = "gave " + World.Name(subject) + (arg == 2 ? " pink wings" : arg == 1 ? " blue wings" : " no wings"); done = true; }
                         break;
                     case Deed.CarryLift: case Deed.CarryPin:
-                        if (Rights.CarryOf(sayto))
+                        if (Rights.CarryOf(senderId))
                         { did = "Carry Player On Back: " + CarryOnBack.Asked(sender, deed, arg); done = true; }
                         break;
                     case Deed.CarryDrop: case Deed.CarryClimb: case Deed.CarryLeave:
@@ -285,7 +285,7 @@ namespace AllInOneHost.Net
                     case Deed.BeastSlay: case Deed.BeastFetch: case Deed.BeastGone:
                     {
                         // target carries the creature's tag.
-                        if (Rights.FullOf(sayto))
+                        if (Rights.FullOf(senderId))
                         {
                             int what;
                             EnemyParent beast = int.TryParse(target, out what) && what != 0
@@ -303,34 +303,34 @@ namespace AllInOneHost.Net
                         break;
                     }
                     case Deed.Fetch:
-                        if (Rights.Scope(sayto, Right.Others) && subject != null && subject != sender && !World.Mine(subject))
+                        if (Rights.Scope(senderId, Right.Others) && subject != null && subject != sender && !World.Mine(subject))
                         { done = Moves.Player(subject, sender.transform.position + sender.transform.forward * 1.5f, sender.transform.rotation, "allowed: bring", false);
                           did = "teleported " + World.Name(subject) + " to themselves"; }
                         break;
                     case Deed.FriendTruck:
-                        if (Rights.Scope(sayto, Right.Others) && subject != null && !World.Mine(subject))
+                        if (Rights.Scope(senderId, Right.Others) && subject != null && !World.Mine(subject))
                         { done = Deeds.ToTruck(subject); did = "teleported " + World.Name(subject) + " to the truck"; }
                         break;
                     case Deed.FriendPad:
-                        if (Rights.Scope(sayto, Right.Others) && subject != null && !World.Mine(subject))
+                        if (Rights.Scope(senderId, Right.Others) && subject != null && !World.Mine(subject))
                         { done = Deeds.ToExtraction(subject, Deeds.PointNumbered(arg));
                           did = "teleported " + World.Name(subject) + " to an extraction"; }
                         break;
                     case Deed.PullLoot:
-                        if (Rights.Scope(sayto, Right.Loot)) { Haul.PullTo(sender, int.TryParse(target, out int size) ? size : Opt.Loot.PullSize.Value, arg > 0 ? arg : 0); did = "teleported valuables to themselves"; done = true; }
+                        if (Rights.Scope(senderId, Right.Loot)) { Haul.PullTo(sender, int.TryParse(target, out int size) ? size : Opt.Loot.PullSize.Value, arg > 0 ? arg : 0); did = "teleported valuables to themselves"; done = true; }
                         break;
                     case Deed.PadOpen:
-                        if (Rights.FullOf(sayto)) { string why; done = Pads.Open(Deeds.PointNumbered(arg), out why); did = done ? "opened an extraction" : "could not open it: " + why; }
+                        if (Rights.FullOf(senderId)) { string why; done = Pads.Open(Deeds.PointNumbered(arg), out why); did = done ? "opened an extraction" : "could not open it: " + why; }
                         break;
                     case Deed.PadFinish:
-                        if (Rights.FullOf(sayto)) { Moves.Run(Pads.Finish(Deeds.PointNumbered(arg), line => Say(name + ": " + line))); did = "started finishing an extraction (no money)"; done = true; }
+                        if (Rights.FullOf(senderId)) { Moves.Run(Pads.Finish(Deeds.PointNumbered(arg), line => Say(name + ": " + line))); did = "started finishing an extraction (no money)"; done = true; }
                         break;
                     case Deed.Exile:
-                        if (Rights.BanOf(sayto) && subject != null && subject != sender && !World.Mine(subject))
+                        if (Rights.BanOf(senderId) && subject != null && subject != sender && !World.Mine(subject))
                         { string n = World.Name(subject); done = Bans.Ban(subject, 1); did = done ? "banned " + n + " for 1 day" : "could not ban " + n; }
                         break;
                     case Deed.Make:
-                        if (Rights.SpawnOf(sayto))
+                        if (Rights.SpawnOf(senderId))
                         {
                             Maker.Entry what = Maker.ByKey(target);
                             if (what == null) did = "asked to spawn something the host's list does not have";

@@ -392,10 +392,10 @@ namespace AllInOneHost.Pages
             {
                 // Your own toggles.
                 Deeds.GodSelf = Kit.Option(at + ".god." + key, "God Mode", null, Deeds.GodSelf);
-                bool keen = Powers.MyUnseen;
-                if (Kit.Option(at + ".calm." + key, "No Aggro Enemies", null, keen) != keen) Powers.MyUnseen = !keen;
-                bool plain = Powers.MySteady;
-                if (Kit.Option(at + ".steady." + key, "No Knockdown", null, plain) != plain) Powers.MySteady = !plain;
+                bool unseen = Powers.MyUnseen;
+                if (Kit.Option(at + ".calm." + key, "No Aggro Enemies", null, unseen) != unseen) Powers.MyUnseen = !unseen;
+                bool steady = Powers.MySteady;
+                if (Kit.Option(at + ".steady." + key, "No Knockdown", null, steady) != steady) Powers.MySteady = !steady;
             }
             else
             {

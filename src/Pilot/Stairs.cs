@@ -142,7 +142,7 @@ namespace AllInOneHost.Pilot
             float offside = Mathf.Clamp((inward - outward) * 0.5f, -1f, 1f);
             // The line's centre is flat, at height 0, which Along needs because it flattens p
             // before subtracting.
-            Vector3 level = Flat(base0) + side * offside;
+            Vector3 centre = Flat(base0) + side * offside;
 
             // The line-up point lies before the foot and the leave point beyond
             // the head, on the same line.
@@ -150,10 +150,10 @@ namespace AllInOneHost.Pilot
             // With halfL 0.6, the line-up point is 1.4 m before the foot and the leave point 1.1 m
             // beyond the head.
             float exit = halfL + 0.5f;
-            float alongFoot = Along(foot, level, heading);
-            float alongHead = Along(head, level, heading);
-            Vector3 landFoot = OnLine(level, heading, alongFoot - reach, foot.y);
-            Vector3 landHead = OnLine(level, heading, alongHead + exit, head.y);
+            float alongFoot = Along(foot, centre, heading);
+            float alongHead = Along(head, centre, heading);
+            Vector3 landFoot = OnLine(centre, heading, alongFoot - reach, foot.y);
+            Vector3 landHead = OnLine(centre, heading, alongHead + exit, head.y);
             // A spot only counts if there is floor right under it.
             bool footLanded = OnFloor(ref landFoot);
             bool headLanded = OnFloor(ref landHead);
@@ -161,7 +161,7 @@ namespace AllInOneHost.Pilot
             List<Vector3> built = new List<Vector3>(last - first + 3);
             if (footLanded) built.Add(landFoot);
             for (int n = first; n <= last; n++)
-                built.Add(OnLine(level, heading, Along(pts[n], level, heading), pts[n].y));
+                built.Add(OnLine(centre, heading, Along(pts[n], centre, heading), pts[n].y));
             if (headLanded) built.Add(landHead);
 
             // Level points close to the foot or the head are taken out where a
