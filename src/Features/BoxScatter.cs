@@ -263,8 +263,8 @@ namespace AllInOneHost.Features
 
             if (Opt.Run.MapBoxWeights.Value)
             {
-                var cast = new List<System.Collections.Generic.KeyValuePair<int, int>>();
-                var rest = 0;
+                var weighted = new List<System.Collections.Generic.KeyValuePair<int, int>>();
+                var totalWeight = 0;
                 // Only the first four setups carry a configured weight. Kinds with weight 0, an
                 // undefined rarity or no free spot are left out of the draw.
                 for (int i = 0; i < Math.Min(4, setups.Count); i++)
@@ -272,18 +272,18 @@ namespace AllInOneHost.Features
                     var weight = WeightFor(i);
                     if (weight < 1 || !Enum.IsDefined(typeof(SemiFunc.Rarity), i)
                         || setups[i] == null || !RoomFor(loot, i, used, spots)) continue;
-                    cast.Add(new System.Collections.Generic.KeyValuePair<int, int>(i, weight));
-                    rest += weight;
+                    weighted.Add(new System.Collections.Generic.KeyValuePair<int, int>(i, weight));
+                    totalWeight += weight;
                 }
-                if (cast.Count >= 1 && rest >= 1)
+                if (weighted.Count >= 1 && totalWeight >= 1)
                 {
                     // This is a cumulative draw. With weights 50, 30 and 20, a roll of 60 skips
                     // the first (60 - 50 = 10) and lands on the second because 10 < 30.
-                    var roll = UnityEngine.Random.Range(0, rest);
+                    var roll = UnityEngine.Random.Range(0, totalWeight);
                     // This fallback is always overwritten, because the roll is below the sum of
                     // the weights.
-                    var chosen = cast[cast.Count - 1].Key;
-                    foreach (var pair in cast)
+                    var chosen = weighted[weighted.Count - 1].Key;
+                    foreach (var pair in weighted)
                     {
                         if (roll < pair.Value) { chosen = pair.Key; break; }
                         roll -= pair.Value;
@@ -509,10 +509,10 @@ namespace AllInOneHost.Features
                     + $"(extraction {because["extraction"]}, cart {because["cart"]}, held {because["held"]}, "
                     + $"carried away {because["claimed"]}), {made} new on the map");
 
-                var kept2 = kept >= 1 ? ", kept " + kept + " (extraction / cart / picked up)" : "";
+                var keptNote = kept >= 1 ? ", kept " + kept + " (extraction / cart / picked up)" : "";
                 return planned >= 1 && made == 0
-                    ? "Took " + taken + " box(es) away" + kept2 + ", but found no free spot for new boxes."
-                    : "Took " + taken + " box(es) away" + kept2 + ", put " + made
+                    ? "Took " + taken + " box(es) away" + keptNote + ", but found no free spot for new boxes."
+                    : "Took " + taken + " box(es) away" + keptNote + ", put " + made
                         + " new on the map (goal " + planned + ").";
             }
             catch (Exception e)

@@ -149,47 +149,47 @@ namespace AllInOneHost.Features
                         // the speed over the time since the last check
                         velocity = (now - before) / Mathf.Max(0.05f, Mathf.Min(since, 1f));
                     CartWasAt[id] = now;
-                    var held = Pilot.Ghost.Driven(cart, out var pushed);
-                    var moving = false;
+                    var driven = Pilot.Ghost.Driven(cart, out var pushed);
+                    var gripped = false;
                     // the flat speed: the larger of the measured one and the cart's own
-                    var carried = new Vector3(velocity.x, 0f, velocity.z);
+                    var flat = new Vector3(velocity.x, 0f, velocity.z);
                     try
                     {
                         var owner = cart.physGrabObject != null ? cart.physGrabObject : cart.GetComponent<PhysGrabObject>();
-                        // "moving" only means at least one player grips the cart. The speed test
-                        // is made separately against RamSpeed.
-                        moving = owner != null && owner.playerGrabbing != null && owner.playerGrabbing.Count > 0;
+                        // At least one player grips the cart; the speed test is made separately
+                        // against RamSpeed.
+                        gripped = owner != null && owner.playerGrabbing != null && owner.playerGrabbing.Count > 0;
                         var motion = new Vector3(cart.actualVelocity.x, 0f, cart.actualVelocity.z);
-                        if (motion.sqrMagnitude > carried.sqrMagnitude) carried = motion;
+                        if (motion.sqrMagnitude > flat.sqrMagnitude) flat = motion;
                     }
                     catch (Exception) { }
                     // The bin is swept once per cart, not once per enemy.
                     var bin = bins ? InBin(cart) : null;
                     // Walks a copy, so a change to the spawned list while enemies are killed does
                     // not break the loop.
-                    foreach (var search in director.enemiesSpawned.ToList())
+                    foreach (var parent in director.enemiesSpawned.ToList())
                     {
-                        if (search == null) continue;
+                        if (parent == null) continue;
                         Enemy enemy = null;
-                        try { enemy = search.GetComponentInChildren<Enemy>(true); } catch (Exception) { }
+                        try { enemy = parent.GetComponentInChildren<Enemy>(true); } catch (Exception) { }
                         if (enemy == null || enemy.transform == null) continue;
                         var body = enemy.transform;
                         // Both ids are tried, since the bin sweep may meet a collider under either
                         // the parent or the enemy.
-                        var inBin = bin != null && (bin.Contains(search.GetInstanceID()) || bin.Contains(enemy.GetInstanceID()));
+                        var inBin = bin != null && (bin.Contains(parent.GetInstanceID()) || bin.Contains(enemy.GetInstanceID()));
                         var hit = inBin;
                         // A driven cart never takes the ram branch below. It kills anything within
                         // 2.2 m (4.84 squared) or touching it, whatever its speed or direction.
-                        if (!hit && held) hit = (body.position - now).sqrMagnitude < 2.2f * 2.2f || Touches(cart, body);
-                        else if (!hit && ram && moving && carried.magnitude >= RamSpeed)
+                        if (!hit && driven) hit = (body.position - now).sqrMagnitude < 2.2f * 2.2f || Touches(cart, body);
+                        else if (!hit && ram && gripped && flat.magnitude >= RamSpeed)
                         {
                             // only a body ahead of the cart's motion, and touching it, is rammed
                             var to = body.position - now; to.y = 0f;
                             // Dot > 0 means the body lies within 90° of the flat motion. A body
                             // within 0.1 m of the cart's point (0.01 squared) counts as ahead in
                             // any direction.
-                            hit = (to.sqrMagnitude < 0.01f || Vector3.Dot(carried, to) > 0f) && Touches(cart, body);
-                            if (hit) HostPlugin.Journal.LogInfo($"[cart crush] rammed by a held cart at {carried.magnitude:0.00} m/s (needs held + {RamSpeed:0.0})");
+                            hit = (to.sqrMagnitude < 0.01f || Vector3.Dot(flat, to) > 0f) && Touches(cart, body);
+                            if (hit) HostPlugin.Journal.LogInfo($"[cart crush] rammed by a held cart at {flat.magnitude:0.00} m/s (needs held + {RamSpeed:0.0})");
                         }
                         if (!hit) continue;
                         Kill(enemy, inBin ? "in the bin" : "run over");
@@ -314,11 +314,11 @@ namespace AllInOneHost.Features
                     // even when several pieces or colliders meet it. Colliders without a body are
                     // not deduplicated here.
                     if (pushed != null && (pushed == ownBody || !SeenBodies.Add(pushed.GetInstanceID()))) continue;
-                    var search = touching.GetComponentInParent<EnemyParent>();
+                    var parent = touching.GetComponentInParent<EnemyParent>();
                     // The enemy is marked before the spawned-list test. Either way it is then not
                     // looked at again by another piece this check.
-                    if (search == null || !GoneNow.Add(search.GetInstanceID()) || !director.enemiesSpawned.Contains(search)) continue;
-                    var enemy = search.GetComponentInChildren<Enemy>(true);
+                    if (parent == null || !GoneNow.Add(parent.GetInstanceID()) || !director.enemiesSpawned.Contains(parent)) continue;
+                    var enemy = parent.GetComponentInChildren<Enemy>(true);
                     if (enemy == null) continue;
                     var health = enemy.GetComponentInChildren<EnemyHealth>(true);
                     // An enemy already dead or dying is passed over, so it is not hurt or logged

@@ -545,12 +545,12 @@ namespace AllInOneHost.Features
                 _lieSince = 0f;
                 return;
             }
-            float gap = Time.unscaledTime;
+            float now = Time.unscaledTime;
             // The first frame lying down only starts the clock. A stand-up follows after 1.5
             // seconds and repeats every 1.5 seconds while you stay down.
-            if (_lieSince <= 0f) { _lieSince = gap; return; }
-            if (gap - _lieSince < 1.5f) return;
-            _lieSince = gap;
+            if (_lieSince <= 0f) { _lieSince = now; return; }
+            if (now - _lieSince < 1.5f) return;
+            _lieSince = now;
 
             if (Time.unscaledTime - _lieNoteAt > 5f)
             {
@@ -609,23 +609,23 @@ namespace AllInOneHost.Features
             var tumble = pa != null ? pa.tumble : null;
             if (tumble == null || !tumble.isTumbling) { _downSince = -1f; _askedUpAt = -1f; return; }
 
-            float gap = Time.unscaledTime;
-            if (_downSince < 0f) { _downSince = gap; return; }
+            float now = Time.unscaledTime;
+            if (_downSince < 0f) { _downSince = now; return; }
             // The first 0.4 seconds down are ignored before an attempt to get up is watched for.
-            if (gap - _downSince < 0.4f) return;
+            if (now - _downSince < 0.4f) return;
 
             if (_askedUpAt < 0f)
             {
                 // Pressing Left or Jump counts as asking to get up, but not while the deck is
                 // shown.
-                if (!Deck.Shown && (SemiFunc.InputDown(InputKey.Left) || SemiFunc.InputDown(InputKey.Jump))) _askedUpAt = gap;
+                if (!Deck.Shown && (SemiFunc.InputDown(InputKey.Left) || SemiFunc.InputDown(InputKey.Jump))) _askedUpAt = now;
                 return;
             }
-            if (gap - _askedUpAt < 1.5f) return;
+            if (now - _askedUpAt < 1.5f) return;
             // Each request produces at most one report, and reports come at most every 8 seconds.
             _askedUpAt = -1f;
-            if (gap - _whyNoteAt < 8f) return;
-            _whyNoteAt = gap;
+            if (now - _whyNoteAt < 8f) return;
+            _whyNoteAt = now;
 
             int held = 0;
             try { if (tumble.physGrabObject != null && tumble.physGrabObject.playerGrabbing != null) held = tumble.physGrabObject.playerGrabbing.Count; } catch { }
@@ -659,12 +659,12 @@ namespace AllInOneHost.Features
                 if (carts == null) carts = Carts.All();
 
                 // Near means within 3 m of any cart's position.
-                bool riding = NearAny(carts, player.transform.position, 3f);
+                bool nearCart = NearAny(carts, player.transform.position, 3f);
 
                 int health = World.HealthOf(player);
                 // Healing needs an earlier reading. A player's first pass only records health. For
                 // example, seen 100 and now 70 heals 30. A player at zero health is not healed.
-                if (riding && player.playerHealth != null && health > 0 && HealthSeen.TryGetValue(id, out int seen) && health < seen)
+                if (nearCart && player.playerHealth != null && health > 0 && HealthSeen.TryGetValue(id, out int seen) && health < seen)
                 {
                     player.playerHealth.HealOther(seen - health, false);
                     health = seen;
@@ -674,7 +674,7 @@ namespace AllInOneHost.Features
                 HealthSeen[id] = health;
 
                 // Your own body is never stood up here.
-                if (!riding || World.Mine(player)) continue;
+                if (!nearCart || World.Mine(player)) continue;
                 var tumble = player.tumble;
                 if (tumble == null || !tumble.isTumbling || CarryOnBack.IsRiding(tumble) || tumble.isPlayerInputTriggered || World.Seated(player)) continue;
                 StandUp(tumble, true);

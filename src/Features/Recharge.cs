@@ -274,12 +274,12 @@ namespace AllInOneHost.Features
             var found = new List<KeyValuePair<string, string>>();
             try
             {
-                var dictionary = StatsManager.instance;
-                if (dictionary == null || dictionary.itemDictionary == null)
+                var stats = StatsManager.instance;
+                if (stats == null || stats.itemDictionary == null)
                 {
                     return found;
                 }
-                foreach (var item in dictionary.itemDictionary.Values)
+                foreach (var item in stats.itemDictionary.Values)
                 {
                     GameObject prefab = null;
                     try

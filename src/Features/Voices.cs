@@ -102,18 +102,18 @@ namespace AllInOneHost.Features
             // A zero time forces the next frame to apply the change.
             _playAt = 0f;
             if (dragging) return;                                             // the bar keeps moving — no journal line per pixel
-            string who2 = who + ": " + (silenced ? "muted" : fresh.Percent + " %")
+            string line = who + ": " + (silenced ? "muted" : fresh.Percent + " %")
                 + (cleaned ? ", noise filter (natural voice)" : string.Empty);
             if (forEveryone)
             {
                 Opt.Team.VolumeHost.Value = AsText(HostList);
                 _showAt = 0f;                                                 // send the list now, not on the 5 s timer
-                HostPlugin.Journal.LogInfo("[voices] " + who2 + " — for everybody running All In One Host");
+                HostPlugin.Journal.LogInfo("[voices] " + line + " — for everybody running All In One Host");
             }
             else
             {
                 Opt.Team.VolumeGuest.Value = AsText(OwnList);
-                HostPlugin.Journal.LogInfo("[voices] " + who2 + " — on this PC only (guest)");
+                HostPlugin.Journal.LogInfo("[voices] " + line + " — on this PC only (guest)");
             }
         }
 

@@ -122,8 +122,8 @@ namespace AllInOneHost.Game
                     // 6th and so on.
                     if ((i + 1) % PerStep == 0) yield return Pause();
                 }
-                string where2 = where == Send.ToTruck ? " to the truck." : where == Send.ToExtraction ? " to the extraction point." : " to you.";
-                Status = Stopped + "Teleported " + Done + "/" + Total + " player(s)" + where2;
+                string ending = where == Send.ToTruck ? " to the truck." : where == Send.ToExtraction ? " to the extraction point." : " to you.";
+                Status = Stopped + "Teleported " + Done + "/" + Total + " player(s)" + ending;
                 // Moves.Why holds the last failure, shown only when something did not arrive.
                 if (Done < Total && Moves.Why.Length > 0) Status += " (" + Moves.Why + ")";
                 HostPlugin.Journal.LogInfo("[haul] players " + Done + "/" + Total + " in " + clock.ElapsedMilliseconds + " ms");
@@ -377,10 +377,10 @@ namespace AllInOneHost.Game
                         if (!cart) return false;
                         if (cart.itemsInCart != null && cart.itemsInCart.Contains(o)) return true;
                         // Inside the cart's volume counts too.
-                        Vector3 in_ = cart.transform.InverseTransformPoint(at);
+                        Vector3 local = cart.transform.InverseTransformPoint(at);
                         // A box 1.6 m wide, 2.6 m long, from 0.5 m below to 1.6 m above the cart's
                         // origin.
-                        return Mathf.Abs(in_.x) < 0.8f && Mathf.Abs(in_.z) < 1.3f && in_.y > -0.5f && in_.y < 1.6f;
+                        return Mathf.Abs(local.x) < 0.8f && Mathf.Abs(local.z) < 1.3f && local.y > -0.5f && local.y < 1.6f;
                     case To.Extraction:
                         // Inside the zone when there is one, otherwise near the point.
                         return haveZone ? zone.Contains(at)

@@ -27,7 +27,7 @@ namespace AllInOneHost.Pilot
 
         private const float LoadTimes = 2f;     // kg of carried load per kg of cart
         private const float CatchUp = 12f;      // per second
-        private const float Thrown = 1.5f;      // a body's weight when its mass cannot be read
+        private const float UnknownMass = 1.5f;      // a body's weight when its mass cannot be read
         private static float _sweptAt;          // when the bins last stopped counting what is gone
         private static bool _announced;
         private static bool _complained;
@@ -119,7 +119,7 @@ namespace AllInOneHost.Pilot
                         {
                             continue;
                         }
-                        p += player.rb != null ? Mathf.Max(0.5f, player.rb.mass) : Thrown;
+                        p += player.rb != null ? Mathf.Max(0.5f, player.rb.mass) : UnknownMass;
                     }
                 }
             }

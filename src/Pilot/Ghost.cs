@@ -472,14 +472,14 @@ namespace AllInOneHost.Pilot
         // The cart nearest a point.
         private static PhysGrabCart NearestCart(UnityEngine.Vector3 from)
         {
-            PhysGrabCart away = null;
+            PhysGrabCart closest = null;
             float nearest = float.MaxValue;
             foreach (PhysGrabCart cart in CartList())
             {
                 float d2 = cart != null ? (cart.transform.position - from).sqrMagnitude : float.MaxValue;
-                if (d2 < nearest) { nearest = d2; away = cart; }
+                if (d2 < nearest) { nearest = d2; closest = cart; }
             }
-            return away;
+            return closest;
         }
 
         private static void Command(Errand errand)

@@ -179,7 +179,7 @@ namespace AllInOneHost.Pilot
         /// </summary>
         private bool escapeFound = true;
 
-        private static float _bodyRound = -1f;
+        private static float _bodyRadius = -1f;
         private static readonly RaycastHit[] FloorHits = new RaycastHit[8];
         private static readonly float[] Lengthwise = new float[] { 0f, 0.85f, -0.85f };
         private static readonly RaycastHit[] InHits = new RaycastHit[32];
@@ -424,7 +424,7 @@ namespace AllInOneHost.Pilot
         // it cannot be read
         private static float BodyRadius()
         {
-            if (_bodyRound > 0f) return _bodyRound;
+            if (_bodyRadius > 0f) return _bodyRadius;
             try
             {
                 PlayerCollisionStand stand = PlayerCollisionStand.instance;
@@ -436,10 +436,10 @@ namespace AllInOneHost.Pilot
                     // The radius is scaled by the larger flat scale and clamped to 0.15–0.8 m: a
                     // radius of 0.3 at scale 1.2 gives 0.36. Only a successful reading is cached;
                     // after a fallback it is read again next time.
-                    _bodyRound = Mathf.Clamp(col.radius * (ratio > 0.01f ? ratio : 1f), 0.15f, 0.8f);
-                    HostPlugin.Journal.LogInfo("[pilot] a player is " + _bodyRound.ToString("0.00") +
+                    _bodyRadius = Mathf.Clamp(col.radius * (ratio > 0.01f ? ratio : 1f), 0.15f, 0.8f);
+                    HostPlugin.Journal.LogInfo("[pilot] a player is " + _bodyRadius.ToString("0.00") +
                         " m round; a cart stops " + PlayerGap.ToString("0.0") + " m before them");
-                    return _bodyRound;
+                    return _bodyRadius;
                 }
             }
             catch (Exception) { }

@@ -147,9 +147,9 @@ internal static class Backdrop
                 var sampleV = (sampleY + 0.4f * height) / figureHeight;
                 const float pool = 0.7f;
                 float kept = gain;
-                float gainR = body.r;
-                float gainG = body.g;
-                float gainB = body.b;
+                float red = body.r;
+                float green = body.g;
+                float blue = body.b;
                 for (var i = 0; i < 4; i++)
                 {
                     var hotU = (sampleU - Lights[i, 0]) / Lights[i, 2];
@@ -172,16 +172,16 @@ internal static class Backdrop
                     // Each light is layered over the colour so far; total is the new coverage, and
                     // the colour is kept unpremultiplied.
                     var total = mix + kept * (1f - mix);
-                    gainR = (tint.r * mix + gainR * kept * (1f - mix)) / total;
-                    gainG = (tint.g * mix + gainG * kept * (1f - mix)) / total;
-                    gainB = (tint.b * mix + gainB * kept * (1f - mix)) / total;
+                    red = (tint.r * mix + red * kept * (1f - mix)) / total;
+                    green = (tint.g * mix + green * kept * (1f - mix)) / total;
+                    blue = (tint.b * mix + blue * kept * (1f - mix)) / total;
                     kept = total;
                 }
 
                 pixels[r * across + c] = new Color32(
-                    (byte)(gainR * 255f),
-                    (byte)(gainG * 255f),
-                    (byte)(gainB * 255f),
+                    (byte)(red * 255f),
+                    (byte)(green * 255f),
+                    (byte)(blue * 255f),
                     (byte)(Mathf.Clamp01(kept) * 255f));
             }
         }

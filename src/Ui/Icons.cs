@@ -346,14 +346,14 @@ internal static class Icons
             {
                 // A picture from the game itself: a soft rounded shadow under it, then the
                 // picture, whole with rounded corners or only the piece of it the slot names.
-                var grind = r.width * 0.2f;
+                var rounding = r.width * 0.2f;
                 // The shadow is pushed down by 6% of the height but at least 1 px, so a 20 px icon
                 // gets 1.2 px, at 40% of the fade. Corners are rounded by 20% of the width, 4 px
                 // on a 20 px icon.
-                Draw.Fill(new Rect(r.x, r.y + Mathf.Max(1f, r.height * 0.06f), r.width, r.height), new Color(0f, 0f, 0f, 0.4f * alpha), grind);
+                Draw.Fill(new Rect(r.x, r.y + Mathf.Max(1f, r.height * 0.06f), r.width, r.height), new Color(0f, 0f, 0f, 0.4f * alpha), rounding);
             // A piece within 0.001 of the full width and height counts as the whole picture, and
             // only then are the corners rounded.
-            if (slot.Piece.width >= 0.999f && slot.Piece.height >= 0.999f) { Draw.Image(r, slot.Picture, new Color(1f, 1f, 1f, alpha), grind); return; }
+            if (slot.Piece.width >= 0.999f && slot.Piece.height >= 0.999f) { Draw.Image(r, slot.Picture, new Color(1f, 1f, 1f, alpha), rounding); return; }
                 Draw.Part(r, slot.Picture, slot.Piece, new Color(1f, 1f, 1f, alpha));
                 return;
             }

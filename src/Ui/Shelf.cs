@@ -482,7 +482,7 @@ namespace AllInOneHost.Ui
             {
                 int stride = width * bpp;
                 var result = new Color32[side * side];
-                double lit = 0, wr = 0, wg = 0, wb = 0;
+                double sumR = 0, sumG = 0, sumA = 0, sumB = 0;
                 for (int y = 0; y < side; y++)
                 {
                     // Source rows for output row y. Height 256 at side 64 gives rows 4y to 4y+3. A
@@ -504,17 +504,17 @@ namespace AllInOneHost.Ui
                                 r += b[p] * a; g += b[p + 1] * a; bl += b[p + 2] * a; alpha += a; count++;
                             }
                         }
-                        lit += r; wr += g; wb += bl; wg += alpha;
-                        byte valuePixelsA = (byte)Math.Round(count > 0 ? alpha / count * 255.0 : 0.0);
-                        byte valuePixelsR = alpha > 0 ? (byte)Math.Round(r / alpha) : (byte)0;
-                        byte valuePixelsG = alpha > 0 ? (byte)Math.Round(g / alpha) : (byte)0;
-                        byte valuePixelsB = alpha > 0 ? (byte)Math.Round(bl / alpha) : (byte)0;
+                        sumR += r; sumG += g; sumB += bl; sumA += alpha;
+                        byte outA = (byte)Math.Round(count > 0 ? alpha / count * 255.0 : 0.0);
+                        byte outR = alpha > 0 ? (byte)Math.Round(r / alpha) : (byte)0;
+                        byte outG = alpha > 0 ? (byte)Math.Round(g / alpha) : (byte)0;
+                        byte outB = alpha > 0 ? (byte)Math.Round(bl / alpha) : (byte)0;
                         // Written bottom row first, since a Unity texture starts at the bottom and
                         // a PNG at the top.
-                        result[(side - 1 - y) * side + x] = new Color32(valuePixelsR, valuePixelsG, valuePixelsB, valuePixelsA);
+                        result[(side - 1 - y) * side + x] = new Color32(outR, outG, outB, outA);
                     }
                 }
-                luminance = wg > 0 ? Drawings.Luminance(lit / wg / 255.0, wr / wg / 255.0, wb / wg / 255.0) : -1f;
+                luminance = sumA > 0 ? Drawings.Luminance(sumR / sumA / 255.0, sumG / sumA / 255.0, sumB / sumA / 255.0) : -1f;
                 return result;
             }
         }
