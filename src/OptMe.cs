@@ -52,14 +52,14 @@ namespace AllInOneHost
                 ExtraSlots = On("Player", "Extra Slots", true, "Adds inventory slots after the game's own three. The new bar is built when the next level loads. The host must allow at least as many.");
                 SlotCount = Whole("Player", "Slot Count", 1, 1, MostExtraSlots, "How many slots are added on top of the three built-in ones. Used from the next level or a level reload.");
                 SlotKeys = new ConfigEntry<KeyCode>[MostExtraSlots];
-                KeyCode[] keyNow =
+                KeyCode[] defaultKeys =
                 [
                     KeyCode.Alpha4, KeyCode.Alpha5, KeyCode.Alpha6, KeyCode.Alpha7,
                     KeyCode.Alpha8, KeyCode.Alpha9, KeyCode.Alpha0
                 ];
                 for (int i = 0; i < MostExtraSlots; i++)
                 {
-                    SlotKeys[i] = Button("Player", "Slot " + (i + 4) + " Key", keyNow[i], "Equips or puts away whatever sits in slot " + (i + 4) + ".");
+                    SlotKeys[i] = Button("Player", "Slot " + (i + 4) + " Key", defaultKeys[i], "Equips or puts away whatever sits in slot " + (i + 4) + ".");
                 }
                 KeepInventory = On("Player", "Keep Inventory", true, "Slot contents survive death, the truck, the shop and the next level. Things held in the hands still fall.");
                 SlotViewer = On("Player", "Slot Viewer", false, "Host: shows what each player carries in their slots, in the Players tab, the Players Panel and the small viewer.");

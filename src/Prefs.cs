@@ -80,17 +80,17 @@ namespace AllInOneHost
                     new AcceptableValueRange<float>(FactorLow, FactorHigh)));
 
             // An older stored scale was a fixed multiplier; it is turned into a factor once
-            ConfigEntry<bool> dictated = file.Bind("Interface", "UIScaleIsFactor", false,
+            ConfigEntry<bool> scaleIsFactor = file.Bind("Interface", "UIScaleIsFactor", false,
                 "Set by the mod after it turned an older fixed UI scale into a factor on top of the automatic size. Leave it as it is.");
             // This runs only while the flag is false. On a fresh file savedScale is null, so Scale
             // starts at 1.
-            if (!dictated.Value)
+            if (!scaleIsFactor.Value)
             {
                 if (savedScale != null && float.TryParse(savedScale, NumberStyles.Float, CultureInfo.InvariantCulture, out float old)) Scale.Value = FactorFrom(old);
                 else Scale.Value = FactorStart;
                 // The flag is set even when parsing failed, so the conversion never runs a second
                 // time.
-                dictated.Value = true;
+                scaleIsFactor.Value = true;
             }
             Opacity = file.Bind("Interface", "Opacity", 1f,
                 new ConfigDescription("How solid the glass is. 1 is fully solid; lower values let the game shine through.",

@@ -1575,7 +1575,7 @@ namespace AllInOneHost.Features
                 return;
             }
             var climb = Spare(Opt.Team.RideKey.Value, pick);
-            var ride = Spare(Opt.Team.CarryLockKey.Value, pick);
+            var lockKey = Spare(Opt.Team.CarryLockKey.Value, pick);
             Seat seat;
             // While riding, only the keys OffKeys allows start anything; the pick key does
             // nothing.
@@ -1584,12 +1584,12 @@ namespace AllInOneHost.Features
                 bool byClimb, byPin;
                 OffKeys(seat, out byClimb, out byPin);
                 if (byClimb && climb != KeyCode.None && key == climb) { Begin(Act.Leave, key); return; }
-                if (byPin && ride != KeyCode.None && key == ride) { Begin(Act.Leave, key); return; }
+                if (byPin && lockKey != KeyCode.None && key == lockKey) { Begin(Act.Leave, key); return; }
                 return;
             }
             if (climb != KeyCode.None && key == climb) { AimClimb(me, key); return; }
             if (key == pick) { AimCarry(me, key, false); return; }
-            if (ride != KeyCode.None && key == ride) { AimCarry(me, key, true); }
+            if (lockKey != KeyCode.None && key == lockKey) { AimCarry(me, key, true); }
         }
 
         private static void AimClimb(PlayerAvatar me, KeyCode key)
@@ -1940,14 +1940,14 @@ namespace AllInOneHost.Features
         private static void GuestShield()
         {
             var mine = MyView();
-            var riding = World.Me;
+            var me = World.Me;
 
             var pretend = new Dictionary<int, int>();
-            if (mine != 0 && riding != null)
+            if (mine != 0 && me != null)
             {
                 foreach (var seat in Seats)
                 {
-                    if (seat.Bearer == mine || (seat.What == Load.Body && RiderOf(seat.Thing) == riding))
+                    if (seat.Bearer == mine || (seat.What == Load.Body && RiderOf(seat.Thing) == me))
                     {
                         // Keyed by the carried thing's view: every ride this player carries, and
                         // the one this player rides.
@@ -1956,14 +1956,14 @@ namespace AllInOneHost.Features
                 }
             }
             var gone = new List<int>(MyPairs.Keys);
-            foreach (var cart in gone)
+            foreach (var view in gone)
             {
-                if (!pretend.ContainsKey(cart))
+                if (!pretend.ContainsKey(view))
                 {
                     // A ride gone from the host's list has its pairs switched back 1.5 s later, as
                     // on the host.
-                    Restore.Add(new Undo { Due = Time.time + 1.5f, Pairs = MyPairs[cart] });
-                    MyPairs.Remove(cart);
+                    Restore.Add(new Undo { Due = Time.time + 1.5f, Pairs = MyPairs[view] });
+                    MyPairs.Remove(view);
                 }
             }
             // Once a second every pair is rebuilt; between passes only new rides get pairs.
@@ -1979,7 +1979,7 @@ namespace AllInOneHost.Features
                     continue;
                 }
                 var thing = ThingByView(pair.Key);
-                var bearer = pair.Value == mine ? riding : AvatarByView(pair.Value);
+                var bearer = pair.Value == mine ? me : AvatarByView(pair.Value);
                 if (thing == null || bearer == null)
                 {
                     continue;
@@ -2198,8 +2198,8 @@ namespace AllInOneHost.Features
         {
             var bearer = AvatarByView(seat.Bearer);
 
-            var lord = false;
-            try { lord = me.tumble != null && me.tumble.tumbleOverride; } catch { }
+            var locked = false;
+            try { locked = me.tumble != null && me.tumble.tumbleOverride; } catch { }
             bool byClimb, byPin;
             OffKeys(seat, out byClimb, out byPin);
             var keys = (byClimb ? KeyTag(Opt.Team.RideKey.Value) : "") + (byPin ? KeyTag(Opt.Team.CarryLockKey.Value) : "");
@@ -2207,11 +2207,11 @@ namespace AllInOneHost.Features
             // Keys are shown when the climb key applies, or when the lock key applies and the
             // rider is held down. A held rider with no usable key sees Locked; anyone else sees
             // the jump hint.
-            if (keys.Length > 0 && (byClimb || (byPin && lord)))
+            if (keys.Length > 0 && (byClimb || (byPin && locked)))
             {
                 kept = keys + Tr.T("get off");
             }
-            else if (lord)
+            else if (locked)
             {
                 kept = Tr.T("Locked");
             }
@@ -2222,7 +2222,7 @@ namespace AllInOneHost.Features
 
             var who = bearer != null ? World.Name(bearer) : "?";
             // The key changes with the bearer or the locked state, which restarts the 4 s display.
-            return Briefly("c" + seat.Bearer + (lord ? "L" : ""), who + "   " + kept);
+            return Briefly("c" + seat.Bearer + (locked ? "L" : ""), who + "   " + kept);
         }
 
         private static string CarrierLine(List<Seat> mine, string carryKey)

@@ -94,8 +94,8 @@ namespace AllInOneHost.Features
                     || g.GetComponentInParent<EnemyParent>() != null;
                 bool cart = g.GetComponent<PhysGrabCart>() != null;
                 // Anything carrying ItemAttributes is excluded, whatever else it is.
-                bool plain = g.GetComponent<ItemAttributes>() != null;
-                return player || corpse || enemy || cart || plain;
+                bool isItem = g.GetComponent<ItemAttributes>() != null;
+                return player || corpse || enemy || cart || isItem;
             }
             catch
             {
@@ -307,16 +307,16 @@ namespace AllInOneHost.Features
                 && thing.gameObject == account.Chest.gameObject)
                 return false; // the cart's own chest is never taken again
             var worth = thing.GetComponent<ValuableObject>();
-            bool falseChest = IsCosmetic(thing, worth);
-            if (!falseChest && worth == null)
+            bool isBox = IsCosmetic(thing, worth);
+            if (!isBox && worth == null)
                 return false;
             // Reported.Add is true once per box, so each box is logged once for the session.
-            if (falseChest && Reported.Add(thing.GetInstanceID()))
+            if (isBox && Reported.Add(thing.GetInstanceID()))
                 HostPlugin.Journal.LogInfo("[cart] cosmetic box '" + thing.name + "' lies in a cart; boxes are " + (takeBoxes ? "stored" : "not stored"));
             // Boxes in an extraction are left alone so the game can take them there.
-            if (falseChest && (!takeBoxes || atPad))
+            if (isBox && (!takeBoxes || atPad))
                 return false;
-            if (!falseChest && !takeLoot)
+            if (!isBox && !takeLoot)
                 return false;
 
             // A thing must lie in the cart for the set delay before it is taken. The timer
@@ -339,7 +339,7 @@ namespace AllInOneHost.Features
             // delay again.
             FirstTouch.Remove(key);
 
-            if (falseChest)
+            if (isBox)
             {
                 // Returns false because a box carries no money.
                 Park(cid, thing.gameObject); // a box carries no money, nothing is counted

@@ -468,11 +468,11 @@ namespace AllInOneHost.Features
                     {
                         float c = _cosTable[i * stride];
                         float s = back ? _sinTable[i * stride] : -_sinTable[i * stride];
-                        int p = b + i, det = p + half;
-                        float tr = _real[det] * c - _imag[det] * s;
-                        float ti = _real[det] * s + _imag[det] * c;
-                        _real[det] = _real[p] - tr;
-                        _imag[det] = _imag[p] - ti;
+                        int p = b + i, partner = p + half;
+                        float tr = _real[partner] * c - _imag[partner] * s;
+                        float ti = _real[partner] * s + _imag[partner] * c;
+                        _real[partner] = _real[p] - tr;
+                        _imag[partner] = _imag[p] - ti;
                         _real[p] += tr;
                         _imag[p] += ti;
                     }

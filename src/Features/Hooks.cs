@@ -7,7 +7,7 @@ namespace AllInOneHost.Features
 {
     internal static class Hooks
     {
-        internal static Harmony Kit;
+        internal static Harmony Patcher;
         internal static int Placed;
         internal static int Missed;
 
@@ -31,7 +31,7 @@ namespace AllInOneHost.Features
             {
                 // A null handler name leaves that kind of patch out. A named handler that cannot
                 // be found throws here and is caught below, so it counts as missed.
-                Kit.Patch(target, prefix: Handler(owner, before),
+                Patcher.Patch(target, prefix: Handler(owner, before),
                           postfix: Handler(owner, after), finalizer: Handler(owner, cleanup));
                 // Counts methods patched, not handlers.
                 Placed++; Own(target);
@@ -48,7 +48,7 @@ namespace AllInOneHost.Features
             if (target == null) { Missed++; HostPlugin.Journal.LogWarning("Rewrite skipped, the game has no " + label); return false; }
             try
             {
-                Kit.Patch(target, transpiler: Handler(owner, rewriter));
+                Patcher.Patch(target, transpiler: Handler(owner, rewriter));
                 Placed++; Own(target);
                 return true;
             }
@@ -83,7 +83,7 @@ namespace AllInOneHost.Features
             if (target == null) return false;
             try
             {
-                Kit.Patch(target, prefix: Handler(owner, before),
+                Patcher.Patch(target, prefix: Handler(owner, before),
                           postfix: Handler(owner, after), finalizer: Handler(owner, cleanup));
                 Own(target);
                 return true;
@@ -125,7 +125,7 @@ namespace AllInOneHost.Features
         internal static void Start()
         {
             // Created on first use. Every patching call runs Start first.
-            if (Kit == null) Kit = new Harmony("AllInOneHost");
+            if (Patcher == null) Patcher = new Harmony("AllInOneHost");
         }
 
         // A handler that cannot be found is a fault in the plugin, so it throws.

@@ -1199,12 +1199,12 @@ namespace AllInOneHost.Features
                     HostPlugin.Journal.LogInfo("[delete] " + attrs.instanceName + " left the run and the save");
                 }
                 // For an enemy the whole parent is removed, after it leaves the director's list.
-                EnemyParent me = target.GetComponentInParent<EnemyParent>();
+                EnemyParent enemy = target.GetComponentInParent<EnemyParent>();
                 bool left;
-                if (me != null)
+                if (enemy != null)
                 {
-                    Unlist(me);
-                    left = Wipe(me.gameObject);
+                    Unlist(enemy);
+                    left = Wipe(enemy.gameObject);
                 }
                 else left = Wipe(target.gameObject);
                 // Only a removal that worked and was described goes on the undo list.
@@ -1407,11 +1407,11 @@ namespace AllInOneHost.Features
             Draw.Line(chip, HintAmber, 1.5f, chip.height * 0.5f);
             Ink.Put(chip, _hintCount, 20f, HintAmber, true, TextAnchor.MiddleCenter, false);
             // A bar under both shows what part of the seven seconds is left.
-            float seconds = Mathf.Clamp01((UndoSeconds - (Time.unscaledTime - Recent[Recent.Count - 1].When)) / UndoSeconds);
+            float share = Mathf.Clamp01((UndoSeconds - (Time.unscaledTime - Recent[Recent.Count - 1].When)) / UndoSeconds);
             Rect bar = new Rect(sx, top + size + 2, width, 4);
             Draw.Fill(bar, new Color(0f, 0f, 0f, 0.5f), 2f);
             // Once any time is left, the filled part is at least 4 px wide.
-            if (seconds > 0.001f) Draw.Fill(new Rect(bar.x, bar.y, Mathf.Max(4, bar.width * seconds), bar.height), HintAmber, 2f);
+            if (share > 0.001f) Draw.Fill(new Rect(bar.x, bar.y, Mathf.Max(4, bar.width * share), bar.height), HintAmber, 2f);
         }
         private static readonly Color HintAmber = new Color(1f, 0.78f, 0.35f, 1f);
         private static readonly List<Gone> Recent = new List<Gone>();

@@ -399,8 +399,8 @@ namespace AllInOneHost.Features
         {
             try
             {
-                string me2 = World.Id(me);
-                if (string.IsNullOrEmpty(me2))
+                string myId = World.Id(me);
+                if (string.IsNullOrEmpty(myId))
                 {
                     // Without a Steam id, the team level cannot be read, so everything is cleared
                     // instead.
@@ -422,11 +422,11 @@ namespace AllInOneHost.Features
                             if (!string.IsNullOrEmpty(steam))
                                 team = System.Math.Max(team, TeamLevel(steam, name));
                         }
-                    int level = Level(me2, name);
+                    int level = Level(myId, name);
                     if (level != team) Give(me, name, team - level, true);
                     // Set after Give, which would otherwise count this change as the window's own
                     // share.
-                    OwnLevels[Slot(me2, name)] = 0;
+                    OwnLevels[Slot(myId, name)] = 0;
                     if (team > 0)
                         cleared.Add(Title(name) + " " + team);
                 }

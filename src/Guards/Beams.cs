@@ -105,7 +105,7 @@ namespace AllInOneHost.Guards
                 float now = Time.unscaledTime;
                 bool ours = grabber.isLocal;
                 string why;
-                bool theirs = false;
+                bool switchOff = false;
                 // The points are checked first because the distance branch below reads their
                 // positions.
                 if (__instance.PhysGrabPoint == null || __instance.PhysGrabPointOrigin == null
@@ -128,7 +128,7 @@ namespace AllInOneHost.Guards
                     }
                     why = "nothing is held";
                     // Only this branch also switches the grabber off, after the beam is hidden.
-                    theirs = true;
+                    switchOff = true;
                 }
                 else if (!ours)
                 {
@@ -158,7 +158,7 @@ namespace AllInOneHost.Guards
                 // delay again.
                 Odd.Remove(key);
                 // If switching off throws, the beam stays hidden and the note is still logged.
-                if (theirs && grabber.physGrabBeamActive)
+                if (switchOff && grabber.physGrabBeamActive)
                 {
                     try
                     {

@@ -398,11 +398,11 @@ namespace AllInOneHost.Pages
                     Bits.Slide(Opt.Run.CrushRange, "Range", 0, 100, n => n == 0 ? Tr.T("anywhere") : n + " m");
                     Bits.Slide(Opt.Run.CrushText, "Text Size", 0.7f, 2.5f, 0.1f, "0.0");
                     Bits.Slide(Opt.Run.CrushPosition, "Position", 50, 300, null);
-                    int at3 = Array.IndexOf(Opt.Run.CrushFonts, Opt.Run.CrushFont.Value);
-                    int pick3 = Kit.Choice("lv.crushfont", Opt.Run.CrushFonts, Mathf.Max(0, at3));
-                    // A stored font missing from the list gives at3 = -1, so whatever Choice
+                    int fontAt = Array.IndexOf(Opt.Run.CrushFonts, Opt.Run.CrushFont.Value);
+                    int fontPick = Kit.Choice("lv.crushfont", Opt.Run.CrushFonts, Mathf.Max(0, fontAt));
+                    // A stored font missing from the list gives fontAt = -1, so whatever Choice
                     // returns differs and is written back as a real entry.
-                    if (pick3 != at3) Opt.Run.CrushFont.Value = Opt.Run.CrushFonts[pick3];
+                    if (fontPick != fontAt) Opt.Run.CrushFont.Value = Opt.Run.CrushFonts[fontPick];
                     Kit.Flow(false);
                     if (Kit.Button("lv.crushhome", "Reset Position", Tone.Plain)) Features.CrushList.PlaceByItself();
                     Kit.EndFlow();
@@ -487,29 +487,29 @@ namespace AllInOneHost.Pages
                 int tag = Game.Beasts.Tag(enemy);
                 // Tag 0 means untagged. The two prefixes keep tagged and instance-id keys from
                 // colliding.
-                string at2 = tag != 0 ? "lv.en" + tag : "lv.eo" + enemy.GetInstanceID();
+                string rowKey = tag != 0 ? "lv.en" + tag : "lv.eo" + enemy.GetInstanceID();
                 Kit.Raw(Game.Beasts.Label(enemy), Kit.Body, 12.5f, true);
                 string about = Game.Beasts.About(enemy.name);
                 if (!string.IsNullOrEmpty(about)) Kit.Raw(about, Kit.Faint, 11f, false);
                 Kit.Flow(false);
                 if (Bits.Host)
                 {
-                    if (Kit.Button(at2 + ".kill", "Kill", Tone.Warn)) Bits.Result(Game.Beasts.Kill(enemy), "Killed", Game.Beasts.Label(enemy));
+                    if (Kit.Button(rowKey + ".kill", "Kill", Tone.Warn)) Bits.Result(Game.Beasts.Kill(enemy), "Killed", Game.Beasts.Label(enemy));
                     // The button is drawn and read first, so a press with no local avatar is
                     // consumed and does nothing. The target is 3 m in front of the host.
-                    if (Kit.Button(at2 + ".pull", "Teleport To Me", Tone.Plain) && me != null)
+                    if (Kit.Button(rowKey + ".pull", "Teleport To Me", Tone.Plain) && me != null)
                         Bits.Result(Game.Beasts.Pull(enemy, me.transform.position + me.transform.forward * 3f), "Teleported", Game.Beasts.Label(enemy));
-                    if (Kit.Button(at2 + ".gone", "Despawn", Tone.Plain)) Bits.Result(Game.Beasts.SendAway(enemy), "Despawned", Game.Beasts.Label(enemy));
-                    if (Kit.Careful(at2 + ".delete", "Delete", Tone.Warn)) Bits.Result(Game.Beasts.Delete(enemy), "Removed", Game.Beasts.Label(enemy));
+                    if (Kit.Button(rowKey + ".gone", "Despawn", Tone.Plain)) Bits.Result(Game.Beasts.SendAway(enemy), "Despawned", Game.Beasts.Label(enemy));
+                    if (Kit.Careful(rowKey + ".delete", "Delete", Tone.Warn)) Bits.Result(Game.Beasts.Delete(enemy), "Removed", Game.Beasts.Label(enemy));
                 }
                 else
                 {
                     // Guests send the tag as text in invariant culture, so the host parses the
                     // same digits.
                     string id = tag.ToString(CultureInfo.InvariantCulture);
-                    if (Kit.Button(at2 + ".kill", "Kill", Tone.Warn)) MePage.Asked(Asks.Send(Net.Deed.BeastSlay, id));
-                    if (Kit.Button(at2 + ".pull", "Teleport To Me", Tone.Plain)) MePage.Asked(Asks.Send(Net.Deed.BeastFetch, id));
-                    if (Kit.Button(at2 + ".gone", "Despawn", Tone.Plain)) MePage.Asked(Asks.Send(Net.Deed.BeastGone, id));
+                    if (Kit.Button(rowKey + ".kill", "Kill", Tone.Warn)) MePage.Asked(Asks.Send(Net.Deed.BeastSlay, id));
+                    if (Kit.Button(rowKey + ".pull", "Teleport To Me", Tone.Plain)) MePage.Asked(Asks.Send(Net.Deed.BeastFetch, id));
+                    if (Kit.Button(rowKey + ".gone", "Despawn", Tone.Plain)) MePage.Asked(Asks.Send(Net.Deed.BeastGone, id));
                 }
                 Kit.EndFlow();
             }
@@ -682,16 +682,16 @@ namespace AllInOneHost.Pages
                     Bits.Flag(Opt.Run.RechargeTruckOnly, "Truck Only", "Inside a level only items in the truck, or held by someone in the truck, are charged.");
                     Bits.Flag(Opt.Run.RechargeOnce, "Once Per Visit", "An item charged to full waits until it has left the truck or the level changes.");
                     Kit.Heading("Items");
-                    var item = Features.Recharge.ChargeableItems();
+                    var items = Features.Recharge.ChargeableItems();
                     Kit.Flow(false);
                     if (Kit.Button("lv.rc.allon", "All On", Tone.Plain))
-                        foreach (var row in item) Features.Recharge.SetSkipped(row.Key, false);
+                        foreach (var row in items) Features.Recharge.SetSkipped(row.Key, false);
                     if (Kit.Button("lv.rc.alloff", "All Off", Tone.Plain))
-                        foreach (var row in item) Features.Recharge.SetSkipped(row.Key, true);
+                        foreach (var row in items) Features.Recharge.SetSkipped(row.Key, true);
                     Kit.EndFlow();
-                    if (item.Count == 0) Kit.Note("The item list fills once a run has started.");
+                    if (items.Count == 0) Kit.Note("The item list fills once a run has started.");
                     Kit.Checks(2);
-                    foreach (var row in item)
+                    foreach (var row in items)
                     {
                         // The check shows "treated", the opposite of skipped. When it changes, the
                         // old treated value becomes the new skip flag. Unticking a treated item

@@ -270,9 +270,9 @@ namespace AllInOneHost.Pages
             {
                 // The translation may have changed, and every item's name is kept with the item.
                 foreach (Maker.Entry e in _catalog)
-                    if (e.Kind == Maker.Kind.Item && e.Source is Item rolled)
+                    if (e.Kind == Maker.Kind.Item && e.Source is Item item)
                     {
-                        e.Label = Game.Wares.Name(rolled);
+                        e.Label = Game.Wares.Name(item);
                         e.Low = null;
                     }
 
@@ -437,10 +437,10 @@ namespace AllInOneHost.Pages
                 default:
                     e.Shade = Hues.Item(e.Category, e.Short);
                     // The item's own picture once it is ready, else its icon.
-                    Item rolled = e.Source as Item;
+                    Item item = e.Source as Item;
                     // Only entries whose source is an Item can get their own picture; the rest
                     // keep the icon for Short.
-                    Shelf.Slot wear = rolled != null ? Shelf.ForItem(rolled, Game.Wares.Drawing(e.Raw), Icons.For(e.Short)) : null;
+                    Shelf.Slot wear = item != null ? Shelf.ForItem(item, Game.Wares.Drawing(e.Raw), Icons.For(e.Short)) : null;
                     e.Look = wear != null ? Icons.Later(wear, e.Shade) : Icons.For(e.Short);
                     break;
             }

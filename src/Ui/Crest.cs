@@ -324,15 +324,15 @@ namespace AllInOneHost.Ui
             {
                 // The wheel's scale comes from Settle, so it briefly swells past full size before
                 // settling at 1, while turning in from -260 degrees.
-                float half = Settle(Stage(s, 0.3f, 0.85f));
-                float ride = (1f - half) * -260f;
+                float scale = Settle(Stage(s, 0.3f, 0.85f));
+                float turn = (1f - scale) * -260f;
                 Vector2 centre = new Vector2(Hub, Hub);
                 // The order matters: colour A over the whole wheel, B over the middle band, C over
                 // the far band on top, then the outline.
-                Put(wheel, Palette.Fade(Palette.A, sweep), ride, half, Vector2.zero, centre);
-                Put(wheelMid, Palette.Fade(Palette.B, sweep), ride, half, Vector2.zero, centre);
-                Put(wheelEnd, Palette.Fade(Palette.C, sweep), ride, half, Vector2.zero, centre);
-                Put(wheelRim, new Color(1f, 1f, 1f, Pace * sweep), ride, half, Vector2.zero, centre);
+                Put(wheel, Palette.Fade(Palette.A, sweep), turn, scale, Vector2.zero, centre);
+                Put(wheelMid, Palette.Fade(Palette.B, sweep), turn, scale, Vector2.zero, centre);
+                Put(wheelEnd, Palette.Fade(Palette.C, sweep), turn, scale, Vector2.zero, centre);
+                Put(wheelRim, new Color(1f, 1f, 1f, Pace * sweep), turn, scale, Vector2.zero, centre);
             }
 
             Put(gloss, new Color(1f, 1f, 1f, 0.5f), 0f, 1f, Vector2.zero, new Vector2(Hub, Hub));
@@ -615,15 +615,15 @@ namespace AllInOneHost.Ui
             int n = p.Length / 2;
             void Side(float ax, float ay, float bx, float by)
             {
-                float vx = bx - ax, wy = by - ay;
-                float wx = x - ax, yy = y - ay;
-                float v2 = vx * vx + wy * wy;
+                float vx = bx - ax, vy = by - ay;
+                float wx = x - ax, wy = y - ay;
+                float v2 = vx * vx + vy * vy;
                 // A zero-length side, such as the repeated point closing the star, measures to its
                 // start.
-                float t = v2 > 0 ? Mathf.Clamp01((wx * vx + yy * wy) / v2) : 0f;
-                best = Mathf.Min(best, Sq(wx - vx * t) + Sq(yy - wy * t));
-                // Divides by wy only when the side straddles y, so wy is never zero there.
-                if ((ay > y) != (by > y) && x < vx * (y - ay) / wy + ax) put = !put;
+                float t = v2 > 0 ? Mathf.Clamp01((wx * vx + wy * vy) / v2) : 0f;
+                best = Mathf.Min(best, Sq(wx - vx * t) + Sq(wy - vy * t));
+                // Divides by vy only when the side straddles y, so vy is never zero there.
+                if ((ay > y) != (by > y) && x < vx * (y - ay) / vy + ax) put = !put;
             }
             // b trails a by one, so the last side joins the final point back to the first.
             for (int a = 0, b = n - 1; a < n; b = a++) Side(p[b * 2], p[b * 2 + 1], p[a * 2], p[a * 2 + 1]);

@@ -740,7 +740,7 @@ namespace AllInOneHost.Ui
         internal static UnityEngine.Color32[] Paint(Layer[] layers, out float luminance)
         {
             // Rounds to 2, so the shadow sits two pixels lower.
-            int glow = (int)Math.Round(2.4, MidpointRounding.AwayFromZero);
+            int drop = (int)Math.Round(2.4, MidpointRounding.AwayFromZero);
             // Coverage is the costly step: 1600 pixels times 16 subsamples per shape. It is
             // computed once per layer and reused by all three passes.
             var covers = new double[layers.Length][];
@@ -789,14 +789,14 @@ namespace AllInOneHost.Ui
             {
                 // Only rows 0..37 cast a shadow. The shadow of the bottom two rows would fall
                 // below the texture.
-                for (int y = 0; y + glow < Size; y++)
+                for (int y = 0; y + drop < Size; y++)
                 {
                     for (int x = 0; x < Size; x++)
                     {
                         double alpha = covers[li][(y * Size) + x] * 0.4 * layers[li].A;
                         if (alpha > 0)
                         {
-                            Over(px, ((y + glow) * Size) + x, 0, 0, 0, alpha);
+                            Over(px, ((y + drop) * Size) + x, 0, 0, 0, alpha);
                         }
                     }
                 }
