@@ -1928,9 +1928,9 @@ namespace AllInOneHost.Features
         /// when PUN's objects are missing, or on failure. Only the first failure across all
         /// clearing is logged.
         /// </summary>
-        private static bool ClearCreate(int made)
+        private static bool ClearCreate(int instantiationId)
         {
-            if (made < 1) return false;
+            if (instantiationId < 1) return false;
             try
             {
                 Hashtable filter = PhotonNetwork.removeFilter;
@@ -1939,7 +1939,7 @@ namespace AllInOneHost.Features
                 // PUN's shared filter and options objects are changed in place. The instantiation
                 // id goes into the filter, and the caching option is set to removal, before the
                 // event is raised.
-                filter[PhotonNetwork.keyByteSeven] = made;
+                filter[PhotonNetwork.keyByteSeven] = instantiationId;
                 options.CachingOption = EventCaching.RemoveFromRoomCache;
                 PhotonNetwork.RaiseEventInternal(CleanEvent, filter, options, SendOptions.SendReliable);
                 return true;

@@ -136,15 +136,15 @@ internal static class LevelRules
     {
         foreach (var player in Game.World.Everyone())
         {
-            var name = Game.World.Id(player); if (string.IsNullOrEmpty(name)) continue;
+            var id = Game.World.Id(player); if (string.IsNullOrEmpty(id)) continue;
             if (!Game.World.Dead(player))
             {
-                DiedAt.Remove(name);
+                DiedAt.Remove(id);
                 continue;
             }
-            if (!DiedAt.TryGetValue(name, out var downAt))
+            if (!DiedAt.TryGetValue(id, out var downAt))
             {
-                DiedAt[name] = Time.unscaledTime;
+                DiedAt[id] = Time.unscaledTime;
                 continue;
             }
             // ReviveLate runs once a second and starts the clock at the first sighting. With a 10
@@ -152,7 +152,7 @@ internal static class LevelRules
             if (Time.unscaledTime - downAt <= Opt.Team.ReviveDelay.Value) continue;
             // The entry is dropped before reviving, so a failed revive starts a fresh wait at the
             // next sighting.
-            DiedAt.Remove(name);
+            DiedAt.Remove(id);
             if (!Game.Deeds.Revive(player)) continue;
             Flags.Excuse(player, 4f);
             var place = Opt.Team.RevivePlace.Value;  // "Me" | "Extraction" | "Truck"
@@ -287,18 +287,18 @@ internal static class LevelRules
             }
             foreach (var player in Game.World.Everyone())
             {
-                var name = Game.World.Id(player); if (string.IsNullOrEmpty(name)) continue;
-                if (!Game.World.Dead(player)) { DeadInShop.Remove(name); continue; }
+                var id = Game.World.Id(player); if (string.IsNullOrEmpty(id)) continue;
+                if (!Game.World.Dead(player)) { DeadInShop.Remove(id); continue; }
                 // This sums frame times rather than storing a start time, so only time spent dead
                 // while holding counts. A new entry starts at 0. For example, a 3 s delay at 60
                 // fps takes about 180 frames.
-                var down = DeadInShop.GetValueOrDefault(name) + Time.unscaledDeltaTime;
+                var down = DeadInShop.GetValueOrDefault(id) + Time.unscaledDeltaTime;
                 if (down < Opt.Run.ShopReviveDelay.Value)
                 {
-                    DeadInShop[name] = down;
+                    DeadInShop[id] = down;
                     continue;
                 }
-                DeadInShop.Remove(name);
+                DeadInShop.Remove(id);
                 var done = Game.Deeds.Revive(player);
                 HostPlugin.Journal.LogInfo($"[shop revive] {Game.World.Name(player)} was dead {down:0.0} s in the shop: {(done ? "revived" : "the revive failed")}");
             }

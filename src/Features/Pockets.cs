@@ -97,10 +97,10 @@ namespace AllInOneHost.Features
             try
             {
                 if (index < 0 || index >= 21) { return; }
-                List<InventorySpot> emptySpots = __instance.GetAllSpots();
+                List<InventorySpot> spots = __instance.GetAllSpots();
                 // Pads with nulls until index is a valid position. For example, a list of 3 and
                 // index 5 gets 3 nulls, giving a count of 6.
-                while (emptySpots.Count <= index) { emptySpots.Add(null); }
+                while (spots.Count <= index) { spots.Add(null); }
             }
             catch { } // A setup catch is not a round failure worth warning about.
         }

@@ -30,9 +30,9 @@ namespace AllInOneHost.Game
         {
             // Plain drops the front and the "(Clone)" first, then spaces, underscores and dashes
             // go and the rest is lowercased, so "Enemy - Slow Walk(Clone)" becomes "slowwalk".
-            var lower = Plain(raw);
-            var sb = new System.Text.StringBuilder(lower.Length);
-            foreach (char c in lower)
+            var plain = Plain(raw);
+            var sb = new System.Text.StringBuilder(plain.Length);
+            foreach (char c in plain)
                 if (c != ' ' && c != '_' && c != '-') sb.Append(char.ToLowerInvariant(c));
             return sb.ToString();
         }
@@ -121,10 +121,10 @@ namespace AllInOneHost.Game
 
             // Column 2 is the short kind, so "Enemy - Duck" reads "Apex Predator (duck)". The
             // longer line in column 3 is what About gives.
-            var then = Zoo[row, 2];                            // a line about it
+            var kind = Zoo[row, 2];
             // Compared after the group count is added, so only a name without a count can swallow
             // an identical kind.
-            return string.Equals(then, name, StringComparison.OrdinalIgnoreCase) ? name : name + " (" + then + ")";
+            return string.Equals(kind, name, StringComparison.OrdinalIgnoreCase) ? name : name + " (" + kind + ")";
         }
 
         /// <summary>
@@ -235,9 +235,9 @@ namespace AllInOneHost.Game
             try
             {
                 if (!ep) return false;
-                var probe = ep.Enemy;
-                var health = probe != null ? probe.Health : null;
-                if (health == null && probe != null) health = probe.GetComponentInChildren<EnemyHealth>(true);
+                var enemy = ep.Enemy;
+                var health = enemy != null ? enemy.Health : null;
+                if (health == null && enemy != null) health = enemy.GetComponentInChildren<EnemyHealth>(true);
                 if (health != null)
                 {
                     // Saved so it can be put back after the hit.

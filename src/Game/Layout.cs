@@ -54,10 +54,10 @@ namespace AllInOneHost.Game
             _depthLimit = Mathf.Max(0.8f, reach - _start - 0.3f);
 
             // And sideways, measured out at the first row; narrower when close.
-            Vector3 out_ = from + _ahead * _start;
+            Vector3 firstRow = from + _ahead * _start;
             // A ray hit returns a distance below 3; otherwise the full 3 m is taken.
-            float left = Clear(out_, -_side, 3f);
-            float right = Clear(out_, _side, 3f);
+            float left = Clear(firstRow, -_side, 3f);
+            float right = Clear(firstRow, _side, 3f);
             float cap = near < 2f ? 1.4f : 2.2f;
 
             // Both sides are 3 m clear: 3 - 0.25 = 2.75, capped to 2.2 (or 1.4 close in). This is
@@ -151,7 +151,7 @@ namespace AllInOneHost.Game
             }
 
             // This one's own slot: its middle, however wide it is.
-            float across_ = _across + across * 0.5f - _halfWidth;
+            float sideways = _across + across * 0.5f - _halfWidth;
             // The footprint is treated as square: the share of the row is also its depth.
             float depth = _start + _rowStart + across * 0.5f;
 
@@ -159,7 +159,7 @@ namespace AllInOneHost.Game
             _rowDeep = Mathf.Max(_rowDeep, across);
             _layerTall = Mathf.Max(_layerTall, h);
 
-            Vector3 at = _feet + _ahead * depth + _side * across_;
+            Vector3 at = _feet + _ahead * depth + _side * sideways;
             // Colliders with a rigidbody are never floor, so things already placed don't raise
             // Ground. The layer height is added instead. h/2 because the point is the middle, and
             // 0.05 m of air underneath.

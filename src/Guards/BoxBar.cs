@@ -39,12 +39,12 @@ namespace AllInOneHost.Guards
                     // message.
                     return false;
                 }
-                float reported = __instance == null || __instance.notValuableObject == null ? 0f
+                float healthMax = __instance == null || __instance.notValuableObject == null ? 0f
                     : __instance.notValuableObject.healthMax;
                 // Above 1 with a known maximum: 50 with a maximum of 100 gives 0.5, and 250 gives
                 // 1. Otherwise it is clamped: -3 gives -1, and 7 with no maximum gives 1.
-                float fraction = amount > 1f && reported > 0f
-                    ? Mathf.Min(amount / reported, 1f) : Mathf.Clamp(amount, -1f, 1f);
+                float fraction = amount > 1f && healthMax > 0f
+                    ? Mathf.Min(amount / healthMax, 1f) : Mathf.Clamp(amount, -1f, 1f);
                 _healthAmount = fraction;
                 Note(__instance, amount, "used as " + fraction.ToString("0.00"));
             }

@@ -365,11 +365,11 @@ namespace AllInOneHost.Guards
             // Only one count runs at a time.
             if (_countStep >= 0 || fps <= 0 || fps >= SlowFps) return;
             if (!Game.World.RunLevel || !Game.World.LevelReady) return;
-            LevelGenerator levelInfo = LevelGenerator.Instance;
+            LevelGenerator generator = LevelGenerator.Instance;
             // Compared as references, so a level is counted at most once, and a new LevelGenerator
             // object counts as a new level.
-            if (levelInfo == null || (object) levelInfo == (object) _countedIn) return;
-            _countedIn = levelInfo;
+            if (generator == null || (object) generator == (object) _countedIn) return;
+            _countedIn = generator;
             _countStep = 0;
             _countLongest = _countTotal = 0;
             _countOut.Length = 0;

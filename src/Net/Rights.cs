@@ -99,10 +99,10 @@ namespace AllInOneHost.Net
         internal static bool BanOf(string id)    { return OwnOrFull(id, Right.Ban); }
 
         /// <summary>Whether a player may have their mods on right now: the host must have granted it and the player must be in the given set.</summary>
-        internal static bool TheirsMay(string id, HashSet<string> tick)
+        internal static bool TheirsMay(string id, HashSet<string> allowed)
         {
             // The host's grant and the given set must both hold the id. The set must not be null.
-            return !string.IsNullOrEmpty(id) && TheirMods.Contains(id) && tick.Contains(id);
+            return !string.IsNullOrEmpty(id) && TheirMods.Contains(id) && allowed.Contains(id);
         }
 
         /// <summary>Grant or take away one third-party mod. Taking away the mods as a whole also takes away each single one.</summary>

@@ -120,8 +120,8 @@ namespace AllInOneHost.Pages {
                 // The display text is cached on each entry and rebuilt only when the language has
                 // changed.
                 if (e.Lang != Tr.Language) Words(e);
-                bool weare = e.Folder == now;
-                Kit.Raw(weare ? e.HeadNow : e.Head, weare ? Kit.Good : Kit.Body, 12.5f, true);
+                bool isCurrent = e.Folder == now;
+                Kit.Raw(isCurrent ? e.HeadNow : e.Head, isCurrent ? Kit.Good : Kit.Body, 12.5f, true);
                 Kit.Raw(e.Facts, e.Damaged ? Kit.Bad : Kit.Soft, 11.5f, false);
                 if (e.Players.Length > 0) Kit.Raw(e.Players, Kit.Faint, 11.5f, false);
                 // Loading is offered only when nothing blocks it and the save is not damaged. The

@@ -160,11 +160,11 @@ namespace AllInOneHost.Pilot
 
             // With half 0.6: snug 0.75, roomy 0.75 plus the clearance option, last resort
             // max(0.25, 0.375) = 0.375.
-            float roomy = half + SideRoom;
+            float snug = half + SideRoom;
 
-            Sheets[0].Reach = roomy + Extra;
-            Sheets[1].Reach = roomy;
-            Sheets[2].Reach = Mathf.Max(0.25f, roomy * 0.5f);
+            Sheets[0].Reach = snug + Extra;
+            Sheets[1].Reach = snug;
+            Sheets[2].Reach = Mathf.Max(0.25f, snug * 0.5f);
 
             // Feed makes a fresh NavMeshData for any sheet whose Map is null, so every sheet must
             // be nulled here.

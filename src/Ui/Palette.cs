@@ -107,12 +107,12 @@ namespace AllInOneHost.Ui
         internal static void Advance()
         {
             if (!running || target == null) return;
-            float elapsed = (Time.unscaledTime - startedAt) / RunTime;
+            float progress = (Time.unscaledTime - startedAt) / RunTime;
             // The final pass still lands: progress clamps to 1, Curve returns exactly 1, and Land
             // takes the exact branch.
-            if (elapsed >= 1f) running = false;
+            if (progress >= 1f) running = false;
             // Example: 0.4 s into the 0.8 s run feeds 0.5 to the curve.
-            Land(Motion.Curve(0.25f, 0.1f, 0.25f, 1f, Mathf.Clamp01(elapsed)));
+            Land(Motion.Curve(0.25f, 0.1f, 0.25f, 1f, Mathf.Clamp01(progress)));
         }
 
         private static void Land(float k)

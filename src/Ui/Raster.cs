@@ -662,9 +662,9 @@ internal static class Raster
             Seg(14.6f, 14.6f, 19.5f, 19.5f, 2.2f));
         // figure is used twice: for the first toolbar glyph at 64 pixels and for Person.
         Piece[] figure = { Dot(12f, 7.6f, 3.7f), Dome(12f, 20.6f, 7.2f, 6.4f, 20.6f) };
-        Piece mouth = Shape(12f, 3.2f, 21f, 10.5f, 21f, 20f, 20.71f, 20.71f, 20f, 21f, 14.8f, 21f, 14.8f, 15.2f, 9.2f, 15.2f, 9.2f, 21f, 4f, 21f, 3.29f, 20.71f, 3f, 20f, 3f, 10.5f);
+        Piece house = Shape(12f, 3.2f, 21f, 10.5f, 21f, 20f, 20.71f, 20.71f, 20f, 21f, 14.8f, 21f, 14.8f, 15.2f, 9.2f, 15.2f, 9.2f, 21f, 4f, 21f, 3.29f, 20.71f, 3f, 20f, 3f, 10.5f);
         Glyph[0] = Stencil(64, figure);
-        Glyph[1] = Stencil(64, mouth);
+        Glyph[1] = Stencil(64, house);
         Glyph[2] = Stencil(64,
             Part(Dot(16.6f, 8.4f, 2.8f), 0.6f),
             Part(Dome(17f, 20.54f, 4.7f, 4.6f, 19.6f), 0.6f),

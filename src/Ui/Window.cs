@@ -739,7 +739,7 @@ internal static class Window
         // One height for every cell, so the row is straight whatever the words do.
         var barH = Ink.Line(sfs, true) + U(12f);
         var rowGap = barH + spad * 2 + U(6f);
-        var gfx = sleft + spad;
+        var cellX = sleft + spad;
         var row = sy + spad;
         // A stored sub index out of range shows the nearest end.
         var chosen = Mathf.Clamp(SubIndex[TabIndex], 0, subs.Length - 1);
@@ -749,9 +749,9 @@ internal static class Window
         {
             var glyph = Icons.For(subs[i]);
             var cellWidth = Ink.Measure(Tr.T(subs[i]), sfs, true).x + (glyph.Any ? Icons.Side(sfs) + U(6f) : 0f) + U(28f);
-            if (gfx > sleft + spad + 0.5f && gfx + cellWidth > sright - spad) { gfx = sleft + spad; row += rowGap; }
-            SubCells[i] = new Rect(gfx, row, cellWidth, barH);
-            gfx += cellWidth + U(2f);
+            if (cellX > sleft + spad + 0.5f && cellX + cellWidth > sright - spad) { cellX = sleft + spad; row += rowGap; }
+            SubCells[i] = new Rect(cellX, row, cellWidth, barH);
+            cellX += cellWidth + U(2f);
         }
         // One tracked rect per row of cells.
         var hitStart = 0;
@@ -768,13 +768,13 @@ internal static class Window
         }
 
         // The pill behind the chosen word, sliding from its old place to its new.
-        var slends = SubNames(TabIndex, subs.Length);
+        var subNames = SubNames(TabIndex, subs.Length);
         var goal = SubCells[chosen];
         // Springs hold places relative to the sub-tab area and are named per tab, so each tab's
         // pill keeps its own place.
-        var subsx = Motion.Spring(slends[0], goal.x - sleft);
-        var subsy = Motion.Spring(slends[1], goal.y - sy);
-        var subsWidth = Motion.Spring(slends[2], goal.width);
+        var subsx = Motion.Spring(subNames[0], goal.x - sleft);
+        var subsy = Motion.Spring(subNames[1], goal.y - sy);
+        var subsWidth = Motion.Spring(subNames[2], goal.width);
         subsx.Tension = subsy.Tension = subsWidth.Tension = 480;
         subsx.Friction = subsy.Friction = subsWidth.Friction = 38;
         subsx.Goal = goal.x - sleft; subsy.Goal = goal.y - sy; subsWidth.Goal = goal.width;
@@ -784,14 +784,14 @@ internal static class Window
         {
             var select = SubCells[i];
             var hot = i == chosen;
-            // slends holds the three spring names first, then three names per cell: its id, its
+            // subNames holds the three spring names first, then three names per cell: its id, its
             // press and its tint.
-            var shId = slends[3 + i * 3];
+            var shId = subNames[3 + i * 3];
             if (Kit.Hit(shId, select) && !hot) { SubIndex[TabIndex] = i; Search.Seeking = null; }
 
             // Each cell keeps its own press and colour animations.
-            var innerId = slends[4 + i * 3];
-            var hue = slends[5 + i * 3];
+            var innerId = subNames[4 + i * 3];
+            var hue = subNames[5 + i * 3];
             var press = Motion.Press(innerId, Kit.Held(shId), 0.88f);
             var shine = Motion.Ease(hue, hot ? 1f : 0f, 0.25f);
             var tint = Color.Lerp(new Color(1f, 1f, 1f, 0.8f), Color.white, shine);
