@@ -302,6 +302,10 @@ internal static class Hues
     private static readonly Color Blue = new(0.35f, 0.55f, 1.00f);
     private static readonly Color Green = new(0.40f, 0.92f, 0.50f);
     private static readonly Color Purple = new(0.72f, 0.32f, 0.95f);
+    // Tints picked by words in an item's name.
+    private static readonly Color Brown = new(0.72f, 0.48f, 0.28f);
+    private static readonly Color Yellow = new(0.95f, 0.86f, 0.25f);
+    private static readonly Color Pinkish = new(1f, 0.55f, 0.8f);
     private static readonly KeyValuePair<string, Color>[] Words =
     {
         new("shotgun", Brown),
@@ -423,11 +427,6 @@ internal static class Hues
         return (l + 0.05f) / 0.05f >= onWhite ? new Color(0.04f, 0.05f, 0.06f, 1f)
             : new Color(1f, 1f, 1f, 1f);
     }
-
-    // Tints picked by words in an item's name.
-    private static readonly Color Brown = new(0.72f, 0.48f, 0.28f);
-    private static readonly Color Yellow = new(0.95f, 0.86f, 0.25f);
-    private static readonly Color Pinkish = new(1f, 0.55f, 0.8f);
 }
 
 internal struct Icon
