@@ -520,8 +520,8 @@ namespace AllInOneHost.Pilot
         // from, or 0 where it cannot be done.
         private static int Relay(List<Vector3> pts, int at, Vector3 middle, Vector3 through, float approach, float exit, NavMeshQueryFilter map, float halfW, float height)
         {
-            if (!OnMap(middle - through * approach, map, out Vector3 lineUp)) return 0;
-            if (!OnMap(middle + through * exit, map, out Vector3 leave)) return 0;
+            if (!OnMap(middle - through * approach, map, out Vector3 lineUp)) return NoWay;
+            if (!OnMap(middle + through * exit, map, out Vector3 leave)) return NoWay;
 
             int first = at;
             float walked = 0f;
@@ -536,18 +536,18 @@ namespace AllInOneHost.Pilot
                 walked += Flat(pts[last + 1] - pts[last]).magnitude;
 
             // The relaid stretch must keep both route ends outside it.
-            if (first <= 0 || last >= pts.Count - 1) return 0;
+            if (first <= 0 || last >= pts.Count - 1) return NoWay;
             // A line-up point more than 0.3 m behind pts[first] would turn the route back.
-            if (Vector3.Dot(Flat(lineUp - pts[first]), through) < -0.3f) return 0;
+            if (Vector3.Dot(Flat(lineUp - pts[first]), through) < -0.3f) return NoWay;
 
             Vector3 centre = new Vector3(middle.x, Mathf.Lerp(lineUp.y, leave.y, 0.5f), middle.z);
             Vector3[] legs = { pts[first], lineUp, centre, leave, pts[last] };
             for (int k = 0; k + 1 < legs.Length; k++)
             {
-                if (NavMesh.Raycast(legs[k], legs[k + 1], out NavMeshHit blocked, map)) return 0;
+                if (NavMesh.Raycast(legs[k], legs[k + 1], out NavMeshHit blocked, map)) return NoWay;
                 // Every leg must be on the map and clear of walls for the box at the plain lift
                 // and share.
-                if (!Free(legs[k], legs[k + 1], halfW, height, 0.3f, 0.9f)) return 0;
+                if (!Free(legs[k], legs[k + 1], halfW, height, 0.3f, 0.9f)) return NoWay;
             }
 
             List<Vector3> laid = new List<Vector3>(16);
