@@ -25,6 +25,10 @@ namespace AllInOneHost.Tests
             Assert.Contains(") 2 shown\n", screen);
             Assert.Contains(") Gun Shotgun\n", screen);
             Assert.Contains(") Huntsman (shotgun grandpa)\n", screen);
+            // The shotgun's row takes the brown of its word, not a see-through tint.
+            var catalog = (System.Collections.Generic.List<Maker.Entry>)typeof(AllInOneHost.Pages.SpawnPage)
+                .GetField("_catalog", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            Assert.Equal(new Color(0.72f, 0.48f, 0.28f), catalog.Single(e => e.Label == "Gun Shotgun").Shade);
             game.Run("type zzq");
             Assert.Contains(") 0 shown\n", game.Screen());
             for (int i = 0; i < 7; i++) game.Run("key Backspace");
